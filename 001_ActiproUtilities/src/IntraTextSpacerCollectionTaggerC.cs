@@ -1,0 +1,29 @@
+using ActiproSoftware.Text;
+using ActiproSoftware.Text.Lexing;
+using ActiproSoftware.Text.Languages.JSharp.Lexing;
+using ActiproSoftware.Text.Languages.CSharp.Lexing;
+using ActiproSoftware.Windows;
+using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt;
+using ActiproSoftware.Text.Languages.CSharp.Synchronization;
+using ActiproSoftware.Text.Languages.CSharp;
+using ActiproSoftware.Text.Languages.CSharp.Semantics;
+using ActiproSoftware.Text.Tagging;
+using ActiproSoftware.Text.Tagging.Implementation;
+using System.Windows;
+using ActiproSoftware.Windows.Media;
+using ActiproSoftware.Windows.Controls.Classification;
+using ActiproSoftware.Windows.Controls.SyntaxEditor;
+using ActiproSoftware.Windows.Controls.SyntaxEditor.Highlighting;
+using ActiproSoftware.Windows.Extensions;
+
+namespace ActiproUtilities {
+	/// <summary>An implementation of <see cref="IntraTextSpacerCollectionTagger" />.</summary>
+	public class IntraTextSpacerCollectionTaggerC : IntraTextSpacerCollectionTagger {
+		/// <summary>
+		/// Initializes a new instance of the <see cref="IntraTextSpacerCollectionTaggerC"/> class.
+		/// </summary>
+		/// <param name="document">The <see cref="ICodeDocument"/> with which this tagger is associated.</param>
+		public IntraTextSpacerCollectionTaggerC(ICodeDocument document)
+			: base("IntraTextSpacerCollectionTaggerA", document) { }
+	}
+}

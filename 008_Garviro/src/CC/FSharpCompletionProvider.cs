@@ -1,0 +1,91 @@
+using System;
+using System.Threading;
+using System.Windows;
+using ActiproSoftware.Text;
+using ActiproSoftware.Text.Lexing;
+using ActiproSoftware.Windows.Controls.SyntaxEditor;
+using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt;
+using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Compiler.SourceCodeServices;
+
+namespace Garviro.CC {
+  [ Serializable()
+  , CompilationMapping(SourceConstructFlags.ObjectType) ]
+  public partial class FSharpCompletionProvider
+      : ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation.CompletionProviderBase
+      , ActiproSoftware.Windows.Controls.SyntaxEditor.IEditorViewSelectionChangeEventSink
+      , ActiproSoftware.Windows.Controls.SyntaxEditor.IEditorDocumentTextChangeEventSink {
+    internal SourceServices.FSharpDocument document;
+    internal bool filterUnmatchedItems;
+    internal SearchComparer searchComparer;
+
+    /// <summary>
+    /// Returns true even when the token before the caret suppresses completion, and before any
+    /// results are built.
+    /// </summary>
+    public override bool RequestSession(IEditorView view, bool canCommitWithoutPopup) {
+      var reader = view.GetReader();
+      bool suppress;
+      if (reader.IsAtSnapshotStart) {
+        suppress = false;
+      } else {
+        IToken token = reader.PeekTokenReverse();
+        if (token == null) {
+          suppress = false;
+        } else {
+          // The token just before the caret decides: after a comment, string, number, inactive
+          // code or preprocessor keyword, no session is started.
+          switch ((TokenColorKind)token.Id) {
+            case TokenColorKind.Comment:
+            case TokenColorKind.String:
+            case TokenColorKind.InactiveCode:
+            case TokenColorKind.PreprocessorKeyword:
+            case TokenColorKind.Number:
+              suppress = true;
+              break;
+            default:
+              suppress = false;
+              break;
+          }
+        }
+      }
+
+      if (!suppress) {
+        var patternInput = Tuple.Create(reader.Position.Line, reader.Position.Character);
+        int line = patternInput.Item1;
+        int ch = patternInput.Item2;
+        PositionalInfo info = Utilities.getPositionalInfo(reader);
+        // SynchronizationContext.Current belongs to the calling thread, so it is captured here
+        // rather than read inside the background workflow.
+        SynchronizationContext syncContext = SynchronizationContext.Current;
+        var completionSession = new CompletionSession();
+        completionSession.CanCommitWithoutPopup = false;
+        completionSession.CanFilterUnmatchedItems = true;
+        completionSession.MatchOptions = CompletionMatchOptions.UseAcronyms | CompletionMatchOptions.UseShorthand | CompletionMatchOptions.IsCaseInsensitive;
+        FSharpAsyncBuilder builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
+        FSharpAsync<Unit> workflow = builder.Delay(
+          FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(
+            _ => CompleteAsync(view, line, ch, info, syncContext, completionSession, builder)));
+        // Passing null means no cancellation token is given; the call returns at once and
+        // CompleteAsync runs in the background.
+        FSharpAsync.Start(workflow, null);
+      }
+
+      return true;
+    }
+
+    void IEditorDocumentTextChangeEventSink.NotifyDocumentTextChanged(SyntaxEditor editor, EditorSnapshotChangedEventArgs e) {
+      // The whole text is copied with CRLF line ends before the dot check, so a session requested
+      // below sees the typed dot.
+      document.Source = ((ITextDocument)editor.Document).CurrentSnapshot.GetText(LineTerminator.CarriageReturnNewline);
+      var s = e.TypedText;
+      // Only text that is exactly one dot opens the list; pasted text containing dots does not.
+      if (string.Equals(s, ".")) {
+        EditorCommands.RequestIntelliPromptCompletionSession.Execute(null, editor);
+        e.Handled = true;
+      }
+    }
+  }
+}

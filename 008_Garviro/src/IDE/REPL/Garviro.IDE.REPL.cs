@@ -1,0 +1,355 @@
+using System;
+using System.Linq;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using System.Windows;
+using System.Windows.Controls;
+using System.Diagnostics;
+using System.IO;
+using Garviro.CC;
+using Garviro.IDE.UI;
+using Microsoft.Win32;
+using System.CodeDom.Compiler;
+namespace Garviro.IDE.REPL
+{
+    [global::System.SerializableAttribute]
+    public partial class CodeEditor : object
+    {
+        internal bool inProcessFSI;
+        internal string[] dirs;
+        internal FSharpRef<global::Garviro.IDE.REPL.CodeEditor> @this;
+        internal FSharpEditorPane fsharpEditorPane;
+        internal global::System.Windows.Controls.TextBox console;
+        internal global::System.CodeDom.Compiler.CodeDomProvider codeDomCSharp;
+        internal global::System.CodeDom.Compiler.CodeDomProvider codeDomVB;
+        internal string exePath;
+        internal FSharpSet<string> references;
+        internal string name;
+        internal global::System.Windows.Controls.Grid panel;
+        internal global::System.Windows.Controls.RowDefinition bottomRow;
+        internal FSharpOption<double> lastHight;
+        internal bool scriptToggled;
+        internal global::Microsoft.Win32.SaveFileDialog saveCompileDialog;
+        internal global::System.Windows.Controls.Menu menu;
+        public UIElement ui { get {
+            return panel;
+        } }
+        public global::Garviro.Utilities.Utilities.Either<string[], byte[]> compile(CompileTarget target)
+        {
+            // Only the default target is built. Any other tag ends in FailWith, which throws
+            // before anything is written or compiled.
+            if (target.Tag == 0)
+            {
+                switch (fsharpEditorPane.GetLanguage().Tag)
+                {
+                    case 1:
+                        return compileCodeDom(new Tuple<string[], bool>(Microsoft.FSharp.Collections.SetModule.ToArray<string>(references), true));
+                    case 2:
+                        return compileCodeDom(new Tuple<string[], bool>(Microsoft.FSharp.Collections.SetModule.ToArray<string>(references), false));
+                    default:
+                        {
+                            global::Garviro.FS.FileSystem.ExtendedFileSystem fileSystem = Garviro.FS.FileSystem.fileSystem;
+                            // Every compile writes the current text to this one fixed path through
+                            // the shim file system. Each call overwrites the previous source, and
+                            // the output path below is also fixed.
+                            fileSystem.WriteAllBytesShim("C:\\Shell.fs", Garviro.Utilities.String.toBytes(fsharpEditorPane.Text));
+
+                            string targetKind;
+                            switch (target.Tag)
+                            {
+                                case 1:
+                                    targetKind = "winexe";
+                                    break;
+                                case 2:
+                                    targetKind = "exe";
+                                    break;
+                                default:
+                                    targetKind = "library";
+                                    break;
+                            }
+                            string extension = (target.Tag == 1 || target.Tag == 2) ? "exe" : "dll";
+                            string outputPath = "C:\\CodeEditorFS." + extension;
+                            string[] compilerArgs = Microsoft.FSharp.Collections.SeqModule.ToArray<string>(compilerArguments(targetKind, outputPath));
+                            Tuple<TErrorInfo[], int> result = Garviro.CC.SourceServices.srcCodeServices.Compile(compilerArgs);
+                            TErrorInfo[] errors = result.Item1;
+
+                            int exitCode = result.Item2;
+                            // Success needs both exit code 0 and an output file. If either is
+                            // missing, the errors come back as Left, and that array can be empty.
+                            if ((0 == exitCode) && fileSystem.SafeExists(outputPath))
+                            {
+                                return Garviro.Utilities.Utilities.Either<string[], byte[]>.NewRight(fileSystem.ReadAllBytesShim(outputPath));
+                            } else
+                            {
+                                string[] messages = Microsoft.FSharp.Collections.ArrayModule.Map<TErrorInfo, string>(FSharpFunc<TErrorInfo, string>.FromConverter(formatError), errors);
+                                return Garviro.Utilities.Utilities.Either<string[], byte[]>.NewLeft(messages);
+                            }
+                        }
+                }
+            } else
+                return Operators.FailWith<global::Garviro.Utilities.Utilities.Either<string[], byte[]>>("not implemented");
+        }
+        public bool IsModified { get {
+            return fsharpEditorPane.Editor.Document.IsModified;
+        }
+        set {
+            fsharpEditorPane.Editor.Document.IsModified = value;
+        } }
+        public global::Garviro.IDE.UI.Model.Language Language { get {
+            return fsharpEditorPane.GetLanguage();
+        }
+        set {
+            // The previous language must be read before SetLanguage, because it decides below
+            // whether the row height is saved.
+            global::Garviro.IDE.UI.Model.Language prevLang = Language;
+            fsharpEditorPane.SetLanguage(value);
+
+            RowDefinition row = bottomRow;
+            global::System.Windows.GridLength height;
+            if (value.Tag == 0)
+            {
+                // Returning to language tag 0 restores the saved pixel height, truncated by the
+                // int cast (e.g. 123.7 becomes 123). If nothing was ever saved, the row takes one
+                // star.
+                FSharpOption<double> savedHeight = lastHight;
+                if (savedHeight != null)
+                    height = Garviro.Utilities.GridLength.Pixels((int)savedHeight.Value);
+                else
+                    height = Garviro.Utilities.GridLength.Stars(1);
+            } else
+            {
+                // The height is saved only when leaving tag 0. Switching between two other
+                // languages would otherwise overwrite it with the collapsed height of 0.
+                if (prevLang.Tag == 0)
+                    lastHight = FSharpOption<double>.Some(bottomRow.ActualHeight);
+
+                height = Garviro.Utilities.GridLength.Pixels(0);
+            }
+
+            row.Height = height;
+        } }
+        public void ExecText(string txt)
+        {
+            execText(txt);
+        }
+        public void ExecHighlighted()
+        {
+            execHighlighted();
+        }
+        public FSharpFunc<a, Unit> ExecText<a>()
+        {
+            return FSharpFunc<a, Unit>.FromConverter(execValue<a>);
+        }
+        public void ExecGetLineAndShiftDown()
+        {
+            execGetLineAndShiftDown();
+        }
+        public string Text { get {
+            return fsharpEditorPane.Text;
+        }
+        set {
+            fsharpEditorPane.Text = value;
+        } }
+        public string SlowText { set {
+            fsharpEditorPane.Editor.Text = value;
+        } }
+        public void SaveBytes(string filename, byte[] data)
+        {
+            Garviro.FS.FileSystem.fileSystem.WriteAllBytesShim(filename, data);
+        }
+        public void LoadReferencesToFSI()
+        {
+            string[] lines = Microsoft.FSharp.Collections.SeqModule.ToArray<string>(referenceLines());
+            // The reference lines are joined into one script and sent as a single submission.
+            string script = Microsoft.FSharp.Core.StringModule.Concat("\n", lines);
+            execText(script);
+        }
+        public void AddFile(string path, byte[] data)
+        {
+            Garviro.FS.FileSystem.fileSystem.AddMemoryFile(path, data);
+        }
+        public Menu Menu { get {
+            return menu;
+        } }
+        public string[] References { get {
+            return Microsoft.FSharp.Collections.SetModule.ToArray<string>(references);
+        }
+        set {
+            // Entries rejected by isReference are dropped, and the set removes duplicates.
+            // reloadOptions then re-applies the references in the current script or compiled mode.
+            references = Microsoft.FSharp.Collections.SetModule.OfArray<string>(Microsoft.FSharp.Collections.ArrayModule.Filter<string>(FSharpFunc<string, bool>.FromConverter(isReference), value));
+            reloadOptions();
+        } }
+        public void KillFSI()
+        {
+            dispose();
+        }
+        public void ResetFSI()
+        {
+            runProcess();
+        }
+        internal FSharpAsync<Unit> f2(byte[] ttext)
+        {
+            global::Microsoft.FSharp.Control.FSharpAsyncBuilder builder = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder;
+            // Delay defers f2Body until the async workflow is started.
+            return builder.Delay<Unit>(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(unit => f2Body(ttext, builder)));
+        }
+        internal void @out(string text)
+        {
+            // The TextBox is updated through the dispatcher, so lines can be reported from any
+            // thread.
+            global::Garviro.Utilities.Dispatcher.invoke(FSharpFunc<Unit, Unit>.FromConverter(unit => appendOutput(text)));
+        }
+        internal void execText(string text)
+        {
+            // Text is sent only for language tag 0 and only when a session sender exists in
+            // Model.f. Otherwise the call does nothing.
+            if (fsharpEditorPane.GetLanguage().Tag == 0)
+            {
+                Microsoft.FSharp.Core.OptionModule.Iterate<FSharpFunc<string, Unit>>(
+                    FSharpFunc<FSharpFunc<string, Unit>, Unit>.FromConverter(send => send.Invoke(text)),
+                    Model.f);
+            }
+        }
+        internal void execHighlighted()
+        {
+            execText(fsharpEditorPane.HighlightedText);
+        }
+        internal void execGetLineAndShiftDown()
+        {
+            execText(fsharpEditorPane.GetLineAndShiftDown());
+        }
+        internal void execText2()
+        {
+            execText(fsharpEditorPane.Text);
+        }
+        internal void dispose()
+        {
+            Microsoft.FSharp.Core.OptionModule.Iterate<global::System.IDisposable>(
+                FSharpFunc<global::System.IDisposable, Unit>.FromConverter(session =>
+                {
+                    session.Dispose();
+                    return null;
+                }),
+                Model.lastProcess);
+        }
+        internal void runProcess()
+        {
+            // Any earlier session is disposed first, so only one session is kept in
+            // Model.lastProcess.
+            dispose();
+            if (inProcessFSI)
+            {
+                string[] arguments = Microsoft.FSharp.Collections.SeqModule.ToArray<string>(inProcessArguments());
+                // The in-process session is recorded before FSI.start runs.
+                Model.lastProcess = FSharpOption<global::System.IDisposable>.Some(inProcessSession());
+                global::Garviro.IDE.Env.FSI.start(arguments);
+                Model.f = FSharpOption<FSharpFunc<string, Unit>>.Some(FSharpFunc<string, Unit>.FromConverter(evalInProcess));
+            } else
+            {
+                string[] arguments = Microsoft.FSharp.Collections.SeqModule.ToArray<string>(processArguments());
+                Process process = new global::System.Diagnostics.Process();
+                ProcessStartInfo startInfo = process.StartInfo;
+                startInfo.WorkingDirectory = Path.GetDirectoryName(exePath);
+                // UseShellExecute must be false for the standard streams to be redirected.
+                startInfo.UseShellExecute = false;
+                startInfo.CreateNoWindow = true;
+                startInfo.FileName = exePath;
+                startInfo.Arguments = Microsoft.FSharp.Core.StringModule.Concat(" ", arguments);
+                startInfo.RedirectStandardError = true;
+                startInfo.RedirectStandardInput = true;
+                startInfo.RedirectStandardOutput = true;
+
+                if (!process.Start())
+                {
+                    FSharpFunc<string, FSharpFunc<string[], string>> format = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string[], string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string, FSharpFunc<string[], string>>, Unit, string, string, Tuple<string, string[]>>("failed to start process %s %A"));
+                    console.Text = FSharpFunc<string, string[]>.InvokeFast<string>(format, exePath, arguments);
+                } else
+                {
+                    // AutoFlush makes each write reach the child process at once, without waiting
+                    // for a buffer to fill.
+                    process.StandardInput.AutoFlush = true;
+
+                    IDisposable outputSubscription = global::Microsoft.FSharp.Control.ObservableModule.Subscribe<string>(
+                        FSharpFunc<string, Unit>.FromConverter(line =>
+                        {
+                            @out(line);
+                            return null;
+                        }),
+                        global::Garviro.Utilities.ObservableModule.ofStreamReader(process.StandardOutput));
+
+                    // Standard error goes to the same output pane as standard output, so the two
+                    // streams are not told apart.
+                    IDisposable errorSubscription = global::Microsoft.FSharp.Control.ObservableModule.Subscribe<string>(
+                        FSharpFunc<string, Unit>.FromConverter(line =>
+                        {
+                            @out(line);
+                            return null;
+                        }),
+                        global::Garviro.Utilities.ObservableModule.ofStreamReader(process.StandardError));
+
+                    Model.lastProcess = FSharpOption<global::System.IDisposable>.Some(processSession(process));
+                }
+
+                Model.f = FSharpOption<FSharpFunc<string, Unit>>.Some(FSharpFunc<string, Unit>.FromConverter(text => sendToProcess(process, text)));
+            }
+        }
+        internal void toggleScript(bool toScript)
+        {
+            // Script mode passes no defines. Compiled mode defines COMPILED, so code under #if
+            // COMPILED is analysed only in that mode.
+            if (toScript)
+                fsharpEditorPane.SetOptions(new string[]{ }, Microsoft.FSharp.Collections.SetModule.ToArray<string>(references), dirs);
+            else
+                fsharpEditorPane.SetOptions(new string[]{"COMPILED"}, Microsoft.FSharp.Collections.SetModule.ToArray<string>(references), dirs);
+            // The mode is recorded so that reloadOptions can re-apply the same one after the
+            // references change.
+            if (toScript)
+                scriptToggled = true;
+            else
+                scriptToggled = false;
+        }
+        internal void reloadOptions()
+        {
+            toggleScript(scriptToggled);
+        }
+        internal void compileDll()
+        {
+            // ShowDialog returns a nullable bool, so a cancelled or closed dialog compiles
+            // nothing.
+            if (saveCompileDialog.ShowDialog() == true)
+            {
+                Garviro.Utilities.Utilities.Either<string[], byte[]> result = @this.contents.compile(global::Garviro.IDE.REPL.CompileTarget.DLL);
+                if (result is global::Garviro.Utilities.Utilities.Either<string[], byte[]>.Right compiled)
+                {
+                    // The library is written with System.IO.File, so it goes straight to the
+                    // chosen disk path and not through the shim file system.
+                    System.IO.File.WriteAllBytes(saveCompileDialog.FileName, compiled.item);
+                } else
+                {
+                    global::Garviro.Utilities.Utilities.Either<string[], byte[]>.Left failed = (global::Garviro.Utilities.Utilities.Either<string[], byte[]>.Left)result;
+                    // Each compiler message is shown on its own line.
+                    global::System.Windows.MessageBox.Show(Microsoft.FSharp.Core.StringModule.Concat("\n", failed.item));
+                }
+            }
+        }
+    }
+
+    public static class Main2
+    {
+
+        /// <summary>
+        /// WPF requires the entry thread to be single-threaded apartment.
+        /// </summary>
+        [global::System.STAThreadAttribute]
+        [global::Microsoft.FSharp.Core.EntryPointAttribute]
+        public static int main(string[] @args)
+        {
+            global::System.Windows.Window window = (Main.createWindow());
+            global::System.Windows.Application app = new global::System.Windows.Application();
+            return app.Run(window);
+        }
+    }
+
+}

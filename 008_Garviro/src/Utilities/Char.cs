@@ -1,0 +1,24 @@
+using System;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Collections;
+
+// DO NOT rename namespace because of serialization
+namespace Garviro.Utilities
+{
+    public static class Char
+    {
+        public static byte toHex(char c) 
+        {
+            // The cast keeps only the low byte, so characters above U+00FF can wrap into the
+            // accepted ranges.
+            var n = (byte)c;
+            if (n >= (byte)'0' && n <= (byte)'9')
+                return (byte)(n - (byte)'0'); // 8-bit
+            if (n >= (byte)'A' && n <= (byte)'F')
+                return (byte)(n - (byte)'7');
+            if (n >= (byte)'a' && n <= (byte)'f')           
+                return (byte)(n - (byte)'W');                      
+            return Operators.FailWith<byte>("not a hex char");
+        }
+    }
+}
