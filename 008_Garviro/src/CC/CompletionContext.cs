@@ -2,6 +2,8 @@ using System;
 using Microsoft.FSharp.Core;
 using Garviro;
 using Microsoft.FSharp.Compiler.SourceCodeServices;
+using UntypedParseInfo = Microsoft.FSharp.Compiler.SourceCodeServices.FSharpParseFileResults;
+using TypeCheckResults = Microsoft.FSharp.Compiler.SourceCodeServices.FSharpCheckFileResults;
 
 namespace Garviro.CC {
 [Serializable]

@@ -33,7 +33,7 @@ namespace Garviro.CC
             internal string source = "";
             internal string[] flags;
             internal long version;
-            internal FSharpOption<Fcs.CheckOptions> checkOptions;
+            internal FSharpOption<Fcs.FSharpProjectOptions> checkOptions;
 
             internal FSharpOption<Tuple<long, TTypeCheckResults>> typeCheckResults;
 
@@ -50,7 +50,7 @@ namespace Garviro.CC
             }
 
             /// Gets or sets the compiler check options
-            public FSharpOption<Fcs.CheckOptions> CheckOptions
+            public FSharpOption<Fcs.FSharpProjectOptions> CheckOptions
             {
                 get { return checkOptions; }
                 set
@@ -111,7 +111,7 @@ namespace Garviro.CC
                     if (current != null)
                     {
                         var result = current.Value.Item2;
-                        return Array.ConvertAll(result.results.Errors, X.toTErrorInfo);
+                        return System.Array.ConvertAll(result.results.Errors, X.toTErrorInfo);
                     }
                     return new TErrorInfo[0];
                 }
@@ -131,20 +131,20 @@ namespace Garviro.CC
                     var current = typeCheckResults;
                     // The line index is checked against the lines from the last check, because the
                     // current text may have more lines than the text that was checked.
-                    if (current != null && p.Item1 < current.Value.Item2.sourceLines.Length)
+                    if (current != null && p.Item1 < current.Value.Item2.source.Length)
                     {
                         var results = current.Value.Item2;
                         return builder.Bind(
                             results.results.GetDeclarations(
-                                FSharpOption<Fcs.UntypedParseInfo>.Some(results.untypedParseInfo),
-                                p,
-                                results.sourceLines[p.Item1],
-                                new Tuple<FSharpList<string>, string>(ListModule.OfArray(priorNames), residual),
-                                FuncConvert.ToFSharpFunc((Tuple<object, Tuple<Tuple<int, int>, Tuple<int, int>>> range) =>
+                                FSharpOption<Fcs.FSharpParseFileResults>.Some(results.info),
+                                p.Item1, p.Item2,
+                                results.source[p.Item1],
+                                ListModule.OfArray(priorNames), residual,
+                                FSharpOption<FSharpFunc<Tuple<object, Tuple<Tuple<int, int>, Tuple<int, int>>>, bool>>.Some(FuncConvert.ToFSharpFunc((Tuple<object, Tuple<Tuple<int, int>, Tuple<int, int>>> range) =>
                                 {
                                     return SourceServices.hasChangedSinceLastTypeCheck(range);
-                                })),
-                            FuncConvert.ToFSharpFunc((Fcs.DeclarationSet r) =>
+                                }))),
+                            FuncConvert.ToFSharpFunc((Fcs.FSharpDeclarationListInfo r) =>
                             {
                                 return builder.Return(FSharpOption<Declaration[]>.Some(
                                     r.Items.Select(i => new Declaration(
@@ -193,11 +193,11 @@ namespace Garviro.CC
             public FSharpOption<FSharpOption<string>> GetF1Keyword(Tuple<int, int> p, string[] priorNames)
             {
                 var current = typeCheckResults;
-                if (current != null && p.Item1 < current.Value.Item2.sourceLines.Length)
+                if (current != null && p.Item1 < current.Value.Item2.source.Length)
                 {
                     var results = current.Value.Item2;
                     return FSharpOption<FSharpOption<string>>.Some(
-                        results.results.GetF1Keyword(p, results.sourceLines[p.Item1], ListModule.OfArray(priorNames)));
+                        results.results.GetF1Keyword(p.Item1, p.Item2, results.source[p.Item1], ListModule.OfArray(priorNames)));
                 }
                 return null;
             }
@@ -208,46 +208,46 @@ namespace Garviro.CC
                 var current = typeCheckResults;
                 // A tooltip is looked up only when at least one name is known at the position;
                 // otherwise no tip is returned.
-                if (current != null && p.Item1 < current.Value.Item2.sourceLines.Length && priorNames.Length > 0)
+                if (current != null && p.Item1 < current.Value.Item2.source.Length && priorNames.Length > 0)
                 {
                     var results = current.Value.Item2;
                     return FSharpOption<string>.Some(XmlDoc.getToolTip(
-                        results.results.GetDataTipText(p, results.sourceLines[p.Item1], ListModule.OfArray(priorNames), SourceServices.identToken)));
+                        results.results.GetDataTipText(p.Item1, p.Item2, results.source[p.Item1], ListModule.OfArray(priorNames), SourceServices.identToken)));
                 }
                 return null;
             }
 
             /// Gets the position of the Declaration.
-            public Fcs.FindDeclResult GetDeclarationLocation(Tuple<int, int> p, bool isDecl, string[] priorNames)
+            public Fcs.FSharpFindDeclResult GetDeclarationLocation(Tuple<int, int> p, bool isDecl, string[] priorNames)
             {
                 var current = typeCheckResults;
-                if (current != null && p.Item1 < current.Value.Item2.sourceLines.Length)
+                if (current != null && p.Item1 < current.Value.Item2.source.Length)
                 {
                     var results = current.Value.Item2;
                     try
                     {
                         return results.results.GetDeclarationLocation(
-                            p, results.sourceLines[p.Item1], ListModule.OfArray(priorNames), SourceServices.identToken, isDecl);
+                            p.Item1, p.Item2, results.source[p.Item1], ListModule.OfArray(priorNames), SourceServices.identToken, isDecl);
                     }
                     catch (Exception e)
                     {
                         Logging.debug("GetDeclarationLocation: Failed.\n " + e.ToString());
-                        return Fcs.FindDeclResult.NewDeclNotFound(Fcs.FindDeclFailureReason.Unknown);
+                        return Fcs.FSharpFindDeclResult.NewDeclNotFound(Fcs.FSharpFindDeclFailureReason.Unknown);
                     }
                 }
-                return Fcs.FindDeclResult.NewDeclNotFound(Fcs.FindDeclFailureReason.Unknown);
+                return Fcs.FSharpFindDeclResult.NewDeclNotFound(Fcs.FSharpFindDeclFailureReason.Unknown);
             }
 
             /// Gets all overloads for a given FSharpPosition, priorNames and token.
             public FSharpOption<CompilerParamInfo[]> GetMethods(Tuple<int, int> p, FSharpOption<string[]> priorNames)
             {
                 var current = typeCheckResults;
-                if (current != null && p.Item1 < current.Value.Item2.sourceLines.Length)
+                if (current != null && p.Item1 < current.Value.Item2.source.Length)
                 {
                     var results = current.Value.Item2;
                     var method = results.results.GetMethods(
-                        p,
-                        results.sourceLines[p.Item1],
+                        p.Item1, p.Item2,
+                        results.source[p.Item1],
                         OptionModule.Map(FuncConvert.ToFSharpFunc((string[] names) => { return ListModule.OfArray(names); }), priorNames));
                     return FSharpOption<CompilerParamInfo[]>.Some(
                         method.Methods.Select(m => new CompilerParamInfo(

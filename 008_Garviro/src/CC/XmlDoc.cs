@@ -15,6 +15,28 @@ namespace Garviro.CC {
         internal static Dictionary<string, Tuple<XDocument, string, DateTime>> xDocumentCache = new Dictionary<string, Tuple<XDocument, string, DateTime>>();
         internal static FSharpList<string> dirsToTry = FSharpList<string>.Empty;
 
+        public static string v40Location => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Reference Assemblies\Microsoft\Framework\.NETFramework\v4.0");
+        public static string v45Location => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Reference Assemblies\Microsoft\Framework\.NETFramework\v4.5");
+
+        internal static XName xn(string name) => XName.Get(name);
+
+        internal static string escape(string text) => Garviro.Utilities.ActiproHtml.escape(text);
+
+        /// <summary>
+        /// The member documented under key in the XML file beside the assembly file.
+        /// </summary>
+        internal static FSharpOption<XElement> getXElement(string file, string key) {
+            FSharpOption<XDocument> doc = getXDocument(file);
+            return doc == null ? null : getXmlDocElem(key, doc.Value);
+        }
+
+        /// <summary>
+        /// The tooltip's elements, each formatted, with an empty line between them.
+        /// </summary>
+        public static string getToolTip(FSharpToolTipText tip) {
+            return string.Join("\n\n", tip.Item.Select(formatDataTipElement).Where(text => text != ""));
+        }
+
         public static void initDocumentFolders(){
             try {
                 var rkey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
@@ -211,21 +233,21 @@ namespace Garviro.CC {
             }
         }
 
-        internal static string formatXmlComment(XmlComment cmt) {
+        internal static string formatXmlComment(FSharpXmlDoc cmt) {
             Func<XElement, string> formatXElem = xe => escape(getSummary(xe) + getExceptions(xe));
-            if (cmt is XmlComment.XmlCommentSignature) {
-                XmlComment.XmlCommentSignature subj = (XmlComment.XmlCommentSignature)cmt;
+            if (cmt is FSharpXmlDoc.XmlDocFileSignature) {
+                FSharpXmlDoc.XmlDocFileSignature subj = (FSharpXmlDoc.XmlDocFileSignature)cmt;
                 string filename = subj.Item2;
                 string path = subj.Item1;
                 FSharpOption<XElement> elem = getXElement(path, filename);
                 if (elem != null) return formatXElem(elem.Value);
                 else return "";
             }
-            else if (cmt.IsXmlCommentNone) {
+            else if (cmt.IsNone) {
                 return "";
             }
             else {
-                XmlComment.XmlCommentText subj = (XmlComment.XmlCommentText)cmt;
+                FSharpXmlDoc.Text subj = (FSharpXmlDoc.Text)cmt;
                 string text = subj.Item;
                 Garviro.Utilities.Utilities.Either<XElement, string> parsed = getStringOrXml(text);
                 if (parsed is Garviro.Utilities.Utilities.Either<XElement, string>.Right) return ((Garviro.Utilities.Utilities.Either<XElement, string>.Right)parsed).item;
@@ -233,17 +255,17 @@ namespace Garviro.CC {
             }
         }
 
-        internal static string formatDataTipElement(DataTipElement el) {
-            if (el.IsDataTipElement) {
-                DataTipElement.DataTipElement subj = (DataTipElement.DataTipElement)el;
+        internal static string formatDataTipElement(FSharpToolTipElement el) {
+            if (el.IsSingle) {
+                FSharpToolTipElement.Single subj = (FSharpToolTipElement.Single)el;
                 string sig = subj.Item1;
-                XmlComment comment = subj.Item2;
+                FSharpXmlDoc comment = subj.Item2;
                 return escape(sig) + "\n\n" + formatXmlComment(comment);
             }
-            else if (el.IsDataTipElementGroup) {
-                DataTipElement.DataTipElementGroup subj = (DataTipElement.DataTipElementGroup)el;
-                FSharpList<Tuple<string, XmlComment>> es = subj.Item;
-                FSharpList<Tuple<string, XmlComment>> ess = es;
+            else if (el.IsGroup) {
+                FSharpToolTipElement.Group subj = (FSharpToolTipElement.Group)el;
+                FSharpList<Tuple<string, FSharpXmlDoc>> es = subj.Item;
+                FSharpList<Tuple<string, FSharpXmlDoc>> ess = es;
                 string more = "";
                 // At most 10 overloads are listed, and the count of the rest is appended; for 13
                 // overloads the suffix reads "(+3 other overloads)".
@@ -256,48 +278,48 @@ namespace Garviro.CC {
                 // if the group is empty.
                 return signatures + "\n\n" + formatXmlComment(ess.Head.Item2) + more;
             }
-            else if (el.IsDataTipElementCompositionError) {
-                DataTipElement.DataTipElementCompositionError subj = (DataTipElement.DataTipElementCompositionError)el;
+            else if (el.IsCompositionError) {
+                FSharpToolTipElement.CompositionError subj = (FSharpToolTipElement.CompositionError)el;
                 string errText = subj.Item;
                 return "Composition error: " + errText;
             }
             else return "";
         }
 
-        public static string getParamInfo(DataTipText dataTipText) {
-            FSharpList<DataTipElement> es = dataTipText.Item;
+        public static string getParamInfo(FSharpToolTipText dataTipText) {
+            FSharpList<FSharpToolTipElement> es = dataTipText.Item;
             // Unlike tooltips, parameter help shows summary and parameters but no exceptions, and
             // is not escaped.
             Func<XElement, string> formatParam = xe => getSummary(xe) + getParams(xe);
-            XmlComment comment = null;
+            FSharpXmlDoc comment = null;
             if (!es.IsEmpty) {
                 // Parameter help is drawn from the first element only, and for a group from its
                 // first overload.
-                if (es.Head.IsDataTipElement) {
-                    comment = ((DataTipElement.DataTipElement)es.Head).Item2;
+                if (es.Head.IsSingle) {
+                    comment = ((FSharpToolTipElement.Single)es.Head).Item2;
                 }
-                else if (es.Head.IsDataTipElementGroup) {
-                    FSharpList<Tuple<string, XmlComment>> group = ((DataTipElement.DataTipElementGroup)es.Head).Item;
+                else if (es.Head.IsGroup) {
+                    FSharpList<Tuple<string, FSharpXmlDoc>> group = ((FSharpToolTipElement.Group)es.Head).Item;
                     if (!group.IsEmpty) comment = group.Head.Item2;
                 }
             }
             // When no comment could be found the element list is printed in F# %A form instead.
             if (comment == null) {
-                return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<FSharpList<DataTipElement>, string>, Unit, string, string>("Bad formatParam: %A")).Invoke(es);
+                return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<FSharpList<FSharpToolTipElement>, string>, Unit, string, string>("Bad formatParam: %A")).Invoke(es);
             }
-            if (comment is XmlComment.XmlCommentSignature) {
-                XmlComment.XmlCommentSignature subj = (XmlComment.XmlCommentSignature)comment;
+            if (comment is FSharpXmlDoc.XmlDocFileSignature) {
+                FSharpXmlDoc.XmlDocFileSignature subj = (FSharpXmlDoc.XmlDocFileSignature)comment;
                 string filename = subj.Item2;
                 string path = subj.Item1;
                 FSharpOption<XElement> elem = getXElement(path, filename);
                 if (elem != null) return formatParam(elem.Value);
                 else return "";
             }
-            else if (comment.IsXmlCommentNone) {
+            else if (comment.IsNone) {
                 return "";
             }
             else {
-                string summary = ((XmlComment.XmlCommentText)comment).Item;
+                string summary = ((FSharpXmlDoc.Text)comment).Item;
                 Garviro.Utilities.Utilities.Either<XElement, string> parsed = getStringOrXml(summary);
                 if (parsed is Garviro.Utilities.Utilities.Either<XElement, string>.Right) return ((Garviro.Utilities.Utilities.Either<XElement, string>.Right)parsed).item;
                 else return formatParam(((Garviro.Utilities.Utilities.Either<XElement, string>.Left)parsed).item);

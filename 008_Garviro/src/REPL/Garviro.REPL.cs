@@ -33,30 +33,20 @@ namespace Garviro.REPL
     {
       UtilityClosures.random = new Random();
       UtilityClosures.option = new Garviro.Utilities.Utilities.OptionBuilder();
-      // The awaitTask helper is composed in stages: task to bool task, then to an async bool, then
-      // the bool is dropped, giving an async unit.
-      FSharpFunc<Task, Task<bool>> toBoolTask = new Garviro.Utilities.Async.akv();
-      FSharpFunc<Task<bool>, FSharpAsync<bool>> awaitBoolTask = new Garviro.Utilities.Async.akw();
-      FSharpFunc<Task, FSharpAsync<bool>> awaitTaskBool = new Garviro.Utilities.Async.akx(toBoolTask, awaitBoolTask);
-      FSharpFunc<FSharpAsync<bool>, FSharpAsync<Unit>> ignoreBool = new Garviro.Utilities.Async.aky();
-      UtilityClosures.awaitTask = new Garviro.Utilities.Async.akz(awaitTaskBool, ignoreBool);
+      // The awaitTask helper: task to bool task, then to an async bool, then the bool is dropped,
+      // giving an async unit (the same value as Async.AwaitNonGenericTask).
+      UtilityClosures.awaitTask = Garviro.Utilities.Async.AwaitNonGenericTask;
       // The runAll helper combines every async into one, drops the unit array of results, then
       // runs that combined async.
-      FSharpFunc<IEnumerable<FSharpAsync<Unit>>, FSharpAsync<Unit[]>> combineAll = new Garviro.Utilities.Async.ala();
-      FSharpFunc<FSharpAsync<Unit[]>, FSharpAsync<Unit>> ignoreResults = new Garviro.Utilities.Async.alb();
-      FSharpFunc<IEnumerable<FSharpAsync<Unit>>, FSharpAsync<Unit>> combineAndIgnore = new Garviro.Utilities.Async.alc(combineAll, ignoreResults);
-      FSharpFunc<FSharpAsync<Unit>, Unit> run = new Garviro.Utilities.Async.ald();
-      UtilityClosures.runAll = new Garviro.Utilities.Async.ale(combineAndIgnore, run);
-      FSharpFunc<string, string> firstStep = new Garviro.Utilities.String.ajj();
-      FSharpFunc<string, string> secondStep = new Garviro.Utilities.String.ajk();
-      // transformString applies `firstStep` and then `secondStep`, in that order.
-      UtilityClosures.transformString = new Garviro.Utilities.String.ajl(firstStep, secondStep);
+      UtilityClosures.runAll = Garviro.Utilities.Async.startInParallel;
     }
 
     [Serializable]
     internal class RegisterCallback : FSharpFunc<Tuple<FSharpFunc<Unit, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>>, Unit>
     {
       public QueueInputStream stream;
+
+      internal RegisterCallback(QueueInputStream stream) => this.stream = stream;
 
       public override Unit Invoke(Tuple<FSharpFunc<Unit, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>> tupledArg)
       {
@@ -94,6 +84,16 @@ namespace Garviro.REPL
       public int pc;
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public byte current;
+
+      internal DequeueInputSequence(QueueInputStream stream, int count, int index, IEnumerator<int> enumerator, int pc, byte current)
+      {
+        this.stream = stream;
+        this.count = count;
+        this.index = index;
+        this.enumerator = enumerator;
+        this.pc = pc;
+        this.current = current;
+      }
 
       public override int GenerateNext(ref IEnumerable<byte> next)
       {
@@ -203,6 +203,13 @@ namespace Garviro.REPL
       public int count;
       public FSharpAsyncBuilder builder;
 
+      internal ReadInputAsync(QueueInputStream stream, int count, FSharpAsyncBuilder builder)
+      {
+        this.stream = stream;
+        this.count = count;
+        this.builder = builder;
+      }
+
       /// <summary>
       /// If the input queue is empty, the read first suspends until something calls the stored
       /// callback. Only then does it read the bytes queued at that moment. If data is already
@@ -262,6 +269,15 @@ namespace Garviro.REPL
       public int pc;
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public byte current;
+
+      internal DequeueOutputSequence(QueueOutputStream stream, int index, IEnumerator<int> enumerator, int pc, byte current)
+      {
+        this.stream = stream;
+        this.index = index;
+        this.enumerator = enumerator;
+        this.pc = pc;
+        this.current = current;
+      }
 
       public override int GenerateNext(ref IEnumerable<byte> next)
       {
@@ -351,6 +367,12 @@ namespace Garviro.REPL
       public QueueOutputStream stream;
       public FSharpAsyncBuilder builder;
 
+      internal ReturnOutputBytes(QueueOutputStream stream, FSharpAsyncBuilder builder)
+      {
+        this.stream = stream;
+        this.builder = builder;
+      }
+
       public override FSharpAsync<byte[]> Invoke(Unit _arg2) => this.builder.Return<byte[]>(this.stream.Read());
     }
 
@@ -360,6 +382,13 @@ namespace Garviro.REPL
       public QueueOutputStream stream;
       public int delayMilliseconds;
       public FSharpAsyncBuilder builder;
+
+      internal DelayThenReadOutput(QueueOutputStream stream, int delayMilliseconds, FSharpAsyncBuilder builder)
+      {
+        this.stream = stream;
+        this.delayMilliseconds = delayMilliseconds;
+        this.builder = builder;
+      }
 
       public override FSharpAsync<byte[]> Invoke(bool _arg1)
       {
@@ -375,6 +404,13 @@ namespace Garviro.REPL
       public QueueOutputStream stream;
       public int delayMilliseconds;
       public FSharpAsyncBuilder builder;
+
+      internal WaitForOutputData(QueueOutputStream stream, int delayMilliseconds, FSharpAsyncBuilder builder)
+      {
+        this.stream = stream;
+        this.delayMilliseconds = delayMilliseconds;
+        this.builder = builder;
+      }
 
       /// <summary>
       /// Waits on `hasDataEvent` with no timeout. The event's signalled state is not touched here.
@@ -441,6 +477,14 @@ namespace Garviro.REPL
       public FSharpFunc<byte[], FSharpAsync<Unit>> f;
       public FSharpAsyncBuilder builder;
 
+      internal ReadOutputOnce(QueueOutputStream stream, FSharpFunc<Unit, Unit> zeroLength, FSharpFunc<byte[], FSharpAsync<Unit>> f, FSharpAsyncBuilder builder)
+      {
+        this.stream = stream;
+        this.zeroLength = zeroLength;
+        this.f = f;
+        this.builder = builder;
+      }
+
       /// <summary>
       /// Each pass waits for data, pauses 100 ms and then hands one batch on.
       /// </summary>
@@ -454,6 +498,14 @@ namespace Garviro.REPL
       public FSharpFunc<Unit, Unit> zeroLength;
       public FSharpFunc<byte[], FSharpAsync<Unit>> f;
       public FSharpAsyncBuilder builder;
+
+      internal PumpOutputLoop(QueueOutputStream stream, FSharpFunc<Unit, Unit> zeroLength, FSharpFunc<byte[], FSharpAsync<Unit>> f, FSharpAsyncBuilder builder)
+      {
+        this.stream = stream;
+        this.zeroLength = zeroLength;
+        this.f = f;
+        this.builder = builder;
+      }
 
       /// <summary>
       /// The loop condition is always true, so the output pump never ends by itself. It stops only
@@ -953,6 +1005,18 @@ namespace Garviro.REPL
       public QueueInputStream stream;
       public int count;
       public FSharpAsyncBuilder builder;
+
+      internal ReadInputAfterWait(QueueInputStream stream, int count, FSharpAsyncBuilder builder)
+      {
+        this.stream = stream;
+        this.count = count;
+        this.builder = builder;
+      }
+
+      /// <summary>
+      /// Takes the queued bytes under the queue's lock, at most `count` of them.
+      /// </summary>
+      public override FSharpAsync<byte[]> Invoke(Unit unitVar) => this.builder.Return<byte[]>(Operators.Lock<Queue<byte>, byte[]>(this.stream.dataQueue, (FSharpFunc<Unit, byte[]>) new UtilityClosures.ReadInputBytes { stream = this.stream, count = this.count }));
     }
   }
 }

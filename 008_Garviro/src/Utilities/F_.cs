@@ -15,7 +15,7 @@ namespace Garviro.Utilities {
 [AutoOpen]
 public static partial class Utilities
 {
-public static Random rand => l.anz.bcz;
+public static Random rand => Garviro.REPL.UtilityClosures.random;
 
 public static FSharpOption<TValue> TryFind<TKey, TValue>(ConcurrentDictionary<TKey, TValue> @this, TKey x)
 {
@@ -249,7 +249,7 @@ public static t[][] split<t>(t[] search, t[] collection)
     }), SeqModule.Zip(SeqModule.Append(FSharpList<int>.Cons((int)0, FSharpList<int>.Empty), SeqModule.Map(FSharpFunc<int, int>.FromConverter(x => x + search.Length), indexes)), SeqModule.Append(indexes, FSharpList<int>.Cons((int)collection.Length, FSharpList<int>.Empty)))));
 }
 
-public static Utilities.OptionBuilder maybe => l.anz.bda;
+public static Utilities.OptionBuilder maybe => Garviro.REPL.UtilityClosures.option;
 
 /// <summary>
 /// The limit counts total attempts, so a value of 1 or less still makes one attempt. The handler
@@ -351,6 +351,18 @@ public static FSharpAsync<b> ReceiveUntil<Msg, b>(FSharpMailboxProcessor<Msg> @t
 [Serializable]
 public partial class OptionBuilder
 {
+  public FSharpOption<b> Bind<a, b>(FSharpOption<a> x, FSharpFunc<a, FSharpOption<b>> f) => x == null ? null : f.Invoke(x.Value);
+
+  public FSharpOption<Unit> Zero() => FSharpOption<Unit>.Some(null);
+
+  public FSharpOption<a> Return<a>(a x) => FSharpOption<a>.Some(x);
+
+  public FSharpOption<a> ReturnFrom<a>(FSharpOption<a> x) => x;
+
+  public FSharpFunc<Unit, FSharpOption<a>> Delay<a>(FSharpFunc<Unit, FSharpOption<a>> f) => f;
+
+  public FSharpOption<a> Run<a>(FSharpFunc<Unit, FSharpOption<a>> f) => f.Invoke(null);
+
   public FSharpOption<Unit> While<a>(FSharpFunc<Unit, bool> cond, FSharpFunc<Unit, FSharpOption<a>> f)
   {
     if (cond.Invoke((Unit)null))

@@ -15,6 +15,51 @@ namespace Garviro.Utilities
 
         internal AutoResetEvent hasDataEvent;
 
+        public QueueOutputStream()
+        {
+            this.dataQueue = new Queue<byte>();
+            this.hasDataEvent = new AutoResetEvent(false);
+        }
+
+        /// <summary>
+        /// Takes every byte queued so far; an empty array when there is none.
+        /// </summary>
+        public byte[] Read()
+        {
+            return Operators.Lock<Queue<byte>, byte[]>(dataQueue, new Garviro.REPL.UtilityClosures.ReadOutputBytes { stream = this });
+        }
+
+        internal FSharpFunc<Unit, FSharpAsync<byte[]>> ReadBody(int delayMilliseconds, FSharpAsyncBuilder builder)
+        {
+            return new Garviro.REPL.UtilityClosures.WaitForOutputData(this, delayMilliseconds, builder);
+        }
+
+        internal FSharpFunc<Unit, FSharpAsync<Unit>> SubscribeBody(FSharpFunc<Unit, Unit> zeroLength, FSharpFunc<byte[], FSharpAsync<Unit>> f, FSharpAsyncBuilder builder)
+        {
+            return new Garviro.REPL.UtilityClosures.PumpOutputLoop(this, zeroLength, f, builder);
+        }
+
+        internal FSharpFunc<Unit, Unit> DefaultZeroLength()
+        {
+            return new Garviro.REPL.UtilityClosures.IgnoreUnit();
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            Operators.Lock<Queue<byte>, Unit>(dataQueue, new Garviro.REPL.UtilityClosures.EnqueueBufferRange { stream = this, offset = offset, buffer = buffer, stop = offset + count });
+            hasDataEvent.Set();
+        }
+
+        public override bool CanRead => false;
+        public override bool CanSeek => false;
+        public override bool CanWrite => true;
+        public override long Length => dataQueue.Count;
+        public override long Position { get => 0L; set => throw new NotSupportedException(); }
+        public override void Flush() { }
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+
         public FSharpAsync<byte[]> ReadAsync(int delayMilliseconds)
         {
             var computationExpression = ExtraTopLevelOperators.DefaultAsyncBuilder;

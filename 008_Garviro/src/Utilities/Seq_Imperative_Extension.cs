@@ -141,6 +141,8 @@ namespace Garviro.Utilities {
         internal partial class ObjectChooser<Out> : FSharpFunc<object, FSharpOption<Out>> {
             internal ObjectChooser() {
             }
+
+            public override FSharpOption<Out> Invoke(object x) { return x is Out o ? FSharpOption<Out>.Some(o) : null; }
         }
 
         [Serializable]
@@ -150,12 +152,16 @@ namespace Garviro.Utilities {
             internal ObjectChoice(FSharpFunc<object, FSharpOption<Out>> chooser) {
                 this.chooser = chooser;
             }
+
+            public override IEnumerable<Out> Invoke(IEnumerable<object> xs) { return SeqModule.Choose<object, Out>(chooser, xs); }
         }
 
         [Serializable]
         internal partial class ValueChooser<In, Out> : FSharpFunc<In, FSharpOption<Out>> {
             internal ValueChooser() {
             }
+
+            public override FSharpOption<Out> Invoke(In x) { return (object)x is Out o ? FSharpOption<Out>.Some(o) : null; }
         }
 
         [Serializable]
@@ -165,6 +171,8 @@ namespace Garviro.Utilities {
             internal ValueChoice(FSharpFunc<In, FSharpOption<Out>> chooser) {
                 this.chooser = chooser;
             }
+
+            public override IEnumerable<Out> Invoke(IEnumerable<In> xs) { return SeqModule.Choose<In, Out>(chooser, xs); }
         }
 
         [Serializable]
@@ -173,6 +181,11 @@ namespace Garviro.Utilities {
             internal IterateGenerator(FSharpFunc<a, a> f) {
                 this.f = f;
             }
+
+            /// <summary>
+            /// Yields the state and goes on from f of it, so the sequence is x, f x, f (f x), ...
+            /// </summary>
+            public override FSharpOption<Tuple<a, a>> Invoke(a x) { return FSharpOption<Tuple<a, a>>.Some(new Tuple<a, a>(x, f.Invoke(x))); }
         }
 
         [Serializable]
@@ -220,6 +233,8 @@ namespace Garviro.Utilities {
         internal partial class BinaryOperation<a> : OptimizedClosures.FSharpFunc<a, a, a> {
             internal BinaryOperation() {
             }
+
+            public override a Invoke(a x, a y) { return y; }
         }
 
         [Serializable]
@@ -231,12 +246,16 @@ namespace Garviro.Utilities {
                 this.f = f;
                 this.xs = xs;
             }
+
+            public override IEnumerable<a> Invoke(IEnumerable<a> ys) { return SeqModule.Map2<a, a, a>(f, xs, ys); }
         }
 
         [Serializable]
         internal partial class IndexPairing<a> : OptimizedClosures.FSharpFunc<int, a, Tuple<int, a>> {
             internal IndexPairing() {
             }
+
+            public override Tuple<int, a> Invoke(int i, a x) { return new Tuple<int, a>(i, x); }
         }
 
         [Serializable]
@@ -253,6 +272,8 @@ namespace Garviro.Utilities {
         internal partial class PairSecond<a, b> : FSharpFunc<Tuple<a, b>, b> {
             internal PairSecond() {
             }
+
+            public override b Invoke(Tuple<a, b> tuple) { return Operators.Snd<a, b>(tuple); }
         }
 
         [Serializable]

@@ -165,6 +165,23 @@ namespace Garviro.Utilities
         /// </summary>
         internal FSharpMailboxProcessor<SerialAsyncExecutorInstruction> agent;
 
+        public SerialAsyncExecutor()
+        {
+            this.agent = FSharpMailboxProcessor<SerialAsyncExecutorInstruction>.Start(new Garviro.REPL.UtilityClosures.ExecutorLoop(), null);
+        }
+
+        public int Timeout { get; set; }
+
+        internal FSharpFunc<FSharpAsyncReplyChannel<a>, SerialAsyncExecutorInstruction> ExecuteAsyncMessage<a>(FSharpFunc<Unit, FSharpAsync<a>> asyncAction)
+        {
+            return new Garviro.REPL.UtilityClosures.ExecuteAsyncInstruction<a>(asyncAction);
+        }
+
+        internal FSharpFunc<FSharpAsyncReplyChannel<a>, SerialAsyncExecutorInstruction> ExecuteBlockingMessage<a>(FSharpFunc<Unit, FSharpAsync<a>> asyncAction)
+        {
+            return new Garviro.REPL.UtilityClosures.ExecuteInstruction<a>(asyncAction);
+        }
+
         public FSharpAsync<Unit> PauseAsync()
         {
             FSharpFunc<FSharpAsyncReplyChannel<Unit>, SerialAsyncExecutorInstruction> Func = FSharpFunc<FSharpAsyncReplyChannel<Unit>, SerialAsyncExecutorInstruction>.FromConverter(

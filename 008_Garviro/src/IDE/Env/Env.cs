@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using System.IO;
-using Microsoft.FSharp.Compiler.Interactive.Shell2;
+using FsiEvaluationSession = Microsoft.FSharp.Compiler.Interactive.Shell.FsiEvaluationSession;
 using Microsoft.FSharp.Core;
 using Garviro.Utilities;
 

@@ -1,7 +1,7 @@
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using Microsoft.FSharp.Collections;
-using Microsoft.FSharp.Compiler.Interactive.Shell2;
+using FsiEvaluationSession = Microsoft.FSharp.Compiler.Interactive.Shell.FsiEvaluationSession;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Core.CompilerServices;
@@ -50,7 +50,7 @@ namespace Garviro.IDE.Env {
                     // The session is created on its own new thread, so fsi is only set once that
                     // thread runs. Just after start returns, it can still hold the previous
                     // session or None.
-                    var interaction = new FsiEvaluationSession(args, IO.InReader, IO.OutWriter, IO.ErrorWriter);
+                    var interaction = FsiEvaluationSession.Create(FsiEvaluationSession.GetDefaultConfiguration(), args, IO.InReader, IO.OutWriter, IO.ErrorWriter, null);
                     FSI.fsi = FSharpOption<FsiEvaluationSession>.Some(interaction);
                     // Run blocks this thread while it reads interactions from the input queue.
                     interaction.Run();

@@ -7,7 +7,7 @@ namespace Garviro.IDE.REPL{
   [global::System.Diagnostics.DebuggerDisplayAttribute("{__DebugDisplay(),nq}")]
   [global::System.Serializable]
   [global::System.Runtime.InteropServices.StructLayout(global::System.Runtime.InteropServices.LayoutKind.Auto, CharSet = global::System.Runtime.InteropServices.CharSet.Auto)]
-  [global::Microsoft.FSharp.Core.CompilationMapping(global::Microsoft.FSharp.Core.SourceConstructFlags.UnionType)]
+  [global::Microsoft.FSharp.Core.CompilationMapping(global::Microsoft.FSharp.Core.SourceConstructFlags.SumType)]
   public class CompileTarget: IEquatable<CompileTarget>, global::System.Collections.IStructuralEquatable, global::System.IComparable<CompileTarget>, global::System.IComparable, global::System.Collections.IStructuralComparable {
       [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
       internal CompileTarget(int _tag) {

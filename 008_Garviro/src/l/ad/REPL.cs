@@ -642,7 +642,7 @@ namespace l.ad
 
             public override string Invoke(TErrorInfo e)
             {
-                return string.Format("({0},{1}) {2}", e.aqf, e.aqg, e.aqd);
+                return string.Format("({0},{1}) {2}", e.startColumn, e.startLine, e.message);
             }
         }
 
