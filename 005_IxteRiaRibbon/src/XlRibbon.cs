@@ -1,3 +1,4 @@
+using Extensibility;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
 using System;

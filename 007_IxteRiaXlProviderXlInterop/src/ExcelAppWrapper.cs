@@ -40,6 +40,12 @@ namespace IxteRia.XlProvider.XlInterop
             get
             {
                 WorkbookWrap wbk = null;
+                var app = ExcelApplication.Current;
+                if (app != null && app != _app)
+                {
+                    _app = app;
+                    _app.WorkbookActivate += app_WorkbookActivate;
+                }
                 if (_app != null)
                 {
                     var wk = _app.ActiveWorkbook;

@@ -99,6 +99,9 @@ namespace IxteRia.XlProvider.XlInterop
         {
             get
             {
+                // The add-in's own record of the Excel that connected it comes first.
+                if (global::IxteRia.Ribbon.ExcelApplication.Current != null)
+                    return global::IxteRia.Ribbon.ExcelApplication.Current;
                 // Lookup runs lazily and is retried on each access while no instance has been
                 // found.
                 if (_current == null)
