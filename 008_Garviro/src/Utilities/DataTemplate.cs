@@ -76,7 +76,7 @@ namespace Garviro.Utilities
         /// <param name="factory"></param>
         /// <param name="columns"></param>
         /// <returns></returns>
-        public static FrameworkElementFactory addColumnDefinitions(FrameworkElementFactory factory, IEnumerable<GridLength> columns)
+        public static FrameworkElementFactory addColumnDefinitions(FrameworkElementFactory factory, IEnumerable<System.Windows.GridLength> columns)
         {
             // Each width becomes its own ColumnDefinition child factory, appended in the order
             // given. The value is boxed to object so that a single setValues<object> call takes
@@ -90,7 +90,7 @@ namespace Garviro.Utilities
         /// <param name="factory"></param>
         /// <param name="rows"></param>
         /// <returns></returns>
-        public static FrameworkElementFactory addRowDefinitions(FrameworkElementFactory factory, IEnumerable<GridLength> rows)
+        public static FrameworkElementFactory addRowDefinitions(FrameworkElementFactory factory, IEnumerable<System.Windows.GridLength> rows)
         {
             // Each height becomes its own RowDefinition child factory, appended in the order
             // given.

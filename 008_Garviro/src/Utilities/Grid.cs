@@ -13,12 +13,36 @@ namespace Garviro.Utilities
     public static partial class Grid
     {
         /// <summary>
+        /// A new Grid with one row definition per entry of rows and one column definition per
+        /// entry of columns, in order.
+        /// </summary>
+        public static System.Windows.Controls.Grid create(IEnumerable<System.Windows.GridLength> rows, IEnumerable<System.Windows.GridLength> columns)
+        {
+            return addColumnDefinitions(columns, addRowDefinitions(rows, new System.Windows.Controls.Grid()));
+        }
+
+        /// <summary>
+        /// Sets the element's Grid.Row and returns the element, so it can be placed inline.
+        /// </summary>
+        public static T setRow<T>(int row, T element) where T : UIElement
+        {
+            System.Windows.Controls.Grid.SetRow(element, row);
+            return element;
+        }
+
+        public static T setColumn<T>(int column, T element) where T : UIElement
+        {
+            System.Windows.Controls.Grid.SetColumn(element, column);
+            return element;
+        }
+
+        /// <summary>
         /// Utility function to add a list of GridLengths to a Grid.
         /// </summary>
         /// <param name="columns"></param>
         /// <param name="grid"></param>
         /// <returns></returns>
-        public static T addColumnDefinitions<T>(IEnumerable<GridLength> columns, T grid) where T : System.Windows.Controls.Grid
+        public static T addColumnDefinitions<T>(IEnumerable<System.Windows.GridLength> columns, T grid) where T : System.Windows.Controls.Grid
         {
             foreach (var gl in columns) grid.ColumnDefinitions.Add(new ColumnDefinition { Width = gl });
             return grid;
@@ -30,7 +54,7 @@ namespace Garviro.Utilities
         /// <param name="rows"></param>
         /// <param name="grid"></param>
         /// <returns></returns>
-        public static T addRowDefinitions<T>(IEnumerable<GridLength> rows, T grid) where T : System.Windows.Controls.Grid
+        public static T addRowDefinitions<T>(IEnumerable<System.Windows.GridLength> rows, T grid) where T : System.Windows.Controls.Grid
         {
             foreach (var gl in rows) grid.RowDefinitions.Add(new RowDefinition { Height = gl });
             return grid;
@@ -75,5 +99,22 @@ namespace Garviro.Utilities
             return XamlHelpers.addChildren<T, UIElement>(grid, children.SelectMany(x => x));
         }
 
+    }
+
+    /// <summary>
+    /// Grid row and column sizes: a fixed number of pixels, or a share of the space left.
+    /// </summary>
+    [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Module)]
+    public static class GridLength
+    {
+        public static System.Windows.GridLength Pixels(int n)
+        {
+            return new System.Windows.GridLength((double)n, GridUnitType.Pixel);
+        }
+
+        public static System.Windows.GridLength Stars(int n)
+        {
+            return new System.Windows.GridLength((double)n, GridUnitType.Star);
+        }
     }
 }

@@ -39,14 +39,11 @@ namespace Garviro.Utilities
             return builder.Delay<Unit>(new ForObservableBody<a, T1>(xs, f, builder));
         }
 
-        private static readonly RxBuilder rxBuilder = new RxBuilder();
-        private static readonly RxUiBuilder rxUiBuilder = new RxUiBuilder();
-
         public static RxBuilder rx
         {
             get
             {
-                return rxBuilder;
+                return WPF.rx;
             }
         }
 
@@ -54,7 +51,7 @@ namespace Garviro.Utilities
         {
             get
             {
-                return rxUiBuilder;
+                return WPF.rxUi;
             }
         }
 
@@ -72,7 +69,7 @@ namespace Garviro.Utilities
         [SpecialName]
         public static IObservable<FSharpOption<FSharpFunc<Unit, Unit>>> op_GreaterGreaterBarMinus<a>(IRxRef<a> @ref, Modifier<a> modifier)
         {
-            return ObservableModule.Map<a, FSharpOption<FSharpFunc<Unit, Unit>>>(new TryModifyAction<a>(@ref, modifier), @ref);
+            return Microsoft.FSharp.Control.ObservableModule.Map<a, FSharpOption<FSharpFunc<Unit, Unit>>>(new TryModifyAction<a>(@ref, modifier), @ref);
         }
 
         [SpecialName]
@@ -96,19 +93,19 @@ namespace Garviro.Utilities
         public static IObservable<Tuple<FSharpChoice<Unit, Unit>, a, b>> latestOfDetailed<a, b>(IObservable<a> xs, IObservable<b> ys)
         {
             // it may be useful to know which latest was just updated
-            var xs0 = ObservableModule.Map<a, FSharpChoice<a, b>>(new ToChoice1Of2<a, b>(), xs);
-            var ys0 = ObservableModule.Map<b, FSharpChoice<a, b>>(new ToChoice2Of2<a, b>(), ys);
+            var xs0 = Microsoft.FSharp.Control.ObservableModule.Map<a, FSharpChoice<a, b>>(new ToChoice1Of2<a, b>(), xs);
+            var ys0 = Microsoft.FSharp.Control.ObservableModule.Map<b, FSharpChoice<a, b>>(new ToChoice2Of2<a, b>(), ys);
 
             // The seed holds no values. The side in the seed is never emitted, because
             // ChooseComplete lets nothing through until both sides have a value.
             var initial = new Tuple<FSharpChoice<Unit, Unit>, FSharpOption<a>, FSharpOption<b>>(FSharpChoice<Unit, Unit>.NewChoice1Of2(null), null, null);
 
-            return ObservableModule.Choose<Tuple<FSharpChoice<Unit, Unit>, FSharpOption<a>, FSharpOption<b>>, Tuple<FSharpChoice<Unit, Unit>, a, b>>(
+            return Microsoft.FSharp.Control.ObservableModule.Choose<Tuple<FSharpChoice<Unit, Unit>, FSharpOption<a>, FSharpOption<b>>, Tuple<FSharpChoice<Unit, Unit>, a, b>>(
                 new ChooseComplete<a, b>(),
-                ObservableModule.Scan<Tuple<FSharpChoice<Unit, Unit>, FSharpOption<a>, FSharpOption<b>>, FSharpChoice<a, b>>(
+                Microsoft.FSharp.Control.ObservableModule.Scan<Tuple<FSharpChoice<Unit, Unit>, FSharpOption<a>, FSharpOption<b>>, FSharpChoice<a, b>>(
                     new StartAccumulate<a, b>(),
                     initial,
-                    ObservableModule.Merge<FSharpChoice<a, b>>(xs0, ys0)));
+                    Microsoft.FSharp.Control.ObservableModule.Merge<FSharpChoice<a, b>>(xs0, ys0)));
         }
 
         /// <summary>
@@ -136,7 +133,21 @@ namespace Garviro.Utilities
         /// </summary>
         public static IObservable<T2> switchMap<T1, T3, T2>(FSharpFunc<T1, T3> f, IObservable<T1> xs) where T3 : IObservable<T2>
         {
-            return @switch<T2>(ObservableModule.Map<T1, IObservable<T2>>(new SelectObservable<T1, T2, T3>(f), xs));
+            return @switch<T2>(Microsoft.FSharp.Control.ObservableModule.Map<T1, IObservable<T2>>(new SelectObservable<T1, T2, T3>(f), xs));
+        }
+
+        /// <summary>
+        /// Drops a value that is the same object as the one before it (reference, not structural,
+        /// equality).
+        /// </summary>
+        public static IObservable<T> distinctUntilReferenceChanged<T>(IObservable<T> xs)
+        {
+            return xs.DistinctUntilChanged(referenceComparer<T>());
+        }
+
+        public static IObservable<T> @switch<T>(IObservable<IObservable<T>> xss)
+        {
+            return xss.Switch();
         }
 
         public static FSharpAsync<T> firstAsync<T>(IObservable<T> xs)
@@ -573,6 +584,12 @@ namespace Garviro.Utilities
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public RxRef<a> owner;
 
+            internal RaisePropertyChanged(FSharpRef<RxRef<a>> selfRef, RxRef<a> owner)
+            {
+                this.selfRef = selfRef;
+                this.owner = owner;
+            }
+
             public override Unit Invoke(Unit unitVar0)
             {
                 // The property name must match ContentsUnsafe exactly, or bindings to that
@@ -589,6 +606,13 @@ namespace Garviro.Utilities
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public RxRef<a> owner;
             public FSharpAsyncBuilder builder;
+
+            internal DispatchPropertyChanged(FSharpRef<RxRef<a>> selfRef, RxRef<a> owner, FSharpAsyncBuilder builder)
+            {
+                this.selfRef = selfRef;
+                this.owner = owner;
+                this.builder = builder;
+            }
 
             public override FSharpAsync<Unit> Invoke(Unit unitVar)
             {
@@ -608,6 +632,15 @@ namespace Garviro.Utilities
             public FSharpAsyncBuilder builder;
             public FSharpRef<a> value;
             public HashSet<IObserver<a>> observers;
+
+            internal HandleCommand(FSharpRef<RxRef<a>> selfRef, RxRef<a> owner, FSharpAsyncBuilder builder, FSharpRef<a> value, HashSet<IObserver<a>> observers)
+            {
+                this.selfRef = selfRef;
+                this.owner = owner;
+                this.builder = builder;
+                this.value = value;
+                this.observers = observers;
+            }
 
             public override FSharpAsync<Unit> Invoke(RxRefCommand<a> command)
             {
@@ -661,6 +694,16 @@ namespace Garviro.Utilities
             public FSharpRef<a> value;
             public HashSet<IObserver<a>> observers;
 
+            internal ReceiveCommand(FSharpRef<RxRef<a>> selfRef, RxRef<a> owner, FSharpMailboxProcessor<RxRefCommand<a>> inbox, FSharpAsyncBuilder builder, FSharpRef<a> value, HashSet<IObserver<a>> observers)
+            {
+                this.selfRef = selfRef;
+                this.owner = owner;
+                this.inbox = inbox;
+                this.builder = builder;
+                this.value = value;
+                this.observers = observers;
+            }
+
             public override FSharpAsync<Unit> Invoke(Unit unitVar)
             {
                 return builder.Bind<RxRefCommand<a>, Unit>(inbox.Receive((FSharpOption<int>)null), new HandleCommand<a>(this.selfRef, owner, builder, value, observers));
@@ -675,6 +718,14 @@ namespace Garviro.Utilities
             public RxRef<a> owner;
             public FSharpMailboxProcessor<RxRefCommand<a>> inbox;
             public FSharpAsyncBuilder builder;
+
+            internal RunWithInitialValue(FSharpRef<RxRef<a>> selfRef, RxRef<a> owner, FSharpMailboxProcessor<RxRefCommand<a>> inbox, FSharpAsyncBuilder builder)
+            {
+                this.selfRef = selfRef;
+                this.owner = owner;
+                this.inbox = inbox;
+                this.builder = builder;
+            }
 
             public override FSharpAsync<Unit> Invoke(a initialValue)
             {
@@ -702,6 +753,15 @@ namespace Garviro.Utilities
             public RxRef<a> owner;
             public FSharpMailboxProcessor<RxRefCommand<a>> inbox;
             public FSharpAsyncBuilder builder;
+
+            internal AwaitInitialValue(FSharpAsync<a> initialValueAsync, FSharpRef<RxRef<a>> selfRef, RxRef<a> owner, FSharpMailboxProcessor<RxRefCommand<a>> inbox, FSharpAsyncBuilder builder)
+            {
+                this.initialValueAsync = initialValueAsync;
+                this.selfRef = selfRef;
+                this.owner = owner;
+                this.inbox = inbox;
+                this.builder = builder;
+            }
 
             public override FSharpAsync<Unit> Invoke(Unit unitVar)
             {
@@ -750,6 +810,12 @@ namespace Garviro.Utilities
         {
             public RxRef<a> owner;
             public IObserver<a> observer;
+
+            internal ObserverSubscription(RxRef<a> owner, IObserver<a> observer)
+            {
+                this.owner = owner;
+                this.observer = observer;
+            }
 
             void IDisposable.Dispose()
             {
@@ -1135,6 +1201,11 @@ namespace Garviro.Utilities
                 this.v = v;
                 this.builder = b;
             }
+
+            public override FSharpAsync<a> Invoke(Unit unitVar)
+            {
+                return builder.Return<a>(v);
+            }
         }
 
         [Serializable]
@@ -1456,6 +1527,11 @@ namespace Garviro.Utilities
             {
                 this.f = f;
             }
+
+            public override IObservable<c> Invoke(a x)
+            {
+                return f.Invoke(x);
+            }
         }
 
         [Serializable]
@@ -1525,6 +1601,11 @@ namespace Garviro.Utilities
             {
                 this.xs = xs;
                 this.builder = b;
+            }
+
+            public override FSharpAsync<a> Invoke(Unit unitVar)
+            {
+                return builder.ReturnFrom<a>(firstAsync<a>(xs));
             }
         }
 
@@ -1700,6 +1781,13 @@ namespace Garviro.Utilities
                 public FSharpFunc<b, FSharpFunc<a, a>> setProp;
                 public IRxRef<a> r;
 
+                internal MappedRef(FSharpFunc<a, b> getProp, FSharpFunc<b, FSharpFunc<a, a>> setProp, IRxRef<a> r)
+                {
+                    this.getProp = getProp;
+                    this.setProp = setProp;
+                    this.r = r;
+                }
+
                 IDisposable IObservable<b>.Subscribe(IObserver<b> observer)
                 {
                     IRxRef<a> r = this.r;
@@ -1707,7 +1795,7 @@ namespace Garviro.Utilities
                     // Values are mapped through getProp and then passed on only when the projected
                     // reference changes. Each subscription sets up its own pipeline on the parent
                     // ref.
-                    IObservable<b> observable = Rx.distinctUntilReferenceChanged<b>(ObservableModule.Map<a, b>(objectArg, r));
+                    IObservable<b> observable = Rx.distinctUntilReferenceChanged<b>(Microsoft.FSharp.Control.ObservableModule.Map<a, b>(objectArg, r));
                     return observable.Subscribe(observer);
                 }
 
@@ -1752,13 +1840,20 @@ namespace Garviro.Utilities
                 public FSharpFunc<FSharpOption<b>, FSharpFunc<a, a>> setProp;
                 public IRxRef<a> r;
 
+                internal ChosenRef(FSharpFunc<a, FSharpOption<b>> getProp, FSharpFunc<FSharpOption<b>, FSharpFunc<a, a>> setProp, IRxRef<a> r)
+                {
+                    this.getProp = getProp;
+                    this.setProp = setProp;
+                    this.r = r;
+                }
+
                 IDisposable IObservable<b>.Subscribe(IObserver<b> observer)
                 {
                     IRxRef<a> r = this.r;
                     FSharpFunc<a, FSharpOption<b>> objectArg = this.getProp;
                     // Parent values for which getProp gives None are dropped, so subscribers only
                     // see values where the part exists.
-                    IObservable<b> observable = Rx.distinctUntilReferenceChanged<b>(ObservableModule.Choose<a, b>(objectArg, r));
+                    IObservable<b> observable = Rx.distinctUntilReferenceChanged<b>(Microsoft.FSharp.Control.ObservableModule.Choose<a, b>(objectArg, r));
                     return observable.Subscribe(observer);
                 }
 

@@ -13,8 +13,8 @@ namespace Garviro.Utilities
 		{
 			get
 			{
-				// Value comes from StartupCode.WPF; this getter adds no logic.
-				return StartupCode.WPF.startPoint;
+				// Value comes from the WPF module's initialiser; this getter adds no logic.
+				return WPF.topCenter;
 			}
 		}
 
@@ -22,7 +22,7 @@ namespace Garviro.Utilities
 		{
 			get
 			{
-				return StartupCode.WPF.endPoint;
+				return WPF.bottomCenter;
 			}
 		}
 	}

@@ -14,7 +14,7 @@ namespace Garviro.Utilities
         {
             get
             {
-                return Startup.WPF.uiContext;
+                return WPF.uiContext;
             }
         }
 
@@ -186,13 +186,13 @@ namespace Garviro.Utilities
                 // Captured before the switch so that RunAndSwitchBack can return to the caller's
                 // context afterwards.
                 SynchronizationContext current = SynchronizationContext.Current;
-                return builder.Bind<Unit, a>(FSharpAsync.SwitchToContext(ui.Force()), new RunAndSwitchBack<a>(f, builder, current));
+                return builder.Bind<Unit, a>(FSharpAsync.SwitchToContext(LazyExtensions.Force(ui)), new RunAndSwitchBack<a>(f, builder, current));
             }
         }
     }
 }
 
-namespace Garviro.Utilities.Startup
+namespace Garviro.Utilities
 {
     using Microsoft.FSharp.Collections;
     using Microsoft.FSharp.Control;
@@ -200,11 +200,13 @@ namespace Garviro.Utilities.Startup
     using System.Diagnostics;
     using System.Windows;
     using System.Windows.Controls;
-    using Converters = Garviro.Utilities.WPF.Converters;
     using RxBuilder = Garviro.Utilities.Rx.RxBuilder;
     using RxUiBuilder = Garviro.Utilities.Rx.RxUiBuilder;
 
-    internal static class WPF
+    /// <summary>
+    /// The module's initialiser: the values the members in WPF.cs read.
+    /// </summary>
+    public static partial class WPF
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static readonly Lazy<System.Windows.Threading.DispatcherSynchronizationContext> uiContext;
@@ -213,17 +215,15 @@ namespace Garviro.Utilities.Startup
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static readonly RxUiBuilder rxUi;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly DataTemplate errorDataTemplate;
+        internal static readonly System.Windows.DataTemplate dataTemplateErrorValue;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly ControlTemplate errorControlTemplate;
+        internal static readonly ControlTemplate controlTemplateErrorValue;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly Lazy<Style> lazyStyle;
+        internal static readonly Lazy<Style> styleErrorValue;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static readonly Tuple<double, double> topCenter;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static readonly Tuple<double, double> bottomCenter;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static int init;
 
         static WPF()
         {
@@ -233,33 +233,33 @@ namespace Garviro.Utilities.Startup
             rx = new RxBuilder();
             rxUi = new RxUiBuilder();
             // Each error template is built once here and shared by every later use.
-            errorDataTemplate = Garviro.Utilities.WPF.setErrorTemplateContent<DataTemplate>("Data Template Error", new DataTemplate());
-            errorControlTemplate = Garviro.Utilities.WPF.setErrorTemplateContent<ControlTemplate>("Control Template Error", new ControlTemplate());
-            lazyStyle = LazyExtensions.Create<Style>(new Garviro.Utilities.WPF.adc());
-            Converters.stringOConverter = LazyExtensions.Create(new Garviro.Utilities.WPF.adj());
+            dataTemplateErrorValue = setErrorTemplateContent<System.Windows.DataTemplate>("Data Template Error", new System.Windows.DataTemplate());
+            controlTemplateErrorValue = setErrorTemplateContent<ControlTemplate>("Control Template Error", new ControlTemplate());
+            styleErrorValue = LazyExtensions.Create<Style>(new CreateErrorStyle());
+            Converters.stringOConverter = LazyExtensions.Create(new CreateStringOConverter());
             Converters.azr = 1;
-            Converters.isZeroConverter = LazyExtensions.Create(new Garviro.Utilities.WPF.adl());
+            Converters.isZeroConverter = LazyExtensions.Create(new CreateIsZeroConverter());
             Converters.azr = 2;
-            Converters.notConverter = LazyExtensions.Create(new Garviro.Utilities.WPF.adn());
+            Converters.notConverter = LazyExtensions.Create(new CreateNotConverter());
             Converters.azr = 3;
-            Converters.debugConverter = LazyExtensions.Create(new Garviro.Utilities.WPF.adp());
+            Converters.debugConverter = LazyExtensions.Create(new CreateDebugConverter());
             Converters.azr = 4;
-            Converters.stripReturnsConverter = LazyExtensions.Create(new Garviro.Utilities.WPF.adr());
+            Converters.stripReturnsConverter = LazyExtensions.Create(new CreateStripReturnsConverter());
             Converters.azr = 5;
-            Converters.boolToVisiblityConverter = LazyExtensions.Create(new Garviro.Utilities.WPF.adt());
+            Converters.boolToVisiblityConverter = LazyExtensions.Create(new CreateBoolToVisibilityConverter());
             Converters.azr = 6;
-            Converters.pathToFileNameConverter = LazyExtensions.Create(new Garviro.Utilities.WPF.adv());
+            Converters.pathToFileNameConverter = LazyExtensions.Create(new CreatePathToFileNameConverter());
             Converters.azr = 7;
-            Converters.pathToDirectoryNameConverter = LazyExtensions.Create(new Garviro.Utilities.WPF.adx());
+            Converters.pathToDirectoryNameConverter = LazyExtensions.Create(new CreatePathToDirectoryNameConverter());
             Converters.azr = 8;
             // Units in ascending order, starting at bytes. The converter receives the list in this
             // order.
             FSharpList<string> list = FSharpList<string>.Cons("B", FSharpList<string>.Cons("KB", FSharpList<string>.Cons("MB", FSharpList<string>.Cons("GB", FSharpList<string>.Cons("TB", FSharpList<string>.Cons("PB", FSharpList<string>.Cons("EB", FSharpList<string>.Cons("ZB", FSharpList<string>.Cons("YB", FSharpList<string>.Empty)))))))));
-            Converters.fileSizeConverter = LazyExtensions.Create(new Garviro.Utilities.WPF.adz(list));
+            Converters.fileSizeConverter = LazyExtensions.Create(new CreateFileSizeConverter(list));
             Converters.azr = 10;
-            Converters.enumDescriptionConverter = LazyExtensions.Create(new Garviro.Utilities.WPF.aeb());
+            Converters.enumDescriptionConverter = LazyExtensions.Create(new CreateEnumDescriptionConverter());
             Converters.azr = 11;
-            Converters.dateConverter = LazyExtensions.Create(new Garviro.Utilities.WPF.aed());
+            Converters.dateConverter = LazyExtensions.Create(new CreateDateConverter());
             Converters.azr = 12;
             // Relative coordinates (0..1): horizontally centred on the top edge. bottomCenter
             // below is the same point on the bottom edge.

@@ -67,7 +67,7 @@ namespace Garviro.Utilities
 		{
 			Utilities.OptionBuilder maybe = Utilities.maybe;
 
-			return maybe.Run<FSharpOption<a>>(maybe.Delay<FSharpOption<a>>(new WPF.TryGetDataContextBody<a>(o, maybe)));
+			return maybe.Run<a>(maybe.Delay<a>(new WPF.TryGetDataContextBody<a>(o, maybe)));
 		}
 
 		public static void canMaybeExecute(Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.FSharpOption<bool>> f,
@@ -86,6 +86,60 @@ namespace Garviro.Utilities
 			{
 				e.Handled = true;
 			}
+		}
+
+		public static void canAlwaysExecute(CanExecuteRoutedEventArgs e)
+		{
+			e.CanExecute = true;
+		}
+
+		public static void canExecute(Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, bool> f, CanExecuteRoutedEventArgs e)
+		{
+			e.CanExecute = f.Invoke(null);
+		}
+
+		/// <summary>
+		/// The command can execute only when its parameter is an a that f accepts.
+		/// </summary>
+		public static void canExecuteTyped<a>(Microsoft.FSharp.Core.FSharpFunc<a, bool> f, CanExecuteRoutedEventArgs e)
+		{
+			e.CanExecute = e.Parameter is a x && f.Invoke(x);
+		}
+
+		public static void execute(Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit> f, ExecutedRoutedEventArgs e)
+		{
+			f.Invoke(null);
+			e.Handled = true;
+		}
+
+		/// <summary>
+		/// Appends text to a console box and keeps its end in view.
+		/// </summary>
+		public static void azk(System.Windows.Controls.Primitives.TextBoxBase console, string text)
+		{
+			console.AppendText(text);
+			console.ScrollToEnd();
+		}
+
+		public static GradientStop toGradientStop(Color color, double offset)
+		{
+			return new GradientStop(color, offset);
+		}
+
+		/// <summary>
+		/// Converter composition: f's conversion then g's; back through g's then f's.
+		/// </summary>
+		public static BaseConverter<a, c> op_RightShift<a, b, c>(BaseConverter<a, b> f, BaseConverter<b, c> g)
+		{
+			return new BaseConverter<a, c>(FSharpFunc<a, c>.FromConverter(x => g.convert.Invoke(f.convert.Invoke(x))), FSharpFunc<c, a>.FromConverter(y => f.convertBack.Invoke(g.convertBack.Invoke(y))));
+		}
+
+		/// <summary>
+		/// A content control that takes the global command bindings and handlers where no Window
+		/// is the host (content embedded in another program).
+		/// </summary>
+		public class EmbeddedContentControl : ContentControl
+		{
 		}
 
 		public static Microsoft.FSharp.Core.FSharpFunc<CanExecuteRoutedEventArgs, Microsoft.FSharp.Core.Unit> canAlwaysExecuteTyped<a>()
@@ -323,6 +377,21 @@ namespace Garviro.Utilities
 			}
 		}
 
+		internal class ChildAt : FSharpFunc<int, DependencyObject>
+		{
+			public DependencyObject ancestor;
+
+			internal ChildAt(DependencyObject ancestor)
+			{
+				this.ancestor = ancestor;
+			}
+
+			public override DependencyObject Invoke(int i)
+			{
+				return VisualTreeHelper.GetChild(ancestor, i);
+			}
+		}
+
 		internal class DataContextOfElement<a> : FSharpFunc<FrameworkElement, FSharpOption<a>>
 		{
 			public Utilities.OptionBuilder builder;
@@ -334,7 +403,7 @@ namespace Garviro.Utilities
 
 			public override FSharpOption<a> Invoke(FrameworkElement element)
 			{
-				return builder.ReturnFrom<FSharpOption<a>>(Option.ofType<a>((object)element.DataContext));
+				return builder.ReturnFrom<a>(Option.ofType<a>((object)element.DataContext));
 			}
 		}
 
@@ -574,6 +643,13 @@ namespace Garviro.Utilities
 			internal a[] snapshot;
 			internal FSharpMailboxProcessor<WPF.CollectionCommand<a>> agent;
 
+			public ConcurrentObservableCollection()
+			{
+				collectionChanged = new FSharpEvent<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>();
+				snapshot = new a[0];
+				agent = FSharpMailboxProcessor<WPF.CollectionCommand<a>>.Start(new WPF.StartAgent<a>(this, new FSharpRef<WPF.ConcurrentObservableCollection<a>>(this)), null);
+			}
+
 			/// <summary>
 			/// Posting returns at once. The function runs later on the agent thread and must not
 			/// expect to run synchronously.
@@ -794,6 +870,13 @@ namespace Garviro.Utilities
 			public FSharpRef<WPF.ConcurrentObservableCollection<a>> collectionRef;
 			public a[] ys;
 
+			internal PublishSnapshot(WPF.ConcurrentObservableCollection<a> collection, FSharpRef<WPF.ConcurrentObservableCollection<a>> collectionRef, a[] ys)
+			{
+				this.collection = collection;
+				this.collectionRef = collectionRef;
+				this.ys = ys;
+			}
+
 			public override Unit Invoke(Unit unitVar0)
 			{
 				// Replacing the reference is the only way snapshot changes. Readers hold either
@@ -816,6 +899,15 @@ namespace Garviro.Utilities
 			public FSharpAsyncBuilder builder;
 			public List<a> xs;
 			public List<IObserver<a[]>> observers;
+
+			internal HandleCommand(WPF.ConcurrentObservableCollection<a> collection, FSharpRef<WPF.ConcurrentObservableCollection<a>> collectionRef, FSharpAsyncBuilder builder, List<a> xs, List<IObserver<a[]>> observers)
+			{
+				this.collection = collection;
+				this.collectionRef = collectionRef;
+				this.builder = builder;
+				this.xs = xs;
+				this.observers = observers;
+			}
 
 			public override FSharpAsync<Unit> Invoke(WPF.CollectionCommand<a> command)
 			{
@@ -866,6 +958,16 @@ namespace Garviro.Utilities
 			public List<a> xs;
 			public List<IObserver<a[]>> observers;
 
+			internal ReceiveNext(WPF.ConcurrentObservableCollection<a> collection, FSharpRef<WPF.ConcurrentObservableCollection<a>> collectionRef, FSharpMailboxProcessor<WPF.CollectionCommand<a>> inbox, FSharpAsyncBuilder builder, List<a> xs, List<IObserver<a[]>> observers)
+			{
+				this.collection = collection;
+				this.collectionRef = collectionRef;
+				this.inbox = inbox;
+				this.builder = builder;
+				this.xs = xs;
+				this.observers = observers;
+			}
+
 			public override FSharpAsync<Unit> Invoke(Unit unitVar)
 			{
 				// The null timeout makes Receive wait for the next command without a limit.
@@ -879,6 +981,14 @@ namespace Garviro.Utilities
 			public FSharpRef<WPF.ConcurrentObservableCollection<a>> collectionRef;
 			public FSharpMailboxProcessor<WPF.CollectionCommand<a>> inbox;
 			public FSharpAsyncBuilder builder;
+
+			internal RunLoop(WPF.ConcurrentObservableCollection<a> collection, FSharpRef<WPF.ConcurrentObservableCollection<a>> collectionRef, FSharpMailboxProcessor<WPF.CollectionCommand<a>> inbox, FSharpAsyncBuilder builder)
+			{
+				this.collection = collection;
+				this.collectionRef = collectionRef;
+				this.inbox = inbox;
+				this.builder = builder;
+			}
 
 			public override FSharpAsync<Unit> Invoke(Unit unitVar)
 			{
@@ -896,6 +1006,12 @@ namespace Garviro.Utilities
 			public WPF.ConcurrentObservableCollection<a> collection;
 			public FSharpRef<WPF.ConcurrentObservableCollection<a>> collectionRef;
 
+			internal StartAgent(WPF.ConcurrentObservableCollection<a> collection, FSharpRef<WPF.ConcurrentObservableCollection<a>> collectionRef)
+			{
+				this.collection = collection;
+				this.collectionRef = collectionRef;
+			}
+
 			public override FSharpAsync<Unit> Invoke(FSharpMailboxProcessor<WPF.CollectionCommand<a>> inbox)
 			{
 				FSharpAsyncBuilder builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
@@ -907,6 +1023,12 @@ namespace Garviro.Utilities
 		{
 			public WPF.ConcurrentObservableCollection<a> collection;
 			public IObserver<a[]> observer;
+
+			internal Unsubscriber(WPF.ConcurrentObservableCollection<a> collection, IObserver<a[]> observer)
+			{
+				this.collection = collection;
+				this.observer = observer;
+			}
 
 			/// <summary>
 			/// Removal is queued like every other command, so an observer can still get an update
@@ -921,6 +1043,11 @@ namespace Garviro.Utilities
 		internal sealed partial class ChangedObservable<a> : IObservable<a[]>
 		{
 			public WPF.ConcurrentObservableCollection<a> collection;
+
+			internal ChangedObservable(WPF.ConcurrentObservableCollection<a> collection)
+			{
+				this.collection = collection;
+			}
 
 			IDisposable IObservable<a[]>.Subscribe(IObserver<a[]> observer)
 			{
@@ -1048,6 +1175,11 @@ namespace Garviro.Utilities
 		{
 			public ObservableCollection<T> collection;
 
+			internal RemoveFromCollection(ObservableCollection<T> collection)
+			{
+				this.collection = collection;
+			}
+
 			public override Unit Invoke(T x)
 			{
 				collection.Remove(x);
@@ -1116,6 +1248,7 @@ namespace Garviro.Utilities
 
 		public class Converters
 		{
+			internal static int azr;
 			internal static Lazy<WPF.OneWayConverter<FSharpOption<string>, string>> stringOConverter;
 			internal static Lazy<WPF.OneWayConverter<int, bool>> isZeroConverter;
 			internal static Lazy<WPF.BothWaysConverter<bool>> notConverter;
@@ -1420,6 +1553,44 @@ namespace Garviro.Utilities
 		{
 			internal FSharpFunc<b, a> convertBack;
 			internal FSharpFunc<a, b> convert;
+
+			public BaseConverter(FSharpFunc<a, b> convert, FSharpFunc<b, a> convertBack)
+			{
+				this.convert = convert;
+				this.convertBack = convertBack;
+			}
+
+			public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+			{
+				return convert.Invoke((a)value);
+			}
+
+			public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+			{
+				return convertBack.Invoke((b)value);
+			}
+		}
+
+		/// <summary>
+		/// Converts one way only; converting back is not supported.
+		/// </summary>
+		public class OneWayConverter<a, b> : BaseConverter<a, b>
+		{
+			public OneWayConverter(FSharpFunc<a, b> f)
+				: base(f, FSharpFunc<b, a>.FromConverter(x => throw new NotSupportedException("one-way converter")))
+			{
+			}
+		}
+
+		/// <summary>
+		/// The same function both ways (an involution such as not, or the identity).
+		/// </summary>
+		public class BothWaysConverter<a> : BaseConverter<a, a>
+		{
+			public BothWaysConverter(FSharpFunc<a, a> f)
+				: base(f, f)
+			{
+			}
 		}
 	}
 }

@@ -62,7 +62,7 @@ namespace Garviro.Utilities {
         /// Binding is returned on every call.
         /// </summary>
         [global::Microsoft.FSharp.Core.CompilationArgumentCountsAttribute(new int[]{1, 1})]
-        public static global::System.Windows.Data.Binding bindContents<A>(global::Rx.RxRef<A> __,  global::System.Windows.Data.BindingMode mode) {
+        public static global::System.Windows.Data.Binding bindContents<A>(global::Garviro.Utilities.Rx.RxRef<A> __,  global::System.Windows.Data.BindingMode mode) {
             // The binding path is the property name as a string, so renaming that property on
             // RxRef breaks this binding silently at run time instead of at compile time.
             global::System.Windows.Data.Binding binding = new global::System.Windows.Data.Binding("ContentsUnsafe");
@@ -84,6 +84,23 @@ namespace Garviro.Utilities {
             global::Microsoft.FSharp.Collections.SeqModule.Iterate<global::System.Windows.Setter>(new global::Garviro.Utilities.XamlHelpers.AddTriggerSetter(objectArg), setters);
             return trigger;
         }
+        /// <summary>
+        /// Adds each item to the control's Items in order and returns the control, so menus can
+        /// be built in one expression.
+        /// </summary>
+        [global::Microsoft.FSharp.Core.CompilationArgumentCountsAttribute(new int[]{1, 1})]
+        public static A addItems<A, B>(A x, global::System.Collections.Generic.IEnumerable<B> items) where A: global::System.Windows.Controls.ItemsControl where B: global::System.Windows.UIElement {
+            global::Microsoft.FSharp.Collections.SeqModule.Iterate<B>(new global::Garviro.Utilities.XamlHelpers.AddItemAndIgnore<B>(new global::Garviro.Utilities.XamlHelpers.AddToItems<B>(x.Items), new global::Garviro.Utilities.XamlHelpers.IgnoreItemIndex()), items);
+            return x;
+        }
+        /// <summary>
+        /// Adds each element to the panel's Children in order and returns the panel.
+        /// </summary>
+        [global::Microsoft.FSharp.Core.CompilationArgumentCountsAttribute(new int[]{1, 1})]
+        public static A addChildren<A, B>(A x, global::System.Collections.Generic.IEnumerable<B> children) where A: global::System.Windows.Controls.Panel where B: global::System.Windows.UIElement {
+            global::Microsoft.FSharp.Collections.SeqModule.Iterate<B>(new global::Garviro.Utilities.XamlHelpers.AddChildAndIgnore<B>(new global::Garviro.Utilities.XamlHelpers.AddToChildren<B>(x.Children), new global::Garviro.Utilities.XamlHelpers.IgnoreChildIndex()), children);
+            return x;
+        }
         [global::System.Serializable]
         internal partial class AddToItems<B> : global::Microsoft.FSharp.Core.FSharpFunc<B, int> where B: global::System.Windows.UIElement {
             [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
@@ -91,11 +108,17 @@ namespace Garviro.Utilities {
             internal AddToItems(global::System.Windows.Controls.ItemCollection objectArg) {
                 this.objectArg = objectArg;
             }
+            public override int Invoke(B item) {
+                return objectArg.Add(item);
+            }
             
         }
         [global::System.Serializable]
         internal partial class IgnoreItemIndex: global::Microsoft.FSharp.Core.FSharpFunc<int, global::Microsoft.FSharp.Core.Unit> {
             internal IgnoreItemIndex() {
+            }
+            public override global::Microsoft.FSharp.Core.Unit Invoke(int index) {
+                return null;
             }
             
         }
@@ -109,6 +132,9 @@ namespace Garviro.Utilities {
                 this.f = f;
                 this.g = g;
             }
+            public override global::Microsoft.FSharp.Core.Unit Invoke(B item) {
+                return g.Invoke(f.Invoke(item));
+            }
             
         }
         [global::System.Serializable]
@@ -118,11 +144,17 @@ namespace Garviro.Utilities {
             internal AddToChildren(global::System.Windows.Controls.UIElementCollection objectArg) {
                 this.objectArg = objectArg;
             }
+            public override int Invoke(B child) {
+                return objectArg.Add(child);
+            }
             
         }
         [global::System.Serializable]
         internal partial class IgnoreChildIndex: global::Microsoft.FSharp.Core.FSharpFunc<int, global::Microsoft.FSharp.Core.Unit> {
             internal IgnoreChildIndex() {
+            }
+            public override global::Microsoft.FSharp.Core.Unit Invoke(int index) {
+                return null;
             }
             
         }
@@ -135,6 +167,9 @@ namespace Garviro.Utilities {
             internal AddChildAndIgnore(global::Microsoft.FSharp.Core.FSharpFunc<B, int> f, global::Microsoft.FSharp.Core.FSharpFunc<int, global::Microsoft.FSharp.Core.Unit> g) {
                 this.f = f;
                 this.g = g;
+            }
+            public override global::Microsoft.FSharp.Core.Unit Invoke(B child) {
+                return g.Invoke(f.Invoke(child));
             }
             
         }
@@ -362,6 +397,9 @@ namespace Garviro.Utilities {
             public global::Microsoft.FSharp.Core.FSharpFunc<A, B> f;
             internal SingleSideEffect(global::Microsoft.FSharp.Core.FSharpFunc<A, B> f) {
                 this.f = f;
+            }
+            public override global::Microsoft.FSharp.Collections.FSharpList<global::System.IObservable<global::Microsoft.FSharp.Core.Unit>> Invoke(A x) {
+                return global::Microsoft.FSharp.Collections.FSharpList<global::System.IObservable<global::Microsoft.FSharp.Core.Unit>>.Cons(f.Invoke(x), global::Microsoft.FSharp.Collections.FSharpList<global::System.IObservable<global::Microsoft.FSharp.Core.Unit>>.Empty);
             }
             
         }

@@ -32,6 +32,81 @@ namespace Garviro.IDE.REPL
         internal bool scriptToggled;
         internal global::Microsoft.Win32.SaveFileDialog saveCompileDialog;
         internal global::System.Windows.Controls.Menu menu;
+        /// <summary>
+        /// Builds the editor panel (editor over console), its menu and the compilers, binds the
+        /// IDE commands to the panel and starts F# Interactive, whose output goes to the console.
+        /// </summary>
+        public CodeEditor(string[] references, string[] directories, bool inProcess)
+        {
+            // The UI module's initialiser creates the IDE commands and the console style.
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::l.ad.UI.Editor.REPL).TypeHandle);
+            @this = new FSharpRef<CodeEditor>(this);
+            inProcessFSI = inProcess;
+            dirs = directories;
+            exePath = Path.Combine(Path.GetDirectoryName(typeof(CodeEditor).Assembly.Location), "fsi.exe");
+            codeDomCSharp = LazyExtensions.Force<CodeDomProvider>(Compilers.csharp);
+            codeDomVB = LazyExtensions.Force<CodeDomProvider>(Compilers.vb);
+            this.references = Microsoft.FSharp.Collections.SetModule.Empty<string>();
+            fsharpEditorPane = new FSharpEditorPane();
+            console = new TextBox { Style = Resources.ConsoleStyle };
+            saveCompileDialog = new SaveFileDialog { DefaultExt = ".dll", Filter = "DLL (*.dll)|*.dll" };
+
+            // The console row collapses for C# and VB (see Language); the splitter resizes it.
+            panel = new Grid { AllowDrop = true };
+            bottomRow = new RowDefinition { Height = Garviro.Utilities.GridLength.Stars(1) };
+            SeqModule.Iterate<RowDefinition>(new l.ad.REPL.AddRowDefinition { owner = this }, new[] { new RowDefinition { Height = Garviro.Utilities.GridLength.Stars(3) }, new RowDefinition { Height = GridLength.Auto }, bottomRow });
+            GridSplitter splitter = new GridSplitter { Height = 4, HorizontalAlignment = HorizontalAlignment.Stretch, ResizeBehavior = GridResizeBehavior.PreviousAndNext };
+            Garviro.Utilities.XamlHelpers.addChildren<Grid, UIElement>(panel, new UIElement[] { fsharpEditorPane, Garviro.Utilities.Grid.setRow<UIElement>(1, splitter), Garviro.Utilities.Grid.setRow<UIElement>(2, console) });
+            panel.DragOver += new l.ad.REPL.DragOverHandler().Invoke;
+            panel.Drop += new l.ad.REPL.FileDropHandler(new l.ad.REPL.OpenFile { owner = this }).Invoke;
+
+            // Each menu command asks again whether it can run when the language or the selection
+            // changes.
+            FastSyntaxEditor editor = fsharpEditorPane.editor;
+            FSharpEvent<EventHandler, EventArgs> lineChanged = new FSharpEvent<EventHandler, EventArgs>(), textChanged = new FSharpEvent<EventHandler, EventArgs>(), selectionChanged = new FSharpEvent<EventHandler, EventArgs>(), scriptChanged = new FSharpEvent<EventHandler, EventArgs>(), referencesChanged = new FSharpEvent<EventHandler, EventArgs>();
+            FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorDocumentLanguageChangedEventArgs, Unit>[] languageTriggers = { new l.ad.REPL.LineCommandLanguageTrigger(lineChanged), new l.ad.REPL.TextCommandLanguageTrigger(textChanged), new l.ad.REPL.SelectionCommandLanguageTrigger(selectionChanged), new l.ad.REPL.ScriptCommandLanguageTrigger(scriptChanged) };
+            editor.DocumentLanguageChanged += (sender, e) => ArrayModule.Iterate(FSharpFunc<FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorDocumentLanguageChangedEventArgs, Unit>, Unit>.FromConverter(trigger => trigger.Invoke(e)), languageTriggers);
+            FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorViewSelectionEventArgs, Unit> selectionTrigger = new l.ad.REPL.SelectionChangedTrigger(selectionChanged);
+            editor.ViewSelectionChanged += (sender, e) => selectionTrigger.Invoke(e);
+
+            // Checked is compiled mode: a click flips IsChecked before the command reads it.
+            MenuItem script = new MenuItem { Header = "_Compiled", IsCheckable = true, IsChecked = true, Command = new l.ad.REPL.ToggleScriptCommand { owner = this, canExecuteChanged = scriptChanged } };
+            script.CommandParameter = script;
+            MenuItem reset = new MenuItem { Header = "_Reset" };
+            reset.Click += (sender, e) => new l.ad.REPL.RunProcessClick { owner = this }.Invoke(e);
+            MenuItem kill = new MenuItem { Header = "_Kill" };
+            kill.Click += (sender, e) => new l.ad.REPL.KillFsiClick { owner = this }.Invoke(e);
+            MenuItem library = new MenuItem { Header = "_Library" };
+            library.Click += (sender, e) => new l.ad.REPL.CompileDllClick { owner = this }.Invoke(e);
+            menu = Garviro.Utilities.XamlHelpers.addItems<Menu, MenuItem>(new Menu(), new[] {
+                Garviro.Utilities.XamlHelpers.addItems<MenuItem, MenuItem>(new MenuItem { Header = "_Run" }, new[] {
+                    new MenuItem { Header = "_Selected", Command = new l.ad.REPL.ExecSelectionCommand { owner = this, editor = editor, canExecuteChanged = selectionChanged } },
+                    new MenuItem { Header = "_Line", Command = new l.ad.REPL.ExecLineCommand { owner = this, canExecuteChanged = lineChanged } },
+                    new MenuItem { Header = "_Document", Command = new l.ad.REPL.ExecTextCommand { owner = this, canExecuteChanged = textChanged } },
+                    new MenuItem { Header = "Load R_eferences", Command = new l.ad.REPL.LoadReferencesCommand { owner = this, canExecuteChanged = referencesChanged } },
+                    script }),
+                Garviro.Utilities.XamlHelpers.addItems<MenuItem, MenuItem>(new MenuItem { Header = "_Interactive" }, new[] { new MenuItem { Command = IDECommands.InterruptBuiltInFSI }, reset, kill }),
+                Garviro.Utilities.XamlHelpers.addItems<MenuItem, MenuItem>(new MenuItem { Header = "_Compile" }, new[] { library }) });
+            Tuple<int, int, int, int, double>[] stops = ArrayModule.Map<Tuple<int, double>, Tuple<int, int, int, int, double>>(new l.ad.REPL.ToGreyArgb(), new[] { Tuple.Create(250, 0.0), Tuple.Create(215, 1.0) });
+            menu.Background = new global::System.Windows.Media.LinearGradientBrush(Garviro.Utilities.WPF.toGradientStops(stops), new Point(Garviro.Utilities.LinearGradientBrush.startPoint.Item1, Garviro.Utilities.LinearGradientBrush.startPoint.Item2), new Point(Garviro.Utilities.LinearGradientBrush.endPoint.Item1, Garviro.Utilities.LinearGradientBrush.endPoint.Item2));
+
+            // Bound on the panel, the commands work wherever it sits (a window or a task pane).
+            FSharpFunc<Unit, Unit> resetFsi = FSharpFunc<Unit, Unit>.FromConverter(unit => new l.ad.REPL.RunProcessClick { owner = this }.Invoke(null));
+            FSharpFunc<Unit, Unit> interruptFsi = FSharpFunc<Unit, Unit>.FromConverter(unit => { Garviro.IDE.Env.FSI.interupt(); return null; });
+            SeqModule.Iterate<Tuple<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>>(new l.ad.REPL.RegisterCommand { owner = this }, new[] {
+                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunSelected, new l.ad.REPL.ExecHighlightedAction(this)),
+                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunLine, new l.ad.REPL.ExecLineAction(this)),
+                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunDocument, new l.ad.REPL.ExecTextAction(this)),
+                Tuple.Create(IDECommands.ResetBuiltInFSI, resetFsi),
+                Tuple.Create(IDECommands.InterruptBuiltInFSI, interruptFsi) });
+            Garviro.Utilities.WPF.AddCommand(panel, IDECommands.SwitchLanguage, new l.ad.REPL.AlwaysCanExecuteAlt(), new l.ad.REPL.SetLanguageFromParameter { owner = this });
+            Garviro.Utilities.WPF.registerGlobalCommand(IDECommands.SwitchLanguage, new l.ad.REPL.AlwaysCanExecuteAlt(), new l.ad.REPL.SetLanguageFromParameter { owner = this });
+
+            Garviro.IDE.Env.IO.Out.Subscribe(new l.ad.REPL.ConsoleBytesWriter(this));
+            Garviro.IDE.Env.IO.Error.Subscribe(new l.ad.REPL.ConsoleBytesWriterAlt(this));
+            References = references;
+            runProcess();
+        }
         public UIElement ui { get {
             return panel;
         } }
@@ -349,6 +424,15 @@ namespace Garviro.IDE.REPL
             global::System.Windows.Window window = (Main.createWindow());
             global::System.Windows.Application app = new global::System.Windows.Application();
             return app.Run(window);
+        }
+
+        /// <summary>
+        /// The program's entry point (F#'s main is lowercase, which C# does not take as one).
+        /// </summary>
+        [global::System.STAThreadAttribute]
+        public static int Main(string[] args)
+        {
+            return main(args);
         }
     }
 

@@ -396,7 +396,7 @@ public static class Main
 
       Main.CanAlwaysExecute canExecute = new Main.CanAlwaysExecute();
 
-      Garviro.Utilities.WPF.aza<RoutedUICommand>(command, canExecute, new Main.ExecuteCommand(action));
+      Garviro.Utilities.WPF.registerGlobalCommand<RoutedUICommand>(command, canExecute, new Main.ExecuteCommand(action));
       return null;
     }
   }
@@ -614,7 +614,7 @@ public static class Main
 
       Main.ExecuteCompile execute = new Main.ExecuteCompile(run);
 
-      Garviro.Utilities.WPF.aza<RoutedUICommand>(command, canExecute, execute);
+      Garviro.Utilities.WPF.registerGlobalCommand<RoutedUICommand>(command, canExecute, execute);
       return null;
     }
   }

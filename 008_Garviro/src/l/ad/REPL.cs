@@ -22,19 +22,6 @@ namespace l.ad
 {
     internal static class REPL
     {
-        /// <summary>
-        /// A null FSharpOption is F# None, so these three fields start out empty.
-        /// </summary>
-        internal static FSharpOption<string> textOption = null;
-        internal static FSharpOption<IDisposable> fsiSession = null;
-        internal static FSharpOption<FSharpFunc<string, Unit>> fsiInput = null;
-        internal static FSharpFunc<Unit, bool> condition = new Garviro.IDE.REPL.Model.bs();
-        /// <summary>
-        /// Lazy so the provider is created only on first use, and only once for all editors.
-        /// </summary>
-        internal static readonly Lazy<CodeDomProvider> csharpProvider = LazyExtensions.Create<CodeDomProvider>(new Garviro.IDE.REPL.Compilers.bp());
-        internal static readonly Lazy<CodeDomProvider> vbProvider = LazyExtensions.Create<CodeDomProvider>(new Garviro.IDE.REPL.Compilers.bq());
-
         internal class ConsoleBytesWriter : FSharpFunc<byte[], FSharpAsync<Unit>>
         {
             public CodeEditor owner;
@@ -161,9 +148,7 @@ namespace l.ad
 
         internal class RegisterCommand : FSharpFunc<Tuple<RoutedUICommand, FSharpFunc<Unit, Unit>>, Unit>
         {
-            internal RegisterCommand()
-            {
-            }
+            public CodeEditor owner;
 
             public override Unit Invoke(Tuple<RoutedUICommand, FSharpFunc<Unit, Unit>> commandAndAction)
             {
@@ -177,10 +162,10 @@ namespace l.ad
                 binding.CanExecute += (sender, e) => canExecute.Invoke(e);
                 FSharpFunc<ExecutedRoutedEventArgs, Unit> execute = new ExecuteBinding(action);
                 binding.Executed += (sender, e) => execute.Invoke(e);
-                // A class binding applies to every CodeEditor instance, so registering the same
-                // command twice would add a second handler.
-                CommandManager.RegisterClassCommandBinding(typeof(CodeEditor), binding);
-                WPF.aza<RoutedUICommand>(command, canExecute, new ExecuteCommand(action));
+                // Bound on the editor's panel, so the command works inside a task pane as well
+                // as in a window.
+                owner.panel.CommandBindings.Add(binding);
+                WPF.registerGlobalCommand<RoutedUICommand>(command, canExecute, new ExecuteCommand(action));
                 return null;
             }
         }

@@ -17,7 +17,7 @@ namespace l.ad.UI.Editor {
   using System.Windows.Input;
   using System.Windows.Media;
   using Garviro.CC;
-  using Garviro.CC.SourceServices;
+  using static Garviro.CC.SourceServices;
   using Garviro.IDE.UI;
   using Garviro.Utilities;
   internal static partial class REPL {
@@ -28,32 +28,21 @@ namespace l.ad.UI.Editor {
     /// order.
     /// </summary>
     static REPL () {
-      IDECommands . aqu = new RoutedUICommand ( "Run Selected" , "RunSelected" , typeof ( IDECommands ) );
-      IDECommands . are = 1;
-      IDECommands . aqv = new RoutedUICommand ( "Run Line" , "RunLine" , typeof ( IDECommands ) );
-      IDECommands . are = 2;
-      IDECommands . aqw = new RoutedUICommand ( "Run Document" , "RunDocument" , typeof ( IDECommands ) );
-      IDECommands . are = 3;
-      IDECommands . aqx = new RoutedUICommand ( "Compile Windows Executable" , "CompileWinEXE" , typeof ( IDECommands ) );
-      IDECommands . are = 4;
-      IDECommands . aqy = new RoutedUICommand ( "Compile Executable" , "CompileEXE" , typeof ( IDECommands ) );
-      IDECommands . are = 5;
-      IDECommands . aqz = new RoutedUICommand ( "Compile Library" , "CompileDLL" , typeof ( IDECommands ) );
-      IDECommands . are = 6;
-      IDECommands . ara = new RoutedUICommand ( "Compile Installer" , "CompileInstaller" , typeof ( IDECommands ) );
-      IDECommands . are = 7;
+      IDECommands . runSelected = new RoutedUICommand ( "Run Selected" , "RunSelected" , typeof ( IDECommands ) );
+      IDECommands . runLine = new RoutedUICommand ( "Run Line" , "RunLine" , typeof ( IDECommands ) );
+      IDECommands . runDocument = new RoutedUICommand ( "Run Document" , "RunDocument" , typeof ( IDECommands ) );
+      IDECommands . compileWinEXE = new RoutedUICommand ( "Compile Windows Executable" , "CompileWinEXE" , typeof ( IDECommands ) );
+      IDECommands . compileEXE = new RoutedUICommand ( "Compile Executable" , "CompileEXE" , typeof ( IDECommands ) );
+      IDECommands . compileDLL = new RoutedUICommand ( "Compile Library" , "CompileDLL" , typeof ( IDECommands ) );
+      IDECommands . compileInstaller = new RoutedUICommand ( "Compile Installer" , "CompileInstaller" , typeof ( IDECommands ) );
       // The cancel and reset commands share the name "ResetBuiltInFSI", so anything that looks up
       // commands by name cannot tell them apart.
-      IDECommands . arb = new RoutedUICommand ( "Cancel Interactive Evaluation" , "ResetBuiltInFSI" , typeof ( IDECommands ) );
-      IDECommands . are = 8;
-      IDECommands . arc = new RoutedUICommand ( "Reset Interactive Session" , "ResetBuiltInFSI" , typeof ( IDECommands ) );
-      IDECommands . are = 9;
-      IDECommands . ard = new RoutedUICommand ( "SwitchLanguage" , "SwitchLanguage" , typeof ( IDECommands ) );
-      IDECommands . are = 10;
+      IDECommands . interruptBuiltInFSI = new RoutedUICommand ( "Cancel Interactive Evaluation" , "ResetBuiltInFSI" , typeof ( IDECommands ) );
+      IDECommands . resetBuiltInFSI = new RoutedUICommand ( "Reset Interactive Session" , "ResetBuiltInFSI" , typeof ( IDECommands ) );
+      IDECommands . switchLanguage = new RoutedUICommand ( "SwitchLanguage" , "SwitchLanguage" , typeof ( IDECommands ) );
       // The console style is built lazily on first use, not at type initialisation, so WPF objects
       // are not created before they are needed.
       Resources . consoleStyle = LazyExtensions . Create < Style > ( new ConsoleStyleFactory ( ) );
-      Resources . arf = 1;
       char [] newLineChars;
       String value = Environment . NewLine;
       String source = value;
@@ -209,6 +198,15 @@ namespace l.ad.UI.Editor {
       public int pc;
       [ DebuggerBrowsable ( DebuggerBrowsableState . Never ) ]
       public CommandBinding current;
+      internal SlowCommandBindings ( FastSyntaxEditor @this , FSharpTypeFunc equalsOperator , CommandBinding binding , bool isSlow , IEnumerator < CommandBinding > @enum , int pc , CommandBinding current ) {
+        this . @this = @this;
+        this . equalsOperator = equalsOperator;
+        this . binding = binding;
+        this . isSlow = isSlow;
+        this . @enum = @enum;
+        this . pc = pc;
+        this . current = current;
+      }
       /// <summary>
       /// Yields each command binding on the editor's contents whose command is, by reference
       /// identity, one of the editor's slow commands. pc states: 0 not started, 1 enumerating, 2
@@ -500,6 +498,9 @@ namespace l.ad.UI.Editor {
     internal partial class ErrorRangeMapper : FSharpFunc < TErrorInfo , FSharpOption < Tuple < TextSnapshotRange , IClassificationType , string >>> {
       [ DebuggerBrowsable ( DebuggerBrowsableState . Never ) ]
       public FSharpEditorPane @this;
+      internal ErrorRangeMapper ( FSharpEditorPane @this ) {
+        this . @this = @this;
+      }
       /// <summary>
       /// Turns one compiler error into a squiggle range tagged as an error or a warning. Negative
       /// line or column values are raised to 0 before conversion. Any exception, for example from a
@@ -509,16 +510,16 @@ namespace l.ad.UI.Editor {
       public override FSharpOption < Tuple < TextSnapshotRange , IClassificationType , string >> Invoke ( TErrorInfo error ) {
         FSharpOption < Tuple < TextSnapshotRange , IClassificationType , string >> v;
         try {
-          TextPosition textPosition = new TextPosition ( error . aqg < 0 ? 0 : error . aqg , error . aqf < 0 ? 0 : error . aqf );
+          TextPosition textPosition = new TextPosition ( error . startLine < 0 ? 0 : error . startLine , error . startColumn < 0 ? 0 : error . startColumn );
           int offset = this . @this . editor . Document . CurrentSnapshot . PositionToOffset ( textPosition );
-          TextPosition textPosition2 = new TextPosition ( error . aqb < 0 ? 0 : error . aqb , error . aqa < 0 ? 0 : error . aqa );
+          TextPosition textPosition2 = new TextPosition ( error . endLine < 0 ? 0 : error . endLine , error . endColumn < 0 ? 0 : error . endColumn );
           int offset2 = this . @this . editor . Document . CurrentSnapshot . PositionToOffset ( textPosition2 );
           TextRange textRange = new TextRange ( offset , offset2 );
           TextSnapshotRange range = new TextSnapshotRange ( this . @this . editor . Document . CurrentSnapshot , textRange );
-          // Every kind other than ErrorKind.Error is shown as a warning.
-          IClassificationType arg00 = error . aqe == ErrorKind . Error ? ClassificationTypes . CompilerError : ClassificationTypes . Warning;
+          // Every severity other than TSeverity.Error is shown as a warning.
+          IClassificationType arg00 = error . severity == TSeverity . Error ? ClassificationTypes . CompilerError : ClassificationTypes . Warning;
           IClassificationType classification = arg00;
-          v = FSharpOption < Tuple < TextSnapshotRange , IClassificationType , string >> . Some ( new Tuple < TextSnapshotRange , IClassificationType , string > ( range , classification , error . aqd ) );
+          v = FSharpOption < Tuple < TextSnapshotRange , IClassificationType , string >> . Some ( new Tuple < TextSnapshotRange , IClassificationType , string > ( range , classification , error . message ) );
         }
         catch ( Exception ) {
           v = null;
@@ -531,6 +532,10 @@ namespace l.ad.UI.Editor {
       [ DebuggerBrowsable ( DebuggerBrowsableState . Never ) ]
       public FSharpEditorPane @this;
       public Tuple < TextSnapshotRange , IClassificationType , string > [ ] errors;
+      internal ErrorRangeApplier ( FSharpEditorPane @this , Tuple < TextSnapshotRange , IClassificationType , string > [ ] errors ) {
+        this . @this = @this;
+        this . errors = errors;
+      }
       /// <summary>
       /// The squiggle tagger and the quick-info provider receive the same array, so tooltips and
       /// underlines stay consistent.
@@ -546,6 +551,10 @@ namespace l.ad.UI.Editor {
       [ DebuggerBrowsable ( DebuggerBrowsableState . Never ) ]
       public FSharpEditorPane @this;
       public FSharpDocument doc;
+      internal ErrorRangeUpdater ( FSharpEditorPane @this , FSharpDocument doc ) {
+        this . @this = @this;
+        this . doc = doc;
+      }
       public override Unit Invoke ( Unit unitVar ) {
         // Errors that fail to map are filtered out here through Choose.
         Tuple < TextSnapshotRange , IClassificationType , string > [ ] errors = ArrayModule . Choose < TErrorInfo , Tuple < TextSnapshotRange , IClassificationType , string > > ( new ErrorRangeMapper ( this . @this ) , this . doc . Errors );
