@@ -1,0 +1,48 @@
+using System;
+using System.Linq;
+using Garviro.CC;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using Xunit;
+
+namespace IxteRia.Tests.Garviro
+{
+    public class LanguageServiceTests
+    {
+        static SourceServices.FSharpDocument Checked(string source)
+        {
+            var doc = new SourceServices.FSharpDocument { FileName = "Shell.fsx", Source = source };
+            FSharpAsync.RunSynchronously(doc.TypeCheck(), null, null);
+            return doc;
+        }
+
+        [Fact]
+        public void TypeCheckGivesErrorsWithSeverityAndRange()
+        {
+            var error = Assert.Single(Checked("let x : int = \"a\"\n").Errors);
+            Assert.Contains("expected to have type", error.message);
+            Assert.Equal(TSeverity.Error, error.severity);
+            Assert.Equal(Tuple.Create(1, 14, 1, 17), Tuple.Create(error.startLine, error.startColumn, error.endLine, error.endColumn));
+            Assert.Empty(Checked("let x : int = 42\n").Errors);
+        }
+
+        [Fact]
+        public void DeclarationsToolTipsAndOverloadsComeFromTheCheck()
+        {
+            var doc = Checked("/// Adds one to x\nlet addOne x = x + 1\nSystem.Console.\nSystem.Math.Max(");
+
+            var declarations = FSharpAsync.RunSynchronously(doc.GetDeclarations(Tuple.Create(2, 15), new[] { "System", "Console" }, ""), null, null).Value;
+            var writeLine = declarations.First(d => d.Name == "WriteLine");
+            Assert.Contains("System.Console.WriteLine(value: string) : unit", writeLine.GetDescription.Invoke(null));
+            Assert.NotEqual(0, writeLine.Glyph);
+
+            var tip = doc.GetDataTipText(Tuple.Create(1, 10), new[] { "addOne" }).Value;
+            Assert.Contains("val addOne : x:int -&gt; int", tip);
+            Assert.Contains("Adds one to x", tip);
+
+            var overloads = doc.GetMethods(Tuple.Create(3, 16), FSharpOption<string[]>.Some(new[] { "System", "Math", "Max" })).Value;
+            Assert.Equal(11, overloads.Length);
+            Assert.All(overloads, o => Assert.Equal(2, o.Count));
+        }
+    }
+}
