@@ -1,21 +1,14 @@
 using System;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Lexing;
-using ActiproSoftware.Text.Languages.JSharp.Lexing;
-using ActiproSoftware.Text.Languages.CSharp.Lexing;
 using ActiproSoftware.Windows;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt;
-using ActiproSoftware.Text.Languages.CSharp.Synchronization;
-using ActiproSoftware.Text.Languages.CSharp;
-using ActiproSoftware.Text.Languages.CSharp.Semantics;
 using ActiproSoftware.Text.Tagging;
 using ActiproSoftware.Text.Tagging.Implementation;
 using System.Windows;
 using ActiproSoftware.Windows.Media;
-using ActiproSoftware.Windows.Controls.Classification;
 using ActiproSoftware.Windows.Controls.SyntaxEditor;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.Highlighting;
-using ActiproSoftware.Windows.Extensions;
 
 namespace ActiproUtilities {
 	/// <summary>A simple custom <see cref="TokenTagger" />.</summary>
