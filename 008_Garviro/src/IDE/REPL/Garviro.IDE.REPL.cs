@@ -421,7 +421,7 @@ namespace Garviro.IDE.REPL
         [global::Microsoft.FSharp.Core.EntryPointAttribute]
         public static int main(string[] @args)
         {
-            global::System.Windows.Window window = (Main.createWindow());
+            global::System.Windows.Window window = (global::Garviro.IDE.REPL.Main.createWindow());
             global::System.Windows.Application app = new global::System.Windows.Application();
             return app.Run(window);
         }

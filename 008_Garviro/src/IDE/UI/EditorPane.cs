@@ -122,7 +122,6 @@ namespace Garviro.IDE.UI
     public class FSharpEditorPane : EditorPane
     {
         internal static FSharpEditorPane ari;
-        internal static int arj;
         internal FSharpDocument fsharpDocument;
         internal FSharpOption<FSharpSyntaxLanguage> languageO;
         internal Model.Language language;

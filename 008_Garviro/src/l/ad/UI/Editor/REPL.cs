@@ -24,8 +24,7 @@ namespace l.ad.UI.Editor {
     [ DebuggerBrowsable ( DebuggerBrowsableState.Never ) ]
     internal static readonly LineTerminator newLineTerminator;
     /// <summary>
-    /// Each command is created exactly once here. The counter assignments follow each creation in
-    /// order.
+    /// Each command is created exactly once here.
     /// </summary>
     static REPL () {
       IDECommands . runSelected = new RoutedUICommand ( "Run Selected" , "RunSelected" , typeof ( IDECommands ) );
@@ -44,8 +43,8 @@ namespace l.ad.UI.Editor {
       // are not created before they are needed.
       Resources . consoleStyle = LazyExtensions . Create < Style > ( new ConsoleStyleFactory ( ) );
       char [] newLineChars;
-      String value = Environment . NewLine;
-      String source = value;
+      string value = Environment . NewLine;
+      string source = value;
       // The platform newline decides the terminator: "\r" alone gives CarriageReturn, "\r\n" gives
       // CarriageReturnNewline, and anything else, including "\n", gives Newline.
       newLineChars = SeqModule . ToArray < char > ( source );
@@ -59,7 +58,6 @@ namespace l.ad.UI.Editor {
         newLineTerminator = LineTerminator . Newline;
       }
       FSharpEditorPane . ari = new FSharpEditorPane ( );
-      FSharpEditorPane . arj = 10;
     }
     [ Serializable ]
     internal class StyleSetterAdder : FSharpFunc < Tuple < DependencyProperty , Object > , Unit > {
