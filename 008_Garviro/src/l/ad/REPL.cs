@@ -610,7 +610,7 @@ namespace l.ad
             // source file name and target are fixed, and project options follow after -o.
             foreach (string argument in new string[] { "fsc.exe", "C:\\Shell.fs", "--target:" + target, "-o", output })
                 yield return argument;
-            FSharpOption<CheckOptions> checkOptions = owner.fsharpEditorPane.Doc.CheckOptions;
+            FSharpOption<FSharpProjectOptions> checkOptions = owner.fsharpEditorPane.Doc.CheckOptions;
             // Without check options only the five fixed arguments are produced.
             if (checkOptions != null)
             {
