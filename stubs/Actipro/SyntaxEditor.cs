@@ -14,8 +14,11 @@ using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.Margins;
 
 namespace ActiproSoftware.Windows.Controls.SyntaxEditor {
-  public interface IEditorDocument : ICodeDocument { }
-  public class EditorDocument : CodeDocument, IEditorDocument { }
+  public interface IEditorDocument : ICodeDocument { bool IsModified { get; set; } }
+  public class EditorDocument : CodeDocument, IEditorDocument {
+    public EditorDocument() { TextChanged += (sender, e) => IsModified = true; }
+    public bool IsModified { get; set; }
+  }
 
   public partial class SyntaxEditor : System.Windows.Controls.Control {
     public IEditorDocument Document { get; set; } = new EditorDocument();
@@ -25,7 +28,7 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor {
     public event EventHandler<EditorSnapshotChangedEventArgs> DocumentTextChanged;
   }
 
-  public interface ITextViewLine { Rect Bounds { get; } }
+  public interface ITextViewLine { Rect Bounds { get; } TextPosition StartPosition { get; } }
   public interface IEditorViewLine : ITextViewLine { }
 
   public interface ITextView {
@@ -41,6 +44,10 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor {
     EditorViewMarginCollection Margins { get; }
     IEditorViewLine GetViewLine(TextPosition position);
     event EventHandler<EditorViewSelectionEventArgs> SelectionChanged;
+    ITextViewSelection Selection { get; }
+    string SelectedText { get; }
+    IList<ITextViewLine> VisibleViewLines { get; }
+    IEditorViewScroller Scroller { get; }
   }
 
   public class TextViewTextAreaLayoutEventArgs : EventArgs { public ITextView View { get; set; } }
@@ -57,6 +64,8 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor {
   public interface IEditorDocumentTextChangeEventSink { void NotifyDocumentTextChanged(SyntaxEditor editor, EditorSnapshotChangedEventArgs e); }
 
   public static class EditorCommands {
+    public static RoutedUICommand ScrollUp { get; } = new RoutedUICommand("Scroll Up", "ScrollUp", typeof(EditorCommands));
+    public static RoutedUICommand ScrollDown { get; } = new RoutedUICommand("Scroll Down", "ScrollDown", typeof(EditorCommands));
     public static RoutedUICommand Indent { get; } = new RoutedUICommand("Indent", "Indent", typeof(EditorCommands));
     public static RoutedUICommand Outdent { get; } = new RoutedUICommand("Outdent", "Outdent", typeof(EditorCommands));
     public static RoutedUICommand CommentLines { get; } = new RoutedUICommand("Comment Lines", "CommentLines", typeof(EditorCommands));

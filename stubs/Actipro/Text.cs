@@ -28,7 +28,7 @@ namespace ActiproSoftware.Text {
 
   [Flags]
   public enum TextRangeTrackingModes { Default = 0, ExpandFirstEdge = 1, ExpandLastEdge = 2, ExpandBothEdges = 3, DeleteWhenZeroLength = 4, LastEdgeDependent = 8 }
-  public enum LineTerminator { CarriageReturnNewline, Newline }
+  public enum LineTerminator { CarriageReturn, CarriageReturnNewline, Newline }
   public enum TextChangeTypes { Custom, Typing, Backspace, Delete, Paste }
 
   public interface ITextRangeProvider { TextRange TextRange { get; } }
