@@ -30,13 +30,26 @@ namespace IxteRia.Tests.Garviro
             Assert.Equal(21, error.startColumn);
         }
 
-        [Fact]
-        public void CSharpTextCompilesThroughTheCodeDomProvider()
+        static CompilerResults CompileWith(CodeDomProvider provider, string source)
         {
-            var parameters = new CompilerParameters { GenerateInMemory = false, OutputAssembly = System.IO.Path.GetTempFileName() + ".dll" };
-            var results = Compilers.csharp.Value.CompileAssemblyFromSource(parameters, "public static class C { public static int Answer() { return 42; } }");
-            Assert.Empty(results.Errors);
-            Assert.Equal(42, Call(System.IO.File.ReadAllBytes(parameters.OutputAssembly), "C", "Answer"));
+            var parameters = new CompilerParameters { OutputAssembly = System.IO.Path.GetTempFileName() + ".dll" };
+            return provider.CompileAssemblyFromSource(parameters, source);
+        }
+
+        [Fact]
+        public void CSharpAndVBTextCompileThroughTheCodeDomProviders()
+        {
+            var cs = CompileWith(Compilers.csharp.Value, "public static class C { public static int Answer() { return 42; } }");
+            Assert.Empty(cs.Errors);
+            Assert.Equal(42, Call(System.IO.File.ReadAllBytes(cs.PathToAssembly), "C", "Answer"));
+
+            var vb = CompileWith(Compilers.vb.Value, "Public Module V\n  Public Function Answer() As Integer\n    Return 42\n  End Function\nEnd Module\n");
+            Assert.Empty(vb.Errors);
+            Assert.Equal(42, Call(System.IO.File.ReadAllBytes(vb.PathToAssembly), "V", "Answer"));
+
+            var vbError = Assert.Single(CompileWith(Compilers.vb.Value, "Public Module V\n  Public Function Answer() As Integer\n    Return y\n  End Function\nEnd Module\n").Errors.Cast<CompilerError>());
+            Assert.Equal(3, vbError.Line);
+            Assert.Contains("'y' is not declared", vbError.ErrorText);
         }
     }
 }
