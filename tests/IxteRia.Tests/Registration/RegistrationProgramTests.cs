@@ -36,5 +36,36 @@ namespace IxteRia.Tests
             Assert.Equal(new[] { "Error: Installation failed. No application found" }, boxes);
             Assert.False(File.Exists(path));
         }
+    
+        [Fact]
+        public void BuyLinkIgnoresAFailedBrowserAndCloseClosesTheForm()
+        {
+            Boxes.FreshLocalAppData();
+            bool clicked = false;
+            var boxes = Boxes.Closing(() => Main(), () =>
+            {
+                var form = Application.OpenForms["Registration"];
+                if (form == null || clicked) return;
+                clicked = true;
+                var link = (LinkLabel)form.Controls["linkLabelBuyLicense"];
+                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+                ((Button)form.Controls["cmdCancel"]).PerformClick();
+            });
+
+            Assert.True(clicked);
+            Assert.Empty(boxes);
+        }
+
+        [Fact]
+        public void TrialArgumentInstallsNothingAndOtherArgumentsDoNothing()
+        {
+            var beside = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "IxteRia20_" + System.Environment.MachineName + ".dlsc");
+
+            var boxes = Boxes.Closing(() => { Main("Trial"); Main("Other"); });
+
+            Assert.Empty(boxes);
+            Assert.False(File.Exists(beside));
+        }
     }
 }
