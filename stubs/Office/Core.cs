@@ -175,10 +175,13 @@ namespace Microsoft.Office.Core
             var classes = Registry.CurrentUser.OpenSubKey(@"Software\Classes");
             var clsid = id.StartsWith("{") ? id : classes?.OpenSubKey(id + @"\CLSID")?.GetValue("") as string;
             var server = clsid == null ? null : classes.OpenSubKey(@"CLSID\" + clsid + @"\InprocServer32");
-            var type = server == null ? null : Type.GetType(server.GetValue("Class") + ", " + server.GetValue("Assembly"));
+            var className = server?.GetValue("Class") as string ?? id;
+            var type = server == null ? null : Type.GetType(className + ", " + server.GetValue("Assembly"));
+            // A class loaded from bytes (a workbook's assembly) is found among the loaded ones, the
+            // latest load first.
             return type ?? AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(a => { try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
-                .FirstOrDefault(t => t.FullName == id
+                .LastOrDefault(t => t.FullName == className
                     || ((ProgIdAttribute)Attribute.GetCustomAttribute(t, typeof(ProgIdAttribute)))?.Value == id);
         }
     }
