@@ -15,9 +15,7 @@ namespace IxteRia.Demo
         /// </summary>
         public override void OnCTPFactoryAvailable()
         {
-            // The cast assumes the returned object implements ICustomTaskPane; any other type
-            // throws InvalidCastException.
-            var ctp = (ICustomTaskPane)CreateCustomTaskPane(typeof(MyTaskPane), "MyTaskPane");
+            var ctp = (Microsoft.Office.Core.CustomTaskPane)CreateCustomTaskPane(typeof(MyTaskPane), "MyTaskPane");
             ctp.Visible = true;
         }
     }

@@ -53,6 +53,13 @@ namespace Bootstrap
             public Converter<Exception, XlInterop.XlData> ErrorConverter;
             public Converter<T, XlInterop.XlData> ValueConverter;
 
+            internal TopicObserver(int lastTopic, Converter<Exception, XlInterop.XlData> errorConverter, Converter<T, XlInterop.XlData> valueConverter)
+            {
+                this.lastTopic = lastTopic;
+                this.ErrorConverter = errorConverter;
+                this.ValueConverter = valueConverter;
+            }
+
             void IObserver<T>.OnNext(T value)
             {
                 // Converting to object first gives AddTopicValue a form it can send to the RTD

@@ -12,10 +12,10 @@ using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.Win32;
 using Bootstrap;
-using XlOper12 = XlInterop.XlOper12;
-using XlType12 = XlInterop.XlType12;
-using XlMRef12 = XlInterop.XlMRef12;
-using XlConverter = XlConversion.XlConverter;
+using XlOper12 = IxteRia.ManagedXll.XlInterop.XlOper12;
+using XlType12 = IxteRia.ManagedXll.XlInterop.XlType12;
+using XlMRef12 = IxteRia.ManagedXll.XlInterop.XlMRef12;
+using XlConverter = IxteRia.ManagedXll.XlConversion.XlConverter;
 
 namespace IxteRia.ManagedXll
 {
@@ -23,9 +23,9 @@ namespace IxteRia.ManagedXll
     /// Helper functions for custom functions
     /// </summary>
     [Serializable]
-    public class Util
+    public partial class Util
     {
-        public static IntPtr CallRx<T>(IObservable<T> stream, string key, string rtdServer)
+        public static unsafe IntPtr CallRx<T>(IObservable<T> stream, string key, string rtdServer)
         {
             var ptr = XlFunctions.Rtd(rtdServer, new string[] { key });
             // A non-negative LastTopic after the Rtd call is taken as the topic to feed. Resetting
@@ -49,10 +49,10 @@ namespace IxteRia.ManagedXll
                     throw new InvalidOperationException("Rx : No converter found");
                 }
             }
-            return ptr;
+            return (IntPtr)ptr;
         }
 
-        public static IntPtr CallAsync1<T>(FSharpAsync<T> fasync, string key, string rtdServer)
+        public static unsafe IntPtr CallAsync1<T>(FSharpAsync<T> fasync, string key, string rtdServer)
         {
             var ptr = XlFunctions.Rtd(rtdServer, new string[] { key });
             int topic = IxteRiaRtdServer.LastTopic;
@@ -73,7 +73,7 @@ namespace IxteRia.ManagedXll
                     throw new InvalidOperationException("Async : no converter found");
                 }
             }
-            return ptr;
+            return (IntPtr)ptr;
         }
 
         public static unsafe IntPtr CallAsync2<T>(Delegate del, int delArgsCount, IntPtr[] args, string key, string rtdServer)
@@ -101,7 +101,7 @@ namespace IxteRia.ManagedXll
                     throw new InvalidOperationException("Async : no converter found");
                 }
             }
-            return ptr;
+            return (IntPtr)ptr;
         }
 
         /// <summary>
@@ -126,8 +126,6 @@ namespace IxteRia.ManagedXll
             _callInfos.Add(callInfo, s);
             return s;
         }
-
-        internal static Dictionary<CallInfo, string> _callInfos = new Dictionary<CallInfo, string>();
 
         internal unsafe static Tuple<int, int> getXlOper12Size(XlOper12* ptr)
         {
@@ -216,13 +214,42 @@ namespace IxteRia.ManagedXll
         }
 
         /// <summary>
+        /// The global xll's entry, as autoOpenEmbedded is the bootstrap xll's: registers the
+        /// functions of the libraries listed in the user settings into its thunk table.
+        /// =REGISTER($XLL.PATH,$THUNKS.NAME,$THUNKS.COUNT)
+        /// </summary>
+        unsafe public static void autoOpen(IntPtr* thunks, int thunksCount)
+        {
+            runRegistration(thunks, UdfAdapter.UdfPublisher.Instance);
+        }
+
+        /// <summary>
+        /// Connects the ribbons (direct XlRibbon subclasses) of the active workbook's embedded
+        /// assemblies, replacing the ones connected for it before.
+        /// </summary>
+        public static void reloadEmbeddedRibbons()
+        {
+            var loadedAssemblies = IxteRia.Ribbon.ExcelApplication.GetActiveWorkbookCustomizationAssemblies();
+            IxteRia.Ribbon.ExcelApplication.ReloadEmbeddedRibbons(UdfAdapter.getXlRibbonsFromAssemblies(loadedAssemblies));
+        }
+
+        /// <summary>
         /// Make sure IxteRia COM interface is already registered
         /// </summary>
         public static void ensureRtdServerRegistered()
         {
             Type t = typeof(IxteRiaRtdServer);
             var progId = ComRegistration.GetProgId(t);
-            Type clsType = Type.GetTypeFromProgID(progId);
+            Type clsType;
+            try
+            {
+                clsType = Type.GetTypeFromProgID(progId);
+            }
+            // Without COM activation (Mono) the ProgID counts as not registered.
+            catch (NotImplementedException)
+            {
+                clsType = null;
+            }
             // COM registration happens only when the ProgID does not already resolve to a type.
             if (clsType == null)
             {
@@ -339,6 +366,16 @@ namespace IxteRia.ManagedXll
                 // call returns.
                 if (IxteRia.Registration.LicenseChecker.HasValidLicense || IxteRia.Registration.RuntimeLicenseChecker.HasValidLicense)
                 {
+                    registerEmbeddedUdfs(thunks, thunksCount);
+                }
+            }
+
+        /// <summary>
+        /// What autoOpenEmbedded does once the licence is valid: the active workbook's functions
+        /// take free slots of the thunk table.
+        /// </summary>
+        unsafe internal static void registerEmbeddedUdfs(IntPtr* thunks, int thunksCount)
+                {
                     if (wbkUdfs.Length == 0)
                     {
                         // The table is sized only while it is still empty, so the thunk count
@@ -389,11 +426,13 @@ namespace IxteRia.ManagedXll
                             wbkUdfs[slot] = ud;
                         }
 
+                        // The workbook's open hooks run once its functions are in place.
+                        UdfAdapter.runXlOpenFromAssemblies(loadedAssemblies);
+
                         // Recalculate so cells that use the newly bound functions pick them up.
                         IxteRia.Ribbon.ExcelApplication.ForceCalculateIfAutomatic();
                     }
                     return;
-	            }
 	        }
     }
 }

@@ -658,7 +658,7 @@ namespace IxteRia.ManagedXll
   }
 
   [Serializable]
-  internal class XlFunctions {
+  internal partial class XlFunctions {
 
     /// <summary>
     /// Function number passed to the Excel callback to request an RTD value.
@@ -806,9 +806,7 @@ namespace IxteRia.ManagedXll
   /// strings.
   /// </summary>
   [Serializable]
-  public class IxteRiaUserSettings : ApplicationSettingsBase {
-
-    internal static IxteRiaUserSettings _instance;
+  public partial class IxteRiaUserSettings : ApplicationSettingsBase {
 
     internal static int InitState;
 

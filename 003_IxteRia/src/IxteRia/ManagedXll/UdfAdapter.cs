@@ -9,7 +9,7 @@ using System.Reflection;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 
-using XlConversion;
+using static IxteRia.ManagedXll.XlConversion;
 
 
 
@@ -116,6 +116,25 @@ namespace IxteRia.ManagedXll
             {
                 return null;
             }
+        }
+
+        /// <summary>The XLOPER12 pointer xlPrm converted into toType; a converter must exist.</summary>
+        internal static Expression convertTo(Expression xlPrm, Type toType)
+        {
+            return Expression.Invoke(getConverterToOption(toType).Value, xlPrm);
+        }
+
+        /// <summary>The value converted into a new XLOPER12 pointer; a converter must exist.</summary>
+        internal static Expression convertFrom(Expression value)
+        {
+            return Expression.Invoke(getConverterFromOption(value.Type).Value, value);
+        }
+
+        /// <summary>A parameter is usable when its type can be read from a cell (see isTargetValid).</summary>
+        internal static bool jw(ParameterInfo p)
+        {
+            var f = p.ParameterType;
+            return f.IsByRef == false && ((f.IsValueType) || f.IsClass) && f.IsAbstract == false && f.ContainsGenericParameters == false && f.IsGenericTypeDefinition == false && converterToExists(f);
         }
         #endregion
         #region Method and Constructor properties

@@ -398,6 +398,8 @@ namespace IxteRia.ManagedXll
 
             internal static XlCustomConverter instance = new XlCustomConverter();
 
+            internal static int instanceInitState;
+
             internal static XlCustomConverter Instance
             {
                 get { return instance; }
