@@ -16,8 +16,8 @@ using System.IO.Packaging;
 using System.Windows;
 using System.Xml.Linq;
 using Garviro.IDE.REPL;
-using Garviro.Utilities.Utilities;
-using Garviro.IDE.UI.Model;
+using static Garviro.Utilities.Utilities;
+using static Garviro.IDE.UI.Model;
 using System.Threading;
 using IxteRia.ManagedXll;
 using System.Diagnostics;
@@ -35,17 +35,15 @@ namespace IxteRia.UI
     public class ComAddIn : Extensibility.IDTExtensibility2, IRibbonExtensibility, ICustomTaskPaneConsumer
     {
         /// <summary>
-        /// Static so the Excel instance stays reachable from the static ReloadXll; it is never
-        /// assigned in the code here, so any caller that dereferences it relies on it being set
-        /// elsewhere.
+        /// Static so the Excel instance stays reachable from the static ReloadXll; OnConnection
+        /// sets it.
         /// </summary>
         private static Microsoft.Office.Interop.Excel.Application applicationObject;
         private static COMAddIns comAddins;
         /// <summary>
         /// Chooses between two editor models: when true there is one task pane and one editor per
         /// workbook (_ctps, _codeEditors); when false there is a single shared pane and editor
-        /// (ctp, codeEditor). It is never assigned here, so it keeps its default of false unless
-        /// set elsewhere.
+        /// (ctp, codeEditor). OnConnection sets it from Excel's version.
         /// </summary>
         private static bool _isSDI;
         /// <summary>
@@ -497,6 +495,37 @@ namespace IxteRia.UI
                     }
                 }
             }
+        }
+
+        /// <summary>Implements the OnConnection method of the IDTExtensibility2 interface.
+        /// Receives notification that the Add-in is being loaded: keeps Excel, attaches the
+        /// workbook and AppDomain handlers, verifies the licence and watches its folder.</summary>
+        public void OnConnection(object application, Extensibility.ext_ConnectMode connectMode, object addInInst, ref System.Array custom)
+        {
+            applicationObject = (Microsoft.Office.Interop.Excel.Application)application;
+            ExcelApplication.Current = applicationObject;
+            comAddins = applicationObject.COMAddIns;
+            addInInstance = addInInst;
+            _appFolder = GetAppFolder();
+            // Excel 2013 (15.0) and later show each workbook in its own window.
+            _isSDI = double.Parse(applicationObject.Version, System.Globalization.CultureInfo.InvariantCulture) >= 15;
+            var events = (AppEvents_Event)applicationObject;
+            events.WorkbookBeforeClose += applicationObject_WorkbookBeforeClose;
+            events.WorkbookBeforeSave += applicationObject_WorkbookBeforeSave;
+            events.WorkbookDeactivate += applicationObject_WorkbookDeactivate;
+            events.WorkbookActivate += applicationObject_WorkbookActivate;
+            AppDomain.CurrentDomain.AssemblyResolve += currentDomain_AssemblyResolve;
+            AppDomain.CurrentDomain.UnhandledException += currentDomain_UnhandledException;
+
+            IxteRia.Registration.LicenseChecker.VerifyLicense();
+            string licenseFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bravevex", "IxteRia", "Licenses");
+            Directory.CreateDirectory(licenseFolder);
+            _licenseWatcher = new FileSystemWatcher(licenseFolder);
+            _licenseWatcher.Changed += g;
+            _licenseWatcher.Created += h;
+            _licenseWatcher.Deleted += i;
+            _licenseWatcher.Renamed += j;
+            _licenseWatcher.EnableRaisingEvents = true;
         }
 
         /// <summary>Implements the OnDisconnection method of the IDTExtensibility2 interface.
