@@ -509,11 +509,10 @@ namespace IxteRia.UI
             _appFolder = GetAppFolder();
             // Excel 2013 (15.0) and later show each workbook in its own window.
             _isSDI = double.Parse(applicationObject.Version, System.Globalization.CultureInfo.InvariantCulture) >= 15;
-            var events = (AppEvents_Event)applicationObject;
-            events.WorkbookBeforeClose += applicationObject_WorkbookBeforeClose;
-            events.WorkbookBeforeSave += applicationObject_WorkbookBeforeSave;
-            events.WorkbookDeactivate += applicationObject_WorkbookDeactivate;
-            events.WorkbookActivate += applicationObject_WorkbookActivate;
+            applicationObject.WorkbookBeforeClose += applicationObject_WorkbookBeforeClose;
+            applicationObject.WorkbookBeforeSave += applicationObject_WorkbookBeforeSave;
+            applicationObject.WorkbookDeactivate += applicationObject_WorkbookDeactivate;
+            applicationObject.WorkbookActivate += applicationObject_WorkbookActivate;
             AppDomain.CurrentDomain.AssemblyResolve += currentDomain_AssemblyResolve;
             AppDomain.CurrentDomain.UnhandledException += currentDomain_UnhandledException;
 

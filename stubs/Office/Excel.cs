@@ -54,6 +54,8 @@ namespace Microsoft.Office.Interop.Excel
 
         internal void Activate(Workbook wb)
         {
+            if (ActiveWorkbook != null && ActiveWorkbook != wb)
+                WorkbookDeactivate?.Invoke(ActiveWorkbook);
             ActiveWorkbook = wb;
             WorkbookActivate?.Invoke(wb);
         }
