@@ -22,7 +22,9 @@ namespace IxteRia.Tests.Core
         {
             XlCallHost.Start();
             App = new Application();
-            // The first load registers DummyRibbon as an Excel COM add-in; Excel connects it.
+            // Excel starts with no application known to the add-in; the first load registers
+            // DummyRibbon as an Excel COM add-in and Excel connects it.
+            ExcelApplication.Current = null;
             Initializer.xlInit();
             App.COMAddIns.Update();
             App.COMAddIns.Item(ComRegistration.GetProgId(typeof(DummyRibbon))).Connect = true;
