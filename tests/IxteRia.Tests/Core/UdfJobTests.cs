@@ -104,5 +104,19 @@ namespace IxteRia.Tests.Core
             Assert.NotEqual(IntPtr.Zero, xll.Thunk(int.Parse(m.ProcedureText.Substring(4))));
             Assert.Equal("ab", XlHost.Calc("m", "a", "b"));
         }
+
+        [Fact]
+        public void Workbook_hooks_run_when_the_workbook_opens_and_closes()
+        {
+            var hooks = new[] { "opened", "closed" };
+            Func<object[]> counts = () => hooks.Select(h => AppDomain.CurrentDomain.GetData(h) ?? 0).ToArray();
+            var before = counts();
+            var wb = XlHost.Workbook(XlHost.UserDll);
+
+            XlHost.OpenBehindLicence();
+            Assert.Equal(new object[] { (int)before[0] + 1, before[1] }, counts());
+            wb.Close();
+            Assert.Equal(new object[] { (int)before[0] + 1, (int)before[1] + 1 }, counts());
+        }
 }
 }

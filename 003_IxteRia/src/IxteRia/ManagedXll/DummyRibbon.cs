@@ -4,12 +4,14 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using Extensibility;
 using IxteRia.Ribbon;
+using Microsoft.Office.Interop.Excel;
 
 namespace IxteRia.ManagedXll
 {
     /// <summary>
     /// The COM add-in that xlInit registers so that Excel connects it: its connection hands over
-    /// the Excel application that the workbook steps (ExcelApplication.Current) work on.
+    /// the Excel application that the workbook steps (ExcelApplication.Current) work on, and
+    /// closing a workbook runs its assemblies' close hooks.
     /// </summary>
     [ComVisible(true)]
     public class DummyRibbon : XlRibbon
@@ -18,6 +20,7 @@ namespace IxteRia.ManagedXll
         {
             base.OnConnection(application, connectMode, addInInst, ref custom);
             ExcelApplication.Current = applicationObject;
+            applicationObject.WorkbookBeforeClose += (Workbook Wb, ref bool Cancel) => Initializer.closeEmbedded(Wb);
         }
 
         /// <summary>

@@ -234,6 +234,20 @@ namespace IxteRia.ManagedXll
         }
 
         /// <summary>
+        /// Runs the close hooks of the assemblies the workbook opened with.
+        /// </summary>
+        public static void closeEmbedded(Microsoft.Office.Interop.Excel.Workbook wbk)
+        {
+            Assembly[] assemblies;
+            int index = IxteRia.Ribbon.ExcelApplication.GetWorkbookIndex(wbk);
+            if (WorkbookUdfState.workbookAssemblies.TryGetValue(index, out assemblies))
+            {
+                WorkbookUdfState.workbookAssemblies.Remove(index);
+                UdfAdapter.runXlCloseFromAssemblies(assemblies);
+            }
+        }
+
+        /// <summary>
         /// Make sure IxteRia COM interface is already registered
         /// </summary>
         public static void ensureRtdServerRegistered()
@@ -426,8 +440,10 @@ namespace IxteRia.ManagedXll
                             wbkUdfs[slot] = ud;
                         }
 
-                        // The workbook's open hooks run once its functions are in place.
+                        // The workbook's open hooks run once its functions are in place; its
+                        // close hooks run on the same assemblies when it closes.
                         UdfAdapter.runXlOpenFromAssemblies(loadedAssemblies);
+                        WorkbookUdfState.workbookAssemblies[activeWbk] = loadedAssemblies;
 
                         // Recalculate so cells that use the newly bound functions pick them up.
                         IxteRia.Ribbon.ExcelApplication.ForceCalculateIfAutomatic();
@@ -446,5 +462,8 @@ namespace Bootstrap
         /// </summary>
         internal static Tuple<int, FSharpOption<IxteRia.ManagedXll.XlFunctionRegInfo>>[] workbookUdfs =
             ArrayModule.Create(0, Tuple.Create(0, (FSharpOption<IxteRia.ManagedXll.XlFunctionRegInfo>)null));
+
+        /// <summary>The assemblies each workbook (by index) opened with.</summary>
+        internal static readonly Dictionary<int, Assembly[]> workbookAssemblies = new Dictionary<int, Assembly[]>();
     }
 }
