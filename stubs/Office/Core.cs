@@ -192,10 +192,10 @@ namespace Microsoft.Office.Core
 
         public int Count { get { return Parts.Count; } }
 
-        /// <summary>By 1-based position or by part id.</summary>
+        /// <summary>By 1-based position.</summary>
         public CustomXMLPart this[object Index]
         {
-            get { return Index is string id ? Parts.First(p => p.Id == id) : Parts[Convert.ToInt32(Index) - 1]; }
+            get { return Parts[Convert.ToInt32(Index) - 1]; }
         }
 
         /// <summary>Adds a part; the text must be well-formed XML, as in Office.</summary>
@@ -222,7 +222,6 @@ namespace Microsoft.Office.Core
             XML = xml;
         }
 
-        public string Id { get; } = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
         public string XML { get; }
 
         public void Delete()

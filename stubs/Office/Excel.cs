@@ -126,10 +126,10 @@ namespace Microsoft.Office.Interop.Excel
 
         public int Count { get { return _items.Count; } }
 
-        /// <summary>By 1-based position or by name.</summary>
+        /// <summary>By 1-based position.</summary>
         public Worksheet this[object Index]
         {
-            get { return Index is string name ? _items.First(s => s.Name == name) : _items[Convert.ToInt32(Index) - 1]; }
+            get { return _items[Convert.ToInt32(Index) - 1]; }
         }
 
         public Worksheet Add()
@@ -272,10 +272,10 @@ namespace Microsoft.Office.Interop.Excel
 
         public int Count { get { return _items.Count; } }
 
-        /// <summary>By 1-based position or by name.</summary>
+        /// <summary>By 1-based position.</summary>
         public Name Item(object Index)
         {
-            return Index is string name ? _items.First(n => n.Name == name) : _items[Convert.ToInt32(Index) - 1];
+            return _items[Convert.ToInt32(Index) - 1];
         }
 
         /// <summary>Names a range, or a reference text such as "=#REF!$A$1".</summary>
