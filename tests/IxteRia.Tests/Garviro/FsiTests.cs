@@ -1,37 +1,48 @@
-using System;
 using System.Diagnostics;
 using System.Text;
 using System.Threading;
 using Garviro.IDE.Env;
+using Garviro.Utilities;
 using Xunit;
 
 namespace IxteRia.Tests.Garviro
 {
     public class FsiTests
     {
-        static string ReadOutUntil(string expected, int milliseconds)
+        static string ReadUntil(QueueOutputStream stream, string expected)
         {
             var text = new StringBuilder();
             var watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < milliseconds && !text.ToString().Contains(expected))
+            while (watch.ElapsedMilliseconds < 60000 && !text.ToString().Contains(expected))
             {
-                text.Append(Encoding.UTF8.GetString(IO.Out.Read()));
+                text.Append(Encoding.UTF8.GetString(stream.Read()));
                 Thread.Sleep(100);
             }
             return text.ToString();
         }
 
         [Fact]
-        public void ExecuteGivesTheValueOnOut()
+        public void InterruptEndsALongEvaluationAndTheNextOneAnswersOnOut()
         {
-            FSI.start(new[] { "fsi.exe", "--nologo" });
+            FSI.start(new[] { "fsi.exe", "--noframework", "--nologo" });
             try
             {
+                // The session reads input once its first prompt is out.
+                ReadUntil(IO.Out, "> ");
+                // The evaluation marks its start in the test's own application domain.
+                FSI.execute("System.AppDomain.CurrentDomain.SetData(\"looping\", true)\nwhile true do System.Threading.Thread.Sleep 10");
+                var watch = Stopwatch.StartNew();
+                while (System.AppDomain.CurrentDomain.GetData("looping") == null && watch.ElapsedMilliseconds < 60000)
+                    Thread.Sleep(100);
+                FSI.interupt();
+                Assert.Contains("- Interrupt", ReadUntil(IO.Error, "- Interrupt"));
+
                 FSI.execute("let x = 40 + 2");
-                Assert.Contains("val x : int = 42", ReadOutUntil("val x : int = 42", 60000));
+                Assert.Contains("val x : int = 42", ReadUntil(IO.Out, "val x : int = 42"));
             }
             finally
             {
+                FSI.interupt();
                 FSI.stop();
             }
         }
