@@ -61,6 +61,9 @@ static class Program
             book1.Activate();
             book2.Close();
             Application.DoEvents();
+            // The add-in's handlers reach its code editor, which needs WPF: under Mono they stop there.
+            foreach (var error in excel.HandlerErrors)
+                Console.WriteLine("Add-in handler failed: " + error.GetType().Name + ": " + error.Message);
             Console.WriteLine("Workbooks open: " + excel.Workbooks.Count + ", ribbon invalidated " + ribbon.InvalidateCount + " times");
         }
         finally

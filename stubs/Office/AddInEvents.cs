@@ -1,5 +1,7 @@
 // Stand-in members for the add-in of 006: Excel's workbook events (activate, deactivate, save,
 // close) raised as Excel raises them, Excel's version, and the ribbon Excel hands to onLoad.
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
@@ -15,24 +17,40 @@ namespace Microsoft.Office.Interop.Excel
         public event AppEvents_WorkbookBeforeSaveEventHandler WorkbookBeforeSave;
         public event AppEvents_WorkbookBeforeCloseEventHandler WorkbookBeforeClose;
 
+        /// <summary>
+        /// What the event handlers threw: as a COM event source, Excel carries on when one fails.
+        /// </summary>
+        public List<Exception> HandlerErrors { get; } = new List<Exception>();
+
+        private void Raise<T>(T handlers, Action<T> call) where T : Delegate
+        {
+            if (handlers == null)
+                return;
+            foreach (T handler in handlers.GetInvocationList())
+            {
+                try { call(handler); }
+                catch (Exception e) { HandlerErrors.Add(e); }
+            }
+        }
+
         /// <summary>Excel 2016 and later.</summary>
         public string Version { get { return "16.0"; } }
 
         internal void Save(Workbook wb)
         {
             bool cancel = false;
-            WorkbookBeforeSave?.Invoke(wb, false, ref cancel);
+            Raise(WorkbookBeforeSave, h => h(wb, false, ref cancel));
         }
 
         internal void Close(Workbook wb)
         {
             bool cancel = false;
-            WorkbookBeforeClose?.Invoke(wb, ref cancel);
+            Raise(WorkbookBeforeClose, h => h(wb, ref cancel));
             if (cancel)
                 return;
             if (ActiveWorkbook == wb)
             {
-                WorkbookDeactivate?.Invoke(wb);
+                Raise(WorkbookDeactivate, h => h(wb));
                 ActiveWorkbook = null;
             }
             Workbooks.Remove(wb);

@@ -158,7 +158,7 @@ namespace Microsoft.Office.Core
     /// <summary>
     /// Plays COM activation: finds the class registered for a ProgId or CLSID in the per-user keys
     /// (HKCU\Software\Classes, InprocServer32 Assembly and Class), else a loaded type whose ProgId
-    /// or full name it is, and creates it.
+    /// or full name it is (ignoring case, as COM does), and creates it.
     /// </summary>
     internal static class ComClasses
     {
@@ -181,8 +181,8 @@ namespace Microsoft.Office.Core
             // latest load first.
             return type ?? AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(a => { try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
-                .LastOrDefault(t => t.FullName == className
-                    || ((ProgIdAttribute)Attribute.GetCustomAttribute(t, typeof(ProgIdAttribute)))?.Value == id);
+                .LastOrDefault(t => string.Equals(t.FullName, className, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(((ProgIdAttribute)Attribute.GetCustomAttribute(t, typeof(ProgIdAttribute)))?.Value, id, StringComparison.OrdinalIgnoreCase));
         }
     }
 

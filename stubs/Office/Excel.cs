@@ -55,9 +55,9 @@ namespace Microsoft.Office.Interop.Excel
         internal void Activate(Workbook wb)
         {
             if (ActiveWorkbook != null && ActiveWorkbook != wb)
-                WorkbookDeactivate?.Invoke(ActiveWorkbook);
+                Raise(WorkbookDeactivate, h => h(ActiveWorkbook));
             ActiveWorkbook = wb;
-            WorkbookActivate?.Invoke(wb);
+            Raise(WorkbookActivate, h => h(wb));
         }
     }
 
