@@ -31,7 +31,7 @@ namespace IxteRia.Tests.Garviro
         {
             var doc = Checked("/// Adds one to x\nlet addOne x = x + 1\nSystem.Console.\nSystem.Math.Max(");
 
-            var declarations = FSharpAsync.RunSynchronously(doc.GetDeclarations(Tuple.Create(2, 15), new[] { "System", "Console" }, ""), null, null).Value;
+            var declarations = FSharpAsync.RunSynchronously(doc.GetDeclarationsWithQuickRetry(Tuple.Create(2, 15), PositionalInfo.NewDotAfterName(new[] { "System", "Console" })), null, null).Value;
             var writeLine = declarations.First(d => d.Name == "WriteLine");
             Assert.Contains("System.Console.WriteLine(value: string) : unit", writeLine.GetDescription.Invoke(null));
             Assert.NotEqual(0, writeLine.Glyph);
