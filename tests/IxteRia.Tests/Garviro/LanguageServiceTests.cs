@@ -19,7 +19,17 @@ namespace IxteRia.Tests.Garviro
         [Fact]
         public void TypeCheckGivesErrorsWithSeverityAndRange()
         {
-            var error = Assert.Single(Checked("let x : int = \"a\"\n").Errors);
+            // As in the editor: the connected document checks its text in the background once
+            // typing pauses.
+            var doc = new SourceServices.FSharpDocument { FileName = "Shell.fsx" };
+            using (doc.Connect())
+            {
+                doc.Source = "let x : int = \"a\"\n";
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (doc.TypeCheckResults == null && watch.ElapsedMilliseconds < 60000)
+                    System.Threading.Thread.Sleep(100);
+            }
+            var error = Assert.Single(doc.Errors);
             Assert.Contains("expected to have type", error.message);
             Assert.Equal(TSeverity.Error, error.severity);
             Assert.Equal(Tuple.Create(1, 14, 1, 17), Tuple.Create(error.startLine, error.startColumn, error.endLine, error.endColumn));
