@@ -28,7 +28,11 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor {
     public event EventHandler<EditorSnapshotChangedEventArgs> DocumentTextChanged;
   }
 
-  public interface ITextViewLine { Rect Bounds { get; } TextPosition StartPosition { get; } }
+  public interface ITextViewLine {
+    Rect Bounds { get; }
+    TextPosition StartPosition { get; }
+    TextBounds GetCharacterBounds(int offset);
+  }
   public interface IEditorViewLine : ITextViewLine { }
 
   public interface ITextView {
@@ -192,8 +196,6 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt {
   public enum IntelliPromptSessionTypes { Completion, ParameterInfo, QuickInfo }
   [Flags]
   public enum CompletionMatchOptions { None = 0, IsCaseInsensitive = 1, UseAcronyms = 2, UseShorthand = 4 }
-  /// <summary>Images of the code-element kinds, by number.</summary>
-  public enum CommonImage { }
   public interface IContentProvider { object GetContent(); }
   public interface IImageSourceProvider { }
   public interface ICompletionItem {
@@ -226,6 +228,8 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt {
 }
 
 namespace ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation {
+  /// <summary>Images of the code-element kinds, by number.</summary>
+  public enum CommonImage { }
   public abstract class IntelliPromptSessionBase : IIntelliPromptSession {
     public abstract IntelliPromptSessionTypes SessionType { get; }
     public bool IsOpen { get; private set; }

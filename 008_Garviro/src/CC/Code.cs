@@ -8,6 +8,9 @@ using Microsoft.FSharp.Core.CompilerServices;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Compiler.SourceCodeServices;
+using SourceTokenizer = Microsoft.FSharp.Compiler.SourceCodeServices.FSharpSourceTokenizer;
+using LineTokenizer = Microsoft.FSharp.Compiler.SourceCodeServices.FSharpLineTokenizer;
+using TokenInformation = Microsoft.FSharp.Compiler.SourceCodeServices.FSharpTokenInfo;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Lexing;
 using ActiproSoftware.Text.Tagging;
@@ -17,6 +20,44 @@ using Garviro.IDE.UI;
 namespace Garviro.CC {
 [Serializable]
 public class FSharpLexer : global::ActiproSoftware.Text.Lexing.ILexer {
+  /// <summary>
+  /// reset is called once the cache has been rebuilt in the background, so the editor parses again.
+  /// </summary>
+  public FSharpLexer(String[] defines, FSharpFunc<Unit, Unit> reset) {
+    this.defines = defines;
+    this.reset = reset;
+    this.lexer = new SourceTokenizer(ListModule.OfArray(defines), "Shell.fs");
+    this.documentTextSubscription = new Garviro.REPL.CodeCompletion.EmptyDisposable();
+    this.serialExecutor = new Garviro.Utilities.SerialAsyncExecutor();
+    this.cache = new Tuple<FSharpList<TokenInformation>, long>[0];
+    this.key = "FSharpLexer";
+    this.tokenIdProvider = new FSharpTokenId(10);
+  }
+  /// <summary>
+  /// Re-lexes the lines an edit touched, from the first changed line to the last one.
+  /// </summary>
+  internal void updateTokens(TextSnapshotChangingEventArgs args) {
+    ITextSnapshot latest = args.NewSnapshot;
+    var lineAt = new Garviro.REPL.CodeCompletion.LineIndexAtOffset();
+    var ops = args.TextChange.Operations;
+    if (ops.Count == 0) {
+      new Garviro.REPL.CodeCompletion.RebuildCache(this, latest).Invoke(null);
+      return;
+    }
+    int start = SeqModule.Min(SeqModule.Map(new Garviro.REPL.CodeCompletion.ChangeStartOffset(), ops));
+    int end = SeqModule.Max(SeqModule.Map(new Garviro.REPL.CodeCompletion.ChangeEndOffset(), ops));
+    relex(lineAt.Invoke(latest, start), lineAt.Invoke(latest, end), latest);
+  }
+  /// <summary>
+  /// The kept cache update: small edits run at once; if the edited lines end in another lexer
+  /// state than before, the lines below are re-lexed too.
+  /// </summary>
+  internal void relex(int startLine, int endLine, global::ActiproSoftware.Text.ITextSnapshot latest) {
+    Tuple<FSharpList<TokenInformation>, long>[] oldCache = Volatile.Read<Tuple<FSharpList<TokenInformation>, long>[]>(ref (this.cache));
+    bool shouldExecuteImmediately = ((endLine - startLine) < 2);
+    FSharpFunc<FSharpAsync<Unit>, Unit> run = shouldExecuteImmediately ? (FSharpFunc<FSharpAsync<Unit>, Unit>)new Garviro.REPL.CodeCompletion.RunSynchronously() : new Garviro.REPL.CodeCompletion.StartAsync();
+    run.Invoke(serialExecutor.ExecuteAsync<Unit>(new Garviro.REPL.CodeCompletion.UpdateCacheAsync(this, startLine, endLine, latest, oldCache, shouldExecuteImmediately)));
+  }
   internal FSharpFunc<Unit, Unit> reset;
   internal SourceTokenizer lexer;
   internal IDisposable documentTextSubscription;
@@ -41,7 +82,7 @@ public class FSharpLexer : global::ActiproSoftware.Text.Lexing.ILexer {
       FSharpFunc<EventHandler<TextSnapshotChangingEventArgs>, Unit>.FromConverter(h => { doc.TextChanging += h; return null; }),
       FSharpFunc<EventHandler<TextSnapshotChangingEventArgs>, Unit>.FromConverter(h => { doc.TextChanging -= h; return null; }),
       FSharpFunc<FSharpFunc<object, FSharpFunc<TextSnapshotChangingEventArgs, Unit>>, EventHandler<TextSnapshotChangingEventArgs>>.FromConverter(f => new EventHandler<TextSnapshotChangingEventArgs>((sender, e) => FSharpFunc<object, TextSnapshotChangingEventArgs>.InvokeFast<Unit>(f, sender, e))));
-    documentTextSubscription = Garviro.Utilities.CoreModule.subscribe<TextSnapshotChangingEventArgs>(textChanging, FSharpFunc<TextSnapshotChangingEventArgs, Unit>.FromConverter(e => { reset.Invoke(null); return null; }));
+    documentTextSubscription = Garviro.Utilities.CoreModule.subscribe<TextSnapshotChangingEventArgs>(textChanging, new Garviro.REPL.CodeCompletion.UpdateTokensOnChange(this));
   }
   internal String key;
   String global::ActiproSoftware.Text.Utility.IKeyedObject.Key {
@@ -136,7 +177,7 @@ public class FSharpLexer : global::ActiproSoftware.Text.Lexing.ILexer {
     FSharpFunc<FSharpAsync<Unit>, Unit> run = threaded
       ? FSharpFunc<FSharpAsync<Unit>, Unit>.FromConverter(work => { FSharpAsync.Start(work, FSharpOption<CancellationToken>.None); return null; })
       : FSharpFunc<FSharpAsync<Unit>, Unit>.FromConverter(work => FSharpAsync.RunSynchronously<Unit>(work, FSharpOption<int>.None, FSharpOption<CancellationToken>.None));
-    run.Invoke(serialExecutor.ExecuteAsync<Unit>(FSharpFunc<Unit, Unit>.FromConverter(_ => {
+    run.Invoke(serialExecutor.ExecuteAsync<Unit>(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(_ => {
       // A fresh array is built and swapped in whole, so readers in tokenizeLine never see a
       // half-filled cache; lines that are neither copied nor repopulated stay null and tokenize as
       // empty.
@@ -146,14 +187,11 @@ public class FSharpLexer : global::ActiproSoftware.Text.Lexing.ILexer {
       // Publishing with a volatile write pairs with the volatile reads in tokenizeLine and
       // updateCache, so a reader sees the fully populated array.
       Volatile.Write<Tuple<FSharpList<TokenInformation>, long>[]>(ref (this.cache), newCache);
-      return null;
+      return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
     })));
   }
   internal void updateAll(global::ActiproSoftware.Text.ITextSnapshot latest) {
-    Garviro.Utilities.Dispatcher.invoke(FSharpFunc<Unit, Unit>.FromConverter(_ => {
-      updateCache(0, (latest.Lines.Count - 1), latest);
-      return null;
-    }));
+    Garviro.Utilities.Dispatcher.invoke(new Garviro.REPL.CodeCompletion.RebuildCache(this, latest));
   }
   internal FSharpOption<Tuple<FSharpToken, MyLexicalScopeStateNode>> tryCreateActiproToken(global::ActiproSoftware.Text.ITextSnapshot s, int curOffset, int matchedLength, TokenInformation tok) {
     // Tokens that start at or run past the snapshot's last offset are dropped. This can happen
@@ -186,11 +224,21 @@ public class FSharpLexer : global::ActiproSoftware.Text.Lexing.ILexer {
   internal FSharpOption<FSharpToken> tokenizeLines(int min, int max, FSharpFunc<Tuple<FSharpToken, MyLexicalScopeStateNode>, bool> onParse, global::ActiproSoftware.Text.ITextSnapshot snapshot) {
     // Lines are tokenized lazily, so a target that stops accepting tokens also stops work on later
     // lines.
-    IEnumerable<Tuple<FSharpToken, MyLexicalScopeStateNode>> tokens = SeqModule.Concat<IEnumerable<Tuple<FSharpToken, MyLexicalScopeStateNode>>, Tuple<FSharpToken, MyLexicalScopeStateNode>>(SeqModule.Init<IEnumerable<Tuple<FSharpToken, MyLexicalScopeStateNode>>>(Math.Max(0, ((max - min) + 1)), FSharpFunc<int, IEnumerable<Tuple<FSharpToken, MyLexicalScopeStateNode>>>.FromConverter(x => tokenizeLine((min + x), snapshot))));
+    IEnumerable<Tuple<FSharpToken, MyLexicalScopeStateNode>> tokens = SeqModule.Concat<IEnumerable<Tuple<FSharpToken, MyLexicalScopeStateNode>>, Tuple<FSharpToken, MyLexicalScopeStateNode>>(SeqModule.Initialize<IEnumerable<Tuple<FSharpToken, MyLexicalScopeStateNode>>>(Math.Max(0, ((max - min) + 1)), FSharpFunc<int, IEnumerable<Tuple<FSharpToken, MyLexicalScopeStateNode>>>.FromConverter(x => tokenizeLine((min + x), snapshot))));
     // The fold keeps only the last token the target accepted; its end offset bounds the parsed
     // range.
     return SeqModule.Fold<FSharpToken, FSharpOption<FSharpToken>>(FSharpFunc<FSharpOption<FSharpToken>, FSharpFunc<FSharpToken, FSharpOption<FSharpToken>>>.FromConverter(last => FSharpFunc<FSharpToken, FSharpOption<FSharpToken>>.FromConverter(tok => FSharpOption<FSharpToken>.Some(tok))), null, SeqModule.Map<Tuple<FSharpToken, MyLexicalScopeStateNode>, FSharpToken>(FSharpFunc<Tuple<FSharpToken, MyLexicalScopeStateNode>, FSharpToken>.FromConverter(x => x.Item1), SeqModule.TakeWhile<Tuple<FSharpToken, MyLexicalScopeStateNode>>(onParse, tokens)));
   }
+}
+/// <summary>The lexer state a token was scanned in: the F# token's tag and name.</summary>
+[Serializable]
+public class MyLexicalScopeStateNode {
+  public MyLexicalScopeStateNode(int tag, String tokenName) {
+    Tag = tag;
+    TokenName = tokenName;
+  }
+  public int Tag { get; }
+  public String TokenName { get; }
 }
 [Serializable]
 public class FSharpTokenTaggerProvider : global::ActiproSoftware.Text.Tagging.Implementation.TaggerProviderBase<global::ActiproSoftware.Text.Tagging.Implementation.TokenTagger>, global::ActiproSoftware.Text.Tagging.ICodeDocumentTaggerProvider {
@@ -200,7 +248,7 @@ public class FSharpTokenTaggerProvider : global::ActiproSoftware.Text.Tagging.Im
     if (typeof(global::ActiproSoftware.Text.Tagging.ITagger<T>).IsAssignableFrom(typeof(global::ActiproSoftware.Text.Tagging.Implementation.TokenTagger))) {
       // One tagger per document, stored under the ITokenTag key, so repeated requests share a
       // single instance.
-      ActiproUtilities.SimpleTokenTagger tagger = document.Properties.GetOrCreateSingleton<ActiproUtilities.SimpleTokenTagger>(typeof(global::ActiproSoftware.Text.Tagging.ITagger<global::ActiproSoftware.Text.Tagging.ITokenTag>), new ActiproSoftware.Text.Utility.PropertyDictionary.Creator<ActiproUtilities.SimpleTokenTagger>(() => new ActiproUtilities.SimpleTokenTagger(document)));
+      ActiproUtilities.SimpleTokenTagger tagger = document.Properties.GetOrCreateSingleton<ActiproUtilities.SimpleTokenTagger>(typeof(global::ActiproSoftware.Text.Tagging.ITagger<global::ActiproSoftware.Text.Tagging.ITokenTag>), new ActiproSoftware.Text.Utility.PropertyDictionary.Creator<ActiproUtilities.SimpleTokenTagger>(new Garviro.REPL.CodeCompletion.SimpleTokenTaggerFactory(document).Invoke));
       return (global::ActiproSoftware.Text.Tagging.ITagger<T>)(object)tagger;
     } else {
       return null;
@@ -209,6 +257,35 @@ public class FSharpTokenTaggerProvider : global::ActiproSoftware.Text.Tagging.Im
 }
 [Serializable]
 public class FSharpSyntaxLanguage : global::ActiproSoftware.Text.Implementation.SyntaxLanguage {
+  /// <summary>
+  /// Registers the lexer, token tagger, IntelliPrompt providers, outlining, squiggle, colour
+  /// preview, indent guide and note services for one F# document.
+  /// </summary>
+  public FSharpSyntaxLanguage(SourceServices.FSharpDocument document) : base("F#") {
+    FSharpRef<FSharpSyntaxLanguage> self = new FSharpRef<FSharpSyntaxLanguage>(null);
+    taggerProvider = new FSharpTokenTaggerProvider();
+    lexer = new FSharpLexer(new String[0], new Garviro.REPL.CodeCompletion.ReRegisterTagger(self, this));
+    quickInfoProvider = new FSharpQuickInfoProvider(document);
+    completionProvider = new FSharpCompletionProvider(document);
+    codeDocumentTaggerProvider = new global::ActiproSoftware.Text.Tagging.Implementation.CodeDocumentTaggerProvider<FSharpSquiggleTagger>();
+    adornerTaggerProvider = new global::ActiproSoftware.Text.Tagging.Implementation.CodeDocumentTaggerProvider<global::ActiproUtilities.IntraTextSpacerCollectionTaggerB>();
+    adornmentManagerProvider = new global::ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments.Implementation.AdornmentManagerProvider<global::Garviro.CC.Adornments.IntraTextNoteAdornmentManager>("IntraTextNote");
+    self.contents = this;
+    RegisterService<global::ActiproSoftware.Text.Lexing.ILexer>(lexer);
+    RegisterService<FSharpTokenTaggerProvider>(taggerProvider);
+    RegisterService(completionProvider);
+    RegisterService(quickInfoProvider);
+    RegisterService(new FSharpParameterInfoProvider(document));
+    RegisterService<global::ActiproSoftware.Text.Parsing.IParser>(new Outlining.FSharpOutliningParser());
+    RegisterService<global::ActiproSoftware.Windows.Controls.SyntaxEditor.Outlining.IOutliner>(new Outlining.FSharpOutliner());
+    RegisterService(codeDocumentTaggerProvider);
+    RegisterService(adornerTaggerProvider);
+    RegisterService(adornmentManagerProvider);
+    RegisterService(new global::ActiproSoftware.Text.Tagging.Implementation.CodeDocumentTaggerProvider<ColorPreview.ColorPreviewTagger>());
+    RegisterService(new global::ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments.Implementation.AdornmentManagerProvider<ColorPreview.ColorPreviewAdornmentManager>("ColorPreview"));
+    RegisterService(new global::ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments.Implementation.AdornmentManagerProvider<IndentAdorner.IndentAdornerManager>("Indents"));
+    RegisterService<global::ActiproSoftware.Windows.Controls.SyntaxEditor.IIndentProvider>(new Garviro.REPL.CodeCompletion.NoIndentProvider());
+  }
   internal FSharpTokenTaggerProvider taggerProvider;
   public FSharpTokenTaggerProvider TaggerProvider {
     get {
@@ -237,13 +314,13 @@ public class FSharpSyntaxLanguage : global::ActiproSoftware.Text.Implementation.
       return lexer;
     }
   }
-  internal global::ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments.Implementation.AdornmentManagerProvider<global::Adornments.IntraTextNoteAdornmentManager> adornmentManagerProvider;
+  internal global::ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments.Implementation.AdornmentManagerProvider<global::Garviro.CC.Adornments.IntraTextNoteAdornmentManager> adornmentManagerProvider;
   internal global::ActiproSoftware.Text.Tagging.Implementation.CodeDocumentTaggerProvider<global::ActiproUtilities.IntraTextSpacerCollectionTaggerB> adornerTaggerProvider;
   public global::ActiproUtilities.IntraTextSpacerCollectionTaggerB NoteTagger(global::ActiproSoftware.Text.ICodeDocument doc) {
     return (global::ActiproUtilities.IntraTextSpacerCollectionTaggerB)(object)adornerTaggerProvider.GetTagger<global::ActiproSoftware.Text.Tagging.IIntraTextSpacerTag>(doc);
   }
-  public global::Adornments.IntraTextNoteAdornmentManager NoteAdornmentManager(global::ActiproSoftware.Windows.Controls.SyntaxEditor.ITextView view) {
-    return (global::Adornments.IntraTextNoteAdornmentManager)(object)adornmentManagerProvider.GetAdornmentManager(view);
+  public global::Garviro.CC.Adornments.IntraTextNoteAdornmentManager NoteAdornmentManager(global::ActiproSoftware.Windows.Controls.SyntaxEditor.ITextView view) {
+    return (global::Garviro.CC.Adornments.IntraTextNoteAdornmentManager)(object)adornmentManagerProvider.GetAdornmentManager(view);
   }
 }
 }

@@ -14,6 +14,17 @@ namespace Garviro.CC
         internal ICodeDocument document;
         internal Tuple<TextSnapshotRange, IClassificationType, string>[] currentErrors;
 
+        public FSharpSquiggleTagger(ICodeDocument document) : base("FSharpSquiggle", null, document)
+            {
+            this.document = document;
+            this.currentErrors = new Tuple<TextSnapshotRange, IClassificationType, string>[0];
+            }
+
+        public override IEnumerable<TagSnapshotRange<ISquiggleTag>> GetTags(NormalizedTextSnapshotRangeCollection snapshotRanges, object parameter)
+            {
+            return new Garviro.REPL.CodeCompletion.SquiggleTagSequence(this, snapshotRanges, default(TextSnapshotRange), null, default(TextSnapshotRange), null, default(TextSnapshotRange), null, null, null, null, 0, null);
+            }
+
         public void SetCurrentErrorRanges(Tuple<TextSnapshotRange, IClassificationType, string>[] ranges)
             {
             // The array is stored before the event is raised, so handlers that query tags during

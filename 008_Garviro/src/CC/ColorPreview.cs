@@ -40,6 +40,10 @@ namespace Garviro.CC
         [Serializable]
         public class ColorPreviewTagger : TaggerBase<ColorPreviewTag>
         {
+            public ColorPreviewTagger(ICodeDocument document) : base("ColorPreview", null, document)
+            {
+            }
+
             public override IEnumerable<TagSnapshotRange<ColorPreviewTag>> GetTags(NormalizedTextSnapshotRangeCollection snapshotRanges, object parameter)
             {
                 if (snapshotRanges != null)
@@ -74,9 +78,14 @@ namespace Garviro.CC
         public class ColorPreviewAdornmentManager : DecorationAdornmentManagerBase<IEditorView, ColorPreviewTag>
         {
             /// <summary>
-            /// Never assigned here, so LayerDefinition returns null unless this is set elsewhere.
+            /// Assigned by the static initialiser in REPL/CodeCompletion.cs.
             /// </summary>
             internal static AdornmentLayerDefinition layerDefinition;
+            internal static int asx;
+
+            public ColorPreviewAdornmentManager(IEditorView view) : base(view, layerDefinition)
+            {
+            }
 
             public override void AddAdornment(ITextViewLine viewLine, TagSnapshotRange<ColorPreviewTag> tagRange, TextBounds bounds)
             {

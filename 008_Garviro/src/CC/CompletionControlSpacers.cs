@@ -6,7 +6,6 @@ using ActiproSoftware.Windows.Controls.SyntaxEditor;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments.Implementation;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.Margins;
-using ActiproSoftware.Windows.Controls.SyntaxEditor.Margins.Implementation;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Implementation;
 using ActiproSoftware.Text.Tagging;
@@ -58,6 +57,11 @@ namespace Garviro.CC
     /// Elements in this layer are drawn below the text, not over it.
     /// </summary>
     internal static AdornmentLayerDefinition layerDefinition = new AdornmentLayerDefinition("IntraTextCustomAdornmentLayer", AdornmentLayerOrder.BelowText);
+    internal static int aqn;
+
+    public IntraTextCustomAdornmentManager(IEditorView view) : base(view, layerDefinition)
+    {
+    }
 
     public static AdornmentLayerDefinition LayerDefinition
     {
@@ -85,7 +89,7 @@ namespace Garviro.CC
       }
     }
 
-    public override void OnClosed()
+    protected override void OnClosed()
     {
       // Removes every element before base close handling, so no element stays attached to the
       // layer after the view closes.
@@ -104,6 +108,13 @@ namespace Garviro.CC
   {
     internal CodeDocumentTaggerProvider<IntraTextSpacerCustomTagger> adornerTaggerProvider;
 
+    public NotebookSyntaxLanguage() : base("Notebook")
+    {
+      adornerTaggerProvider = new CodeDocumentTaggerProvider<IntraTextSpacerCustomTagger>();
+      RegisterService(adornerTaggerProvider);
+      RegisterService(new AdornmentManagerProvider<IntraTextCustomAdornmentManager>("IntraTextCustom"));
+    }
+
     public IntraTextSpacerCustomTagger UITagger(ICodeDocument doc)
     {
 
@@ -111,9 +122,28 @@ namespace Garviro.CC
     }
   }
 
+  /// <summary>The spacer tags of a notebook document.</summary>
+  [Serializable()]
+  public class IntraTextSpacerCustomTagger : ActiproUtilities.IntraTextSpacerCollectionTagger
+  {
+    public IntraTextSpacerCustomTagger(ICodeDocument document) : base("IntraTextSpacerCustomTagger", document)
+    {
+    }
+  }
+
   [Serializable()]
   public partial class TextRangeContext
   {
+    public TextRangeContext(ActiproSoftware.Text.TextRange range)
+    {
+      this.range = range;
+    }
+
+    public ActiproSoftware.Text.TextRange Range
+    {
+      get { return range; }
+    }
+
     // Methods  
 
     public override bool Equals(object o)
@@ -149,6 +179,16 @@ namespace Garviro.CC
   [Serializable()]
   public partial class LineNumberMarginContext
   {
+    public LineNumberMarginContext(int lineIndex)
+    {
+      this.lineIndex = lineIndex;
+    }
+
+    public int LineIndex
+    {
+      get { return lineIndex; }
+    }
+
     // Methods  
 
     public override bool Equals(object o)

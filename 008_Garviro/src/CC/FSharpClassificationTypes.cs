@@ -6,12 +6,13 @@ using ActiproSoftware.Windows.Controls.SyntaxEditor.Highlighting.Implementation;
 using Microsoft.FSharp.Core;
 
 namespace Garviro.CC {
+    using CodeCompletion = Garviro.REPL.CodeCompletion;
     [CompilationMapping(SourceConstructFlags.Module)]
     public static class FSharpClassificationTypes {
         [CompilationMapping(SourceConstructFlags.Value)]
-        internal static IHighlightingStyleRegistry registry { get { return CodeCompletion._reg; } }
+        internal static IHighlightingStyleRegistry registry { get { return CodeCompletion.registry; } }
         [CompilationMapping(SourceConstructFlags.Value)]
-        internal static Dictionary<string, ClassificationType> cache { get { return CodeCompletion._cache; } }
+        internal static Dictionary<string, ClassificationType> cache { get { return CodeCompletion.classificationTypes; } }
 
         /// <summary>
         /// Returns the classification type for the key. The cache is checked first, then the
@@ -37,22 +38,22 @@ namespace Garviro.CC {
         /// These properties return the values held in CodeCompletion. They do not call check.
         /// </summary>
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static IClassificationType Comment { get { return CodeCompletion._Comment; } }
+        public static IClassificationType Comment { get { return CodeCompletion.commentClassificationType; } }
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static IClassificationType Delimiter { get { return CodeCompletion._Delimiter; } }
+        public static IClassificationType Delimiter { get { return CodeCompletion.delimiterClassificationType; } }
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static IClassificationType Identifier { get { return CodeCompletion._Identifier; } }
+        public static IClassificationType Identifier { get { return CodeCompletion.identifierClassificationType; } }
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static IClassificationType Keyword { get { return CodeCompletion._Keyword; } }
+        public static IClassificationType Keyword { get { return CodeCompletion.keywordClassificationType; } }
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static IClassificationType String { get { return CodeCompletion._String; } }
+        public static IClassificationType String { get { return CodeCompletion.stringClassificationType; } }
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static IClassificationType InactiveCode { get { return CodeCompletion._InactiveCode; } }
+        public static IClassificationType InactiveCode { get { return CodeCompletion.inactiveCodeClassificationType; } }
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static IClassificationType PreprocessorKeyword { get { return CodeCompletion._PreprocessorKeyword; } }
+        public static IClassificationType PreprocessorKeyword { get { return CodeCompletion.preprocessorKeywordClassificationType; } }
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static IClassificationType Number { get { return CodeCompletion._Number; } }
+        public static IClassificationType Number { get { return CodeCompletion.numberClassificationType; } }
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static IClassificationType Operator { get { return CodeCompletion._Operator; } }
+        public static IClassificationType Operator { get { return CodeCompletion.operatorClassificationType; } }
     }
 }

@@ -9,6 +9,7 @@ using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Compiler.SourceCodeServices;
+using TokenColorKind = Microsoft.FSharp.Compiler.SourceCodeServices.FSharpTokenColorKind;
 
 namespace Garviro.CC {
   [ Serializable()
@@ -20,6 +21,24 @@ namespace Garviro.CC {
     internal SourceServices.FSharpDocument document;
     internal bool filterUnmatchedItems;
     internal SearchComparer searchComparer;
+
+    internal FSharpCompletionProvider(SourceServices.FSharpDocument document) {
+      this.document = document;
+      this.filterUnmatchedItems = true;
+      this.searchComparer = new SearchComparer();
+    }
+
+    /// <summary>
+    /// Asks the document for the declarations at (line, ch) and fills and opens the session with
+    /// them on the captured context.
+    /// </summary>
+    internal FSharpAsync<Unit> CompleteAsync(IEditorView view, int line, int ch, PositionalInfo info, SynchronizationContext syncContext, CompletionSession session, FSharpAsyncBuilder builder) {
+      return new Garviro.REPL.CodeCompletion.RequestDeclarations(this, view, line, ch, info, syncContext, session, builder).Invoke(null);
+    }
+
+    /// <summary>An open completion session follows the caret by itself; nothing to do here.</summary>
+    void IEditorViewSelectionChangeEventSink.NotifySelectionChanged(IEditorView view, EditorViewSelectionEventArgs e) {
+    }
 
     /// <summary>
     /// Returns true even when the token before the caret suppresses completion, and before any

@@ -23,6 +23,35 @@ namespace Garviro.CC
         internal CompilerParamInfo[] methodsList;
         internal System.Collections.Generic.Dictionary<int,Tuple<string,int>> selectedIndexes;
 
+        internal FSharpParameterInfoProvider(SourceServices.FSharpDocument document)
+        {
+            this.document = document;
+            this.methodsList = new CompilerParamInfo[0];
+            this.selectedIndexes = new Dictionary<int, Tuple<string, int>>();
+        }
+
+        public override bool RequestSession(IEditorView view)
+        {
+            return requestSession(view, false);
+        }
+
+        /// The signature HTML of an overload, with the argument at the given 1-based index in bold.
+        internal static Func<int, string> MakeSignatureLine(CompilerParamInfo pi)
+        {
+            return argIndex => FSharpFunc<CompilerParamInfo, int>.InvokeFast(new Garviro.REPL.CodeCompletion.GenerateSignatureHtml(), pi, argIndex);
+        }
+
+        internal static void AddSignatureItem(IParameterInfoSession session, int argIndex, Func<CompilerParamInfo, Func<int, string>> makeSignatureLine, CompilerParamInfo pi)
+        {
+            var genHtml = FSharpFunc<CompilerParamInfo, FSharpFunc<int, string>>.FromConverter(p => FSharpFunc<int, string>.FromConverter(i => makeSignatureLine(p)(i)));
+            new Garviro.REPL.CodeCompletion.AddSignatureItem(session, argIndex, genHtml).Invoke(pi);
+        }
+
+        internal static void OnSessionSelectionChanged(IParameterInfoSession session, Action<int> storeSelectedIndex)
+        {
+            new Garviro.REPL.CodeCompletion.RememberOnSelectionChanged(session, FSharpFunc<int, Unit>.FromConverter(i => { storeSelectedIndex(i); return null; })).Invoke(EventArgs.Empty);
+        }
+
         /// Handles the TextChanged event of the editor control.
         void IEditorDocumentTextChangeEventSink.NotifyDocumentTextChanged(SyntaxEditor editor, EditorSnapshotChangedEventArgs e)
         {
@@ -125,13 +154,13 @@ namespace Garviro.CC
                 // apy is compared against the zero-based argument index, so an overload qualifies
                 // when its value is greater than the current index. With argIndex 2, an overload
                 // whose apy is 3 qualifies and one whose apy is 2 does not.
-                if (methodsList[newIndex].apy > argIndex)
+                if (methodsList[newIndex].Count > argIndex)
                     best = newIndex;
                 else if (argIndex == 0)
                     best = 0;
                 else
                 {
-                    int found = Array.FindIndex(methodsList, item => item.apy > argIndex);
+                    int found = Array.FindIndex(methodsList, item => item.Count > argIndex);
                     // When no overload qualifies, the last one is chosen so that a selection
                     // always exists.
                     best = found >= 0 ? found : methodsList.Length - 1;

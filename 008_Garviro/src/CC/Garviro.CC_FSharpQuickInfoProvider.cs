@@ -17,6 +17,7 @@ using Microsoft.FSharp.Collections;
 
 namespace Garviro.CC
 {
+  using CodeCompletion = Garviro.REPL.CodeCompletion;
   [Serializable]
   [CompilationMapping(SourceConstructFlags.ObjectType)]
   public class FSharpQuickInfoProvider : QuickInfoProviderBase
@@ -125,9 +126,9 @@ namespace Garviro.CC
             ITextSnapshotReader reader;
             reader = snapshot.GetReader(textRangeContext.Range.StartOffset);
             IToken token = reader.Token;
-            // Only tokens for which Utilities.bed returns non-null get a tip lookup. Any other
+            // Only identifier tokens get a tip lookup. Any other
             // token declines the session.
-            if (Utilities.bed.Invoke(token) != null)
+            if (Utilities.identifierToken.Invoke(token) != null)
             {
               string tokenText = reader.TokenText;
               // The column sent to the document is the reader's character plus one. For example,
@@ -139,9 +140,9 @@ namespace Garviro.CC
               FSharpFunc<Tuple<int, int, string[], string>, string> quickInfoFormat = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<Tuple<int, int, string[], string>, string>>(new PrintfFormat<FSharpFunc<Tuple<int, int, string[], string>, string>, Unit, string, string, Tuple<int, int, string[], string>>("quickInfo: %A\n"));
               // These names are used only for the debug log line. The lookup itself uses
               // LongIdentAtPosTip.
-              string[] names = SeqModule.ToArray<string>(new CodeCompletion.LongIdentAtPos(tokenText, positionalInfo, null, null, 0, null));
-              Utilities.Logging.debug(quickInfoFormat.Invoke(new Tuple<int, int, string[], string>(line, col, names, positionalInfo.Residual)));
-              FSharpOption<string> result = document.GetDataTipText(new Tuple<int, int>(line, col), SeqModule.ToArray<string>(new CodeCompletion.LongIdentAtPosTip(tokenText, positionalInfo, null, null, 0, null)));
+              string[] names = SeqModule.ToArray<string>(new CodeCompletion.PriorNamesWithToken(tokenText, positionalInfo, null, null, 0, null));
+              Garviro.Utilities.Logging.debug(quickInfoFormat.Invoke(new Tuple<int, int, string[], string>(line, col, names, positionalInfo.Residual)));
+              FSharpOption<string> result = document.GetDataTipText(new Tuple<int, int>(line, col), SeqModule.ToArray<string>(new CodeCompletion.PriorNamesWithTokenText(tokenText, positionalInfo, null, null, 0, null)));
               FSharpOption<string> matchValue3 = result;
               // When there is no tip text, or it is blank, no popup opens. True is still returned,
               // so the hover counts as handled.
@@ -225,6 +226,13 @@ namespace Garviro.CC
       this.keys = keys;
     }
 
+    /// <summary>Keys "FSharpTokenKey1" to "FSharpTokenKey{maxTokens}".</summary>
+    internal FSharpTokenId(int maxTokens) : base()
+    {
+      this.maxTokens = maxTokens;
+      this.keys = SeqModule.ToArray<string>(new CodeCompletion.TokenKeySequence(this, 0, null, 0, null));
+    }
+
     internal readonly int maxTokens;
 
     public override int MinId
@@ -283,6 +291,14 @@ namespace Garviro.CC
     internal FSharpToken(int id) : base()
     {
       this.id = id;
+    }
+
+    internal FSharpToken(int startOffset, int length, TextPosition startPosition, TextPosition endPosition, int id) : this(id)
+    {
+      this.StartOffset = startOffset;
+      this.Length = length;
+      this.StartPosition = startPosition;
+      this.EndPosition = endPosition;
     }
 
     internal readonly int id;

@@ -6,8 +6,6 @@ namespace Garviro.CC
     using System.Windows.Controls;
     using System.Windows.Media.Imaging;
     using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt;
-    using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.AutoList;
-    using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.DataTip;
     using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation;
     using Microsoft.FSharp.Core;
 
@@ -15,6 +13,9 @@ namespace Garviro.CC
     /// Provides <see cref="HtmlContentProvider" /> images.
     /// </summary>
     public class HtmlContentWithImagesProvider : HtmlContentProvider {
+        public HtmlContentWithImagesProvider(string htmlSnippet) : base(htmlSnippet) {
+        }
+
         // Public Methods ---------------------------------------------------------------------
         // Gets an image from a URL or embedded resource image path.
         public override Image GetImage(string source) {
@@ -36,7 +37,7 @@ namespace Garviro.CC
             catch (Exception ex) {
                 // The failure is logged and null is returned, so the tooltip is shown without the
                 // image.
-                Utilities.Logging.debug(String.Format("Image Error {0}", ex.Message));
+                Garviro.Utilities.Logging.debug(String.Format("Image Error {0}", ex.Message));
                 return null;
             }
         } // GetImage

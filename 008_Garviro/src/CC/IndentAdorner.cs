@@ -1,4 +1,8 @@
 using System;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using ActiproSoftware.Text;
 
 using ActiproSoftware.Windows.Controls.SyntaxEditor;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments;
@@ -21,7 +25,31 @@ namespace Garviro.CC
             /// </summary>
             internal IEditorView view;
 
-            static AdornmentLayerDefinition layerDefinintion;
+            public IndentAdornerManager(IEditorView view) : base(view, LayerDefinition)
+            {
+                this.view = view;
+                view.TextAreaLayout += new EventHandler<TextViewTextAreaLayoutEventArgs>(this.OnViewTextAreaLayout);
+                view.SelectionChanged += new EventHandler<EditorViewSelectionEventArgs>(this.OnSelectionChanged);
+            }
+
+            /// <summary>Draws a guide at every fourth column within each line's indentation.</summary>
+            internal void updateAdorners(ITextView textView)
+            {
+                AdornmentLayer.RemoveAllAdornments();
+                foreach (ITextSnapshotLine line in textView.CurrentSnapshot.Lines)
+                {
+                    IEditorViewLine viewLine = this.view.GetViewLine(new TextPosition(line.Index, 0));
+                    for (int col = 4; viewLine != null && col < line.FirstNonWhitespaceCharacterOffset - line.StartOffset; col += 4)
+                    {
+                        TextBounds bounds = viewLine.GetCharacterBounds(line.StartOffset + col);
+                        var guide = new Line { Y2 = bounds.Height, Stroke = Brushes.LightGray, StrokeThickness = 1 };
+                        AdornmentLayer.AddAdornment(guide, new Point(Math.Round(bounds.Left), bounds.Top), null, null);
+                    }
+                }
+            }
+
+            internal static AdornmentLayerDefinition layerDefinintion;
+            internal static int asy;
 
             /// <summary>Gets the default adornment layer definition.</summary>
             public static AdornmentLayerDefinition LayerDefinition { get { return layerDefinintion; } }
@@ -49,7 +77,7 @@ namespace Garviro.CC
                     new EventHandler<TextViewTextAreaLayoutEventArgs>(this.OnViewTextAreaLayout);
                 view.SelectionChanged -=
                     new EventHandler<EditorViewSelectionEventArgs>(this.OnSelectionChanged);
-                var clear = AdornmentLayer.RemoveAllAdornments();
+                AdornmentLayer.RemoveAllAdornments();
                 base.OnClosed();
             }
         }

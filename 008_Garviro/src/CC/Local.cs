@@ -6,7 +6,7 @@ using ActiproSoftware.Text.Lexing;
 using System;
 
 namespace Garviro.CC {
-    using _tok = Microsoft.FSharp.Compiler.SourceCodeServices.TokenColorKind;
+    using _tok = Microsoft.FSharp.Compiler.SourceCodeServices.FSharpTokenColorKind;
     [CompilationMapping(SourceConstructFlags.Module)]
     public static class Local {
         /// <summary>

@@ -275,6 +275,20 @@ namespace Garviro.CC
             internal static OutliningNodeDefinition moduleNodeDefinition;
             internal static OutliningNodeDefinition typeNodeDefinition;
             internal int outliningVersion;
+            internal static int atm;
+
+            /// <summary>
+            /// Reads each line's indent and kind, then adds one collapsible range per module or
+            /// type declaration, ending where the indentation comes back to its level.
+            /// </summary>
+            public FSharpOutliningSource(ITextSnapshot snapshot) : base(snapshot)
+            {
+                LineDetail[] lines = SeqModule.ToArray(SeqModule.MapIndexed(new LineDetailOfLine(), new SnapshotLines(snapshot, null, null, 0, null)));
+                foreach (Tuple<int, int, bool> range in new OutliningRanges(snapshot, lines, null, 0, null, 0, null))
+                {
+                    this.AddNode(range.Item3 ? moduleNodeDefinition : typeNodeDefinition, new TextRange(range.Item1, range.Item2));
+                }
+            }
         }
 
         [Serializable]

@@ -108,6 +108,25 @@ namespace Garviro.CC
         /// A dot after a closing bracket follows an expression the last check may not have typed
         /// yet.
         /// </summary>
+        /// <summary>
+        /// The long identifier as typed: "a.b." after a dot, "a.b.c" for a partial name.
+        /// </summary>
+        public string Text
+            {
+            get
+                {
+                switch (this.Tag)
+                    {
+                    case 0:
+                        return string.Concat(Array.ConvertAll(PriorNames, n => n + "."));
+                    case 2:
+                        return string.Concat(Array.ConvertAll(PriorNames, n => n + ".")) + Residual;
+                    default:
+                        return "";
+                    }
+                }
+            }
+
         public bool IsUntypedExpression
             {
             get { return this.Tag == 1; }

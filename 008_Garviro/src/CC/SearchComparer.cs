@@ -12,8 +12,6 @@ namespace Garviro.CC
     using System.Web;
     using System.Windows.Controls;
     using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt;
-    using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.AutoList;
-    using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.DataTip;
     using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation;
     using Microsoft.FSharp.Core;
 

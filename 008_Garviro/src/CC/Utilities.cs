@@ -80,7 +80,7 @@ public static class Utilities
     {
         get
         {
-            return l.ab.CodeCompletion.aug;
+            return Garviro.REPL.CodeCompletion.tokenFilter1;
         }
     }
 
@@ -89,7 +89,7 @@ public static class Utilities
     {
         get
         {
-            return l.ab.CodeCompletion.auh;
+            return Garviro.REPL.CodeCompletion.tokenFilter2;
         }
     }
 
@@ -98,7 +98,7 @@ public static class Utilities
     {
         get
         {
-            return l.ab.CodeCompletion.aui;
+            return Garviro.REPL.CodeCompletion.tokenFilter3;
         }
     }
 
@@ -314,12 +314,20 @@ public static class Utilities
         return false;
     }
 
+    /// <summary>
+    /// True when the text ends in an operator character; the code treats "." as an operator token.
+    /// </summary>
+    public static bool endsWithOperator(string text)
+    {
+        return text.Length > 0 && "!%&*+-./<=>?@^|~".IndexOf(text[text.Length - 1]) >= 0;
+    }
+
     [CompilationMapping(SourceConstructFlags.Value)]
     public static FSharpFunc<string, string> escape
     {
         get
         {
-            return l.ab.CodeCompletion.auj;
+            return Garviro.REPL.CodeCompletion.textFormatter;
         }
     }
 

@@ -21,13 +21,15 @@ using ActiproSoftware.Windows.Controls.SyntaxEditor.Outlining.Implementation;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Compiler.SourceCodeServices;
 using Microsoft.FSharp.Control;
+using LineTokenizer = Microsoft.FSharp.Compiler.SourceCodeServices.FSharpLineTokenizer;
+using TokenInformation = Microsoft.FSharp.Compiler.SourceCodeServices.FSharpTokenInfo;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Core.CompilerServices;
 using Garviro.CC;
 using Garviro.CC.Adornments;
-using Garviro.CC.ColorPreview;
-using Garviro.CC.IndentAdorner;
-using Garviro.CC.Outlining;
+using static Garviro.CC.ColorPreview;
+using static Garviro.CC.IndentAdorner;
+using static Garviro.CC.Outlining;
 
 namespace Garviro.REPL {
   internal static partial class CodeCompletion {
@@ -85,10 +87,10 @@ namespace Garviro.REPL {
     /// read later, so each definition has to exist before any view asks for it.
     /// </summary>
     static CodeCompletion() {
-      tokenFilter1 = new Garviro.CC.Utilities.lo(new Garviro.CC.Utilities.ln());
-      tokenFilter2 = new Garviro.CC.Utilities.lq(new Garviro.CC.Utilities.lp());
-      tokenFilter3 = new Garviro.CC.Utilities.ls(new Garviro.CC.Utilities.lr());
-      textFormatter = new Garviro.CC.Utilities.md();
+      tokenFilter1 = new Garviro.CC.Utilities.TokenThreeOrFive(new Garviro.CC.Utilities.IdThreeOrFive());
+      tokenFilter2 = new Garviro.CC.Utilities.TokenZero(new Garviro.CC.Utilities.IdZero());
+      tokenFilter3 = new Garviro.CC.Utilities.TokenTen(new Garviro.CC.Utilities.IdTen());
+      textFormatter = new Garviro.CC.Utilities.EscapeHtml();
 
       // Warnings and compiler errors get foreground-only styles here. SquiggleTagSequence copies
       // the classification type from each stored error onto its tag, and these entries decide the
@@ -361,7 +363,7 @@ namespace Garviro.REPL {
 
       object IContentProvider.GetContent() {
         FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("<span style=\"color: #0000ff;\">%s</span> <br/>%s"));
-        HtmlContentWithImagesProvider provider = new HtmlContentWithImagesProvider(FSharpFunc<string, string>.InvokeFast(new DeclarationFormat(format), Garviro.Utilities.ActiproHtml.escape(decl.aps), decl.apt.Invoke(null)));
+        HtmlContentWithImagesProvider provider = new HtmlContentWithImagesProvider(FSharpFunc<string, string>.InvokeFast(new DeclarationFormat(format), Garviro.Utilities.ActiproHtml.escape(decl.Name), decl.GetDescription.Invoke(null)));
         return provider.GetContent();
       }
     }
@@ -403,15 +405,15 @@ namespace Garviro.REPL {
       /// inserts "foo".
       /// </summary>
       public override FSharpAsync<Unit> Invoke(Declaration declaration) {
-        CommonImage commonimage = Garviro.CC.Utilities.getCommonImage(declaration.apu);
+        CommonImage commonimage = Garviro.CC.Utilities.getCommonImage(declaration.Glyph);
         IContentProvider description = new DeclarationContentProvider(declaration);
         string preText;
-        if (StringModule.Exists(new NeedsQuotingChar(), declaration.aps)) {
-          preText = "``" + declaration.aps + "``";
+        if (StringModule.Exists(new NeedsQuotingChar(), declaration.Name)) {
+          preText = "``" + declaration.Name + "``";
         } else {
-          preText = declaration.aps;
+          preText = declaration.Name;
         }
-        session.Items.Add(new CompletionItem(declaration.aps, new CommonImageSourceProvider(commonimage), description, preText, ""));
+        session.Items.Add(new CompletionItem(declaration.Name, new CommonImageSourceProvider(commonimage), description, preText, ""));
         return builder.Zero();
       }
     }
@@ -600,10 +602,10 @@ namespace Garviro.REPL {
       public override string Invoke(CompilerParamInfo pi, int argIndex) {
         FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>> format = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>, Unit, string, string, Tuple<string, string, string, string>>("<span style=\"color: Blue;\">%s(%s)%s</span><br/><span stype=\"color: Black;\">%s</span>"));
         FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>> formatter = new SignatureFormat1(format);
-        string name = pi.apv;
+        string name = pi.Name;
         FSharpFunc<int, FSharpFunc<string, string>> highlight = new HighlightParameter(argIndex);
         FSharpFunc<string, string> escape = Garviro.CC.Utilities.escape;
-        string[] parameters = pi.apz;
+        string[] parameters = pi.ParamDescs;
         if (parameters == null) {
           // Guards the array map below. A null parameter array raises
           // ArgumentNullException("array").
@@ -614,7 +616,7 @@ namespace Garviro.REPL {
           escaped[k] = escape.Invoke(parameters[k]);
         }
         string[] highlighted = ArrayModule.MapIndexed(highlight, escaped);
-        return FSharpFunc<string, string>.InvokeFast(formatter, name, StringModule.Concat(", ", highlighted), Garviro.CC.Utilities.escape.Invoke(pi.apx), Garviro.CC.Utilities.escape.Invoke(pi.apw));
+        return FSharpFunc<string, string>.InvokeFast(formatter, name, StringModule.Concat(", ", highlighted), Garviro.CC.Utilities.escape.Invoke(pi.Type), Garviro.CC.Utilities.escape.Invoke(pi.Description));
       }
     }
 
@@ -635,7 +637,7 @@ namespace Garviro.REPL {
       public override Unit Invoke(CompilerParamInfo pi) {
         // Highlights the next argument, capped at apy. For example with argIndex 3 and apy 2, the
         // second parameter is bolded instead of going past the end.
-        int shownIndex = (argIndex + 1 > pi.apy) ? pi.apy : (argIndex + 1);
+        int shownIndex = (argIndex + 1 > pi.Count) ? pi.Count : (argIndex + 1);
         session.Items.Add(new SignatureItem(new HtmlContentProvider(FSharpFunc<CompilerParamInfo, int>.InvokeFast(genHtml, pi, shownIndex))));
         return null;
       }
@@ -654,7 +656,7 @@ namespace Garviro.REPL {
       /// argument being typed.
       /// </summary>
       public override bool Invoke(CompilerParamInfo pi) {
-        return pi.apy > argIndex;
+        return pi.Count > argIndex;
       }
     }
 
@@ -1548,7 +1550,7 @@ namespace Garviro.REPL {
         int lastLine = ((ICollection)latest.Lines).Count - 1;
         // An empty snapshot still rebuilds line 0, because endLine is never negative.
         int endLine = 0 < lastLine ? lastLine : 0;
-        @this.updateCache(0, endLine, latest);
+        @this.relex(0, endLine, latest);
         return null;
       }
     }
