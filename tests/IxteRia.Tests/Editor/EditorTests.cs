@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ActiproSoftware.Text;
+using ActiproSoftware.Text.Lexing;
+using ActiproSoftware.Text.Tagging;
+using ActiproSoftware.Windows.Controls.SyntaxEditor;
+using Garviro.CC;
+using Garviro.REPL;
+using Microsoft.FSharp.Control;
+using Xunit;
+
+namespace IxteRia.Tests.Editor
+{
+    public class EditorTests
+    {
+        class Collect : ILexerTarget
+        {
+            public readonly List<IToken> Tokens = new List<IToken>();
+            public ILexerContext OnPreParse(ref int offset) => null;
+            public bool OnTokenParsed(IToken token, object state) { Tokens.Add(token); return true; }
+            public void OnPostParse(int endOffset) { }
+        }
+
+        /// A document read through FSharpLexer, lexed as ChangeDocument's dispatcher call would.
+        /// FSharpSyntaxLanguage itself loads its completion and parameter info providers, which
+        /// take the WPF editor control, so only the lexer's registration is made here.
+        static EditorDocument Document(string text, FSharpLexer lexer = null)
+        {
+            var doc = new EditorDocument();
+            lexer = lexer ?? new FSharpLexer(new string[0], null);
+            var language = new ActiproSoftware.Text.Implementation.SyntaxLanguage("F#");
+            language.RegisterService<ILexer>(lexer);
+            doc.Language = language;
+            doc.SetText(text);
+            new CodeCompletion.RebuildCache(lexer, doc.CurrentSnapshot).Invoke(null);
+            return doc;
+        }
+
+        [Fact]
+        public void LexerClassifiesTokensAndRelexesFromTheEditedLine()
+        {
+            var lexer = new FSharpLexer(new string[0], null);
+            var doc = Document("let x = 1 // c\nlet y = 2", lexer);
+            var target = new Collect();
+            ((ILexer)lexer).Parse(new TextSnapshotRange(doc.CurrentSnapshot, 0, 14), target);
+            Assert.Equal(new[] { 1, 3, 10, 9, 2 }, target.Tokens.Where(t => t.Id != 0).Select(t => t.Id).Distinct());
+            var comment = target.Tokens.Where(t => t.Id == 2).ToArray();
+            Assert.Equal("// c", doc.CurrentSnapshot.Text.Substring(comment[0].StartOffset, comment.Last().EndOffset - comment[0].StartOffset));
+
+            var before = lexer.cache;
+            TextSnapshotChangingEventArgs change = null;
+            doc.TextChanging += (s, e) => change = e;
+            doc.ReplaceText(TextChangeTypes.Typing, 23, 1, "\"two\"");
+            lexer.updateTokens(change);
+            Assert.Same(before[0], lexer.cache[0]);
+            Assert.Contains(4, lexer.cache[1].Item1.Select(t => (int)t.ColorClass));
+        }
+
+        [Fact]
+        public void TypeCheckErrorBecomesASquiggleOverItsRange()
+        {
+            var text = "let x : int = \"a\"\n";
+            var fsharp = new SourceServices.FSharpDocument { FileName = "Shell.fsx", Source = text };
+            FSharpAsync.RunSynchronously(fsharp.TypeCheck(), null, null);
+            var doc = Document(text);
+            var error = fsharp.Errors.Single();
+            var range = new TextSnapshotRange(doc.CurrentSnapshot, error.startColumn, error.endColumn);
+            var tagger = new FSharpSquiggleTagger(doc);
+            tagger.SetCurrentErrorRanges(new[] { Tuple.Create(range, ClassificationTypes.CompilerError, error.message) });
+            doc.ReplaceText(TextChangeTypes.Typing, 0, 0, "\n");
+            var tag = Assert.Single(tagger.GetTags(new NormalizedTextSnapshotRangeCollection(doc.CurrentSnapshot.SnapshotRange), null));
+            Assert.Equal("\"a\"", tag.SnapshotRange.Text);
+            Assert.Same(ClassificationTypes.CompilerError, tag.Tag.ClassificationType);
+        }
+
+        [Fact]
+        public void OutliningFoldsModulesAndTypesByIndentation()
+        {
+            var text = "module M\n\ntype T =\n    | A\n    | B\n\nlet f x =\n    match x with\n    | A -> 1\n    | B -> 2\n\nmodule N =\n    let y = 1\nlet z = 3\n";
+            var doc = Document(text);
+            var source = (Outlining.FSharpOutliningSource)new Outlining.FSharpOutliningParser().Parse(new ActiproSoftware.Text.Parsing.Implementation.ParseRequest(doc.CurrentSnapshot));
+            var folds = source.Nodes.Select(n => doc.CurrentSnapshot.Text.Substring(n.Item2.StartOffset, n.Item2.Length)).ToArray();
+            Assert.Equal(new[] { "type T =\n    | A\n    | B", "module N =\n    let y = 1" }, folds);
+        }
+    }
+}
