@@ -207,10 +207,10 @@ namespace Garviro.CC
             Garviro.Utilities.Logging.debug(FSharpFunc<string[], string>.InvokeFast(priorsFormat, positionalInfo.PriorNames, name, lastline, lastchar));
 
             List<string> names = new List<string> { name };
-            // After an operator, the earlier names are added in reverse order as extra candidates
-            // for the compiler lookup.
+            // After a dot or other operator, the earlier names qualify the name: the compiler
+            // looks up "System.Math.Max" as ["System"; "Math"; "Max"], outermost first.
             if (positionalInfo.PriorNames.Length > 0 && Utilities.endsWithOperator(positionalInfo.Text))
-                names.AddRange(positionalInfo.PriorNames.Reverse());
+                names.InsertRange(0, positionalInfo.PriorNames);
 
             FSharpOption<CompilerParamInfo[]> methods = document.GetMethods(new Tuple<int, int>(lastline, lastchar), FSharpOption<string[]>.Some(names.ToArray()));
             if (methods == null)
