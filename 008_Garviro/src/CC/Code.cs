@@ -262,6 +262,9 @@ public class FSharpSyntaxLanguage : global::ActiproSoftware.Text.Implementation.
   /// preview, indent guide and note services for one F# document.
   /// </summary>
   public FSharpSyntaxLanguage(SourceServices.FSharpDocument document) : base("F#") {
+    // The styles, adornment layers and outlining definitions the services read are made by the
+    // static initialiser of REPL/CodeCompletion.cs.
+    System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Garviro.REPL.CodeCompletion).TypeHandle);
     FSharpRef<FSharpSyntaxLanguage> self = new FSharpRef<FSharpSyntaxLanguage>(null);
     taggerProvider = new FSharpTokenTaggerProvider();
     lexer = new FSharpLexer(new String[0], new Garviro.REPL.CodeCompletion.ReRegisterTagger(self, this));
