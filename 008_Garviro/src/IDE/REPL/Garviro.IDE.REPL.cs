@@ -72,8 +72,6 @@ namespace Garviro.IDE.REPL
             // Checked is compiled mode: a click flips IsChecked before the command reads it.
             MenuItem script = new MenuItem { Header = "_Compiled", IsCheckable = true, IsChecked = true, Command = new l.ad.REPL.ToggleScriptCommand { owner = this, canExecuteChanged = scriptChanged } };
             script.CommandParameter = script;
-            MenuItem reset = new MenuItem { Header = "_Reset" };
-            reset.Click += (sender, e) => new l.ad.REPL.RunProcessClick { owner = this }.Invoke(e);
             MenuItem kill = new MenuItem { Header = "_Kill" };
             kill.Click += (sender, e) => new l.ad.REPL.KillFsiClick { owner = this }.Invoke(e);
             MenuItem library = new MenuItem { Header = "_Library" };
@@ -85,7 +83,7 @@ namespace Garviro.IDE.REPL
                     new MenuItem { Header = "_Document", Command = new l.ad.REPL.ExecTextCommand { owner = this, canExecuteChanged = textChanged } },
                     new MenuItem { Header = "Load R_eferences", Command = new l.ad.REPL.LoadReferencesCommand { owner = this, canExecuteChanged = referencesChanged } },
                     script }),
-                Garviro.Utilities.XamlHelpers.addItems<MenuItem, MenuItem>(new MenuItem { Header = "_Interactive" }, new[] { new MenuItem { Command = IDECommands.InterruptBuiltInFSI }, reset, kill }),
+                Garviro.Utilities.XamlHelpers.addItems<MenuItem, MenuItem>(new MenuItem { Header = "_Interactive" }, new[] { new MenuItem { Command = IDECommands.InterruptBuiltInFSI, CommandTarget = panel }, new MenuItem { Command = IDECommands.ResetBuiltInFSI, CommandTarget = panel }, kill }),
                 Garviro.Utilities.XamlHelpers.addItems<MenuItem, MenuItem>(new MenuItem { Header = "_Compile" }, new[] { library }) });
             Tuple<int, int, int, int, double>[] stops = ArrayModule.Map<Tuple<int, double>, Tuple<int, int, int, int, double>>(new l.ad.REPL.ToGreyArgb(), new[] { Tuple.Create(250, 0.0), Tuple.Create(215, 1.0) });
             menu.Background = new global::System.Windows.Media.LinearGradientBrush(Garviro.Utilities.WPF.toGradientStops(stops), new Point(Garviro.Utilities.LinearGradientBrush.startPoint.Item1, Garviro.Utilities.LinearGradientBrush.startPoint.Item2), new Point(Garviro.Utilities.LinearGradientBrush.endPoint.Item1, Garviro.Utilities.LinearGradientBrush.endPoint.Item2));
