@@ -121,6 +121,10 @@ namespace Garviro.Utilities
             {
                 this.path = path;
             }
+            public override StreamReader Invoke(Unit unitVar0)
+            {
+                return new StreamReader(path);
+            }
         }
         public static FSharpAsync<StreamWriter> OpenStreamWriterAsync(string path)
         {
@@ -133,6 +137,10 @@ namespace Garviro.Utilities
             internal OpenWriterFunc(string path)
             {
                 this.path = path;
+            }
+            public override StreamWriter Invoke(Unit unitVar0)
+            {
+                return new StreamWriter(path);
             }
         }
         public static FSharpAsync<FileStream> OpenFileStreamAsync(string path)
@@ -147,6 +155,10 @@ namespace Garviro.Utilities
             {
                 this.path = path;
             }
+            public override FileStream Invoke(Unit unitVar0)
+            {
+                return File.OpenRead(path);
+            }
         }
         public static FSharpAsync<FileStream> OpenSecondFileStreamAsync(string path)
         {
@@ -159,6 +171,10 @@ namespace Garviro.Utilities
             internal OpenSecondFileStreamFunc(string path)
             {
                 this.path = path;
+            }
+            public override FileStream Invoke(Unit unitVar0)
+            {
+                return File.OpenWrite(path);
             }
         }
         /// <summary>
