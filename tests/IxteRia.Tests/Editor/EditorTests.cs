@@ -57,6 +57,19 @@ namespace IxteRia.Tests.Editor
             Assert.Contains(4, lexer.cache[1].Item1.Select(t => (int)t.ColorClass));
         }
 
+        /// The completion provider itself takes the WPF editor control; its session is filled by
+        /// the step PopulateSession runs for each declaration.
+        [Fact]
+        public void CompletionItemsQuoteNamesThatAreNotIdentifiers()
+        {
+            var session = new ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation.CompletionSession();
+            var add = new CodeCompletion.AddCompletionItem(session, Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder);
+            foreach (var name in new[] { "my value", "my_name" })
+                FSharpAsync.RunSynchronously(add.Invoke(new Declaration(name, null, 0)), null, null);
+            Assert.Equal(new[] { "``my value``", "my_name" }, session.Items.Select(i => i.AutoCompletePreText));
+            Assert.Equal(new[] { "my value", "my_name" }, session.Items.Select(i => i.Text));
+        }
+
         [Fact]
         public void TypeCheckErrorBecomesASquiggleOverItsRange()
         {
