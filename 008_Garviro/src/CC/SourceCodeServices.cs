@@ -51,11 +51,14 @@ namespace Garviro.CC
     [CompilationMapping(SourceConstructFlags.Module)]
     public static class X
     {
+        /// <summary>
+        /// Lines are counted from 0, as the editor's text positions are.
+        /// </summary>
         public static TErrorInfo toTErrorInfo(FSharpErrorInfo e)
         {
-            return new TErrorInfo(e.EndColumn, e.EndLineAlternate, e.FileName, e.Message,
+            return new TErrorInfo(e.EndColumn, e.EndLine, e.FileName, e.Message,
                 e.Severity.IsError ? TSeverity.Error : TSeverity.Warning,
-                e.StartColumn, e.StartLineAlternate, e.Subcategory);
+                e.StartColumn, e.StartLine, e.Subcategory);
         }
     }
 

@@ -26,7 +26,7 @@ namespace IxteRia.Tests.Garviro
             var failed = SourceServices.srcCodeServices.Compile(args);
             Assert.NotEqual(0, failed.Item2);
             var error = failed.Item1.First(e => e.severity == TSeverity.Error);
-            Assert.Equal(2, error.startLine);
+            Assert.Equal(1, error.startLine);
             Assert.Equal(21, error.startColumn);
         }
 

@@ -32,7 +32,7 @@ namespace IxteRia.Tests.Garviro
             var error = Assert.Single(doc.Errors);
             Assert.Contains("expected to have type", error.message);
             Assert.Equal(TSeverity.Error, error.severity);
-            Assert.Equal(Tuple.Create(1, 14, 1, 17), Tuple.Create(error.startLine, error.startColumn, error.endLine, error.endColumn));
+            Assert.Equal(Tuple.Create(0, 14, 0, 17), Tuple.Create(error.startLine, error.startColumn, error.endLine, error.endColumn));
             Assert.Empty(Checked("let x : int = 42\n").Errors);
         }
 
