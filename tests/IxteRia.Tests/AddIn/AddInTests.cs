@@ -50,6 +50,21 @@ namespace IxteRia.Tests
         }
 
         [Fact]
+        public void AChangedUdfFileInvalidatesTheRibbon()
+        {
+            using (var excel = new ExcelWithAddIn())
+            {
+                var file = Path.Combine(Path.GetTempPath(), "ixteria-udf-" + Guid.NewGuid().ToString("N") + ".dll");
+                File.WriteAllText(file, "");
+                IxteRiaUserSettings.Instance.UdfFileSourceArray = new[] { file };
+                excel.AddIn.OnLoad(excel.Ribbon);
+
+                File.WriteAllText(file, "changed");
+                Assert.True(SpinWait.SpinUntil(() => { Application.DoEvents(); return excel.Ribbon.InvalidateCount > 0; }, 10000));
+            }
+        }
+
+        [Fact]
         public void RibbonCallbacksExistEnableStatesAreOffAndImagesAreKnown()
         {
             using (var excel = new ExcelWithAddIn())
@@ -191,6 +206,7 @@ namespace IxteRia.Tests
                         excel.AddIn.EditExcelAssemblies(null);
                         excel.AddIn.EditSearchFolders(null);
                         excel.AddIn.EditWorkbookAssemblies(null);
+                        excel.AddIn.NewWorkbookAssemblies(null);
                         excel.AddIn.ShowAbout(null);
                         excel.AddIn.RefreshXlProvider(null);
                     }, answer));
@@ -200,7 +216,9 @@ namespace IxteRia.Tests
                     IxteRia.XlProvider.XlInterop.ExcelWrap.WorkbookActivate -= activated;
                 }
 
-                Assert.Equal(new[] { "Registration", "IxteRiaOptions", "SearchFolders", "WorkbookCustomization", "About" }, opened);
+                Assert.Equal(new[] { "Registration", "IxteRiaOptions", "SearchFolders", "WorkbookCustomization", "NewWorkbook", "About" }, opened);
+                Assert.Equal(2, excel.Excel.Workbooks.Count);
+                Assert.NotSame(excel.Book, excel.Excel.ActiveWorkbook);
                 Assert.Equal(new[] { Demo }, IxteRiaUserSettings.Instance.UdfFileSourceArray);
                 Assert.Equal(new[] { Path.GetDirectoryName(Demo) }, IxteRiaUserSettings.Instance.UdfFolderSourceArray);
                 Assert.Equal("AAAA-BBBB", ExcelApplication.GetActiveWorkbookLicenseKey());

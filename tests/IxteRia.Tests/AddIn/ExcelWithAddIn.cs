@@ -40,7 +40,7 @@ namespace IxteRia.Tests
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\Excel\Addins\" + ProgId))
                 key.SetValue("LoadBehavior", 3, RegistryValueKind.DWord);
             Excel.COMAddIns.Update();
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Office\Excel\Addins\" + ProgId);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Office\Excel\Addins\" + ProgId, false);
             var comAddIn = Excel.COMAddIns.Item(typeof(ComAddIn).FullName);
             ConnectBoxes = Boxes.Closing(() => comAddIn.Connect = true);
             AddIn = (ComAddIn)comAddIn.Object;
