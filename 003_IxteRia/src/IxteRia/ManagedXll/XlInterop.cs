@@ -211,13 +211,7 @@ namespace IxteRia.ManagedXll
                 return new XlError(i < 0 ? 2 : i);
             }
 
-            public static XlError XlErrorNull { get { return new XlError(0); } }
-            public static XlError XlErrorDiv0 { get { return new XlError(1); } }
             public static XlError XlErrorValue { get { return new XlError(2); } }
-            public static XlError XlErrorRef { get { return new XlError(3); } }
-            public static XlError XlErrorName { get { return new XlError(4); } }
-            public static XlError XlErrorNum { get { return new XlError(5); } }
-            public static XlError XlErrorNA { get { return new XlError(6); } }
         }
 
         /// <summary>One cell: 0 number, 1 text, 2 boolean, 3 error, 4 missing argument, 5 empty.</summary>
