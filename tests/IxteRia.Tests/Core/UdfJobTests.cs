@@ -70,7 +70,7 @@ namespace IxteRia.Tests.Core
         [Fact]
         public unsafe void The_licence_refuses_and_behind_it_the_workbook_takes_thunk_slots_until_unregistered()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName);
+            Boxes.FreshLocalAppData();
             XlHost.Workbook(XlHost.UserDll);
             XlCallHost.Functions.Remove("Twice");
             XlHost.Bootstrap.Run((thunks, count) => IxteRia.ManagedXll.Initializer.autoOpenEmbedded((IntPtr*)thunks, count));
