@@ -41,19 +41,17 @@ namespace Microsoft.Office.Core
     {
         public CustomTaskPane CreateCTP(string CTPAxID, string CTPTitle, object CTPParentWindow)
         {
-            return new CustomTaskPane(CTPTitle, ComClasses.Create(CTPAxID));
+            return new CustomTaskPane(ComClasses.Create(CTPAxID));
         }
     }
 
     public partial class CustomTaskPane
     {
-        public CustomTaskPane(string title, object contentControl)
+        public CustomTaskPane(object contentControl)
         {
-            Title = title;
             ContentControl = contentControl;
         }
 
-        public string Title { get; }
         public object ContentControl { get; private set; }
         public bool Visible { get; set; }
 
@@ -79,8 +77,6 @@ namespace Microsoft.Office.Core
         {
             _application = application;
         }
-
-        public int Count { get { return _items.Count; } }
 
         public void Update()
         {

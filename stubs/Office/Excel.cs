@@ -81,7 +81,7 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>A new workbook with one sheet, which becomes the active workbook.</summary>
         public Workbook Add(object Template = null)
         {
-            var wb = new Workbook(_application, "Book" + (_items.Count + 1));
+            var wb = new Workbook(_application);
             _items.Add(wb);
             wb.Activate();
             return wb;
@@ -93,17 +93,15 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Workbook
     {
-        internal Workbook(Application application, string name)
+        internal Workbook(Application application)
         {
             Application = application;
-            Name = name;
-            Names = new Names(this);
-            Worksheets = new Sheets(this);
+            Names = new Names();
+            Worksheets = new Sheets();
             Worksheets.Add();
         }
 
         public Application Application { get; }
-        public string Name { get; }
         public CustomXMLParts CustomXMLParts { get; } = new CustomXMLParts();
         public Names Names { get; }
         public Sheets Worksheets { get; }
@@ -114,17 +112,9 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public partial class Sheets : IEnumerable<Worksheet>
+    public partial class Sheets
     {
-        private readonly Workbook _parent;
         private readonly List<Worksheet> _items = new List<Worksheet>();
-
-        internal Sheets(Workbook parent)
-        {
-            _parent = parent;
-        }
-
-        public int Count { get { return _items.Count; } }
 
         /// <summary>By 1-based position.</summary>
         public Worksheet this[object Index]
@@ -134,13 +124,10 @@ namespace Microsoft.Office.Interop.Excel
 
         public Worksheet Add()
         {
-            var ws = new Worksheet(_parent, "Sheet" + (_items.Count + 1));
+            var ws = new Worksheet("Sheet" + (_items.Count + 1));
             _items.Add(ws);
             return ws;
         }
-
-        public IEnumerator<Worksheet> GetEnumerator() { return _items.ToList().GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public partial class Worksheet
@@ -148,13 +135,11 @@ namespace Microsoft.Office.Interop.Excel
         internal readonly Dictionary<(int, int), object> Values = new Dictionary<(int, int), object>();
         internal readonly Dictionary<(int, int), string> Formats = new Dictionary<(int, int), string>();
 
-        internal Worksheet(Workbook parent, string name)
+        internal Worksheet(string name)
         {
-            Parent = parent;
             Name = name;
         }
 
-        public Workbook Parent { get; }
         public string Name { get; }
 
         /// <summary>A range by A1 address, e.g. "B2" or "$A$1:$C$3".</summary>
@@ -260,15 +245,9 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public partial class Names : IEnumerable<Name>
+    public partial class Names
     {
-        private readonly Workbook _parent;
         private readonly List<Name> _items = new List<Name>();
-
-        internal Names(Workbook parent)
-        {
-            _parent = parent;
-        }
 
         public int Count { get { return _items.Count; } }
 
@@ -286,9 +265,6 @@ namespace Microsoft.Office.Interop.Excel
             _items.Add(name);
             return name;
         }
-
-        public IEnumerator<Name> GetEnumerator() { return _items.ToList().GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     /// <summary>An interface, as in Excel, since its Name member bears the type's name.</summary>
