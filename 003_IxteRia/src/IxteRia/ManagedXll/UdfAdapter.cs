@@ -130,11 +130,16 @@ namespace IxteRia.ManagedXll
             return Expression.Invoke(getConverterFromOption(value.Type).Value, value);
         }
 
-        /// <summary>A parameter is usable when its type can be read from a cell (see isTargetValid).</summary>
+        /// <summary>A type can be read from a cell: a concrete, closed type with an "into" converter.</summary>
+        internal static bool isTargetValid(Type f)
+        {
+            return f.IsByRef == false && ((f.IsValueType) || f.IsClass) && f.IsAbstract == false && f.ContainsGenericParameters == false && f.IsGenericTypeDefinition == false && converterToExists(f);
+        }
+
+        /// <summary>A parameter is usable when its type can be read from a cell.</summary>
         internal static bool jw(ParameterInfo p)
         {
-            var f = p.ParameterType;
-            return f.IsByRef == false && ((f.IsValueType) || f.IsClass) && f.IsAbstract == false && f.ContainsGenericParameters == false && f.IsGenericTypeDefinition == false && converterToExists(f);
+            return isTargetValid(p.ParameterType);
         }
         #endregion
         #region Method and Constructor properties
@@ -146,7 +151,6 @@ namespace IxteRia.ManagedXll
         internal static bool signatureIsOK(FSharpList<Type> fromTypes, FSharpList<Type> toTypes, ParameterInfo[] prms, int maxParams)
         {
             var isParamValid = new Func<Type, bool>(f => (f.IsByRef == false && ((f.IsValueType) || f.IsClass) && f.IsAbstract == false && f.ContainsGenericParameters == false && f.IsGenericTypeDefinition == false && converterFromExists(f)));
-            var isTargetValid = new Func<Type, bool>(f => (f.IsByRef == false && ((f.IsValueType) || f.IsClass) && f.IsAbstract == false && f.ContainsGenericParameters == false && f.IsGenericTypeDefinition == false && converterToExists(f)));
 
             // fromTypes are checked for an existing "from" converter (value to IntPtr) and toTypes
             // for an "into" converter (IntPtr to value); by-ref, abstract, open generic and
