@@ -21,11 +21,6 @@ namespace IxteRia.Tests
     {
         static string Demo { get { return typeof(IxteRia.Demo.MyFRibbon).Assembly.Location; } }
 
-        static string Addins(string progId)
-        {
-            return @"Software\Microsoft\Office\Excel\Addins\" + progId;
-        }
-
         [Fact]
         public void ConnectionVerifiesTheLicenceAttachesItsHandlersAndWatchesTheLicenceFolder()
         {
@@ -160,7 +155,7 @@ namespace IxteRia.Tests
                 var ribbon = excel.Excel.COMAddIns.Single(a => a.ProgId.StartsWith("IxteRia.Demo.MyFRibbon.", StringComparison.OrdinalIgnoreCase));
                 Assert.True(ribbon.Connect);
                 Assert.Equal("IxteRia.Demo.MyFRibbon", ribbon.Object.GetType().FullName);
-                Assert.Null(Registry.CurrentUser.OpenSubKey(Addins(ribbon.ProgId)));
+                Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Excel\Addins\" + ribbon.ProgId));
                 Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + ribbon.ProgId));
             }
         }
