@@ -5,7 +5,6 @@ using Xunit;
 
 namespace IxteRia.Tests.Core
 {
-    [Collection("Excel C API")]
     public class UdfJobTests
     {
         [Fact]
