@@ -105,31 +105,11 @@ namespace Garviro.CC
             }
 
         /// <summary>
-        /// A dot after a closing bracket follows an expression the last check may not have typed
-        /// yet.
-        /// </summary>
-        /// <summary>
         /// The long identifier as typed: "a.b." after a dot, "a.b.c" for a partial name.
         /// </summary>
         public string Text
             {
-            get
-                {
-                switch (this.Tag)
-                    {
-                    case 0:
-                        return string.Concat(Array.ConvertAll(PriorNames, n => n + "."));
-                    case 2:
-                        return string.Concat(Array.ConvertAll(PriorNames, n => n + ".")) + Residual;
-                    default:
-                        return "";
-                    }
-                }
-            }
-
-        public bool IsUntypedExpression
-            {
-            get { return this.Tag == 1; }
+            get { return string.Concat(Array.ConvertAll(PriorNames, n => n + ".")) + Residual; }
             }
 
         int CompareWith(PositionalInfo obj, IComparer comp)

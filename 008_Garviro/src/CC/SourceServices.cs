@@ -166,9 +166,9 @@ namespace Garviro.CC
                     Func<FSharpAsync<FSharpOption<Declaration[]>>> getDecls = () => GetDeclarations(p, positionalInfo.PriorNames, positionalInfo.Residual);
                     Logging.debug(ExtraTopLevelOperators.PrintFormatToString(
                         new PrintfFormat<FSharpFunc<PositionalInfo, string>, Unit, string, string, PositionalInfo>("FSharpDocument.GetDeclarationsWithQuickRetry: %A")).Invoke(positionalInfo));
-                    // An untyped expression cannot be completed from the old results, so a check
-                    // always runs before asking.
-                    if (positionalInfo.IsUntypedExpression)
+                    // An untyped expression (a dot after a closing bracket) cannot be completed
+                    // from the old results, so a check always runs before asking.
+                    if (positionalInfo.IsDotAfterCloseBrace)
                     {
                         return builder.Bind(TypeCheck(), FuncConvert.ToFSharpFunc((Unit r) => { return builder.ReturnFrom(getDecls()); }));
                     }
