@@ -112,10 +112,9 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.Margins {
 namespace ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments {
   public enum AdornmentLayerOrder { BelowText, AboveText }
   public class AdornmentLayerDefinition {
-    public AdornmentLayerDefinition(string key, Ordering[] orderings) { Key = key; Orderings = orderings; }
+    public AdornmentLayerDefinition(string key, Ordering[] orderings) { Key = key; }
     public AdornmentLayerDefinition(string key, AdornmentLayerOrder order) { Key = key; }
     public string Key { get; }
-    public Ordering[] Orderings { get; }
   }
   public static class AdornmentLayerDefinitions {
     public static AdornmentLayerDefinition TextBackground { get; } = new AdornmentLayerDefinition("TextBackground", AdornmentLayerOrder.BelowText);
@@ -132,9 +131,8 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments {
 namespace ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments.Implementation {
   using ActiproSoftware.Text.Tagging;
   public abstract class AdornmentManagerBase<TView> where TView : class, ITextView {
-    protected AdornmentManagerBase(TView view, AdornmentLayerDefinition layerDefinition) { View = view; LayerDefinition = layerDefinition; }
+    protected AdornmentManagerBase(TView view, AdornmentLayerDefinition layerDefinition) { View = view; }
     public TView View { get; }
-    public AdornmentLayerDefinition LayerDefinition { get; }
     public IAdornmentLayer AdornmentLayer { get; set; }
     protected virtual void OnClosed() { }
     public void Close() => OnClosed();
@@ -173,11 +171,9 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.Highlighting.Implementat
   using System.Windows.Media;
   public class HighlightingStyle : IHighlightingStyle {
     public HighlightingStyle() { }
-    public HighlightingStyle(Brush foreground) { Foreground = foreground; }
-    public HighlightingStyle(Brush foreground, Brush background) { Foreground = foreground; Background = background; }
-    public HighlightingStyle(Brush foreground, Brush background, bool? bold, bool? italic, HighlightingStyleLineStyle underlineStyle) : this(foreground, background) { }
-    public Brush Foreground { get; }
-    public Brush Background { get; }
+    public HighlightingStyle(Brush foreground) { }
+    public HighlightingStyle(Brush foreground, Brush background) { }
+    public HighlightingStyle(Brush foreground, Brush background, bool? bold, bool? italic, HighlightingStyleLineStyle underlineStyle) { }
   }
   public class AmbientHighlightingStyleRegistry : IHighlightingStyleRegistry {
     readonly Dictionary<string, Tuple<IClassificationType, IHighlightingStyle>> styles = new Dictionary<string, Tuple<IClassificationType, IHighlightingStyle>>();
@@ -200,12 +196,9 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt {
   public interface IImageSourceProvider { }
   public interface ICompletionItem {
     string Text { get; }
-    IImageSourceProvider ImageSourceProvider { get; }
-    IContentProvider DescriptionProvider { get; }
     string AutoCompletePreText { get; }
-    string AutoCompletePostText { get; }
   }
-  public interface ISignatureItem { IContentProvider ContentProvider { get; } }
+  public interface ISignatureItem { }
   public interface IIntelliPromptSession {
     IntelliPromptSessionTypes SessionType { get; }
     bool IsOpen { get; }
@@ -250,17 +243,13 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementa
   }
   public class CompletionItem : ICompletionItem {
     public CompletionItem(string text, IImageSourceProvider imageSourceProvider, IContentProvider descriptionProvider, string autoCompletePreText, string autoCompletePostText) {
-      Text = text; ImageSourceProvider = imageSourceProvider; DescriptionProvider = descriptionProvider; AutoCompletePreText = autoCompletePreText; AutoCompletePostText = autoCompletePostText;
+      Text = text; AutoCompletePreText = autoCompletePreText;
     }
     public string Text { get; }
-    public IImageSourceProvider ImageSourceProvider { get; }
-    public IContentProvider DescriptionProvider { get; }
     public string AutoCompletePreText { get; }
-    public string AutoCompletePostText { get; }
   }
   public class CommonImageSourceProvider : IImageSourceProvider {
-    public CommonImageSourceProvider(CommonImage image) { Image = image; }
-    public CommonImage Image { get; }
+    public CommonImageSourceProvider(CommonImage image) { }
   }
   public class CompletionSession : IntelliPromptSessionBase {
     public override IntelliPromptSessionTypes SessionType => IntelliPromptSessionTypes.Completion;
@@ -280,8 +269,7 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementa
     public virtual System.Windows.Controls.Image GetImage(string source) => null;
   }
   public class SignatureItem : ISignatureItem {
-    public SignatureItem(IContentProvider contentProvider) { ContentProvider = contentProvider; }
-    public IContentProvider ContentProvider { get; }
+    public SignatureItem(IContentProvider contentProvider) { }
   }
   public abstract class ParameterInfoProviderBase {
     public abstract bool RequestSession(IEditorView view);

@@ -41,7 +41,6 @@ namespace ActiproSoftware.Text {
 
   public interface ISyntaxLanguage : IKeyedObject {
     T GetService<T>() where T : class;
-    IEnumerable<T> GetServices<T>() where T : class;
   }
 
   public interface ITextChangeOperation { }
@@ -164,9 +163,8 @@ namespace ActiproSoftware.Text.Utility {
   public interface IKeyedObject { string Key { get; } }
   public enum OrderPlacement { Before, After }
   public class Ordering {
-    public Ordering(string key, OrderPlacement placement) { Key = key; Placement = placement; }
+    public Ordering(string key, OrderPlacement placement) { Key = key; }
     public string Key { get; }
-    public OrderPlacement Placement { get; }
   }
   public class PropertyDictionary : Dictionary<object, object> {
     public delegate T Creator<T>();

@@ -23,7 +23,6 @@ namespace ActiproSoftware.Text.Implementation {
     public void RegisterService<T>(T service) where T : class { services.Remove(service); services.Add(service); }
     public void UnregisterService<T>(T service) where T : class { services.Remove(service); }
     public T GetService<T>() where T : class => services.OfType<T>().LastOrDefault();
-    public IEnumerable<T> GetServices<T>() where T : class => services.OfType<T>().ToArray();
   }
 
   public class TextRangeOperation : ITextChangeRangedOperation {

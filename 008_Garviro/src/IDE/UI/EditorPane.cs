@@ -38,7 +38,6 @@ namespace Garviro.IDE.UI
             public int Tag { get; }
             public bool IsFSharp => Tag == 0;
             public bool IsCSharp => Tag == 1;
-            public bool IsVB => Tag == 2;
         }
     }
 
