@@ -1,35 +1,16 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Globalization;
 using System.Threading;
-using System.Windows.Media;
 using ActiproSoftware.Text;
-using ActiproSoftware.Text.Implementation;
-using ActiproSoftware.Text.Lexing;
 using ActiproSoftware.Text.Tagging;
 using ActiproSoftware.Text.Tagging.Implementation;
-using ActiproSoftware.Text.Utility;
 using ActiproSoftware.Windows.Controls.SyntaxEditor;
-using ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments;
-using ActiproSoftware.Windows.Controls.SyntaxEditor.Highlighting;
-using ActiproSoftware.Windows.Controls.SyntaxEditor.Highlighting.Implementation;
-using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation;
-using ActiproSoftware.Windows.Controls.SyntaxEditor.Outlining.Implementation;
 using Microsoft.FSharp.Collections;
-using Microsoft.FSharp.Compiler.SourceCodeServices;
 using Microsoft.FSharp.Control;
-using LineTokenizer = Microsoft.FSharp.Compiler.SourceCodeServices.FSharpLineTokenizer;
 using TokenInformation = Microsoft.FSharp.Compiler.SourceCodeServices.FSharpTokenInfo;
 using Microsoft.FSharp.Core;
-using Microsoft.FSharp.Core.CompilerServices;
 using Garviro.CC;
-using Garviro.CC.Adornments;
-using static Garviro.CC.ColorPreview;
-using static Garviro.CC.IndentAdorner;
-using static Garviro.CC.Outlining;
 
 namespace Garviro.REPL {
   // Constructors of the closures in CodeCompletion.cs, taking their fields in order.
