@@ -72,7 +72,7 @@ public class FSharpLexer : global::ActiproSoftware.Text.Lexing.ILexer {
   }
   /// <summary>
   /// The cache is rebuilt for the new document before the old subscription is disposed. Afterwards
-  /// every text change on the new document invokes reset.
+  /// every text change on the new document re-lexes the lines it touches (updateTokens).
   /// </summary>
   public void ChangeDocument(global::ActiproSoftware.Text.ITextDocument doc) {
     ITextSnapshot snapshot = doc.CurrentSnapshot;

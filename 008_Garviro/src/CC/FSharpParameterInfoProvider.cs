@@ -151,9 +151,9 @@ namespace Garviro.CC
                 // DisplaySelectedIndex is taken as one-based here; an unset value of zero still
                 // maps to the first overload.
                 int newIndex = Math.Max(0, index - 1);
-                // apy is compared against the zero-based argument index, so an overload qualifies
+                // Count is compared against the zero-based argument index, so an overload qualifies
                 // when its value is greater than the current index. With argIndex 2, an overload
-                // whose apy is 3 qualifies and one whose apy is 2 does not.
+                // whose Count is 3 qualifies and one whose Count is 2 does not.
                 if (methodsList[newIndex].Count > argIndex)
                     best = newIndex;
                 else if (argIndex == 0)

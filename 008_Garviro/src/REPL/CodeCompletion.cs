@@ -596,7 +596,7 @@ namespace Garviro.REPL {
       }
 
       /// <summary>
-      /// Every parameter, the apx text and the apw text are escaped before being placed into the
+      /// Every parameter, the Type text and the Description text are escaped before being placed into the
       /// HTML. The parameters are joined with ", ".
       /// </summary>
       public override string Invoke(CompilerParamInfo pi, int argIndex) {
@@ -635,7 +635,7 @@ namespace Garviro.REPL {
       }
 
       public override Unit Invoke(CompilerParamInfo pi) {
-        // Highlights the next argument, capped at apy. For example with argIndex 3 and apy 2, the
+        // Highlights the next argument, capped at Count. For example with argIndex 3 and Count 2, the
         // second parameter is bolded instead of going past the end.
         int shownIndex = (argIndex + 1 > pi.Count) ? pi.Count : (argIndex + 1);
         session.Items.Add(new SignatureItem(new HtmlContentProvider(FSharpFunc<CompilerParamInfo, int>.InvokeFast(genHtml, pi, shownIndex))));
