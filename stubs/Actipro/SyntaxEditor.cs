@@ -262,9 +262,8 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementa
   }
   /// <summary>Holds the HTML markup; a real provider renders it.</summary>
   public class HtmlContentProvider : IContentProvider {
-    public HtmlContentProvider() { }
     public HtmlContentProvider(string htmlSnippet) { HtmlSnippet = htmlSnippet; }
-    public string HtmlSnippet { get; set; }
+    public string HtmlSnippet { get; }
     public object GetContent() => HtmlSnippet;
     public virtual System.Windows.Controls.Image GetImage(string source) => null;
   }
