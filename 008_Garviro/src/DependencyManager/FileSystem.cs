@@ -12,14 +12,14 @@ namespace Garviro.DependencyManager
 		/// Each pattern is built from the prefix text it is given. All pattern fields are readonly,
 		/// so the set of prefixes cannot change after initialisation.
 		/// </summary>
-		internal static readonly FSharpFunc<string, FSharpOption<string>> lnPattern = new Garviro.FS.FileSystem.xh("ln");
-		internal static readonly FSharpFunc<string, FSharpOption<string>> msPattern = new Garviro.FS.FileSystem.xi("ms");
-		internal static readonly FSharpFunc<string, FSharpOption<string>> nugetPattern = new Garviro.FS.FileSystem.xj("nuget");
-		internal static readonly FSharpFunc<string, FSharpOption<string>> cachePattern = new Garviro.FS.FileSystem.xk("cache");
-		internal static readonly FSharpFunc<string, FSharpOption<string>> sessionPattern = new Garviro.FS.FileSystem.xl("session");
-		internal static readonly FSharpFunc<string, FSharpOption<string>> httpPattern = new Garviro.FS.FileSystem.xm("http");
-		internal static readonly FSharpFunc<string, FSharpOption<string>> httpsPattern = new Garviro.FS.FileSystem.xo("https");
-		internal static readonly FSharpFunc<string, FSharpOption<string>> filePattern = new Garviro.FS.FileSystem.xp("file");
+		internal static readonly FSharpFunc<string, FSharpOption<string>> lnPattern = new Garviro.FS.FileSystem.PrefixPattern("ln");
+		internal static readonly FSharpFunc<string, FSharpOption<string>> msPattern = new Garviro.FS.FileSystem.PrefixPattern("ms");
+		internal static readonly FSharpFunc<string, FSharpOption<string>> nugetPattern = new Garviro.FS.FileSystem.PrefixPattern("nuget");
+		internal static readonly FSharpFunc<string, FSharpOption<string>> cachePattern = new Garviro.FS.FileSystem.PrefixPattern("cache");
+		internal static readonly FSharpFunc<string, FSharpOption<string>> sessionPattern = new Garviro.FS.FileSystem.PrefixPattern("session");
+		internal static readonly FSharpFunc<string, FSharpOption<string>> httpPattern = new Garviro.FS.FileSystem.PrefixPattern("http");
+		internal static readonly FSharpFunc<string, FSharpOption<string>> httpsPattern = new Garviro.FS.FileSystem.PrefixPattern("https");
+		internal static readonly FSharpFunc<string, FSharpOption<string>> filePattern = new Garviro.FS.FileSystem.PrefixPattern("file");
 		internal static readonly Garviro.FS.FileSystem.ExtendedFileSystem fileSystem = new Garviro.FS.FileSystem.ExtendedFileSystem();
 	}
 }

@@ -85,14 +85,5 @@ namespace Garviro.FS
             public override FSharpOption<string> Invoke(string text) =>
                 text != null && text.StartsWith(prefix + ":", StringComparison.OrdinalIgnoreCase) ? FSharpOption<string>.Some(text.Substring(prefix.Length + 1)) : null;
         }
-
-        internal class xh : PrefixPattern { internal xh(string prefix) : base(prefix) { } }
-        internal class xi : PrefixPattern { internal xi(string prefix) : base(prefix) { } }
-        internal class xj : PrefixPattern { internal xj(string prefix) : base(prefix) { } }
-        internal class xk : PrefixPattern { internal xk(string prefix) : base(prefix) { } }
-        internal class xl : PrefixPattern { internal xl(string prefix) : base(prefix) { } }
-        internal class xm : PrefixPattern { internal xm(string prefix) : base(prefix) { } }
-        internal class xo : PrefixPattern { internal xo(string prefix) : base(prefix) { } }
-        internal class xp : PrefixPattern { internal xp(string prefix) : base(prefix) { } }
     }
 }
