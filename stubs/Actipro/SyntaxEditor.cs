@@ -1,6 +1,7 @@
 // Stand-in for Actipro SyntaxEditor for WPF (ActiproSoftware.Windows.Controls.SyntaxEditor and its
 // Adornments, Highlighting, IntelliPrompt, Margins and Outlining parts, ActiproSoftware.Windows.Media):
-// the types and members the code uses. Sessions, layers and registries keep plain state; nothing is drawn.
+// the types and members the code uses. The editor's text, sessions, layers and registries keep plain state;
+// nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,13 +21,26 @@ namespace ActiproSoftware.Windows.Controls.SyntaxEditor {
     public bool IsModified { get; set; }
   }
 
-  public partial class SyntaxEditor : System.Windows.Controls.Control {
+  /// <summary>The editor control: its text lives in its document.</summary>
+  public class SyntaxEditor : System.Windows.Controls.Control {
     public IEditorDocument Document { get; set; } = new EditorDocument();
     public IEditorView ActiveView { get; set; }
     public IntelliPromptManager IntelliPrompt { get; } = new IntelliPromptManager();
+    public string Text { get { return Document.CurrentSnapshot.Text; } set { Document.SetText(value); } }
     public event EventHandler<EditorDocumentLanguageChangedEventArgs> DocumentLanguageChanged;
     public event EventHandler<EditorSnapshotChangedEventArgs> DocumentTextChanged;
+    public event EventHandler<EditorViewSelectionEventArgs> ViewSelectionChanged;
   }
+
+  public enum VerticalDirection { Up, Down }
+
+  public interface ITextViewSelection {
+    bool IsZeroLength { get; }
+    TextPosition CaretPosition { get; set; }
+    void MoveDown();
+  }
+
+  public interface IEditorViewScroller { void ScrollLineToVisibleTop(int lineIndex); }
 
   public interface ITextViewLine {
     Rect Bounds { get; }
