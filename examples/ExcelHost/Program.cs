@@ -61,7 +61,8 @@ static class Program
             book1.Activate();
             book2.Close();
             Application.DoEvents();
-            // The add-in's handlers reach its code editor, which needs WPF: under Mono they stop there.
+            // With no editor pane open the add-in's handlers run through: they save and load the
+            // workbooks' code and invalidate the ribbon. One that throws is listed here.
             foreach (var error in excel.HandlerErrors)
                 Console.WriteLine("Add-in handler failed: " + error.GetType().Name + ": " + error.Message);
             Console.WriteLine("Workbooks open: " + excel.Workbooks.Count + ", ribbon invalidated " + ribbon.InvalidateCount + " times");

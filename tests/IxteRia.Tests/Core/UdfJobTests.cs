@@ -8,7 +8,7 @@ namespace IxteRia.Tests.Core
     public class UdfJobTests
     {
         [Fact]
-        public void Registers_a_workbooks_functions_with_their_texts()
+        public void RegistersAWorkbooksFunctionsWithTheirTexts()
         {
             XlHost.Workbook(XlHost.DemoDll, XlHost.UserDll);
             XlHost.OpenBehindLicence();
@@ -27,7 +27,7 @@ namespace IxteRia.Tests.Core
         }
 
         [Fact]
-        public void Calls_registered_functions_with_cell_values()
+        public void CallsRegisteredFunctionsWithCellValues()
         {
             XlHost.Workbook(XlHost.DemoDll);
             XlHost.OpenBehindLicence();
@@ -42,21 +42,22 @@ namespace IxteRia.Tests.Core
         }
 
         [Fact]
-        public void Async_and_observable_functions_answer_through_rtd()
+        public void AsyncAndObservableFunctionsAnswerThroughRtd()
         {
             XlHost.Workbook(XlHost.DemoDll, XlHost.UserDll);
             XlHost.OpenBehindLicence();
 
-            var cells = new[] { new Cell(1, 1, 1, 1, "k", 41.0), new Cell(2, 1, 1, 1, "SlowAsync", 4.0), new Cell(3, 1, 1, 1, "Stream", 5.0) };
+            var cells = new[] { new Cell(1, 1, 1, 1, "k", 41.0), new Cell(2, 1, 1, 1, "SlowAsync", 4.0), new Cell(3, 1, 1, 1, "Stream", 5.0),
+                new Cell(4, 1, 1, 1, "Sum17Async", Enumerable.Range(1, 17).Select(i => (object)(double)i).ToArray()) };
             Assert.All(cells, c => Assert.Equal("#N/A", XlCallHost.Calculate(c)));
             var until = DateTime.Now.AddSeconds(20);
             while (cells.Any(c => c.Value is string) && DateTime.Now < until)
                 XlCallHost.DoEvents(1000);
-            Assert.Equal(new object[] { 42.0, 40.0, 15.0 }, cells.Select(c => c.Value));
+            Assert.Equal(new object[] { 42.0, 40.0, 15.0, 153.0 }, cells.Select(c => c.Value));
         }
 
         [Fact]
-        public void A_user_converter_takes_its_type_in_and_out()
+        public void AUserConverterTakesItsTypeInAndOut()
         {
             XlHost.Workbook(XlHost.UserDll);
             XlHost.OpenBehindLicence();
@@ -67,7 +68,7 @@ namespace IxteRia.Tests.Core
         }
     
         [Fact]
-        public unsafe void The_licence_refuses_and_behind_it_the_workbook_takes_thunk_slots_until_unregistered()
+        public unsafe void TheLicenceRefusesAndBehindItTheWorkbookTakesThunkSlotsUntilUnregistered()
         {
             Boxes.FreshLocalAppData();
             XlHost.Workbook(XlHost.UserDll);
@@ -88,7 +89,7 @@ namespace IxteRia.Tests.Core
         }
 
         [Fact]
-        public unsafe void The_global_xll_registers_the_libraries_of_the_user_settings()
+        public unsafe void TheGlobalXllRegistersNothingWithoutTheLicenceAndBehindItTheLibrariesOfTheUserSettings()
         {
             var settings = IxteRia.ManagedXll.IxteRiaUserSettings.Instance;
             settings.UdfFileSources = typeof(IxteRia.Demo.DemoUdfs).Assembly.Location;
@@ -97,7 +98,9 @@ namespace IxteRia.Tests.Core
             var xll = XlHost.NewXll("IxteRia.xll");
 
             xll.Run((thunks, count) => IxteRia.ManagedXll.Initializer.autoOpen((IntPtr*)thunks, count));
+            Assert.DoesNotContain(XlCallHost.Functions.Values, f => f.ModuleText == xll.Path);
 
+            xll.Run((thunks, count) => IxteRia.ManagedXll.Initializer.registerUdfs((IntPtr*)thunks));
             var m = XlCallHost.Functions["m"];
             Assert.Equal(xll.Path, m.ModuleText);
             Assert.NotEqual(IntPtr.Zero, xll.Thunk(int.Parse(m.ProcedureText.Substring(4))));
@@ -105,7 +108,7 @@ namespace IxteRia.Tests.Core
         }
 
         [Fact]
-        public void Workbook_hooks_run_when_the_workbook_opens_and_closes()
+        public void WorkbookHooksRunWhenTheWorkbookOpensAndCloses()
         {
             var hooks = new[] { "opened", "closed" };
             Func<object[]> counts = () => hooks.Select(h => AppDomain.CurrentDomain.GetData(h) ?? 0).ToArray();

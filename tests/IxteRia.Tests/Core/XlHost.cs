@@ -41,7 +41,7 @@ namespace IxteRia.Tests.Core
             get { return File.ReadAllBytes(typeof(IxteRia.Demo.DemoUdfs).Assembly.Location); }
         }
 
-        /// <summary>A user's library: a type with converters, constructor and instance method, async, observable and workbook hooks.</summary>
+        /// <summary>A user's library: a type with converters, constructor and instance method, async (one past 16 arguments), observable and workbook hooks.</summary>
         public static readonly byte[] UserDll = Compile(@"
 using System;
 using System.Threading;
@@ -62,6 +62,8 @@ namespace UserUdfs
         [XlVolatile] public static double Ticks() { return Environment.TickCount; }
         public static Money Twice(Money m) { return new Money(2 * m.Amount); }
         [XlAsync] public static double Slow(double x) { Thread.Sleep(50); return 10 * x; }
+        [XlAsync] public static double Sum17(double a, double b, double c, double d, double e, double f, double g, double h, double i,
+            double j, double k, double l, double m, double n, double o, double p, double q) { return a + b + c + d + e + f + g + h + i + j + k + l + m + n + o + p + q; }
         public static IObservable<double> Stream(double x) { return new Later(3 * x); }
         [XlWorkbookOpen] public static void Opened() { Count(""opened""); }
         [XlWorkbookClose] public static void Closed() { Count(""closed""); }

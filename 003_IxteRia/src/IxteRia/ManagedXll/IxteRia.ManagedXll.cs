@@ -214,12 +214,26 @@ namespace IxteRia.ManagedXll
         }
 
         /// <summary>
-        /// The global xll's entry, as autoOpenEmbedded is the bootstrap xll's: registers the
-        /// functions of the libraries listed in the user settings into its thunk table.
+        /// The global xll's entry, as autoOpenEmbedded is the bootstrap xll's: with a valid add-in
+        /// licence, registers the functions of the libraries listed in the user settings into its
+        /// thunk table.
         /// =REGISTER($XLL.PATH,$THUNKS.NAME,$THUNKS.COUNT)
         /// </summary>
         unsafe public static void autoOpen(IntPtr* thunks, int thunksCount)
         {
+            if (IxteRia.Registration.LicenseChecker.HasValidLicense)
+            {
+                registerUdfs(thunks);
+            }
+        }
+
+        /// <summary>
+        /// What autoOpen does once the licence is valid: async and observable functions answer
+        /// through the RTD server, so it is made sure of first.
+        /// </summary>
+        unsafe internal static void registerUdfs(IntPtr* thunks)
+        {
+            ensureRtdServerRegistered();
             runRegistration(thunks, UdfAdapter.UdfPublisher.Instance);
         }
 

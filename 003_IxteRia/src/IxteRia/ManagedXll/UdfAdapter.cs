@@ -642,8 +642,9 @@ namespace IxteRia.ManagedXll
 
             Expression exr = Expression.Call(mInfo, pExprs);
             // The user call is wrapped in a lambda and not invoked here, so CallAsync2 decides
-            // when it runs.
-            var exrLambda = Expression.Lambda(exr, xlPrms);
+            // when it runs. Past 16 arguments it is the Arg32DelegateT that InvokeArg32 invokes.
+            var exrLambda = (count == 16) ? Expression.Lambda(exr, xlPrms)
+                                          : Expression.Lambda(typeof(Arg32DelegateT<>).MakeGenericType(mInfo.ReturnType), exr, xlPrms);
             var progId = Expression.Constant(rtdProgId);
             var typeName = Expression.Constant(mInfo.DeclaringType.FullName);
             var methodName = Expression.Constant(mInfo.Name);

@@ -87,10 +87,10 @@ namespace IxteRia.ManagedXll
         {
             var invoke = (Arg32DelegateT<T>)del;
             // The array is always 32 long; with 3 supplied args, slots 3 to 31 hold null.
-            XlInterop.XlOper12*[] eargs = new XlInterop.XlOper12*[32];
+            IntPtr[] eargs = new IntPtr[32];
             for (int i = 0; i < 32; i++)
             {
-                eargs[i] = ArgOperAt(args, i);
+                eargs[i] = new IntPtr(ArgOperAt(args, i));
             }
             try
             {
@@ -216,14 +216,10 @@ namespace IxteRia.ManagedXll
             IntPtr p24, IntPtr p25, IntPtr p26, IntPtr p27, IntPtr p28, IntPtr p29, IntPtr p30, IntPtr p31);
     }
 
-    /// <summary>A 32-argument worksheet entry typed on its XLOPER12 arguments, returning T.</summary>
-    internal unsafe delegate T Arg32DelegateT<T>(
-        XlInterop.XlOper12* p0, XlInterop.XlOper12* p1, XlInterop.XlOper12* p2, XlInterop.XlOper12* p3,
-        XlInterop.XlOper12* p4, XlInterop.XlOper12* p5, XlInterop.XlOper12* p6, XlInterop.XlOper12* p7,
-        XlInterop.XlOper12* p8, XlInterop.XlOper12* p9, XlInterop.XlOper12* p10, XlInterop.XlOper12* p11,
-        XlInterop.XlOper12* p12, XlInterop.XlOper12* p13, XlInterop.XlOper12* p14, XlInterop.XlOper12* p15,
-        XlInterop.XlOper12* p16, XlInterop.XlOper12* p17, XlInterop.XlOper12* p18, XlInterop.XlOper12* p19,
-        XlInterop.XlOper12* p20, XlInterop.XlOper12* p21, XlInterop.XlOper12* p22, XlInterop.XlOper12* p23,
-        XlInterop.XlOper12* p24, XlInterop.XlOper12* p25, XlInterop.XlOper12* p26, XlInterop.XlOper12* p27,
-        XlInterop.XlOper12* p28, XlInterop.XlOper12* p29, XlInterop.XlOper12* p30, XlInterop.XlOper12* p31);
+    /// <summary>A 32-argument worksheet entry over its XLOPER12 pointers, returning T.</summary>
+    internal delegate T Arg32DelegateT<T>(
+        IntPtr p0, IntPtr p1, IntPtr p2, IntPtr p3, IntPtr p4, IntPtr p5, IntPtr p6, IntPtr p7,
+        IntPtr p8, IntPtr p9, IntPtr p10, IntPtr p11, IntPtr p12, IntPtr p13, IntPtr p14, IntPtr p15,
+        IntPtr p16, IntPtr p17, IntPtr p18, IntPtr p19, IntPtr p20, IntPtr p21, IntPtr p22, IntPtr p23,
+        IntPtr p24, IntPtr p25, IntPtr p26, IntPtr p27, IntPtr p28, IntPtr p29, IntPtr p30, IntPtr p31);
 }
