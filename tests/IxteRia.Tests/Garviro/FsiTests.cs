@@ -39,6 +39,9 @@ namespace IxteRia.Tests.Garviro
 
                 FSI.execute("let x = 40 + 2");
                 Assert.Contains("val x : int = 42", ReadUntil(IO.Out, "val x : int = 42"));
+
+                FSI.execute("printfn \"total is %d\" x");
+                Assert.Contains("total is 42", ReadUntil(IO.Out, "total is 42"));
             }
             finally
             {

@@ -47,6 +47,9 @@ namespace Garviro.IDE.Env {
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
             var session = builder.Delay(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(_ =>
                 builder.Bind(FSharpAsync.SwitchToNewThread(), FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(__ => {
+                    // What the evaluated code prints reaches the console through IO as well.
+                    System.Console.SetOut(IO.OutWriter);
+                    System.Console.SetError(IO.ErrorWriter);
                     // The session is created on its own new thread, so fsi is only set once that
                     // thread runs. Just after start returns, it can still hold the previous
                     // session or None.

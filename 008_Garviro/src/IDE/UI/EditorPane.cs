@@ -128,7 +128,8 @@ namespace Garviro.IDE.UI
 
         public FSharpEditorPane()
         {
-            fsharpDocument = new FSharpDocument();
+            // The text is checked as a script, which wants an .fsx file name.
+            fsharpDocument = new FSharpDocument { FileName = "Shell.fsx" };
             languageO = FSharpOption<FSharpSyntaxLanguage>.Some(new FSharpSyntaxLanguage(fsharpDocument));
             fsharpDocument.onTypeCheckUpdated = new DocumentCheckedHandler { @this = this };
             CommonExtensions.AddToObservable<EditorSnapshotChangedEventArgs>(RuntimeHelpers.CreateEvent<EventHandler<EditorSnapshotChangedEventArgs>, EditorSnapshotChangedEventArgs>(new TextChangedSubscriber(editor), new TextChangedUnsubscriber(editor), new TextChangedHandlerFactory()), new SourceUpdater { @this = this });
