@@ -86,7 +86,7 @@ namespace IxteRia.ManagedXll
         internal static unsafe T InvokeArg32<T>(Delegate del, IntPtr[] args)
         {
             var invoke = (Arg32DelegateT<T>)del;
-            // The array is always 32 long; with 3 supplied args, slots 3 to 31 hold null.
+            // The array is always 32 long; with 3 supplied args, slots 3 to 31 hold IntPtr.Zero.
             IntPtr[] eargs = new IntPtr[32];
             for (int i = 0; i < 32; i++)
             {
