@@ -17,6 +17,6 @@ namespace ActiproUtilities {
 		/// </summary>
 		/// <param name="document">The <see cref="ICodeDocument"/> with which this tagger is associated.</param>
 		public IntraTextSpacerCollectionTaggerB(ICodeDocument document)
-			: base("IntraTextSpacerCollectionTaggerA", document) { }
+			: base("IntraTextSpacerCollectionTaggerB", document) { }
 	}
 }

@@ -27,20 +27,20 @@ namespace IxteRia.Ribbon
 				HKCU = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32);
 			}
 
-			var progIdKey = HKCU.CreateSubKey(string.Format("Software\\Classes\\{0}\\CLSID", p_obj_NamespaceDotClassname));
+			using var progIdKey = HKCU.CreateSubKey(string.Format("Software\\Classes\\{0}\\CLSID", p_obj_NamespaceDotClassname));
 			progIdKey.SetValue("", p_str_NewClsId, RegistryValueKind.String);
 
-			RegistryKey clsIdKey = HKCU.CreateSubKey(string.Format("Software\\Classes\\CLSID\\{0}\\ProgID", p_str_NewClsId));
+			using RegistryKey clsIdKey = HKCU.CreateSubKey(string.Format("Software\\Classes\\CLSID\\{0}\\ProgID", p_str_NewClsId));
 			clsIdKey.SetValue("", p_obj_NamespaceDotClassname, RegistryValueKind.String);
 
-			RegistryKey inProcServer32 = HKCU.CreateSubKey(string.Format("Software\\Classes\\CLSID\\{0}\\InprocServer32", p_str_NewClsId));
+			using RegistryKey inProcServer32 = HKCU.CreateSubKey(string.Format("Software\\Classes\\CLSID\\{0}\\InprocServer32", p_str_NewClsId));
 			inProcServer32.SetValue("", "mscoree.dll", RegistryValueKind.String);
 			inProcServer32.SetValue("Assembly", t.Assembly.FullName, RegistryValueKind.String);
 			inProcServer32.SetValue("Class", t.FullName, RegistryValueKind.String);
 			inProcServer32.SetValue("RuntimeVersion", "v4.0.30319", RegistryValueKind.String);
 			inProcServer32.SetValue("ThreadingModel", "Both", RegistryValueKind.String);
 
-			HKCU.CreateSubKey(string.Format("Software\\Classes\\CLSID\\{0}\\Implemented Categories\\{{62C8FE65-4EBB-45e7-B440-6E39B2CDBF29}}", p_str_NewClsId));
+			HKCU.CreateSubKey(string.Format("Software\\Classes\\CLSID\\{0}\\Implemented Categories\\{{62C8FE65-4EBB-45e7-B440-6E39B2CDBF29}}", p_str_NewClsId)).Close();
 
 			return p_str_NewClsId;
 		}

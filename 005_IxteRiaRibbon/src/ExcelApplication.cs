@@ -404,12 +404,15 @@ namespace IxteRia.Ribbon
                         addinKey.SetValue("LoadBehavior", 0, RegistryValueKind.DWord);
                         addinKey.SetValue("FriendlyName", progId, RegistryValueKind.String);
                         addinKey.SetValue("Description", progId, RegistryValueKind.String);
+                        addinKey.Close();
                         var comAddins = app.COMAddIns;
-                        comAddins.Update();
-                        object progIdItem = progId;
-                        var addIn = comAddins.Item(ref progIdItem);
                         try
                         {
+                            // Excel may not list the key just written: the lookup's failure is
+                            // reported like a failed connection, and the key is removed below.
+                            comAddins.Update();
+                            object progIdItem = progId;
+                            var addIn = comAddins.Item(ref progIdItem);
                             addIn.Connect = true;
 
                             if (!_addinsPerWbk.ContainsKey(wbkIndex))

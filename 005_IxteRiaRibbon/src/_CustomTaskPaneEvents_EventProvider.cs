@@ -59,7 +59,8 @@ namespace IxteRia.Ribbon
 				Monitor.Enter(this);
 				try
 				{
-					int count = m_aEventSinkHelpers.Count;
+					// The helper list exists only while a handler is attached.
+					int count = m_aEventSinkHelpers == null ? 0 : m_aEventSinkHelpers.Count;
 					if (count > 0)
 					{
 						int i;
@@ -118,7 +119,8 @@ namespace IxteRia.Ribbon
 				Monitor.Enter(this);
 				try
 				{
-					int count = m_aEventSinkHelpers.Count;
+					// The helper list exists only while a handler is attached.
+					int count = m_aEventSinkHelpers == null ? 0 : m_aEventSinkHelpers.Count;
 					if (count > 0)
 					{
 						int i;

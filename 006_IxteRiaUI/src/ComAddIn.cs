@@ -309,9 +309,14 @@ namespace IxteRia.UI
             }
         }
 
+        /// <summary>
+        /// In shared mode the one editor holds the active workbook's code, so only that workbook
+        /// takes it; another workbook saved with it (save all, closing Excel) keeps its own.
+        /// </summary>
         void applicationObject_WorkbookBeforeSave(Workbook wb, bool SaveAsUI, ref bool Cancel)
         {
-            saveLast(wb);
+            if (_isSDI || wb == applicationObject.ActiveWorkbook)
+                saveLast(wb);
         }
 
         /// <summary>
@@ -477,10 +482,13 @@ namespace IxteRia.UI
                     subkey.SetValue("LoadBehavior", 0, RegistryValueKind.DWord);
                     subkey.SetValue("FriendlyName", prog, RegistryValueKind.String);
                     subkey.SetValue("Description", prog, RegistryValueKind.String);
-                    comAddins.Update();
-                    var comAddin = comAddins.Item(prog);
+                    subkey.Close();
                     try
                     {
+                        // A lookup that fails because Excel does not list the key is reported like
+                        // a failed connection, so the finally below still cleans up.
+                        comAddins.Update();
+                        var comAddin = comAddins.Item(prog);
                         comAddin.Connect = true;
                         _comaddins.Add(comAddin);
                     }
@@ -534,6 +542,8 @@ namespace IxteRia.UI
         /// <seealso class='IDTExtensibility2' />
         public void OnDisconnection(Extensibility.ext_DisconnectMode disconnectMode, ref System.Array custom)
         {
+            // The watcher outlives the add-in; OnLoad attaches the handler again on reconnection.
+            UdfSourceWatcher.Instance.Changed -= watcher_Changed;
             // Releases every runtime reference to the Excel object. The static field itself is not
             // cleared, so a later use would touch a released object.
             if (applicationObject != null)
@@ -584,15 +594,16 @@ namespace IxteRia.UI
         /// <summary>
         /// Builds the reference list for the editor from three sources: every dll in the UDF
         /// folders, the workbook's virtual reference assembly names, and fixed framework and IxteRia
-        /// assemblies. Duplicates are not removed. Directory.GetFiles throws when a configured
-        /// folder does not exist, unlike the existence check in currentDomain_AssemblyResolve.
+        /// assemblies. Duplicates are not removed. A configured folder that no longer exists is
+        /// skipped, as in currentDomain_AssemblyResolve.
         /// </summary>
         private string[] GetReferences()
         {
             List<String> res = new List<string>();
             foreach (var folder in IxteRiaUserSettings.Instance.UdfFolderSourceArray)
             {
-                res.AddRange(Directory.GetFiles(folder, "*.dll"));
+                if (Directory.Exists(folder))
+                    res.AddRange(Directory.GetFiles(folder, "*.dll"));
             }
             {
                 var refs = IxteRia.Ribbon.ExcelApplication.GetActiveWorkbookVirtualRefAssemblies();
@@ -628,16 +639,16 @@ namespace IxteRia.UI
         }
 
         /// <summary>
-        /// Probes for "&lt;simple name&gt;.dll" and then "&lt;simple name&gt;.exe" in folder. The
-        /// simple name is the text before the first comma, so a name without a comma makes
-        /// Substring throw, since IndexOf returns -1. The add-in folder is loaded from its path.
+        /// Probes for "&lt;simple name&gt;.dll" and then "&lt;simple name&gt;.exe" in folder, the
+        /// simple name being the requested name without its version, culture and key. The add-in
+        /// folder is loaded from its path.
         /// Other folders are read into memory, so the file is not locked and can be rebuilt while
         /// Excel runs. A candidate is returned only when its full name matches the requested one;
         /// the dll check ignores case and the exe check does not. Load errors count as no match.
         /// </summary>
         private Assembly TryResolve(string assemblyName, string folder)
         {
-            string tentativeName = assemblyName.Substring(0, assemblyName.IndexOf(",")) + ".dll";
+            string tentativeName = new AssemblyName(assemblyName).Name + ".dll";
             string tentativePath = Path.Combine(folder, tentativeName);
             if (File.Exists(tentativePath))
             {
@@ -661,7 +672,7 @@ namespace IxteRia.UI
                 }
             }
 
-            string tentativeExeName = assemblyName.Substring(0, assemblyName.IndexOf(",")) + ".exe";
+            string tentativeExeName = new AssemblyName(assemblyName).Name + ".exe";
             tentativePath = Path.Combine(folder, tentativeExeName);
             if (File.Exists(tentativePath))
             {
@@ -930,6 +941,8 @@ namespace IxteRia.UI
                             }
                             catch (Exception ex)
                             {
+                                // A half-built editor is dropped, so the next call builds it again.
+                                codeEditor = null;
                                 MessageBox.Show(ex.Message + "\r\n" + ex.StackTrace, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             }
                             finally

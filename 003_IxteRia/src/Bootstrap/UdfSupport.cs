@@ -6,7 +6,8 @@ static class UdfSupport
 internal static int InitCount;
 /// <summary>
 /// Orders by argument text, macro type, category, function help, then argument help list, stopping
-/// at the first difference. Label and type text are not compared, though the hash includes them.
+/// at the first difference. Type and label text are not compared here: UdfInfo.CompareTo compares
+/// them first and calls this only when both are equal.
 /// </summary>
 internal static int CompareUdfInfo(IxteRia.ManagedXll.UdfInfo @this,IxteRia.ManagedXll.UdfInfo obj,Microsoft.FSharp.Core.Unit unitVar) {
       int res0 = string.CompareOrdinal(@this.ArgumentText,obj.ArgumentText);

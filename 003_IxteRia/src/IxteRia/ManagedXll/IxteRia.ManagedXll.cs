@@ -353,11 +353,11 @@ namespace IxteRia.ManagedXll
                 var t = typeof(DummyRibbon);
                 var progId = ComRegistration.GetProgId(t);
                 {
-                    var key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,
+                    using var key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,
                         (Environment.Is64BitProcess ? RegistryView.Registry64 : RegistryView.Registry32));
 
                     var uuid = ComRegistration.RegisterTypeForCOM(t, "{ECA004BC-6C77-413D-9D4C-D5D069438A7D}");
-                    var subKey = key.CreateSubKey(@"Software\Microsoft\Office\Excel\Addins\" + progId);
+                    using var subKey = key.CreateSubKey(@"Software\Microsoft\Office\Excel\Addins\" + progId);
                     subKey.SetValue("LoadBehavior", 0, RegistryValueKind.DWord);
 
                     subKey.SetValue("FriendlyName", progId, RegistryValueKind.String);
