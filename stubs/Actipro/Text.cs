@@ -17,6 +17,7 @@ namespace ActiproSoftware.Text {
     public int Length => EndOffset - StartOffset;
     public int LastOffset => EndOffset;
     public bool Contains(TextRange r) => StartOffset <= r.StartOffset && r.EndOffset <= EndOffset;
+    public bool IntersectsWith(TextRange r) => StartOffset <= r.EndOffset && r.StartOffset <= EndOffset;
     public override string ToString() => $"{StartOffset}-{EndOffset}";
   }
 
@@ -132,6 +133,7 @@ namespace ActiproSoftware.Text {
     public ITextSnapshotLine StartLine => Snapshot.Lines[Snapshot.Lines.IndexOf(StartOffset)];
     public bool Contains(TextSnapshotRange r) => TextRange.Contains(r.TextRange);
     public bool Contains(TextRange r) => TextRange.Contains(r);
+    public bool IntersectsWith(TextSnapshotRange r) => TextRange.IntersectsWith(r.TextRange);
 
     /// <summary>Moves the range through the edits made between its snapshot and the target one.</summary>
     public TextSnapshotRange TranslateTo(ITextSnapshot target, TextRangeTrackingModes modes) {

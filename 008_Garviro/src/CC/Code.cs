@@ -53,10 +53,9 @@ public class FSharpLexer : global::ActiproSoftware.Text.Lexing.ILexer {
   /// state than before, the lines below are re-lexed too.
   /// </summary>
   internal void relex(int startLine, int endLine, global::ActiproSoftware.Text.ITextSnapshot latest) {
-    Tuple<FSharpList<TokenInformation>, long>[] oldCache = Volatile.Read<Tuple<FSharpList<TokenInformation>, long>[]>(ref (this.cache));
     bool shouldExecuteImmediately = ((endLine - startLine) < 2);
     FSharpFunc<FSharpAsync<Unit>, Unit> run = shouldExecuteImmediately ? (FSharpFunc<FSharpAsync<Unit>, Unit>)new Garviro.REPL.CodeCompletion.RunSynchronously() : new Garviro.REPL.CodeCompletion.StartAsync();
-    run.Invoke(serialExecutor.ExecuteAsync<Unit>(new Garviro.REPL.CodeCompletion.UpdateCacheAsync(this, startLine, endLine, latest, oldCache, shouldExecuteImmediately)));
+    run.Invoke(serialExecutor.ExecuteAsync<Unit>(new Garviro.REPL.CodeCompletion.UpdateCacheAsync(this, startLine, endLine, latest, shouldExecuteImmediately)));
   }
   internal FSharpFunc<Unit, Unit> reset;
   internal SourceTokenizer lexer;
@@ -167,9 +166,6 @@ public class FSharpLexer : global::ActiproSoftware.Text.Lexing.ILexer {
     }
   }
   internal void updateCache(int startLine, int endLine, global::ActiproSoftware.Text.ITextSnapshot latest) {
-    // The array is captured before the work is queued, so the copied entries come from whatever
-    // cache was current at call time, not when the serial executor runs the job.
-    Tuple<FSharpList<TokenInformation>, long>[] cache = Volatile.Read<Tuple<FSharpList<TokenInformation>, long>[]>(ref (this.cache));
     // The name reads backwards: small edits (fewer than two extra lines) start the work and return
     // at once, while larger ranges such as a full rebuild block the caller until the new cache is
     // published.
@@ -178,6 +174,9 @@ public class FSharpLexer : global::ActiproSoftware.Text.Lexing.ILexer {
       ? FSharpFunc<FSharpAsync<Unit>, Unit>.FromConverter(work => { FSharpAsync.Start(work, FSharpOption<CancellationToken>.None); return null; })
       : FSharpFunc<FSharpAsync<Unit>, Unit>.FromConverter(work => FSharpAsync.RunSynchronously<Unit>(work, FSharpOption<int>.None, FSharpOption<CancellationToken>.None));
     run.Invoke(serialExecutor.ExecuteAsync<Unit>(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(_ => {
+      // The array is read when the serial executor runs the job, so an edit queued behind
+      // another copies what that one published.
+      Tuple<FSharpList<TokenInformation>, long>[] cache = Volatile.Read<Tuple<FSharpList<TokenInformation>, long>[]>(ref (this.cache));
       // A fresh array is built and swapped in whole, so readers in tokenizeLine never see a
       // half-filled cache; lines that are neither copied nor repopulated stay null and tokenize as
       // empty.

@@ -22,6 +22,10 @@ namespace Garviro.CC
         internal SourceServices.FSharpDocument document;
         internal CompilerParamInfo[] methodsList;
         internal System.Collections.Generic.Dictionary<int,Tuple<string,int>> selectedIndexes;
+        /// <summary>
+        /// The session's SelectionChanged handler from the last setupSession.
+        /// </summary>
+        internal EventHandler sessionSelectionChanged;
 
         internal FSharpParameterInfoProvider(SourceServices.FSharpDocument document)
         {
@@ -71,7 +75,7 @@ namespace Garviro.CC
                 default:
                     // Backspacing over a comma refreshes only an already open session and never
                     // opens a new one.
-                    if (Equals(e.TextChange.Type, TextChangeTypes.Backspace) && e.OldSnapshot.Text.EndsWith(","))
+                    if (Equals(e.TextChange.Type, TextChangeTypes.Backspace) && e.OldSnapshot.Text[((ITextChangeRangedOperation)e.TextChange.Operations[0]).StartOffset] == ',')
                         shouldOpen = editor.IntelliPrompt.Sessions[IntelliPromptSessionTypes.ParameterInfo] != null;
                     else
                         shouldOpen = false;
@@ -173,11 +177,14 @@ namespace Garviro.CC
             session.Selection = session.Items[selected];
 
             // Every later change of selection by the user is written back under the same offset
-            // and name, so reopening at this call site restores it.
+            // and name, so reopening at this call site restores it. Each refresh replaces the
+            // handler of the one before.
             Action<int> storeSelectedIndex = i => selectedIndexes[offset] = new Tuple<string, int>(name, i);
             storeSelectedIndex(selected);
 
-            session.SelectionChanged += (sender, args) => OnSessionSelectionChanged(session, storeSelectedIndex);
+            session.SelectionChanged -= sessionSelectionChanged;
+            sessionSelectionChanged = (sender, args) => OnSessionSelectionChanged(session, storeSelectedIndex);
+            session.SelectionChanged += sessionSelectionChanged;
         }
 
         /// Determines whether or not to open a new ParameterInfo session and requests it if necessary.

@@ -609,18 +609,18 @@ namespace Garviro.CC
                     if ((this.line1.isModuleValue || this.line1.isTypeValue) && this.line1.indexValue != 0)
                     {
                         // The search window starts on the line after the declaration and runs to
-                        // the second-to-last line, so the last line is never a candidate block
-                        // end. Example: with 10 lines and the declaration at index 3, start is 4
-                        // and count is 10 - 2 - 3 = 5, covering indices 4 to 8.
+                        // the last line, which closes the block when a file ends without a
+                        // newline. Example: with 10 lines and the declaration at index 3, start is
+                        // 4 and count is 10 - 1 - 3 = 6, covering indices 4 to 9.
                         int first = this.line1.indexValue + 1;
                         int last = this.lines.Length - 1;
                         // Clamping start to the last index keeps GetSubArray in range when the
                         // declaration sits on the final line; count is then 0 and the window is
                         // empty.
                         int start = first < last ? first : last;
-                        int remaining = this.lines.Length - 2 - this.line1.indexValue;
+                        int remaining = this.lines.Length - 1 - this.line1.indexValue;
                         // A negative count would make GetSubArray throw, so it is floored at zero
-                        // for declarations on the last two lines.
+                        // for a declaration on the last line.
                         int count = 0 < remaining ? remaining : 0;
                         FSharpOption<int> fsharpOption = ArrayModule.TryPick<LineDetail, int>(new BlockEnd(this.lines, this.line1),
                             ArrayModule.GetSubArray<LineDetail>(this.lines, start, count));

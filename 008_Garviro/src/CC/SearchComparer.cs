@@ -32,12 +32,13 @@ namespace Garviro.CC
                 // Splitting into at most 3 tokens means text with two spaces in a row, such as "f
                 // 5", gives an empty middle token, and the third token keeps the remaining text.
                 var Xsemantic = xx.Split(new[] { ' ' }, MAX_TOKENS);
+                var Ysemantic = yy.Split(new[] { ' ' }, MAX_TOKENS);
+                // An entry of the numbered form sorts before one that is not, whichever side it is.
+                var Ynumbered = Ysemantic.Length == 3 && String.Equals(Ysemantic[ARGC], "");
                 if (Xsemantic != null && Xsemantic.Length == 3) {
                     if (String.Equals(Xsemantic[ARGC], "")) {
                         var Xname = Xsemantic[ARGN];
                         var Xfunc = Xsemantic[FUNCN];
-
-                        var Ysemantic = yy.Split(new[] { ' ' }, MAX_TOKENS);
 
                         if (Ysemantic != null && Ysemantic.Length == 3) {
                             if (String.Equals(Ysemantic[ARGC], "")) {
@@ -54,8 +55,9 @@ namespace Garviro.CC
                                     if (Yint) {
                                         var bb = yv;
                                         // The arguments are reversed, so larger numbers sort
-                                        // first: 5 before 2.
-                                        return bb.CompareTo(aa);
+                                        // first: 5 before 2; equal numbers go in text order.
+                                        var byNumber = bb.CompareTo(aa);
+                                        return byNumber != 0 ? byNumber : result;
                                     }
 
                                     else {
@@ -69,8 +71,7 @@ namespace Garviro.CC
                             }
                             else {
                                 // The x entry has the numbered form but y does not, so x sorts
-                                // first; the reverse case only falls back to text order, so the
-                                // ordering is not symmetric.
+                                // first.
                                 return -1;
                             }
                         }
@@ -79,11 +80,11 @@ namespace Garviro.CC
                         }
                     }
                     else {
-                        return result;
+                        return Ynumbered ? 1 : result;
                     }
                 }
                 else {
-                    return result;
+                    return Ynumbered ? 1 : result;
                 }
             }
         }

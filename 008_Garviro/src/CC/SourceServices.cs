@@ -22,10 +22,9 @@ namespace Garviro.CC
             internal FSharpFunc<FSharpDocument, Unit> onTypeCheckUpdated = FuncConvert.ToFSharpFunc((FSharpDocument document) => { });
             internal static FSharpEvent<FSharpDocument> typeCheckCompleteEvent = new FSharpEvent<FSharpDocument>();
             /// <summary>
-            /// Static and auto-reset, so one Set wakes a single waiting document loop, which may
-            /// not belong to the document that was edited.
+            /// One per document and auto-reset, so a Set wakes this document's own loop.
             /// </summary>
-            internal static AutoResetEvent typeCheckRequest = new AutoResetEvent(false);
+            internal AutoResetEvent typeCheckRequest = new AutoResetEvent(false);
             internal SerialAsyncExecutor subExecutor = new SerialAsyncExecutor();
 
             internal ConcurrentQueue<int> throttlingPeriods = new ConcurrentQueue<int>();
@@ -386,7 +385,7 @@ namespace Garviro.CC
                             {
                                 Logging.debug("FSharpDocument: Waiting for changes.");
                                 // The wait has no timeout, so the loop sleeps until an edit or a
-                                // quick retry sets the shared request event.
+                                // quick retry sets the document's request event.
                                 return builder.Bind(FSharpAsync.AwaitWaitHandle(typeCheckRequest, null), FuncConvert.ToFSharpFunc((bool signalled) =>
                                 {
                                     return builder.Bind(aboutToTypeCheck(null), FuncConvert.ToFSharpFunc((Unit done) => { return builder.Return<Unit>(null); }));

@@ -39,13 +39,13 @@ namespace Garviro.CC {
 
         public static void initDocumentFolders(){
             try {
-                var rkey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                var key = rkey.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework\v4.0.30319\AssemblyFoldersEx", false);
+                using var rkey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                using var key = rkey.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework\v4.0.30319\AssemblyFoldersEx", false);
                 // Each subkey's default value is taken as a folder path; a subkey with no default
                 // value throws inside the lazy query, which surfaces at ToList and sends the whole
                 // call to the catch.
                 IEnumerable<string> folders = key.GetSubKeyNames().Select(subkey => {
-                    RegistryKey k = key.OpenSubKey(subkey, false);
+                    using RegistryKey k = key.OpenSubKey(subkey, false);
                     return k.GetValue("").ToString();
                 });
                 // Until this succeeds the list is empty, and relative names can then never be
@@ -86,7 +86,8 @@ namespace Garviro.CC {
                 if (path != null) {
                     string foundPath = path.Value;
                     try {
-                        XDocument xdoc = XDocument.Load(Garviro.FS.FileSystem.fileSystem.FileStreamReadShim(foundPath));
+                        using var stream = Garviro.FS.FileSystem.fileSystem.FileStreamReadShim(foundPath);
+                        XDocument xdoc = XDocument.Load(stream);
                         // The cache is keyed by the requested name, not the resolved path, so a
                         // relative name found in one folder stays bound to that folder's file
                         // until it is reloaded.
@@ -130,7 +131,8 @@ namespace Garviro.CC {
             XAttribute cref = xe.Attribute(xn("cref"));
             if (cref == null) return "";
             string value = cref.Value;
-            // Indexing the first two characters throws on a cref shorter than two characters.
+            // A cref shorter than two characters has no prefix and is returned whole.
+            if (value.Length < 2) return value;
             char kind = value[0];
             char separator = value[1];
             // A documentation ID prefix such as "M:" or "T:" is stripped, so

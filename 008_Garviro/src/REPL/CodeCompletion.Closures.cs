@@ -30,12 +30,11 @@ namespace Garviro.REPL {
     }
 
     partial class UpdateCacheAsync {
-      internal UpdateCacheAsync(FSharpLexer @this, int startLine, int endLine, ITextSnapshot latest, Tuple<FSharpList<TokenInformation>, long>[] oldCache, bool shouldExecuteImmediately) {
+      internal UpdateCacheAsync(FSharpLexer @this, int startLine, int endLine, ITextSnapshot latest, bool shouldExecuteImmediately) {
         this.@this = @this;
         this.startLine = startLine;
         this.endLine = endLine;
         this.latest = latest;
-        this.oldCache = oldCache;
         this.shouldExecuteImmediately = shouldExecuteImmediately;
       }
     }

@@ -255,8 +255,9 @@ namespace Garviro.REPL {
             SquiggleTag squiggleTag = new SquiggleTag();
             squiggleTag.ClassificationType = errorType;
             tag = squiggleTag;
-            // An error only partly inside the requested range is not yielded for that range.
-            if (snapshotRange.Contains(translatedRange)) {
+            // An error is yielded for each requested range it reaches, so one that spans lines or
+            // runs past a range's edge still gets its squiggle.
+            if (snapshotRange.IntersectsWith(translatedRange)) {
               pc = 3;
               current = new TagSnapshotRange<ISquiggleTag>(translatedRange, tag);
               return 1;
@@ -1479,12 +1480,15 @@ namespace Garviro.REPL {
 
       public ITextSnapshot latest;
 
-      public Tuple<FSharpList<TokenInformation>, long>[] oldCache;
-
       public bool shouldExecuteImmediately;
 
+      /// <summary>
+      /// Runs when the serial executor takes the job, so the old cache is the one the job before
+      /// it published.
+      /// </summary>
       public override FSharpAsync<Unit> Invoke(Unit unitVar) {
         FSharpAsyncBuilder builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
+        Tuple<FSharpList<TokenInformation>, long>[] oldCache = Volatile.Read(ref @this.cache);
         return builder.Delay(new UpdateCacheBody(@this, startLine, endLine, latest, oldCache, shouldExecuteImmediately, builder));
       }
     }

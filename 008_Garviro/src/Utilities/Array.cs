@@ -77,7 +77,9 @@ namespace Garviro.Utilities
             // Start and end positions of runs. Each break between non-consecutive neighbours adds
             // the end of one run and the start of the next, so positions always pair up.
             // [1,2,3,7,8] gives positions 0,2,3,4, values 1,3,7,8, and ranges (1,3),(7,8). A
-            // single element [5] gives (5,5).
+            // single element [5] gives (5,5), and an empty array no range.
+            if (xs.Length == 0)
+                return new Tuple<int, int>[0];
             int[] index = Microsoft.FSharp.Collections.SeqModule.ToArray<int>(
                 new[] { 0 }
                     .Concat(Enumerable.Range(1, Math.Max(0, xs.Length - 1))

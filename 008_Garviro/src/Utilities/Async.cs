@@ -41,7 +41,7 @@ namespace Garviro.Utilities
         }
 
         private static readonly FSharpFunc<Task, FSharpAsync<Unit>> awaitNonGenericTask =
-            FSharpFunc<Task, FSharpAsync<Unit>>.FromConverter(task => FSharpAsync.Ignore<bool>(FSharpAsync.AwaitTask<bool>(task.ContinueWith<bool>(t => true))));
+            FSharpFunc<Task, FSharpAsync<Unit>>.FromConverter(task => FSharpAsync.Ignore<bool>(FSharpAsync.AwaitTask<bool>(task.ContinueWith<bool>(t => { t.GetAwaiter().GetResult(); return true; }))));
 
         private static readonly FSharpFunc<IEnumerable<FSharpAsync<Unit>>, Unit> startInParallelFunc =
             FSharpFunc<IEnumerable<FSharpAsync<Unit>>, Unit>.FromConverter(xs =>

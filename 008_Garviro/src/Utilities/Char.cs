@@ -9,9 +9,8 @@ namespace Garviro.Utilities
     {
         public static byte toHex(char c) 
         {
-            // The cast keeps only the low byte, so characters above U+00FF can wrap into the
-            // accepted ranges.
-            var n = (byte)c;
+            // The character is compared whole, so one above U+00FF is not a hex char.
+            var n = c;
             if (n >= (byte)'0' && n <= (byte)'9')
                 return (byte)(n - (byte)'0'); // 8-bit
             if (n >= (byte)'A' && n <= (byte)'F')

@@ -539,13 +539,13 @@ public static class Either
       return Utilities.Either<b, c>.NewLeft(f.Invoke(((Utilities.Either<a, c>.Left)x).Item));
   }
 
-  public static Utilities.Either<b, c> mapr<a, b, c>(FSharpFunc<a, b> f, Utilities.Either<a, c> x)
+  public static Utilities.Either<c, b> mapr<a, b, c>(FSharpFunc<a, b> f, Utilities.Either<c, a> x)
   {
-    var right = x as Utilities.Either<a, c>.Right;
+    var right = x as Utilities.Either<c, a>.Right;
     if (right != null)
-      return Utilities.Either<b, c>.NewRight(right.Item);
+      return Utilities.Either<c, b>.NewRight(f.Invoke(right.Item));
     else
-      return Utilities.Either<b, c>.NewLeft(f.Invoke(((Utilities.Either<a, c>.Left)x).Item));
+      return Utilities.Either<c, b>.NewLeft(((Utilities.Either<c, a>.Left)x).Item);
   }
 
   public static Utilities.Either<b, c> bindl<a, b, c>(FSharpFunc<a, Utilities.Either<b, c>> f, Utilities.Either<a, c> x)

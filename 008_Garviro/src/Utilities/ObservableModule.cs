@@ -112,13 +112,14 @@ namespace Garviro.Utilities
 					   	    		}
 										// Incremental mean. Item3 accumulates the sum of squared
 										// deviations. For inputs 2 then 4: m = 2 + (4-2)/2 = 3, v
-										// = 0 + (4-2)(4-3) = 2.
+										// = 0 + (4-2)(4-3) = 2. The variance divides it by count-1,
+										// floored at 1, as the standard deviation does.
 										var m = mean + (curr - mean) / count2;
 										var v = variance + ((curr - mean) * (curr - m));
 										return Tuple.Create(false, m, v, count2);
 									}).
 					   	Where(new Func<Tuple<bool, double, double, int>, bool>(arg => arg.Item1 == false)).
-					   	Select(arg => Tuple.Create(arg.Item2, arg.Item3, Math.Sqrt(arg.Item3 / (arg.Item4 - (Double)1)), arg.Item4));
+					   	Select(arg => Tuple.Create(arg.Item2, arg.Item3 / Math.Max(1.0, arg.Item4 - (Double)1), Math.Sqrt(arg.Item3 / (arg.Item4 - (Double)1)), arg.Item4));
 		}
 	}
 }

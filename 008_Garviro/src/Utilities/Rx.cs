@@ -464,8 +464,9 @@ namespace Garviro.Utilities
             int IEqualityComparer<a>.GetHashCode(a obj)
             {
                 a objc = obj;
-                // Calling GetHashCode on a null obj throws here.
-                return objc.GetHashCode();
+                // The identity hash, as Equals compares references: a null obj gives 0, and a key
+                // whose own hash changes stays in its bucket.
+                return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(objc);
             }
 
             bool IEqualityComparer<a>.Equals(a x, a y)
@@ -1720,8 +1721,9 @@ namespace Garviro.Utilities
                     List<b> ys = new List<b>();
                     // Elements are mapped one after another, each async awaited before MoveNext.
                     // Results keep the source order, and an empty sequence gives an empty list.
-                    // The enumerator is never disposed here.
-                    return this.builder.Combine<IEnumerable<b>>(this.builder.While(new MoveNextCondition<a>(xs), this.builder.Delay<Unit>(new MapCurrent<a, b>(this.f, this.builder, xs, ys))), this.builder.Delay<IEnumerable<b>>(new ReturnResults<b>(this.builder, ys)));
+                    // The enumerator is disposed when the mapping ends or fails.
+                    return this.builder.Using<IEnumerator<a>, IEnumerable<b>>(xs, FSharpFunc<IEnumerator<a>, FSharpAsync<IEnumerable<b>>>.FromConverter(_ =>
+                        this.builder.Combine<IEnumerable<b>>(this.builder.While(new MoveNextCondition<a>(xs), this.builder.Delay<Unit>(new MapCurrent<a, b>(this.f, this.builder, xs, ys))), this.builder.Delay<IEnumerable<b>>(new ReturnResults<b>(this.builder, ys)))));
                 }
             }
         }

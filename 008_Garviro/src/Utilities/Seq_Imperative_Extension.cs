@@ -11,7 +11,7 @@ namespace Garviro.Utilities {
         /// option.
         /// </summary>
         public static FSharpOption<a> tryHead<a>(IEnumerable<a> xs) {
-            var first = xs.GetEnumerator();
+            using var first = xs.GetEnumerator();
             if (first.MoveNext())
                 return FSharpOption<a>.Some(first.Current);
             return null;
@@ -51,8 +51,7 @@ namespace Garviro.Utilities {
         }
 
         /// <summary>
-        /// This returns the sum of squared differences with no square root taken. For (0,0) and
-        /// (3,4) it returns 25.
+        /// The square root of the sum of squared differences. For (0,0) and (3,4) it returns 5.
         /// </summary>
         public static double euclideanDistance(double[] xs, double[] ys) {
             // Map2 is given both arrays as they are, and the result has one square per index.
@@ -62,7 +61,7 @@ namespace Garviro.Utilities {
             for (int index = 0; index < squares.Length; ++index)
                 sum += squares[index];
 
-            return sum;
+            return Math.Sqrt(sum);
         }
         
         /// <summary>
@@ -305,10 +304,11 @@ namespace Garviro.Utilities {
                 double mean = tupledArg.Item2;
                 double s = tupledArg.Item3;
                 int count = tupledArg.Item4;
-                // The second field is passed through as the raw sum of squared deviations, not
-                // divided by anything. The third field divides by count-1, floored at 1, so one
-                // value gives 0 instead of dividing by zero. For 2, 4, 6: s=8, and sqrt(8/2)=2.
-                return new Tuple<double, double, double, int>(mean, s, Math.Sqrt(s / Math.Max(1.0, count - 1.0)), count);
+                // The variance divides the sum of squared deviations by count-1, floored at 1, so
+                // one value gives 0 instead of dividing by zero; the third field is its square
+                // root. For 2, 4, 6: s=8, variance 8/2=4 and sqrt(4)=2.
+                double variance = s / Math.Max(1.0, count - 1.0);
+                return new Tuple<double, double, double, int>(mean, variance, Math.Sqrt(variance), count);
             }
         }
 

@@ -37,10 +37,13 @@ namespace Garviro.Utilities
 
         /// <summary>
         /// Blocks the calling thread until f has run on the UI thread and the workflow has moved
-        /// back to the caller's SynchronizationContext, then returns f's result.
+        /// back to the caller's SynchronizationContext, then returns f's result. On the UI thread
+        /// itself f runs inline, as the blocked dispatcher could not run it.
         /// </summary>
         public static a runOnUIThread<a>(FSharpFunc<Unit, a> f)
         {
+            if (System.Windows.Application.Current.Dispatcher.CheckAccess())
+                return f.Invoke(null);
             FSharpAsyncBuilder defaultAsyncBuilder = ExtraTopLevelOperators.DefaultAsyncBuilder;
             FSharpAsync<a> fsharpAsync = defaultAsyncBuilder.Delay<a>(new SwitchToUi<a>(f, defaultAsyncBuilder));
             return FSharpAsync.RunSynchronously<a>(fsharpAsync, null, null);

@@ -29,14 +29,13 @@ namespace Garviro.Utilities {
             // never removed, so the closures live as long as the element does.
             global::Microsoft.FSharp.Control.CommonExtensions.AddToObservable<global::System.Windows.RoutedEventArgs>(((global::System.IObservable<global::System.Windows.RoutedEventArgs>)global::Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<global::System.Windows.RoutedEventHandler, global::System.Windows.RoutedEventArgs>(new global::Garviro.Utilities.XamlHelpers.AddUnloadedHandler<A>(eventTarget1), new global::Garviro.Utilities.XamlHelpers.RemoveUnloadedHandler<A>(eventTarget1), new global::Garviro.Utilities.XamlHelpers.CreateUnloadedHandler())), new global::Garviro.Utilities.XamlHelpers.OnUnloaded(unsubscribe));
             // The element may already be loaded when this runs, in which case no Loaded event
-            // follows, so the effects are subscribed at once and then dropped straight away by the
-            // next line. The net result is that nothing stays subscribed until the element raises
-            // Loaded.
+            // follows, so the effects are subscribed at once and stay subscribed.
             subscribe.Invoke(null);
-            // Because this follows the immediate subscribe, each side effect is subscribed once
-            // and disposed at once during attachment. Any observable that does work on
-            // subscription runs that work here once, even if the element never loads.
-            unsubscribe.Invoke(null);
+            // An element not loaded yet drops them again until it raises Loaded. Any observable
+            // that does work on subscription runs that work here once, even if the element never
+            // loads.
+            if (!x.IsLoaded)
+                unsubscribe.Invoke(null);
             return x;
         }
         /// <summary>

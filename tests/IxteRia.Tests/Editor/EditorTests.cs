@@ -57,6 +57,23 @@ namespace IxteRia.Tests.Editor
             Assert.Contains(4, lexer.cache[1].Item1.Select(t => (int)t.ColorClass));
         }
 
+        [Fact]
+        public void AnUpdateQueuedBehindAnotherKeepsItsTokens()
+        {
+            var lexer = new FSharpLexer(new string[0], null);
+            var doc = Document("let a = 1\nlet b = 2", lexer);
+            Func<int, bool> isString = line => lexer.cache[line] != null && lexer.cache[line].Item1.Any(t => (int)t.ColorClass == 4);
+            lexer.serialExecutor.PauseBlocking();
+            doc.ReplaceText(TextChangeTypes.Typing, 8, 1, "\"a\"");
+            lexer.updateCache(0, 0, doc.CurrentSnapshot);
+            doc.ReplaceText(TextChangeTypes.Typing, 20, 1, "\"b\"");
+            lexer.updateCache(1, 1, doc.CurrentSnapshot);
+            lexer.serialExecutor.ResumeBlocking();
+            System.Threading.SpinWait.SpinUntil(() => isString(0) && isString(1), 10000);
+            Assert.True(isString(0));
+            Assert.True(isString(1));
+        }
+
         /// The completion provider itself takes the WPF editor control; its session is filled by
         /// the step PopulateSession runs for each declaration.
         [Fact]
@@ -68,6 +85,18 @@ namespace IxteRia.Tests.Editor
                 FSharpAsync.RunSynchronously(add.Invoke(new Declaration(name, null, 0)), null, null);
             Assert.Equal(new[] { "``my value``", "my_name" }, session.Items.Select(i => i.AutoCompletePreText));
             Assert.Equal(new[] { "my value", "my_name" }, session.Items.Select(i => i.Text));
+        }
+
+        [Fact]
+        public void CompletionListsNumberedEntriesFirstByNumberThenByName()
+        {
+            IComparer<ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.ICompletionItem> comparer = new SearchComparer();
+            Func<string, ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.ICompletionItem> item =
+                text => new ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation.CompletionItem(text, null, null, text, null);
+            Assert.True(comparer.Compare(item("f  2"), item("a")) < 0);
+            Assert.True(comparer.Compare(item("a"), item("f  2")) > 0);
+            Assert.True(comparer.Compare(item("f  5"), item("f  2")) < 0);
+            Assert.True(comparer.Compare(item("f  5"), item("g  5")) < 0);
         }
 
         [Fact]
@@ -85,6 +114,8 @@ namespace IxteRia.Tests.Editor
             var tag = Assert.Single(tagger.GetTags(new NormalizedTextSnapshotRangeCollection(doc.CurrentSnapshot.SnapshotRange), null));
             Assert.Equal("\"a\"", tag.SnapshotRange.Text);
             Assert.Same(ClassificationTypes.CompilerError, tag.Tag.ClassificationType);
+            // A view whose range ends inside the error still shows it.
+            Assert.Single(tagger.GetTags(new NormalizedTextSnapshotRangeCollection(new TextSnapshotRange(doc.CurrentSnapshot, 0, 16)), null));
         }
 
         [Fact]

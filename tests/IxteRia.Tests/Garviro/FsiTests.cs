@@ -22,9 +22,10 @@ namespace IxteRia.Tests.Garviro
         }
 
         [Fact]
-        public void InterruptEndsALongEvaluationAndTheNextOneAnswersOnOut()
+        public void InterruptEndsALongEvaluationTheNextOneAnswersOnOutAndARestartStartsAfresh()
         {
-            FSI.start(new[] { "fsi.exe", "--noframework", "--nologo" });
+            var args = new[] { "fsi.exe", "--noframework", "--nologo" };
+            FSI.start(args);
             try
             {
                 // The session reads input once its first prompt is out.
@@ -42,6 +43,11 @@ namespace IxteRia.Tests.Garviro
 
                 FSI.execute("printfn \"total is %d\" x");
                 Assert.Contains("total is 42", ReadUntil(IO.Out, "total is 42"));
+
+                // Code queued after a restart goes to the new session, which knows no x.
+                FSI.start(args);
+                FSI.execute("x");
+                Assert.Contains("is not defined", ReadUntil(IO.Error, "is not defined"));
             }
             finally
             {

@@ -31,6 +31,21 @@ namespace IxteRia.Tests.Garviro
             }
             var error = Assert.Single(doc.Errors);
             Assert.Contains("expected to have type", error.message);
+
+            // With another document connected, an edit still rechecks the document edited.
+            var other = new SourceServices.FSharpDocument { FileName = "Other.fsx", Source = "let y = 1\n" };
+            using (doc.Connect())
+            using (other.Connect())
+            {
+                var done = System.Diagnostics.Stopwatch.StartNew();
+                while ((other.TypeCheckResults == null || !doc.lastTypeCheckValid()) && done.ElapsedMilliseconds < 60000)
+                    System.Threading.Thread.Sleep(100);
+                doc.Source = "let x : int = 42\n";
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (!doc.lastTypeCheckValid() && watch.ElapsedMilliseconds < 15000)
+                    System.Threading.Thread.Sleep(100);
+            }
+            Assert.Empty(doc.Errors);
             Assert.Equal(TSeverity.Error, error.severity);
             Assert.Equal(Tuple.Create(0, 14, 0, 17), Tuple.Create(error.startLine, error.startColumn, error.endLine, error.endColumn));
             Assert.Empty(Checked("let x : int = 42\n").Errors);

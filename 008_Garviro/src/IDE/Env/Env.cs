@@ -23,10 +23,13 @@ namespace Garviro.IDE.Env {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static readonly StreamWriter _errorWriter = new StreamWriter(IO.Error) {AutoFlush = true};
 
+        /// <summary>
+        /// FSI.start gives each session a fresh input queue and reader.
+        /// </summary>
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly QueueInputStream _In = new QueueInputStream();
+        internal static QueueInputStream _In = new QueueInputStream();
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly StreamReader _inReader = new StreamReader(IO.In);
+        internal static StreamReader _inReader = new StreamReader(IO.In);
 
         /// <summary>
         /// Null stands for F# None: no session has been created yet.

@@ -40,9 +40,11 @@ namespace Garviro.IDE.Env {
             }
         }
         public static void start(string[] args) {
-            // Pending input is dropped first so code queued for the old session is not fed to the
-            // new one.
+            // Pending input is dropped, and the new session reads a queue of its own, so code
+            // queued from now on is not fed to a session still blocked in Run on the old one.
             IO.In.Clear();
+            Env._In = new QueueInputStream();
+            var inReader = Env._inReader = new System.IO.StreamReader(Env._In);
             FSI.stop();
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
             var session = builder.Delay(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(_ =>
@@ -53,7 +55,7 @@ namespace Garviro.IDE.Env {
                     // The session is created on its own new thread, so fsi is only set once that
                     // thread runs. Just after start returns, it can still hold the previous
                     // session or None.
-                    var interaction = FsiEvaluationSession.Create(FsiEvaluationSession.GetDefaultConfiguration(), args, IO.InReader, IO.OutWriter, IO.ErrorWriter, null);
+                    var interaction = FsiEvaluationSession.Create(FsiEvaluationSession.GetDefaultConfiguration(), args, inReader, IO.OutWriter, IO.ErrorWriter, null);
                     FSI.fsi = FSharpOption<FsiEvaluationSession>.Some(interaction);
                     // Run blocks this thread while it reads interactions from the input queue.
                     interaction.Run();

@@ -194,12 +194,13 @@ public static class Main
     }
 
     /// <summary>
-    /// Sets the shared current filename and the window title before reading the file. If
-    /// ReadAllText throws, those changes have already taken effect and the editor text stays as it
-    /// was.
+    /// Reads the file before it sets the shared current filename, the window title and the
+    /// language, so a failed read changes none of them and a later Save keeps its old target.
     /// </summary>
     public override Unit Invoke(string filename)
     {
+      string text = File.ReadAllText(filename);
+
       Model.filename = FSharpOption<string>.Some(filename);
 
       FSharpFunc<string, string> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Garviro REPL %s"));
@@ -228,7 +229,7 @@ public static class Main
 
       model.Language = language;
 
-      model.Text = File.ReadAllText(filename);
+      model.Text = text;
       return null;
     }
   }
@@ -338,10 +339,9 @@ public static class Main
 
     public override Unit Invoke(Unit unused)
     {
-      // Closing through the menu or Alt+F4 terminates the whole process in the same way as closing
-      // the window.
-      Environment.Exit(0);
-      return null;
+      // Closing through the menu or Alt+F4 ends the process, or an embedded window's thread, in
+      // the same way as closing the window.
+      return new Main.ExitOnClosed().Invoke(EventArgs.Empty);
     }
   }
 
@@ -702,9 +702,12 @@ public static class Main
 
     public override Unit Invoke(EventArgs e)
     {
-      // Environment.Exit ends the entire process, including any host that embedded this window,
-      // and not only this window's thread.
-      Environment.Exit(0);
+      // An embedded window runs on runEmbeddedWindow's background thread: closing it ends only
+      // that thread's dispatcher, and the host goes on. The program's own window ends the process.
+      if (Thread.CurrentThread.IsBackground)
+        Dispatcher.CurrentDispatcher.BeginInvokeShutdown(DispatcherPriority.Background);
+      else
+        Environment.Exit(0);
       return null;
     }
   }
@@ -745,8 +748,8 @@ public static class Main
       Window embeddedWindow = Main.createWindow();
 
       embeddedWindow.Show();
-      // Blocks this thread and pumps its messages until its dispatcher is shut down. Closing the
-      // window does not return from here, because ExitOnClosed ends the process first.
+      // Blocks this thread and pumps its messages until its dispatcher is shut down, which
+      // ExitOnClosed does when the window closes.
       Dispatcher.Run();
       return null;
     }

@@ -557,7 +557,7 @@ namespace l.ad
         internal static IEnumerable<string> CompilerErrorMessages(CompilerResults results)
         {
             foreach (CompilerError error in results.Errors)
-                yield return string.Format("({0},{1}) {2}", error.Column, error.Line, error.ErrorText);
+                yield return string.Format("({0},{1}) {2}", error.Line, error.Column, error.ErrorText);
         }
 
         internal class CompileAssembly : FSharpFunc<Tuple<string[], bool>, Garviro.Utilities.Utilities.Either<string[], byte[]>>
@@ -589,9 +589,9 @@ namespace l.ad
                     results = owner.codeDomCSharp.CompileAssemblyFromSource(parameters, new string[] { source });
                 else
                     results = owner.codeDomVB.CompileAssemblyFromSource(parameters, new string[] { source });
-                // The library puts warnings in Errors too, so a build with only warnings still
-                // returns Left with their messages.
-                if (results.Errors.Count == 0)
+                // The library puts warnings in Errors too: a build with only warnings succeeds,
+                // and a failed one returns Left with every message.
+                if (!results.Errors.HasErrors)
                 {
                     // The bytes are read into memory before the file is deleted, so the caller
                     // keeps the assembly and nothing stays in the temp folder on success.
