@@ -31,6 +31,8 @@ namespace IxteRia.Tests.Garviro
             }
             var error = Assert.Single(doc.Errors);
             Assert.Contains("expected to have type", error.message);
+            Assert.Equal(TSeverity.Error, error.severity);
+            Assert.Equal(Tuple.Create(0, 14, 0, 17), Tuple.Create(error.startLine, error.startColumn, error.endLine, error.endColumn));
 
             // With another document connected, an edit still rechecks the document edited.
             var other = new SourceServices.FSharpDocument { FileName = "Other.fsx", Source = "let y = 1\n" };
@@ -46,8 +48,7 @@ namespace IxteRia.Tests.Garviro
                     System.Threading.Thread.Sleep(100);
             }
             Assert.Empty(doc.Errors);
-            Assert.Equal(TSeverity.Error, error.severity);
-            Assert.Equal(Tuple.Create(0, 14, 0, 17), Tuple.Create(error.startLine, error.startColumn, error.endLine, error.endColumn));
+
             Assert.Empty(Checked("let x : int = 42\n").Errors);
         }
 
