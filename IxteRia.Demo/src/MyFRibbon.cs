@@ -15,7 +15,7 @@ namespace IxteRia.Demo
         /// </summary>
         public override void OnCTPFactoryAvailable()
         {
-            var ctp = (Microsoft.Office.Core.CustomTaskPane)CreateCustomTaskPane(typeof(MyTaskPane), "MyTaskPane");
+            var ctp = CreateCustomTaskPane(typeof(MyTaskPane), "MyTaskPane");
             ctp.Visible = true;
         }
     }
