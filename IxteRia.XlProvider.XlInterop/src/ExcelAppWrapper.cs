@@ -123,12 +123,12 @@ namespace IxteRia.XlProvider.XlInterop
                 // The Names collection is 1-based, hence i + 1 when reading items.
                 for (int i = 0; i < wr.Count; i++)
                 {
-                    var refs = wr.Item(i + 1);
+                    var name = wr.Item(i + 1);
                     // Names whose reference text contains "#REF" point at deleted cells and are
                     // left out of the list.
-                    if (!((string)refs.RefersTo).Contains("#REF"))
+                    if (!((string)name.RefersTo).Contains("#REF"))
                     {
-                        nameWraps.Add(new ExcelNameWrap(wr.Item(i + 1)));
+                        nameWraps.Add(new ExcelNameWrap(name));
                     }
                 }
             }
