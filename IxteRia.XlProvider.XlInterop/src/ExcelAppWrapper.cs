@@ -118,12 +118,12 @@ namespace IxteRia.XlProvider.XlInterop
             var nameWraps = new List<ExcelNameWrap>();
             if (_wbk != null)
             {
-                Microsoft.Office.Interop.Excel.Names wr = _wbk.Names;
+                var names = _wbk.Names;
 
                 // The Names collection is 1-based, hence i + 1 when reading items.
-                for (int i = 0; i < wr.Count; i++)
+                for (int i = 0; i < names.Count; i++)
                 {
-                    var name = wr.Item(i + 1);
+                    var name = names.Item(i + 1);
                     // Names whose reference text contains "#REF" point at deleted cells and are
                     // left out of the list.
                     if (!((string)name.RefersTo).Contains("#REF"))
@@ -141,12 +141,12 @@ namespace IxteRia.XlProvider.XlInterop
         /// </summary>
         public ExcelNameWrap GetExcelName(string fullName)
         {
-            Microsoft.Office.Interop.Excel.Names wr = _wbk.Names;
-            for (int i = 0; i < wr.Count; i++)
+            var names = _wbk.Names;
+            for (int i = 0; i < names.Count; i++)
             {
-                if (wr.Item(i + 1).Name == fullName)
+                if (names.Item(i + 1).Name == fullName)
                 {
-                    return new ExcelNameWrap(wr.Item(i + 1));
+                    return new ExcelNameWrap(names.Item(i + 1));
                 }
             }
             throw new InvalidOperationException(string.Format("Excel named range '{0}' does not exist in current workbook", fullName));
