@@ -64,8 +64,7 @@ namespace IxteRia.Ribbon
 			System.Drawing.Bitmap bmp = GetBitmap(imageName);
 			if (bmp != null)
 			{
-				stdole.IPictureDisp pict = PictureConverter.BitmapToPictureDisp(bmp);
-				return pict;
+				return PictureConverter.BitmapToPictureDisp(bmp);
 			}
 			return null;
 		}
