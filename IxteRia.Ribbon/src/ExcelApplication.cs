@@ -47,19 +47,17 @@ namespace IxteRia.Ribbon
 
         public static void TryGetExcelApp()
         {
-            int intLHwnd = 0;
-            int inthWndChild = 0;
-            IntPtr tempLHwnd = Process.GetCurrentProcess().MainWindowHandle;
-            intLHwnd = (int)tempLHwnd;
-            if (intLHwnd != 0)
+            int hwnd = (int)Process.GetCurrentProcess().MainWindowHandle;
+            int hwndChild = 0;
+            if (hwnd != 0)
             {
                 cb = new EnumChildCallback(EnumChildProc);
-                EnumChildWindows(intLHwnd, cb, ref inthWndChild);
-                if (inthWndChild != 0)
+                EnumChildWindows(hwnd, cb, ref hwndChild);
+                if (hwndChild != 0)
                 {
                     Guid guid_win = new Guid("{00020400-0000-0000-C000-000000000046}");
                     Window win = null;
-                    int err_win = AccessibleObjectFromWindow(inthWndChild, 0xFFFFFFF0, guid_win.ToByteArray(), ref win);
+                    int err_win = AccessibleObjectFromWindow(hwndChild, 0xFFFFFFF0, guid_win.ToByteArray(), ref win);
                     if (err_win >= 0)
                     {
                         _current = win.Application;
@@ -161,11 +159,9 @@ namespace IxteRia.Ribbon
 
                     var items = xdoc.Descendants(searchStr).Descendants("Item");
 
-                    var ret = items
+                    return items
                         .Select(x => Assembly.Load(Convert.FromBase64String(x.Value)))
                         .ToArray();
-
-                    return ret;
                 }
             }
 
@@ -195,11 +191,9 @@ namespace IxteRia.Ribbon
 
                     var items = xdoc.Descendants(searchStr).Descendants("Item");
 
-                    var ret = items
+                    return items
                         .Select(x => new Tuple<string,byte[]>("C:\\" + x.Attribute("FileName").Value, Convert.FromBase64String(x.Value)))
                         .ToArray();
-
-                    return ret;
                 }
             }
 
@@ -286,37 +280,33 @@ namespace IxteRia.Ribbon
 
             Microsoft.Office.Core.CustomXMLParts customXmlParts = wb.CustomXMLParts;
             string searchStr = "IxteRiaCustomizationFiles";
-            List<Assembly> asses = new List<Assembly>();
+            List<Assembly> assemblies = new List<Assembly>();
             for (int i = 1; i <= customXmlParts.Count; i++)
             {
                 Microsoft.Office.Core.CustomXMLPart part = customXmlParts[i];
                 if (part.XML.Contains(searchStrInner))
                 {
                     var xdoc = System.Xml.Linq.XDocument.Parse(part.XML);
-                    var ret = xdoc.Descendants(searchStrInner).Select(x => Assembly.Load(Convert.FromBase64String(x.Value))).ToList();
-                    asses.AddRange(ret);
+                    assemblies.AddRange(xdoc.Descendants(searchStrInner).Select(x => Assembly.Load(Convert.FromBase64String(x.Value))));
                 }
                 if (part.XML.Contains(searchStrInnerCs))
                 {
                     var xdoc = System.Xml.Linq.XDocument.Parse(part.XML);
-                    var ret = xdoc.Descendants(searchStrInnerCs).Select(x => Assembly.Load(Convert.FromBase64String(x.Value))).ToList();
-                    asses.AddRange(ret);
+                    assemblies.AddRange(xdoc.Descendants(searchStrInnerCs).Select(x => Assembly.Load(Convert.FromBase64String(x.Value))));
                 }
                 if (part.XML.Contains(searchStrInnerFs))
                 {
                     var xdoc = System.Xml.Linq.XDocument.Parse(part.XML);
-                    var ret = xdoc.Descendants(searchStrInnerFs).Select(x => Assembly.Load(Convert.FromBase64String(x.Value))).ToList();
-                    asses.AddRange(ret);
+                    assemblies.AddRange(xdoc.Descendants(searchStrInnerFs).Select(x => Assembly.Load(Convert.FromBase64String(x.Value))));
                 }
                 if (part.XML.Contains(searchStr))
                 {
                     var xdoc = System.Xml.Linq.XDocument.Parse(part.XML);
-                    var ret = xdoc.Descendants(searchStr).Descendants("Item").Select(x => Assembly.Load(Convert.FromBase64String(x.Value))).ToList();
-                    asses.AddRange(ret);
+                    assemblies.AddRange(xdoc.Descendants(searchStr).Descendants("Item").Select(x => Assembly.Load(Convert.FromBase64String(x.Value))));
                 }
             }
 
-            return asses.ToArray();
+            return assemblies.ToArray();
         }
 
 
