@@ -6,6 +6,7 @@ using ActiproSoftware.Text;
 using ActiproSoftware.Text.Lexing;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation;
 using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Compiler.SourceCodeServices;
 using Microsoft.FSharp.Core;
 
 [CompilationMapping(SourceConstructFlags.Module)]
@@ -332,16 +333,15 @@ public static class Utilities
     }
 
     [Serializable]
-    internal class IdThreeOrFive
+    internal class IdentifierId
         : FSharpFunc<int, FSharpOption<Unit>>
     {
-        internal IdThreeOrFive() { }
+        internal IdentifierId() { }
 
         public override FSharpOption<Unit> Invoke(int id)
         {
-            // These token ids stand for the operator kind, which is used to spot dots, closing
-            // brackets and angle brackets.
-            if (id == 3 || id == 5)
+            // Identifiers come in two token kinds, lower-case and upper-case ones.
+            if (id == (int)FSharpTokenColorKind.Identifier || id == (int)FSharpTokenColorKind.UpperIdentifier)
             {
                 return FSharpOption<Unit>.Some(null);
             }
@@ -350,11 +350,11 @@ public static class Utilities
     }
 
     [Serializable]
-    internal class TokenThreeOrFive
+    internal class IdentifierTokenFilter
         : FSharpFunc<IToken, FSharpOption<Unit>>
     {
         public FSharpFunc<int, FSharpOption<Unit>> f;
-        internal TokenThreeOrFive(FSharpFunc<int, FSharpOption<Unit>> f)
+        internal IdentifierTokenFilter(FSharpFunc<int, FSharpOption<Unit>> f)
         {
             this.f = f;
         }
@@ -365,16 +365,16 @@ public static class Utilities
     }
 
     [Serializable]
-    internal class IdZero
+    internal class DefaultId
         : FSharpFunc<int, FSharpOption<Unit>>
     {
-        internal IdZero() { }
+        internal DefaultId() { }
 
         public override FSharpOption<Unit> Invoke(int id)
         {
-            // Id 0 is the default token kind, which covers punctuation such as commas and brackets
-            // as well as whitespace.
-            if (id == 0)
+            // The default token kind covers punctuation such as commas and brackets as well as
+            // whitespace.
+            if (id == (int)FSharpTokenColorKind.Default)
             {
                 return FSharpOption<Unit>.Some(null);
             }
@@ -383,11 +383,11 @@ public static class Utilities
     }
 
     [Serializable]
-    internal class TokenZero
+    internal class DefaultTokenFilter
         : FSharpFunc<IToken, FSharpOption<Unit>>
     {
         public FSharpFunc<int, FSharpOption<Unit>> f;
-        internal TokenZero(FSharpFunc<int, FSharpOption<Unit>> f)
+        internal DefaultTokenFilter(FSharpFunc<int, FSharpOption<Unit>> f)
         {
             this.f = f;
         }
@@ -398,15 +398,15 @@ public static class Utilities
     }
 
     [Serializable]
-    internal class IdTen
+    internal class OperatorId
         : FSharpFunc<int, FSharpOption<Unit>>
     {
-        internal IdTen() { }
+        internal OperatorId() { }
 
         public override FSharpOption<Unit> Invoke(int id)
         {
-            // Id 10 is the identifier token kind.
-            if (id == 10)
+            // The operator kind is used to spot dots, closing brackets and angle brackets.
+            if (id == (int)FSharpTokenColorKind.Operator)
             {
                 return FSharpOption<Unit>.Some(null);
             }
@@ -415,11 +415,11 @@ public static class Utilities
     }
 
     [Serializable]
-    internal class TokenTen
+    internal class OperatorTokenFilter
         : FSharpFunc<IToken, FSharpOption<Unit>>
     {
         public FSharpFunc<int, FSharpOption<Unit>> f;
-        internal TokenTen(FSharpFunc<int, FSharpOption<Unit>> f)
+        internal OperatorTokenFilter(FSharpFunc<int, FSharpOption<Unit>> f)
         {
             this.f = f;
         }

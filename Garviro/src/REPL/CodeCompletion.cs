@@ -87,9 +87,9 @@ namespace Garviro.REPL {
     /// read later, so each definition has to exist before any view asks for it.
     /// </summary>
     static CodeCompletion() {
-      tokenFilter1 = new Garviro.CC.Utilities.TokenThreeOrFive(new Garviro.CC.Utilities.IdThreeOrFive());
-      tokenFilter2 = new Garviro.CC.Utilities.TokenZero(new Garviro.CC.Utilities.IdZero());
-      tokenFilter3 = new Garviro.CC.Utilities.TokenTen(new Garviro.CC.Utilities.IdTen());
+      tokenFilter1 = new Garviro.CC.Utilities.IdentifierTokenFilter(new Garviro.CC.Utilities.IdentifierId());
+      tokenFilter2 = new Garviro.CC.Utilities.DefaultTokenFilter(new Garviro.CC.Utilities.DefaultId());
+      tokenFilter3 = new Garviro.CC.Utilities.OperatorTokenFilter(new Garviro.CC.Utilities.OperatorId());
       textFormatter = new Garviro.CC.Utilities.EscapeHtml();
 
       // Warnings and compiler errors get foreground-only styles here. SquiggleTagSequence copies
