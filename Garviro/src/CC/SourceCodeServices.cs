@@ -26,7 +26,7 @@ namespace Garviro.CC
         public Tuple<TErrorInfo[], int> Compile(string[] argv)
         {
             Tuple<FSharpErrorInfo[], int> result = simple.Compile(argv);
-            return new Tuple<TErrorInfo[], int>(Array.ConvertAll(result.Item1, X.toTErrorInfo), result.Item2);
+            return new Tuple<TErrorInfo[], int>(Array.ConvertAll(result.Item1, ErrorInfo.toTErrorInfo), result.Item2);
         }
 
         public TTypeCheckResults TypeCheckScript(string fileName, string source, string[] flags)
@@ -49,7 +49,7 @@ namespace Garviro.CC
     }
 
     [CompilationMapping(SourceConstructFlags.Module)]
-    public static class X
+    public static class ErrorInfo
     {
         /// <summary>
         /// Lines are counted from 0, as the editor's text positions are.

@@ -110,7 +110,7 @@ namespace Garviro.CC
                     if (current != null)
                     {
                         var result = current.Value.Item2;
-                        return System.Array.ConvertAll(result.results.Errors, X.toTErrorInfo);
+                        return System.Array.ConvertAll(result.results.Errors, ErrorInfo.toTErrorInfo);
                     }
                     return new TErrorInfo[0];
                 }
