@@ -65,24 +65,19 @@ namespace Garviro.CC
 			// Cases order by tag: DeclFound (0) before DeclNotFound (1), so every found result
 			// sorts ahead of every not-found one.
 			int index1 = (this is DeclNotFound) ? 1 : 0;
-			TFindDeclResult obj2 = obj as TFindDeclResult;
-			int num = (obj2 is DeclNotFound) ? 1 : 0;
+			int num = (obj is DeclNotFound) ? 1 : 0;
 			if (index1 == num)
 			{
 				if (this is DeclFound)
 				{
 					DeclFound declFound1 = (DeclFound)this;
 					DeclFound declFound2 = (DeclFound)obj;
-					IComparer fsGenericComp = LanguagePrimitives.GenericComparer;
 					Tuple<int, int> tuple1 = declFound1.item1;
 					Tuple<int, int> tuple2 = declFound2.item1;
-					IComparer comp = fsGenericComp;
-					Tuple<int, int> obj3 = tuple1;
-					Tuple<int, int> obj4 = tuple2;
-					int num2 = obj3.Item1;
-					int num3 = obj3.Item2;
-					int num4 = obj4.Item1;
-					int num5 = obj4.Item2;
+					int num2 = tuple1.Item1;
+					int num3 = tuple1.Item2;
+					int num4 = tuple2.Item1;
+					int num5 = tuple2.Item2;
 					// Position compares by Item1 first, then Item2; the file string breaks ties.
 					// For example (3,10) sorts before (3,12), which sorts before (4,0).
 					int num6 = num2 >= num4 ? (num2 == num4 ? 0 : 1) : -1;
@@ -93,22 +88,16 @@ namespace Garviro.CC
 					}
 					else
 					{
-						int num8 = num3 >= num5 ? (num3 == num5 ? 0 : 1) : -1;
-						num7 = num8;
+						num7 = num3 >= num5 ? (num3 == num5 ? 0 : 1) : -1;
 					}
-					int i = num7;
-					if (i != 0) { return i; }
-					IComparer fsGenericComp1 = LanguagePrimitives.GenericComparer;
+					if (num7 != 0) { return num7; }
 					// Ordinal comparison ignores culture, so the order stays stable across
 					// machines and matches the equality in Equals.
 					return string.CompareOrdinal(declFound1.item2, declFound2.item2);
 				}
 				TFindDeclResult.DeclNotFound declNotFound1 = (DeclNotFound)this;
 				DeclNotFound declNotFound2 = (DeclNotFound)obj;
-				IComparer fsGenericComp2 = LanguagePrimitives.GenericComparer;
-				TFindDeclFailureReason i1 = declNotFound1.item;
-				TFindDeclFailureReason obj5 = declNotFound2.item;
-				return i1.CompareTo((object)obj5, fsGenericComp2);
+				return declNotFound1.item.CompareTo(declNotFound2.item, LanguagePrimitives.GenericComparer);
 			}
 			else { return index1 - num; }
 		}
@@ -121,26 +110,21 @@ namespace Garviro.CC
 		{
 			TFindDeclResult declResult = (TFindDeclResult)obj;
 			if (this == null) { return (declResult == null) ? 0 : -1; }
-			if ((TFindDeclResult)obj == null) { return 1; }
+			if (declResult == null) { return 1; }
 			int index1 = (this is DeclNotFound) ? 1 : 0;
-			TFindDeclResult objTA = declResult;
-			int num = (objTA is DeclNotFound) ? 1 : 0;
+			int num = (declResult is DeclNotFound) ? 1 : 0;
 			if (index1 == num)
 			{
 				if (this is DeclFound)
 				{
 					DeclFound declFound1 = (DeclFound)this;
 					DeclFound declFound2 = (DeclFound)declResult;
-					IComparer fsGenericComp = comp;
 					Tuple<int, int> tuple1 = declFound1.item1;
 					Tuple<int, int> tuple2 = declFound2.item1;
-					IComparer comp1 = fsGenericComp;
-					Tuple<int, int> declFoundYA = tuple1;
-					Tuple<int, int> declFoundZA = tuple2;
-					int num2 = declFoundYA.Item1;
-					int num3 = declFoundYA.Item2;
-					int num4 = declFoundZA.Item1;
-					int num5 = declFoundZA.Item2;
+					int num2 = tuple1.Item1;
+					int num3 = tuple1.Item2;
+					int num4 = tuple2.Item1;
+					int num5 = tuple2.Item2;
 					// Comparing explicitly, rather than by subtraction, avoids overflow for
 					// extreme ints such as int.MinValue against 1.
 					int num6 = num2 < num4 ? -1 : (num2 > num4 ? 1 : 0);
@@ -151,21 +135,15 @@ namespace Garviro.CC
 					}
 					else
 					{
-						int num8 = num3 < num5 ? -1 : (num3 > num5 ? 1 : 0);
-						num7 = num8;
+						num7 = num3 < num5 ? -1 : (num3 > num5 ? 1 : 0);
 					}
-					int i = num7;
-					if (i != 0) { return i; }
-					IComparer fsGenericComp1 = comp;
+					if (num7 != 0) { return num7; }
 					return string.CompareOrdinal(declFound1.item2, declFound2.item2);
 				}
 				TFindDeclResult.DeclNotFound declNotFound1 = (DeclNotFound)this;
 				DeclNotFound declNotFound2 = (DeclNotFound)declResult;
-				IComparer fsGenericComp2 = comp;
-				TFindDeclFailureReason i1 = declNotFound1.item;
-				TFindDeclFailureReason obj1 = declNotFound2.item;
 				// The comparer is passed on so structural comparison reaches the failure reason.
-				return i1.CompareTo((object)obj1, fsGenericComp2);
+				return declNotFound1.item.CompareTo(declNotFound2.item, comp);
 			}
 			else { return index1 - num; }
 		}
@@ -182,7 +160,6 @@ namespace Garviro.CC
 					// hash plus a shifted copy of the running value, so field order affects the
 					// result.
 					int num2 = -1640531527;
-					IEqualityComparer fsEqComp = comp;
 					object obj1 = declFound.item2;
 					int num3;
 					// A null file string hashes as 0, so DeclFound with a null Item2 stays
@@ -199,16 +176,12 @@ namespace Garviro.CC
 					// string's hash.
 					int num4 = num2 + (num3 + ((num1 << 6) + (num1 >> 2)));
 					int num5 = -1640531527;
-					IEqualityComparer fsEqComp1 = comp;
 					Tuple<int, int> tuple = declFound.item1;
-					IEqualityComparer comp1 = fsEqComp1;
-					Tuple<int, int> obj2 = tuple;
-					int num6 = obj2.Item1;
-					int num7 = obj2.Item2;
-					int num8 = num6;
+					int num6 = tuple.Item1;
+					int num7 = tuple.Item2;
 					// The two ints combine as (Item1*33) ^ Item2. For example (2,5) gives 66 ^ 5 =
 					// 71 before it is mixed with the earlier value.
-					int num9 = num5 + (((num8 << 5) + num8 ^ num7) + ((num4 << 6) + (num4 >> 2)));
+					int num9 = num5 + (((num6 << 5) + num6 ^ num7) + ((num4 << 6) + (num4 >> 2)));
 					return num9;
 				}
 				DeclNotFound declNotFound = (DeclNotFound)this;
@@ -233,31 +206,24 @@ namespace Garviro.CC
 				TFindDeclResult obj1 = obj as TFindDeclResult;
 				if (obj1 != null)
 				{
-					TFindDeclResult obj2 = obj1;
 					int index1 = (this is DeclNotFound) ? 1 : 0;
-					TFindDeclResult objTA = obj2;
-					int num = (objTA is DeclNotFound) ? 1 : 0;
+					int num = (obj1 is DeclNotFound) ? 1 : 0;
 					if (index1 == num)
 					{
 						if (this is DeclFound)
 						{
 							DeclFound declFound1 = (DeclFound)this;
-							DeclFound declFound2 = (DeclFound)obj2;
-							IEqualityComparer fsEqComp = comp;
+							DeclFound declFound2 = (DeclFound)obj1;
 							Tuple<int, int> tuple1 = declFound1.item1;
 							Tuple<int, int> tuple2 = declFound2.item1;
-							IEqualityComparer comp1 = fsEqComp;
-							Tuple<int, int> declFoundYA = tuple1;
-							Tuple<int, int> declFoundZA = tuple2;
-							int num2 = declFoundYA.Item1;
-							int num3 = declFoundYA.Item2;
-							int num4 = declFoundZA.Item1;
-							int num5 = declFoundZA.Item2;
+							int num2 = tuple1.Item1;
+							int num3 = tuple1.Item2;
+							int num4 = tuple2.Item1;
+							int num5 = tuple2.Item2;
 							// Position parts are compared before the string, so mismatched
 							// positions exit without any string comparison.
 							if (num2 == num4 && num3 == num5)
 							{
-								IEqualityComparer fsEqComp1 = comp;
 								// string.Equals is ordinal and accepts nulls, which keeps it
 								// consistent with CompareOrdinal in CompareTo.
 								return string.Equals(declFound1.item2, declFound2.item2);
@@ -265,11 +231,8 @@ namespace Garviro.CC
 							else { return false; }
 						}
 						TFindDeclResult.DeclNotFound declNotFound1 = (DeclNotFound)this;
-						DeclNotFound declNotFound2 = (DeclNotFound)obj2;
-						IEqualityComparer fsEqComp2 = comp;
-						TFindDeclFailureReason i = declNotFound1.item;
-						TFindDeclFailureReason obj3 = declNotFound2.item;
-						return i.Equals((object)obj3, fsEqComp2);
+						DeclNotFound declNotFound2 = (DeclNotFound)obj1;
+						return declNotFound1.item.Equals(declNotFound2.item, comp);
 					}
 					else { return false; }
 				}
@@ -284,8 +247,7 @@ namespace Garviro.CC
 				if (obj != null)
 				{
 					int num1 = (this is DeclNotFound) ? 1 : 0;
-					TFindDeclResult declResult1 = obj;
-					int num = (declResult1 is DeclNotFound) ? 1 : 0;
+					int num = (obj is DeclNotFound) ? 1 : 0;
 					if (num1 == num)
 					{
 						if (this is DeclFound)
