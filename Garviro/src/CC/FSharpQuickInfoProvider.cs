@@ -64,16 +64,15 @@ namespace Garviro.CC
     /// </summary>
     public override object GetContext(IHitTestResult hitTestResult)
     {
-      IHitTestResult matchValue = hitTestResult;
-      if (matchValue.Type == HitTestResultType.Character)
+      if (hitTestResult.Type == HitTestResultType.Character)
       {
-        return this.GetContext(matchValue.View, matchValue.Offset);
+        return this.GetContext(hitTestResult.View, hitTestResult.Offset);
       }
       else
       {
-        if (matchValue.Type == HitTestResultType.ViewMargin)
+        if (hitTestResult.Type == HitTestResultType.ViewMargin)
         {
-          TextPosition position = matchValue.Position;
+          TextPosition position = hitTestResult.Position;
           return new LineNumberMarginContext(position.Line);
         }
         else
@@ -85,8 +84,7 @@ namespace Garviro.CC
 
     public override object GetContext(IEditorView view, int offset)
     {
-      ITextView view2 = (ITextView)view;
-      TextRange range = view2.CurrentSnapshot.GetWordTextRange(offset);
+      TextRange range = view.CurrentSnapshot.GetWordTextRange(offset);
       return new TextRangeContext(range);
     }
 
@@ -107,10 +105,9 @@ namespace Garviro.CC
           // Error ranges are checked before type information, so when an error covers the hovered
           // word, its message replaces the type tip.
           FSharpOption<Tuple<TextSnapshotRange, IClassificationType, string>> matchValue = ArrayModule.TryPick<Tuple<TextSnapshotRange, IClassificationType, string>, Tuple<TextSnapshotRange, IClassificationType, string>>(new CodeCompletion.ErrorAtRange(view, textRangeContext), this.currentErrors);
-          FSharpOption<Tuple<TextSnapshotRange, IClassificationType, string>> matchValue2 = matchValue;
-          if (matchValue2 != null)
+          if (matchValue != null)
           {
-            Tuple<TextSnapshotRange, IClassificationType, string> value = matchValue2.Value;
+            Tuple<TextSnapshotRange, IClassificationType, string> value = matchValue.Value;
             TextSnapshotRange range = value.Item1;
             string errorDescription = value.Item3;
             // Error messages are escaped before being placed in HTML. Tip text further down is
@@ -121,10 +118,8 @@ namespace Garviro.CC
           }
           else
           {
-            ITextView view2 = (ITextView)view;
-            ITextSnapshot snapshot = view2.CurrentSnapshot;
-            ITextSnapshotReader reader;
-            reader = snapshot.GetReader(textRangeContext.Range.StartOffset);
+            ITextSnapshot snapshot = view.CurrentSnapshot;
+            ITextSnapshotReader reader = snapshot.GetReader(textRangeContext.Range.StartOffset);
             IToken token = reader.Token;
             // Only identifier tokens get a tip lookup. Any other
             // token declines the session.
@@ -133,9 +128,8 @@ namespace Garviro.CC
               string tokenText = reader.TokenText;
               // The column sent to the document is the reader's character plus one. For example,
               // character 4 gives column 5.
-              Tuple<int, int> offset = new Tuple<int, int>(reader.Position.Line, reader.Position.Character + 1);
-              int line = offset.Item1;
-              int col = offset.Item2;
+              int line = reader.Position.Line;
+              int col = reader.Position.Character + 1;
               PositionalInfo positionalInfo = Utilities.getPositionalInfo(reader);
               FSharpFunc<Tuple<int, int, string[], string>, string> quickInfoFormat = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<Tuple<int, int, string[], string>, string>>(new PrintfFormat<FSharpFunc<Tuple<int, int, string[], string>, string>, Unit, string, string, Tuple<int, int, string[], string>>("quickInfo: %A\n"));
               // These names are used only for the debug log line. The lookup itself uses
@@ -143,16 +137,14 @@ namespace Garviro.CC
               string[] names = SeqModule.ToArray<string>(new CodeCompletion.PriorNamesWithToken(tokenText, positionalInfo, null, null, 0, null));
               Garviro.Utilities.Logging.debug(quickInfoFormat.Invoke(new Tuple<int, int, string[], string>(line, col, names, positionalInfo.Residual)));
               FSharpOption<string> result = document.GetDataTipText(new Tuple<int, int>(line, col), SeqModule.ToArray<string>(new CodeCompletion.PriorNamesWithTokenText(tokenText, positionalInfo, null, null, 0, null)));
-              FSharpOption<string> matchValue3 = result;
               // When there is no tip text, or it is blank, no popup opens. True is still returned,
               // so the hover counts as handled.
-              if (matchValue3 != null)
+              if (result != null)
               {
-                string tipTest = matchValue3.Value;
-                if (!string.IsNullOrWhiteSpace(tipTest))
+                string tipText = result.Value;
+                if (!string.IsNullOrWhiteSpace(tipText))
                 {
-                  object content = new HtmlContentProvider(tipTest).GetContent();
-                  session.Content = content;
+                  session.Content = new HtmlContentProvider(tipText).GetContent();
                   session.Open(view, textRangeContext.Range);
                 }
               }
@@ -177,15 +169,14 @@ namespace Garviro.CC
           {
             if (object.ReferenceEquals(viewLine, null) == false)
             {
-              ITextView view2 = (ITextView)view;
               // The line bounds are moved into view coordinates. The rectangle is then stretched
               // across the margin (X 0, margin width), so the popup opens just below that line's
               // margin cell.
-              Rect rect = view2.TransformFromTextArea(((ITextViewLine)viewLine).Bounds);
+              Rect rect = view.TransformFromTextArea(viewLine.Bounds);
               rect.X = 0;
-              Size renderSize = ((UIElement)((ITextViewMargin)marginObj).VisualElement).RenderSize;
+              Size renderSize = ((UIElement)marginObj.VisualElement).RenderSize;
               rect.Width = renderSize.Width;
-              session.Open(view, PlacementMode.Bottom, (UIElement)view2.VisualElement, rect);
+              session.Open(view, PlacementMode.Bottom, (UIElement)view.VisualElement, rect);
               return true;
             }
             else
