@@ -546,8 +546,7 @@ namespace Garviro.CC
                     FSharpList<int> fsharpList = ListModule.Reverse<int>(SeqModule.ToList<int>(Operators.CreateSequence<int>(
                         Operators.OperatorIntrinsics.RangeInt32(this.line1.indexValue, 1, line2.indexValue - 1))));
                     FSharpFunc<int, FSharpOption<int>> f = new ContentLineEnd(this.lines);
-                    FSharpList<int> list = fsharpList;
-                    return SeqModule.TryPick<int, int>(f, list);
+                    return SeqModule.TryPick<int, int>(f, fsharpList);
                 }
                 return null;
             }
@@ -736,13 +735,11 @@ namespace Garviro.CC
                 ICodeDocument codeDocument = snapshot.Document as ICodeDocument;
                 if (codeDocument != null)
                 {
-                    ICodeDocument codeDocument2 = codeDocument;
-                    FSharpOutliningSource fsharpOutliningSource = codeDocument2.ParseData as FSharpOutliningSource;
+                    FSharpOutliningSource fsharpOutliningSource = codeDocument.ParseData as FSharpOutliningSource;
                     if (fsharpOutliningSource != null)
                     {
-                        FSharpOutliningSource fsharpOutliningSource2 = fsharpOutliningSource;
-                        fsharpOutliningSource2.TranslateTo(snapshot);
-                        return fsharpOutliningSource2;
+                        fsharpOutliningSource.TranslateTo(snapshot);
+                        return fsharpOutliningSource;
                     }
                     return null;
                 }
