@@ -149,15 +149,12 @@ namespace Garviro.CC
     public override bool Equals(object o)
     {
 
-      object context;
+      TextRangeContext context = o as TextRangeContext;
 
       // The as cast gives null for null or any other type, so those always compare unequal.
-      if (null != (context = o as TextRangeContext))
+      if (context != null)
       {
-        TextRangeContext less_context;
-        less_context = (TextRangeContext)context;
-
-        return less_context.Range.Equals(range);
+        return context.Range.Equals(range);
       }
 
       return false;
@@ -194,14 +191,11 @@ namespace Garviro.CC
     public override bool Equals(object o)
     {
 
-      object context;
+      LineNumberMarginContext context = o as LineNumberMarginContext;
 
-      if (null != (context = o as LineNumberMarginContext))
+      if (context != null)
       {
-        LineNumberMarginContext less_context;
-        less_context = (LineNumberMarginContext)context;
-
-        return less_context.LineIndex.Equals(lineIndex);
+        return context.LineIndex.Equals(lineIndex);
       }
 
       return false;
