@@ -34,29 +34,25 @@ namespace Garviro.CC
                 var Xsemantic = xx.Split(new[] { ' ' }, MAX_TOKENS);
                 var Ysemantic = yy.Split(new[] { ' ' }, MAX_TOKENS);
                 // An entry of the numbered form sorts before one that is not, whichever side it is.
-                var Ynumbered = Ysemantic.Length == 3 && String.Equals(Ysemantic[ARGC], "");
-                if (Xsemantic != null && Xsemantic.Length == 3) {
+                var Ynumbered = Ysemantic.Length == MAX_TOKENS && String.Equals(Ysemantic[ARGC], "");
+                if (Xsemantic != null && Xsemantic.Length == MAX_TOKENS) {
                     if (String.Equals(Xsemantic[ARGC], "")) {
                         var Xname = Xsemantic[ARGN];
                         var Xfunc = Xsemantic[FUNCN];
 
-                        if (Ysemantic != null && Ysemantic.Length == 3) {
+                        if (Ysemantic != null && Ysemantic.Length == MAX_TOKENS) {
                             if (String.Equals(Ysemantic[ARGC], "")) {
                                 var Yname = Ysemantic[ARGN];
                                 var Yfunc = Ysemantic[FUNCN];
                                 int xv;
                                 // Only when both third tokens parse as integers are the entries
                                 // ordered by number.
-                                var Xint = Int32.TryParse(Xname, out xv);
-                                if (Xint) {
-                                    var aa = xv;
+                                if (Int32.TryParse(Xname, out xv)) {
                                     int yv;
-                                    var Yint = Int32.TryParse(Yname, out yv);
-                                    if (Yint) {
-                                        var bb = yv;
+                                    if (Int32.TryParse(Yname, out yv)) {
                                         // The arguments are reversed, so larger numbers sort
                                         // first: 5 before 2; equal numbers go in text order.
-                                        var byNumber = bb.CompareTo(aa);
+                                        var byNumber = yv.CompareTo(xv);
                                         return byNumber != 0 ? byNumber : result;
                                     }
 
