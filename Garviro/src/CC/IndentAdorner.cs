@@ -48,24 +48,17 @@ namespace Garviro.CC
                 }
             }
 
-            internal static AdornmentLayerDefinition layerDefinintion;
+            internal static AdornmentLayerDefinition layerDefinition;
             internal static int asy;
 
             /// <summary>Gets the default adornment layer definition.</summary>
-            public static AdornmentLayerDefinition LayerDefinition { get { return layerDefinintion; } }
+            public static AdornmentLayerDefinition LayerDefinition { get { return layerDefinition; } }
 
             public void OnViewTextAreaLayout(object sender, TextViewTextAreaLayoutEventArgs e)
             { this.updateAdorners(e.View); }
 
             public void OnSelectionChanged(object sender, EditorViewSelectionEventArgs e) 
-            { 
-                Func<ITextView, Unit> updateFn = 
-                        delegate(ITextView textView) { 
-                            // Null is returned because F# represents the unit value as null.
-                            this.updateAdorners(textView); return null; 
-                        };
-                updateFn(e.View); 
-            }
+            { this.updateAdorners(e.View); }
 
             protected override void OnClosed()
             {

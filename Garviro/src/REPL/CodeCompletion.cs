@@ -140,7 +140,7 @@ namespace Garviro.REPL {
 
       // Indent guides sit after the text background and under the foreground, so the text draws
       // over them.
-      IndentAdornerManager.layerDefinintion = new AdornmentLayerDefinition("Indents", new Ordering[] { new Ordering(AdornmentLayerDefinitions.TextBackground.Key, OrderPlacement.After) });
+      IndentAdornerManager.layerDefinition = new AdornmentLayerDefinition("Indents", new Ordering[] { new Ordering(AdornmentLayerDefinitions.TextBackground.Key, OrderPlacement.After) });
       IndentAdornerManager.asy = 2;
 
       // Colour previews are placed before the text foreground, so glyphs paint on top of the
