@@ -248,7 +248,7 @@ public class FSharpTokenTaggerProvider : global::ActiproSoftware.Text.Tagging.Im
       // One tagger per document, stored under the ITokenTag key, so repeated requests share a
       // single instance.
       ActiproUtilities.SimpleTokenTagger tagger = document.Properties.GetOrCreateSingleton<ActiproUtilities.SimpleTokenTagger>(typeof(global::ActiproSoftware.Text.Tagging.ITagger<global::ActiproSoftware.Text.Tagging.ITokenTag>), new ActiproSoftware.Text.Utility.PropertyDictionary.Creator<ActiproUtilities.SimpleTokenTagger>(new Garviro.REPL.CodeCompletion.SimpleTokenTaggerFactory(document).Invoke));
-      return (global::ActiproSoftware.Text.Tagging.ITagger<T>)(object)tagger;
+      return (global::ActiproSoftware.Text.Tagging.ITagger<T>)tagger;
     } else {
       return null;
     }
@@ -302,7 +302,7 @@ public class FSharpSyntaxLanguage : global::ActiproSoftware.Text.Implementation.
   }
   internal global::ActiproSoftware.Text.Tagging.Implementation.CodeDocumentTaggerProvider<FSharpSquiggleTagger> codeDocumentTaggerProvider;
   public FSharpSquiggleTagger SquiggleTagger(global::ActiproSoftware.Text.ICodeDocument doc) {
-    return (FSharpSquiggleTagger)(object)codeDocumentTaggerProvider.GetTagger<global::ActiproSoftware.Text.Tagging.ISquiggleTag>(doc);
+    return (FSharpSquiggleTagger)codeDocumentTaggerProvider.GetTagger<global::ActiproSoftware.Text.Tagging.ISquiggleTag>(doc);
   }
   internal FSharpCompletionProvider completionProvider;
   public FSharpCompletionProvider CompletionProvider {
@@ -319,10 +319,10 @@ public class FSharpSyntaxLanguage : global::ActiproSoftware.Text.Implementation.
   internal global::ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments.Implementation.AdornmentManagerProvider<global::Garviro.CC.Adornments.IntraTextNoteAdornmentManager> adornmentManagerProvider;
   internal global::ActiproSoftware.Text.Tagging.Implementation.CodeDocumentTaggerProvider<global::ActiproUtilities.IntraTextSpacerCollectionTaggerB> adornerTaggerProvider;
   public global::ActiproUtilities.IntraTextSpacerCollectionTaggerB NoteTagger(global::ActiproSoftware.Text.ICodeDocument doc) {
-    return (global::ActiproUtilities.IntraTextSpacerCollectionTaggerB)(object)adornerTaggerProvider.GetTagger<global::ActiproSoftware.Text.Tagging.IIntraTextSpacerTag>(doc);
+    return (global::ActiproUtilities.IntraTextSpacerCollectionTaggerB)adornerTaggerProvider.GetTagger<global::ActiproSoftware.Text.Tagging.IIntraTextSpacerTag>(doc);
   }
   public global::Garviro.CC.Adornments.IntraTextNoteAdornmentManager NoteAdornmentManager(global::ActiproSoftware.Windows.Controls.SyntaxEditor.ITextView view) {
-    return (global::Garviro.CC.Adornments.IntraTextNoteAdornmentManager)(object)adornmentManagerProvider.GetAdornmentManager(view);
+    return (global::Garviro.CC.Adornments.IntraTextNoteAdornmentManager)adornmentManagerProvider.GetAdornmentManager(view);
   }
 }
 }
