@@ -72,9 +72,8 @@ namespace Garviro.CC {
       }
 
       if (!suppress) {
-        var patternInput = Tuple.Create(reader.Position.Line, reader.Position.Character);
-        int line = patternInput.Item1;
-        int ch = patternInput.Item2;
+        int line = reader.Position.Line;
+        int ch = reader.Position.Character;
         PositionalInfo info = Utilities.getPositionalInfo(reader);
         // SynchronizationContext.Current belongs to the calling thread, so it is captured here
         // rather than read inside the background workflow.
