@@ -239,9 +239,9 @@ namespace Garviro.CC {
             Func<XElement, string> formatXElem = xe => escape(getSummary(xe) + getExceptions(xe));
             if (cmt is FSharpXmlDoc.XmlDocFileSignature) {
                 FSharpXmlDoc.XmlDocFileSignature subj = (FSharpXmlDoc.XmlDocFileSignature)cmt;
-                string filename = subj.Item2;
-                string path = subj.Item1;
-                FSharpOption<XElement> elem = getXElement(path, filename);
+                string key = subj.Item2;
+                string file = subj.Item1;
+                FSharpOption<XElement> elem = getXElement(file, key);
                 if (elem != null) return formatXElem(elem.Value);
                 else return "";
             }
@@ -311,9 +311,9 @@ namespace Garviro.CC {
             }
             if (comment is FSharpXmlDoc.XmlDocFileSignature) {
                 FSharpXmlDoc.XmlDocFileSignature subj = (FSharpXmlDoc.XmlDocFileSignature)comment;
-                string filename = subj.Item2;
-                string path = subj.Item1;
-                FSharpOption<XElement> elem = getXElement(path, filename);
+                string key = subj.Item2;
+                string file = subj.Item1;
+                FSharpOption<XElement> elem = getXElement(file, key);
                 if (elem != null) return formatParam(elem.Value);
                 else return "";
             }
