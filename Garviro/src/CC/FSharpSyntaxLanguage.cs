@@ -49,8 +49,8 @@ public class FSharpLexer : global::ActiproSoftware.Text.Lexing.ILexer {
     relex(lineAt.Invoke(latest, start), lineAt.Invoke(latest, end), latest);
   }
   /// <summary>
-  /// The kept cache update: small edits run at once; if the edited lines end in another lexer
-  /// state than before, the lines below are re-lexed too.
+  /// Re-lexes startLine to endLine into the cache: small edits run at once; if the edited lines
+  /// end in another lexer state than before, the lines below are re-lexed too.
   /// </summary>
   internal void relex(int startLine, int endLine, global::ActiproSoftware.Text.ITextSnapshot latest) {
     bool shouldExecuteImmediately = ((endLine - startLine) < 2);
