@@ -93,7 +93,7 @@ namespace Garviro.CC
                 {
                     Width = bounds.Width,
                     Height = 2.0,
-                    Fill = (Brush)new SolidColorBrush(tagRange.Tag.Color)
+                    Fill = new SolidColorBrush(tagRange.Tag.Color)
                 };
                 // The brush is frozen because it never changes after creation, so WPF need not
                 // watch it for changes.
@@ -103,7 +103,7 @@ namespace Garviro.CC
                 Point point = new Point(Math.Round(bounds.Left), bounds.Bottom - 2.0);
                 // ExpandBothEdges lets the adornment's tracked range grow with text typed at
                 // either edge of the colour code.
-                this.AdornmentLayer.AddAdornment((UIElement)element, point, (object)viewLine, tagRange.SnapshotRange, TextRangeTrackingModes.ExpandBothEdges, (Action<IAdornment>)null);
+                this.AdornmentLayer.AddAdornment(element, point, viewLine, tagRange.SnapshotRange, TextRangeTrackingModes.ExpandBothEdges, null);
             }
             public static AdornmentLayerDefinition LayerDefinition
             {
