@@ -278,13 +278,13 @@ namespace Garviro.CC
                             // check then leaves them marked stale.
                             var snapshotVersion = version;
                             var options = checkOptions;
-                            var args = options != null
+                            var results = options != null
                                 ? srcCodeServices.TypeCheckProject(fileName, source, options.Value)
                                 : srcCodeServices.TypeCheckScript(FileName, Source, Flags);
                             // The result is replaced as one reference, so readers that copy
                             // typeCheckResults into a local see either the old pair or the new
                             // one, never a mix.
-                            typeCheckResults = FSharpOption<Tuple<long, TTypeCheckResults>>.Some(new Tuple<long, TTypeCheckResults>(snapshotVersion, args));
+                            typeCheckResults = FSharpOption<Tuple<long, TTypeCheckResults>>.Some(new Tuple<long, TTypeCheckResults>(snapshotVersion, results));
                             // Listeners are told only after the new results are stored, so a
                             // handler reading TypeCheckResults sees this check's output.
                             typeCheckCompleteEvent.Trigger(this);
@@ -401,7 +401,7 @@ namespace Garviro.CC
             {
                 // Bump the version before queuing the request, so a waiting pass that sees the
                 // signal also sees the newer version and treats its snapshot as stale.
-                var ver = Interlocked.Increment(ref version);
+                Interlocked.Increment(ref version);
                 // Edits ask for a 1000ms quiet period, so fast typing leads to one check after the
                 // user pauses.
                 throttlingPeriods.Enqueue(1000);
