@@ -481,17 +481,7 @@ namespace Garviro.CC
       }
       else
       {
-        int tag2 = this.Tag;
-        int total;
-        if (tag2 == 0)
-        {
-          total = 0;
-        }
-        else
-        {
-          total = 1;
-        }
-        return total;
+        return this.Tag == 0 ? 0 : 1;
       }
     }
 
