@@ -96,12 +96,11 @@ namespace Garviro.CC
     {
       QuickInfoSession session = new QuickInfoSession();
       session.Context = context;
-      object obj = context;
-      if (obj != null)
+      if (context != null)
       {
-        if (obj is TextRangeContext)
+        if (context is TextRangeContext)
         {
-          TextRangeContext textRangeContext = (TextRangeContext)obj;
+          TextRangeContext textRangeContext = (TextRangeContext)context;
           // Error ranges are checked before type information, so when an error covers the hovered
           // word, its message replaces the type tip.
           FSharpOption<Tuple<TextSnapshotRange, IClassificationType, string>> matchValue = ArrayModule.TryPick<Tuple<TextSnapshotRange, IClassificationType, string>, Tuple<TextSnapshotRange, IClassificationType, string>>(new CodeCompletion.ErrorAtRange(view, textRangeContext), this.currentErrors);
@@ -156,9 +155,9 @@ namespace Garviro.CC
             }
           }
         }
-        else if (obj is LineNumberMarginContext)
+        else if (context is LineNumberMarginContext)
         {
-          LineNumberMarginContext lineNumberMarginContext = (LineNumberMarginContext)obj;
+          LineNumberMarginContext lineNumberMarginContext = (LineNumberMarginContext)context;
           // LineIndex is zero-based. Index 0 displays as "Line number: 1".
           session.Content = new HtmlContentProvider(string.Format("Line number: <b>{0}</b>", lineNumberMarginContext.LineIndex + 1)).GetContent();
           IEditorViewMargin marginObj = view.Margins["Line Number"];
