@@ -49,8 +49,8 @@ public class FSharpLexer : global::ActiproSoftware.Text.Lexing.ILexer {
     relex(lineAt.Invoke(latest, start), lineAt.Invoke(latest, end), latest);
   }
   /// <summary>
-  /// The kept cache update: small edits run at once; if the edited lines end in another lexer
-  /// state than before, the lines below are re-lexed too.
+  /// Re-lexes startLine to endLine into the cache: small edits run at once; if the edited lines
+  /// end in another lexer state than before, the lines below are re-lexed too.
   /// </summary>
   internal void relex(int startLine, int endLine, global::ActiproSoftware.Text.ITextSnapshot latest) {
     bool shouldExecuteImmediately = ((endLine - startLine) < 2);
@@ -248,7 +248,7 @@ public class FSharpTokenTaggerProvider : global::ActiproSoftware.Text.Tagging.Im
       // One tagger per document, stored under the ITokenTag key, so repeated requests share a
       // single instance.
       ActiproUtilities.SimpleTokenTagger tagger = document.Properties.GetOrCreateSingleton<ActiproUtilities.SimpleTokenTagger>(typeof(global::ActiproSoftware.Text.Tagging.ITagger<global::ActiproSoftware.Text.Tagging.ITokenTag>), new ActiproSoftware.Text.Utility.PropertyDictionary.Creator<ActiproUtilities.SimpleTokenTagger>(new Garviro.REPL.CodeCompletion.SimpleTokenTaggerFactory(document).Invoke));
-      return (global::ActiproSoftware.Text.Tagging.ITagger<T>)(object)tagger;
+      return (global::ActiproSoftware.Text.Tagging.ITagger<T>)tagger;
     } else {
       return null;
     }
@@ -302,7 +302,7 @@ public class FSharpSyntaxLanguage : global::ActiproSoftware.Text.Implementation.
   }
   internal global::ActiproSoftware.Text.Tagging.Implementation.CodeDocumentTaggerProvider<FSharpSquiggleTagger> codeDocumentTaggerProvider;
   public FSharpSquiggleTagger SquiggleTagger(global::ActiproSoftware.Text.ICodeDocument doc) {
-    return (FSharpSquiggleTagger)(object)codeDocumentTaggerProvider.GetTagger<global::ActiproSoftware.Text.Tagging.ISquiggleTag>(doc);
+    return (FSharpSquiggleTagger)codeDocumentTaggerProvider.GetTagger<global::ActiproSoftware.Text.Tagging.ISquiggleTag>(doc);
   }
   internal FSharpCompletionProvider completionProvider;
   public FSharpCompletionProvider CompletionProvider {
@@ -319,10 +319,10 @@ public class FSharpSyntaxLanguage : global::ActiproSoftware.Text.Implementation.
   internal global::ActiproSoftware.Windows.Controls.SyntaxEditor.Adornments.Implementation.AdornmentManagerProvider<global::Garviro.CC.Adornments.IntraTextNoteAdornmentManager> adornmentManagerProvider;
   internal global::ActiproSoftware.Text.Tagging.Implementation.CodeDocumentTaggerProvider<global::ActiproUtilities.IntraTextSpacerCollectionTaggerB> adornerTaggerProvider;
   public global::ActiproUtilities.IntraTextSpacerCollectionTaggerB NoteTagger(global::ActiproSoftware.Text.ICodeDocument doc) {
-    return (global::ActiproUtilities.IntraTextSpacerCollectionTaggerB)(object)adornerTaggerProvider.GetTagger<global::ActiproSoftware.Text.Tagging.IIntraTextSpacerTag>(doc);
+    return (global::ActiproUtilities.IntraTextSpacerCollectionTaggerB)adornerTaggerProvider.GetTagger<global::ActiproSoftware.Text.Tagging.IIntraTextSpacerTag>(doc);
   }
   public global::Garviro.CC.Adornments.IntraTextNoteAdornmentManager NoteAdornmentManager(global::ActiproSoftware.Windows.Controls.SyntaxEditor.ITextView view) {
-    return (global::Garviro.CC.Adornments.IntraTextNoteAdornmentManager)(object)adornmentManagerProvider.GetAdornmentManager(view);
+    return (global::Garviro.CC.Adornments.IntraTextNoteAdornmentManager)adornmentManagerProvider.GetAdornmentManager(view);
   }
 }
 }
