@@ -27,7 +27,7 @@ namespace IxteRia.ManagedXll
         /// Assemblies loaded from a workbook's bytes are not found by name by the loader: an
         /// assembly already loaded under the requested name answers.
         /// </summary>
-        public static Assembly AsssemblyResolveEventHandler(object sender, ResolveEventArgs args)
+        public static Assembly AssemblyResolveEventHandler(object sender, ResolveEventArgs args)
         {
             return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName == args.Name);
         }

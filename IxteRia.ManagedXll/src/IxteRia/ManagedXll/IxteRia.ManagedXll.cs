@@ -370,7 +370,7 @@ namespace IxteRia.ManagedXll
 
                 AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
                 {
-                    return DummyRibbon.AsssemblyResolveEventHandler(sender, args);
+                    return DummyRibbon.AssemblyResolveEventHandler(sender, args);
                 };
             }
         }
