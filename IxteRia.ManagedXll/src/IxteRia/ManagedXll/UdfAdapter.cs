@@ -137,7 +137,7 @@ namespace IxteRia.ManagedXll
         }
 
         /// <summary>A parameter is usable when its type can be read from a cell.</summary>
-        internal static bool jw(ParameterInfo p)
+        internal static bool isParameterValid(ParameterInfo p)
         {
             return isTargetValid(p.ParameterType);
         }
@@ -150,21 +150,22 @@ namespace IxteRia.ManagedXll
         /// </summary>
         internal static bool signatureIsOK(FSharpList<Type> fromTypes, FSharpList<Type> toTypes, ParameterInfo[] prms, int maxParams)
         {
-            var isParamValid = new Func<Type, bool>(f => (f.IsByRef == false && ((f.IsValueType) || f.IsClass) && f.IsAbstract == false && f.ContainsGenericParameters == false && f.IsGenericTypeDefinition == false && converterFromExists(f)));
+            var isSourceValid = new Func<Type, bool>(f => (f.IsByRef == false && ((f.IsValueType) || f.IsClass) && f.IsAbstract == false && f.ContainsGenericParameters == false && f.IsGenericTypeDefinition == false && converterFromExists(f)));
 
             // fromTypes are checked for an existing "from" converter (value to IntPtr) and toTypes
             // for an "into" converter (IntPtr to value); by-ref, abstract, open generic and
             // interface types fail both checks.
-            var isReturnOK = fromTypes.Select(isParamValid).Aggregate(true, (e1, e2) => e1 && e2);
+            var isReturnOK = fromTypes.Select(isSourceValid).Aggregate(true, (e1, e2) => e1 && e2);
 
             var isParamOK = isReturnOK && toTypes.Select(isTargetValid).Aggregate(true, (e1, e2) => e1 && e2);
 
             if (!(isParamOK && prms.Length <= maxParams))
                 return false;
 
-            // Every parameter type must also satisfy jw, and a method with more parameters than
-            // maxParams is rejected before any jw call; an empty parameter list passes.
-            return prms.Select(p => jw(p)).Aggregate(true, (b, p) => b && p);
+            // Every parameter type must also satisfy isParameterValid, and a method with more
+            // parameters than maxParams is rejected before any isParameterValid call; an empty
+            // parameter list passes.
+            return prms.Select(p => isParameterValid(p)).Aggregate(true, (b, p) => b && p);
         }
 
         #endregion
