@@ -88,7 +88,6 @@ namespace IxteRia.ManagedXll
         /// </summary>
         internal static FSharpOption<MemberExpression> getConverterFromOption(Type fromType)
         {
-            var xlConstant = Expression.Constant(XlConverter.Instance, typeof(XlConverter));
             if (converterFromExists(fromType))
             {
                 var expr = getConverterFromExpr(fromType);
@@ -106,7 +105,6 @@ namespace IxteRia.ManagedXll
         /// </summary>
         internal static FSharpOption<MemberExpression> getConverterToOption(Type toType)
         {
-            var xlConstant = Expression.Constant(XlConverter.Instance, typeof(XlConverter));
             if (converterToExists(toType))
             {
                 var expr = getConverterToExpr(toType);
@@ -637,7 +635,7 @@ namespace IxteRia.ManagedXll
             var count = (i <= 16) ? 16 : 32;
             ParameterExpression[] xlPrms = new ParameterExpression[count];
             for (var j = 0; j <= count - 1; ++j)
-                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", (object)j));
+                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", j));
 
             Expression[] pExprs = prms.Select((p, i2) => convertTo(xlPrms[i2], p.ParameterType)).ToArray();
 
@@ -682,7 +680,7 @@ namespace IxteRia.ManagedXll
             var count = (i <= 16) ? 16 : 32;
             ParameterExpression[] xlPrms = new ParameterExpression[count];
             for (var j = 0; j <= count - 1; ++j)
-                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", (object)j));
+                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", j));
 
             Expression[] pExprs = prms.Select((p, i2) => convertTo(xlPrms[i2], p.ParameterType)).ToArray();
 
@@ -719,7 +717,7 @@ namespace IxteRia.ManagedXll
             var count = (i <= 16) ? 16 : 32;
             ParameterExpression[] xlPrms = new ParameterExpression[count];
             for (var j = 0; j <= count - 1; ++j)
-                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", (object)j));
+                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", j));
 
             Expression[] pExprs = prms.Select((p, i2) => convertTo(xlPrms[i2], p.ParameterType)).ToArray();
 
@@ -761,7 +759,7 @@ namespace IxteRia.ManagedXll
             var count = (i <= 16) ? 16 : 32;
             ParameterExpression[] xlPrms = new ParameterExpression[count];
             for (var j = 0; j <= count - 1; ++j)
-                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", (object)j));
+                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", j));
 
             Expression[] pExprs = Enumerable.Range(1, prms.Length).Select(i2 => ConvertArgument(prms, xlPrms, i2)).ToArray();
 
@@ -795,7 +793,7 @@ namespace IxteRia.ManagedXll
                         var count = (i <= 16) ? 16 : 32;
                         ParameterExpression[] xlPrms = new ParameterExpression[count];
                         for (var j = 0; j <= count - 1; ++j)
-                            xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", (object)j));
+                            xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", j));
                         Expression[] pExprs = prms.Select((p, i2) => convertTo(xlPrms[i2], p.ParameterType)).ToArray();
                         Expression exr = Expression.New(cInfo, pExprs);
                         Expression xlExpr = convertFrom(exr);
@@ -816,7 +814,7 @@ namespace IxteRia.ManagedXll
                         var count = (i <= 16) ? 16 : 32;
                         ParameterExpression[] xlPrms = new ParameterExpression[count];
                         for (var j = 0; j <= count - 1; ++j)
-                            xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", (object)j));
+                            xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", j));
                         Expression[] pExprs = prms.Select((p, i2) => convertTo(xlPrms[i2], p.ParameterType)).ToArray();
 
                         Expression exr = Expression.Call(mInfo, pExprs);
@@ -1363,7 +1361,7 @@ namespace IxteRia.ManagedXll
         {
             internal static XlFunctionRegInfo[] _regFuncs = new XlFunctionRegInfo[0];
             internal static bool _isInit = true;
-            internal static IntPtr _thunks = (IntPtr)0;
+            internal static IntPtr _thunks = IntPtr.Zero;
             internal static string _fakeFun = @"fakeFun";
             internal static string _fakeType = @"fakeType";
             internal static UdfPublisher _instance = new UdfPublisher();
