@@ -1253,35 +1253,35 @@ namespace IxteRia.ManagedXll
         {
             while (true)
             {
-                var errors = new Dictionary<string, int>();
+                var labelCounts = new Dictionary<string, int>();
                 for (var i = 0; i <= infos.Length - 1; ++i)
                 {
                     var funcLabel = infos[i].UdfDetails.LabelText;
-                    if (errors.ContainsKey(funcLabel))
-                        errors[funcLabel] = errors[funcLabel] + 1;
+                    if (labelCounts.ContainsKey(funcLabel))
+                        labelCounts[funcLabel] = labelCounts[funcLabel] + 1;
                     else
-                        errors.Add(funcLabel, 1);
+                        labelCounts.Add(funcLabel, 1);
                 }
 
                 // The number of distinct labels equals the array length only when there are no
                 // duplicates; an empty array returns at once.
-                if (errors.Count == infos.Length)
+                if (labelCounts.Count == infos.Length)
                     return infos;
 
                 // Entries of infos are replaced while the dictionary is enumerated, which is
                 // allowed because the dictionary itself is not changed.
-                foreach (var error in errors)
+                foreach (var labelCount in labelCounts)
                 {
-                    if (error.Value > 1)
+                    if (labelCount.Value > 1)
                     {
                         var j = 0;
                         for (var i = 0; i <= infos.Length - 1; ++i)
-                            if (string.Equals(infos[i].UdfDetails.LabelText, error.Key))
+                            if (string.Equals(infos[i].UdfDetails.LabelText, labelCount.Key))
                             {
                                 var oldInfo = infos[i].UdfDetails;
                                 // Only the label changes; the type, arguments, category, help and
                                 // function address are copied as they are.
-                                var newInfo = new UdfInfo(oldInfo.TypeText, error.Key + j.ToString(), oldInfo.ArgumentText, oldInfo.MacroTypeText, oldInfo.CategoryText, oldInfo.FunHelpText, oldInfo.ArgsHelpList);
+                                var newInfo = new UdfInfo(oldInfo.TypeText, labelCount.Key + j.ToString(), oldInfo.ArgumentText, oldInfo.MacroTypeText, oldInfo.CategoryText, oldInfo.FunHelpText, oldInfo.ArgsHelpList);
                                 infos[i] = new XlFunctionRegInfo(newInfo, infos[i].NameText, infos[i].FunctionAddress);
                                 j = j + 1;
                             }
