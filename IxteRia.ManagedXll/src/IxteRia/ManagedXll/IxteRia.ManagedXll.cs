@@ -158,13 +158,13 @@ namespace IxteRia.ManagedXll
     }
 
     /// <summary>
-    /// Methods to initialize IxteRia and register UDFx
+    /// Methods to initialize IxteRia and register UDFs
     /// </summary>
     public static class Initializer
     {
         unsafe internal static void runRegistration(IntPtr* thunks, UdfAdapter.UdfPublisher client)
         {
-            IntPtr xlThunksPtr = new IntPtr((void*)thunks);
+            IntPtr xlThunksPtr = new IntPtr(thunks);
             client.SetThunks(xlThunksPtr);
 
             client.SetFakeFun("FA023BDAA");
@@ -281,9 +281,8 @@ namespace IxteRia.ManagedXll
             // COM registration happens only when the ProgID does not already resolve to a type.
             if (clsType == null)
             {
-                var a = ComRegistration.RegisterTypeForCOM(t, "");
+                ComRegistration.RegisterTypeForCOM(t, "");
             }
-            return;
         }
 
         internal static Tuple<int, FSharpOption<XlFunctionRegInfo>>[] wbkUdfs
@@ -338,7 +337,7 @@ namespace IxteRia.ManagedXll
         }
 
         /// <summary>
-        /// Initialize the XLL Deferreda until user has a workbook opened
+        /// Initialize the XLL, deferred until the user has a workbook opened
         /// in Excel so that we can possibly load UDFs from custom dotnet assemblies
         /// </summary>
         public static void xlInit()
@@ -356,7 +355,7 @@ namespace IxteRia.ManagedXll
                     using var key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,
                         (Environment.Is64BitProcess ? RegistryView.Registry64 : RegistryView.Registry32));
 
-                    var uuid = ComRegistration.RegisterTypeForCOM(t, "{ECA004BC-6C77-413D-9D4C-D5D069438A7D}");
+                    ComRegistration.RegisterTypeForCOM(t, "{ECA004BC-6C77-413D-9D4C-D5D069438A7D}");
                     using var subKey = key.CreateSubKey(@"Software\Microsoft\Office\Excel\Addins\" + progId);
                     subKey.SetValue("LoadBehavior", 0, RegistryValueKind.DWord);
 
