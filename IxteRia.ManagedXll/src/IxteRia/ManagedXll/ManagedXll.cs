@@ -154,7 +154,7 @@ namespace IxteRia.ManagedXll
       UdfInfo _arg1 = (UdfInfo)obj;
 
       if (this != null) {
-        if ((UdfInfo)obj != null) {
+        if (_arg1 != null) {
           int num1 = string.CompareOrdinal(this.TypeText, _arg1.TypeText);
           if (num1 >= 0) {
             if (num1 <= 0) {
@@ -184,7 +184,7 @@ namespace IxteRia.ManagedXll
         }
       }
       else {
-        if ((UdfInfo)obj != null) {
+        if (_arg1 != null) {
           return -1;
         }
         else {
@@ -463,7 +463,7 @@ namespace IxteRia.ManagedXll
           UdfInfo udfInfo1 = obj.UdfDetails;
           // UdfDetails is dereferenced without a null check, so every registration must carry a
           // UdfInfo.
-          num = udfInfo.CompareTo((object)udfInfo1, gcomparer)
+          num = udfInfo.CompareTo(udfInfo1, gcomparer)
             ;
           if (num >= 0) {
             if (num <= 0) {
@@ -519,11 +519,11 @@ namespace IxteRia.ManagedXll
       XlFunctionRegInfo _arg1 = (XlFunctionRegInfo)obj;
 
       if (this != null) {
-        if ((XlFunctionRegInfo)obj != null) {
+        if (_arg1 != null) {
           int num;
           UdfInfo udfInfo = this.UdfDetails;
           UdfInfo udfInfo1 = _arg1.UdfDetails;
-          num = udfInfo.CompareTo((object)udfInfo1, comp)
+          num = udfInfo.CompareTo(udfInfo1, comp)
             ;
           if (num >= 0) {
             if (num <= 0) {
@@ -560,7 +560,7 @@ namespace IxteRia.ManagedXll
         }
       }
       else {
-        if ((XlFunctionRegInfo)obj != null) {
+        if (_arg1 != null) {
           return -1;
         }
         else {
@@ -576,9 +576,7 @@ namespace IxteRia.ManagedXll
         // them in the reverse order, which does not change the result.
         num = -1640531527 + ((LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<IntPtr>(comp, this.FunctionAddress) +
           (num << 6)) + (num >> 2));
-        string str0 = NameText;
-        object obj0 = str0;
-        num = -1640531527 + (((obj0 != null ? str0.GetHashCode() : 0) +
+        num = -1640531527 + (((this.NameText != null ? this.NameText.GetHashCode() : 0) +
           (num << 6)) + (num >> 2));
         num = -1640531527 + ((this.UdfDetails.GetHashCode(comp) +
           (num << 6)) + (num >> 2));
@@ -600,7 +598,7 @@ namespace IxteRia.ManagedXll
         if (_args != null) {
           UdfInfo udfInfo = this.UdfDetails;
           UdfInfo udfInfo1 = _args.UdfDetails;
-          if (udfInfo.Equals((object)udfInfo1, comp)) {
+          if (udfInfo.Equals(udfInfo1, comp)) {
             if (string.Equals(this.NameText, _args.NameText)) {
               return this.FunctionAddress == _args.FunctionAddress;
             }
