@@ -694,37 +694,37 @@ namespace IxteRia.ManagedXll
       int length;
       // Produces the indexes 0 through count - 1 in order; each index picks which argument
       // CreateTopicOper builds for that position.
-      int[] source = Microsoft.FSharp.Collections.SeqModule.ToArray<int>(Microsoft.FSharp.Core.Operators.CreateSequence<int>(Microsoft.FSharp.Core.Operators.OperatorIntrinsics.RangeInt32(0, 1, count - 1)));
-      length = source.Length;
-      IntPtr[] tmp__ = new IntPtr[length];
+      int[] indexes = Microsoft.FSharp.Collections.SeqModule.ToArray<int>(Microsoft.FSharp.Core.Operators.CreateSequence<int>(Microsoft.FSharp.Core.Operators.OperatorIntrinsics.RangeInt32(0, 1, count - 1)));
+      length = indexes.Length;
+      IntPtr[] topicOpers = new IntPtr[length];
       for (int h = 0, hMax = length - 1; h <= hMax; ++h) {
-        tmp__[h] = (IntPtr)Bootstrap.UdfSupport.CreateTopicOper(topics, progId, source[h]);
+        topicOpers[h] = (IntPtr)Bootstrap.UdfSupport.CreateTopicOper(topics, progId, indexes[h]);
       }
       // The pointer array is pinned so the native callback sees a stable address for the duration
       // of the call.
-      fixed (IntPtr* ptr = tmp__) {
+      fixed (IntPtr* ptr = topicOpers) {
 
         // The native callback is only usable once static setup has reached level 3; calling
         // earlier fails rather than invoking an unset delegate.
         if (Thread.VolatileRead(ref InitLevel) < 3) LanguagePrimitives.IntrinsicFunctions.FailStaticInit();
 
-        length = xl12Delegate((int)xlfRtd, count, ptr, pXlOper);
+        int errCode = xl12Delegate(xlfRtd, count, ptr, pXlOper);
         // A nonzero return is an Excel error code. Every oper built here is released before
         // throwing, so a failed call leaks nothing.
-        if (length != 0) {
-          int num = tmp__.Length;
+        if (errCode != 0) {
+          int num = topicOpers.Length;
           for (int h = 0, hMax = num - 1; h <= hMax; ++h) {
-            XlInterop.freeXlOper((XlInterop.XlOper12*)tmp__[h]);
+            XlInterop.freeXlOper((XlInterop.XlOper12*)topicOpers[h]);
           }
           XlInterop.XlOper12.Free<XlInterop.XlOper12>(pDLLFree);
-          throw new System.ArgumentException(string.Concat("Rtd: ", XlFunctions.errMessage(length)));
+          throw new System.ArgumentException(string.Concat("Rtd: ", XlFunctions.errMessage(errCode)));
         }
       }
       // On success the argument opers are no longer needed; only the result oper survives and is
       // handed back.
-      int num1 = tmp__.Length;
+      int num1 = topicOpers.Length;
       for (int i = 0, iMax = num1 - 1; i <= iMax; ++i) {
-        XlInterop.freeXlOper((XlInterop.XlOper12*)tmp__[i]);
+        XlInterop.freeXlOper((XlInterop.XlOper12*)topicOpers[i]);
       }
       // Marks the result so Excel calls back into the add-in to free it once it has read the
       // value.
@@ -739,7 +739,7 @@ namespace IxteRia.ManagedXll
     internal unsafe static void XlFree(int n, IntPtr* xlOperPtrs) {
       IntPtr pXlOper = IntPtr.Zero;
       if (Thread.VolatileRead(ref InitLevel) < 3) LanguagePrimitives.IntrinsicFunctions.FailStaticInit();
-      int errCode = xl12Delegate((int)xlFree, n, xlOperPtrs, (XlInterop.XlOper12*)pXlOper);
+      int errCode = xl12Delegate(xlFree, n, xlOperPtrs, (XlInterop.XlOper12*)pXlOper);
       if (errCode != 0) {
         throw new System.ArgumentException(string.Concat("XlFree: ", XlFunctions.errMessage(errCode)));
       }
