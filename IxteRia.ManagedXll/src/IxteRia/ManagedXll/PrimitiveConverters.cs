@@ -15,8 +15,7 @@ internal static unsafe T convertNumericXlOper<T>(Microsoft.FSharp.Core.FSharpFun
 [Microsoft.FSharp.Core.CompilationArgumentCountsAttribute(new int[] { 1, 1 })]
 internal static T convertNumericXlValue<T>(Microsoft.FSharp.Core.FSharpFunc<double, T> f,IxteRia.ManagedXll.XlInterop.XlValue xlVal) {
       if (0 == xlVal.Tag) {
-        var comp28 = (IxteRia.ManagedXll.XlInterop.XlValue.XlNumeric)xlVal;
-        return f.Invoke(comp28.item);
+        return f.Invoke(((IxteRia.ManagedXll.XlInterop.XlValue.XlNumeric)xlVal).item);
       }
       else {
         throw new System.ArgumentException("Excel data not numeric");
@@ -45,10 +44,10 @@ internal static unsafe string convertStringXlOper(IxteRia.ManagedXll.XlInterop.X
           nint xStr = matchValue.XVal.XString;
           // The first 16-bit unit holds the character count; the characters follow it, so element
           // i is read at offset i + 1.
-          int len = (int)*(ushort*)xStr;
+          int len = *(ushort*)xStr;
           char[] str = Microsoft.FSharp.Collections.ArrayModule.Create<char>(len,' ');
-          var forLoopEnd = len - (int)1;
-          for (int i = (int)0; i <= forLoopEnd; i++) {
+          var forLoopEnd = len - 1;
+          for (int i = 0; i <= forLoopEnd; i++) {
             var i_ = i + 1;
             str[i] = *(char*)(xStr + (nint)i_ * sizeof(char));
           };
@@ -64,12 +63,9 @@ internal static string convertStringXlValue(IxteRia.ManagedXll.XlInterop.XlValue
       switch (xlVal.Tag)
  {
         case 0:
-          var comp298 = (IxteRia.ManagedXll.XlInterop.XlValue.XlNumeric)xlVal;
-          double num = comp298.item;
-          return num.ToString();
+          return ((IxteRia.ManagedXll.XlInterop.XlValue.XlNumeric)xlVal).item.ToString();
         case 1:
-          var comp297 = (IxteRia.ManagedXll.XlInterop.XlValue.XlString)xlVal;
-          return comp297.item;
+          return ((IxteRia.ManagedXll.XlInterop.XlValue.XlString)xlVal).item;
         case 4:
         // Tags 4 and 5 map to null here, matching the missing and nil cases of the raw operand
         // path.
@@ -88,9 +84,7 @@ internal static object convertXlValueToObject(IxteRia.ManagedXll.XlInterop.XlVal
         case 1: return ((IxteRia.ManagedXll.XlInterop.XlValue.XlString)xlValue).item;
         case 2: return ((IxteRia.ManagedXll.XlInterop.XlValue.XlBool)xlValue).item;
         case 3:
-          var comp31 = (IxteRia.ManagedXll.XlInterop.XlValue.XlErr)xlValue;
-          var matchValue=comp31.item;
-          switch (matchValue.Tag)
+          switch (((IxteRia.ManagedXll.XlInterop.XlValue.XlErr)xlValue).item.Tag)
  {
             case 1: return "#DIV0";
             case 2: return "#VALUE";
@@ -110,33 +104,29 @@ internal static object convertXlValueToObject(IxteRia.ManagedXll.XlInterop.XlVal
   }
 internal static object convertXlDataToObject(IxteRia.ManagedXll.XlInterop.XlData xlData) {
       if (xlData is IxteRia.ManagedXll.XlInterop.XlData.XlVector) {
-        var comp49 = (IxteRia.ManagedXll.XlInterop.XlData.XlVector)xlData;
-        var matchValue1=comp49.item;
+        var vec = ((IxteRia.ManagedXll.XlInterop.XlData.XlVector)xlData).item;
         // A null vector throws before the length is read.
-        if (null == matchValue1) {
+        if (null == vec) {
           throw new System.ArgumentNullException("array");
         }
-        var vec = matchValue1;
         var len = vec.Length;
         var convertedVec = new object[len];
-        var forLoopEnd = len - (int)1;
-        for (int i = (int)0; i <= forLoopEnd; i++) {
+        var forLoopEnd = len - 1;
+        for (int i = 0; i <= forLoopEnd; i++) {
           convertedVec[i] = convertXlValueToObject(vec[i]);
         };
         return convertedVec;
       }
       else if (xlData is IxteRia.ManagedXll.XlInterop.XlData.XlArray2D) {
-        var comp65 = (IxteRia.ManagedXll.XlInterop.XlData.XlArray2D)xlData;
-        var matchValue3=comp65.item;
+        var array2D = ((IxteRia.ManagedXll.XlInterop.XlData.XlArray2D)xlData).item;
         // Maps each cell of a two-dimensional range through the same scalar conversion, keeping
         // its shape.
-        return Microsoft.FSharp.Collections.Array2DModule.Map<IxteRia.ManagedXll.XlInterop.XlValue,object>(new ValueToObjectConverter(),matchValue3);
+        return Microsoft.FSharp.Collections.Array2DModule.Map<IxteRia.ManagedXll.XlInterop.XlValue,object>(new ValueToObjectConverter(),array2D);
       }
       else {
         // Anything that is neither a vector nor a 2D array is taken to be a scalar; another case
         // would fail the cast.
-        var comp71 = (IxteRia.ManagedXll.XlInterop.XlData.XlScalar)xlData;
-        return convertXlValueToObject(comp71.item);
+        return convertXlValueToObject(((IxteRia.ManagedXll.XlInterop.XlData.XlScalar)xlData).item);
       }
   }
 [System.Serializable]
