@@ -45,7 +45,7 @@ internal static int CompareUdfInfoWithComparer(System.Collections.IComparer comp
       return Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<string[]>(comp,@this.ArgsHelpList,objTemp.ArgsHelpList);
   }
 internal static int HashUdfInfo(System.Collections.IEqualityComparer comp,IxteRia.ManagedXll.UdfInfo @this,Microsoft.FSharp.Core.Unit unitVar) {
-      var hashResult = (int)0;
+      var hashResult = 0;
       // Each step adds the constant plus a shifted copy of the running hash, so field order
       // changes the result; a null field counts as 0.
       hashResult = -1640531527 + Microsoft.FSharp.Core.LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<string[]>(comp,@this.ArgsHelpList) + ((hashResult << 6) + (hashResult >> 2));
@@ -78,7 +78,7 @@ var address = IxteRia.ManagedXll.XlFunctions.GetProcAddress(ptr,"MdCallBack12");
 var typedDelegate = (IxteRia.ManagedXll.Xl12Delegate)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(address,typeof(IxteRia.ManagedXll.Xl12Delegate));
 // The normal handle keeps the delegate alive for the collector; it is never freed, so it lasts for
 // the process lifetime.
-var gcHandle = System.Runtime.InteropServices.GCHandle.Alloc(typedDelegate,System.Runtime.InteropServices.GCHandleType.Normal);
+System.Runtime.InteropServices.GCHandle.Alloc(typedDelegate,System.Runtime.InteropServices.GCHandleType.Normal);
 IxteRia.ManagedXll.XlFunctions.xl12Delegate = typedDelegate;
 IxteRia.ManagedXll.XlFunctions.InitLevel = 3;
  }

@@ -256,7 +256,7 @@ namespace IxteRia.ManagedXll
                         XlInterop.XlArray12 xArray = input.XArray;
                         int rows = xArray.Rows;
                         int cols = xArray.Cols;
-                        XlInterop.XlVal12* data = (XlInterop.XlVal12*)(void*)xArray.Data;
+                        XlInterop.XlVal12* data = (XlInterop.XlVal12*)xArray.Data;
                         T[,] result = new T[rows, cols];
                         for (int i = 0; i < rows; i++)
                         {
@@ -943,7 +943,7 @@ namespace IxteRia.ManagedXll
                     case XlInterop.XlType12.XlTypeRef12:
                         // For an XlTypeRef12 oper, only the first area in the multi-reference is
                         // measured.
-                        XlInterop.XlMRef12 xMRef = *(XlInterop.XlMRef12*)(void*)input.XMRef.LpMRef;
+                        XlInterop.XlMRef12 xMRef = *(XlInterop.XlMRef12*)input.XMRef.LpMRef;
                         return new Tuple<int, int>(xMRef.Refs.RowLast - xMRef.Refs.RowFirst + 1,
                                                    xMRef.Refs.ColLast - xMRef.Refs.ColFirst + 1);
                     default:
