@@ -885,7 +885,7 @@ namespace IxteRia.ManagedXll
                         var volatileAttr = (cInfo.GetCustomAttributes(typeof(XlVolatileAttribute), false).LongLength > 0) ? "!" : "";
                         var asmName = cInfo.DeclaringType.Assembly.GetName().Name;
                         var prms = cInfo.GetParameters();
-                        var funName = string.Format("{0}", asmName);
+                        var category = string.Format("{0}", asmName);
                         // The constructed type is the result, so the count is parameters plus one,
                         // the same as for static methods.
                         var funTypeString = new string('Q', prms.Length + 1) + volatileAttr;
@@ -893,10 +893,10 @@ namespace IxteRia.ManagedXll
                         // assembly name, with no type name added.
                         var funNameString = string.Format("{0}.New", toXlValidName(cInfo.DeclaringType.Name));
                         var funPrmString = string.Join(", ", prms.Select(x => x.Name).ToArray());
-                        var funCat = @"1";
-                        var subName = "";
-                        var subPrms = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
-                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, funCat, funName, subName, subPrms));
+                        var macroType = @"1";
+                        var funHelp = "";
+                        var argsHelp = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
+                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, macroType, category, funHelp, argsHelp));
                     }
                 case 1: // XlSyncStatic
                     {
@@ -904,14 +904,14 @@ namespace IxteRia.ManagedXll
                         var volatileAttr = (mInfo.GetCustomAttributes(typeof(XlVolatileAttribute), false).LongLength > 0) ? "!" : "";
                         var asmName = mInfo.DeclaringType.Assembly.GetName().Name;
                         var prms = mInfo.GetParameters();
-                        var funName = string.Format("{0}.{1}", asmName, mInfo.DeclaringType.Name );
+                        var category = string.Format("{0}.{1}", asmName, mInfo.DeclaringType.Name );
                         var funTypeString = string.Format("{0}{1}", new string('Q', prms.Length + 1), volatileAttr);
                         var funNameString = toXlValidName(mInfo.Name);
                         var funPrmString = string.Join(", ", prms.Select(x =>x.Name).ToArray());
-                        var funCat = @"1";
-                        var subName = "";
-                        var subPrms = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
-                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, funCat, funName, subName, subPrms));
+                        var macroType = @"1";
+                        var funHelp = "";
+                        var argsHelp = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
+                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, macroType, category, funHelp, argsHelp));
                     }
                 case 3: // XlAsyncStatic
                     {
@@ -919,16 +919,16 @@ namespace IxteRia.ManagedXll
                         var volatileAttr = (aInfo.GetCustomAttributes(typeof(XlVolatileAttribute), false).LongLength > 0) ? "!" : "";
                         var asmName = aInfo.DeclaringType.Assembly.GetName().Name;
                         var prms = aInfo.GetParameters();
-                        var funName = string.Format("{0}.{1}", asmName, aInfo.DeclaringType.Name );
+                        var category = string.Format("{0}.{1}", asmName, aInfo.DeclaringType.Name );
                         var funTypeString = string.Format("{0}{1}", new string('Q', prms.Length + 1), volatileAttr);
                         // The case-insensitive check keeps from doubling the suffix; for example
                         // "Fetch" gives "FetchAsync" while "fetchASYNC" stays as it is.
                         var funNameString = (aInfo.Name.EndsWith("async", true, null)) ? toXlValidName(aInfo.Name) : string.Format("{0}{1}", toXlValidName(aInfo.Name), "Async");
                         var funPrmString = string.Join(", ", prms.Select(x =>x.Name).ToArray());
-                        var funCat = @"1";
-                        var subName = "";
-                        var subPrms = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
-                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, funCat, funName, subName, subPrms));
+                        var macroType = @"1";
+                        var funHelp = "";
+                        var argsHelp = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
+                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, macroType, category, funHelp, argsHelp));
                     }
                 case 2: // XlFSharpAsyncStatic
                     {
@@ -936,14 +936,14 @@ namespace IxteRia.ManagedXll
                         var volatileAttr = (aInfo.GetCustomAttributes(typeof(XlVolatileAttribute), false).LongLength > 0) ? "!" : "";
                         var asmName = aInfo.DeclaringType.Assembly.GetName().Name;
                         var prms = aInfo.GetParameters();
-                        var funName = string.Format("{0}.{1}", asmName, aInfo.DeclaringType.Name );
+                        var category = string.Format("{0}.{1}", asmName, aInfo.DeclaringType.Name );
                         var funTypeString = string.Format("{0}{1}", new string('Q', prms.Length + 1), volatileAttr);
                         var funNameString = toXlValidName(aInfo.Name);
                         var funPrmString = string.Join(", ", prms.Select(x =>x.Name).ToArray());
-                        var funCat = @"1";
-                        var subName = "";
-                        var subPrms = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
-                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, funCat, funName, subName, subPrms));
+                        var macroType = @"1";
+                        var funHelp = "";
+                        var argsHelp = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
+                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, macroType, category, funHelp, argsHelp));
                     }
                 case 6: // XlObservableStatic
                     {
@@ -951,14 +951,14 @@ namespace IxteRia.ManagedXll
                         var volatileAttr = (oInfo.GetCustomAttributes(typeof(XlVolatileAttribute), false).LongLength > 0) ? "!" : "";
                         var asmName = oInfo.DeclaringType.Assembly.GetName().Name;
                         var prms = oInfo.GetParameters();
-                        var funName = string.Format("{0}.{1}", asmName, oInfo.DeclaringType.Name );
+                        var category = string.Format("{0}.{1}", asmName, oInfo.DeclaringType.Name );
                         var funTypeString = string.Format("{0}{1}", new string('Q', prms.Length + 1), volatileAttr);
                         var funNameString = toXlValidName(oInfo.Name);
                         var funPrmString = string.Join(", ", prms.Select(x =>x.Name).ToArray());
-                        var funCat = @"1";
-                        var subName = "";
-                        var subPrms = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
-                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, funCat, funName, subName, subPrms));
+                        var macroType = @"1";
+                        var funHelp = "";
+                        var argsHelp = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
+                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, macroType, category, funHelp, argsHelp));
                     }
                 case 4: // XlInstance
                     {
@@ -966,7 +966,7 @@ namespace IxteRia.ManagedXll
                         var volatileAttr = (iInfo.GetCustomAttributes(typeof(XlVolatileAttribute), false).LongLength > 0) ? "!" : "";
                         var asmName = iInfo.DeclaringType.Assembly.GetName().Name;
                         var prms = iInfo.GetParameters();
-                        var funName = string.Format("{0}", asmName);
+                        var category = string.Format("{0}", asmName);
                         // Plus two: one 'Q' for the result and one for the instance argument in
                         // slot 0.
                         var funTypeString = new string('Q', prms.Length + 2) + volatileAttr;
@@ -974,10 +974,10 @@ namespace IxteRia.ManagedXll
                         // The first argument name is "this", matching the instance slot in
                         // MakeInstanceDelegateInfo.
                         var funPrmString = string.Join(", ", Enumerable.Range(0, prms.Length + 1).Select(i => (i == 0) ? "this" : prms[i - 1].Name).ToArray());
-                        var funCat = @"1";
-                        var subName = "";
-                        var subPrms = Enumerable.Range(0, prms.Length + 1).Select(i => ParamLabelPrefix(iInfo, prms, i)).ToArray();
-                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, funCat, funName, subName, subPrms));
+                        var macroType = @"1";
+                        var funHelp = "";
+                        var argsHelp = Enumerable.Range(0, prms.Length + 1).Select(i => ParamLabelPrefix(iInfo, prms, i)).ToArray();
+                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, macroType, category, funHelp, argsHelp));
                      }
                  default:
                    return null; // reverse converters are currently unsupported
