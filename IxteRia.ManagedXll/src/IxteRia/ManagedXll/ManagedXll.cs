@@ -728,8 +728,8 @@ namespace IxteRia.ManagedXll
       }
       // Marks the result so Excel calls back into the add-in to free it once it has read the
       // value.
-      XlInterop.XlOper12.SetDLLFree((XlInterop.XlOper12*)pDLLFree);
-      return (XlInterop.XlOper12*)pDLLFree;
+      XlInterop.XlOper12.SetDLLFree(pXlOper);
+      return pXlOper;
     }
 
     /// <summary>
@@ -737,9 +737,8 @@ namespace IxteRia.ManagedXll
     /// xlFree returns nothing; a nonzero code becomes an ArgumentException naming the error.
     /// </summary>
     internal unsafe static void XlFree(int n, IntPtr* xlOperPtrs) {
-      IntPtr pXlOper = IntPtr.Zero;
       if (Thread.VolatileRead(ref InitLevel) < 3) LanguagePrimitives.IntrinsicFunctions.FailStaticInit();
-      int errCode = xl12Delegate(xlFree, n, xlOperPtrs, (XlInterop.XlOper12*)pXlOper);
+      int errCode = xl12Delegate(xlFree, n, xlOperPtrs, null);
       if (errCode != 0) {
         throw new System.ArgumentException(string.Concat("XlFree: ", XlFunctions.errMessage(errCode)));
       }
