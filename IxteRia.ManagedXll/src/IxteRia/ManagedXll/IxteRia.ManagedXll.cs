@@ -132,21 +132,21 @@ namespace IxteRia.ManagedXll
             var x = *ptr;
             switch (x.XType)
             {
-                case XlType12.Num:
-                case XlType12.Bool:
-                case XlType12.Str:
-                case XlType12.Err:
-                case XlType12.Nil:
-                case XlType12.Missing:
-                case XlType12.Int:
+                case XlType12.XlTypeNum:
+                case XlType12.XlTypeBool:
+                case XlType12.XlTypeStr:
+                case XlType12.XlTypeErr:
+                case XlType12.XlTypeNil:
+                case XlType12.XlTypeMissing:
+                case XlType12.XlTypeInt:
                     return Tuple.Create(1, 1);
-                case XlType12.SRef:
+                case XlType12.XlTypeSRef:
                     // Rows and columns are inclusive ranges. For example, rows 2 to 4 give 3 rows.
                     return Tuple.Create(x.XSRef.Ref.RowLast - x.XSRef.Ref.RowFirst + 1,
                                         x.XSRef.Ref.ColLast - x.XSRef.Ref.ColFirst + 1);
-                case XlType12.Array:
+                case XlType12.XlTypeMulti:
                     return Tuple.Create(x.XArray.Rows, x.XArray.Cols);
-                case XlType12.MRef:
+                case XlType12.XlTypeRef12:
                     var mref = *(XlMRef12*)x.XMRef.LpMRef;
                     return Tuple.Create(mref.Refs.RowLast - mref.Refs.RowFirst + 1,
                                         mref.Refs.ColLast - mref.Refs.ColFirst + 1);

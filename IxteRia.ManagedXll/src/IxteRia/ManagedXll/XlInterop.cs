@@ -16,16 +16,16 @@ namespace IxteRia.ManagedXll
     {
         public enum XlType12 : uint
         {
-            XlTypeNum = 0x0001, Num = 0x0001,
-            XlTypeStr = 0x0002, Str = 0x0002,
-            XlTypeBool = 0x0004, Bool = 0x0004,
-            XlTypeRef12 = 0x0008, MRef = 0x0008,
-            XlTypeErr = 0x0010, Err = 0x0010,
-            XlTypeMulti = 0x0040, Array = 0x0040,
-            XlTypeMissing = 0x0080, Missing = 0x0080,
-            XlTypeNil = 0x0100, Nil = 0x0100,
-            XlTypeSRef = 0x0400, SRef = 0x0400,
-            XlTypeInt = 0x0800, Int = 0x0800,
+            XlTypeNum = 0x0001,
+            XlTypeStr = 0x0002,
+            XlTypeBool = 0x0004,
+            XlTypeRef12 = 0x0008,
+            XlTypeErr = 0x0010,
+            XlTypeMulti = 0x0040,
+            XlTypeMissing = 0x0080,
+            XlTypeNil = 0x0100,
+            XlTypeSRef = 0x0400,
+            XlTypeInt = 0x0800,
             XlBitXLFree = 0x1000,
             XlBitDLLFree = 0x4000,
         }
