@@ -193,20 +193,20 @@ namespace Bootstrap
         {
             public Delegate del;
             public int delArgsCount;
-            public IntPtr[] args2;
+            public IntPtr[] clonedArgs;
 
-            internal DelegateAsyncInvoker(Delegate del, int delArgsCount, IntPtr[] args2)
+            internal DelegateAsyncInvoker(Delegate del, int delArgsCount, IntPtr[] clonedArgs)
             {
                 this.del = del;
                 this.delArgsCount = delArgsCount;
-                this.args2 = args2;
+                this.clonedArgs = clonedArgs;
             }
 
             public override FSharpAsync<T> Invoke(Unit unit)
             {
-                // invokeDel runs synchronously here and frees args2 before Return is reached, so
-                // this invoker must be called at most once.
-                return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<T>(XlDelegates.invokeDel<T>(del, delArgsCount, args2));
+                // invokeDel runs synchronously here and frees clonedArgs before Return is
+                // reached, so this invoker must be called at most once.
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Return<T>(XlDelegates.invokeDel<T>(del, delArgsCount, clonedArgs));
             }
         }
 
