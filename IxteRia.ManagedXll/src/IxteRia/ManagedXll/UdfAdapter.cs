@@ -48,14 +48,14 @@ namespace IxteRia.ManagedXll
         /// </summary>
         internal static bool converterFromExists(Type fromType)
         {
-            var ee = getConverterFromExpr(fromType);
+            var converterExpr = getConverterFromExpr(fromType);
             var optionDef = typeof(FSharpOption<object>).GetGenericTypeDefinition();
             var converterFromLambda = typeof(System.Converter<object, object>).GetGenericTypeDefinition();
             // The converter type is Converter<fromType, IntPtr>, so the option type checked here
             // is FSharpOption<Converter<fromType, IntPtr>>.
             var converterFromType = converterFromLambda.MakeGenericType(new System.Type[] { fromType, typeof(System.IntPtr) });
             var isSomeProperty = optionDef.MakeGenericType(new System.Type[] { converterFromType }).GetMethod("get_IsSome");
-            var isSomeExpr = Expression.Call(isSomeProperty, ee);
+            var isSomeExpr = Expression.Call(isSomeProperty, converterExpr);
 
             // Compiling a lambda per call is costly, and signatureIsOK calls this once per
             // parameter and return type of every member scanned.
@@ -69,13 +69,13 @@ namespace IxteRia.ManagedXll
         /// </summary>
         internal static bool converterToExists(Type toType)
         {
-            var ee = getConverterToExpr(toType);
+            var converterExpr = getConverterToExpr(toType);
             var optionDef = typeof(FSharpOption<object>).GetGenericTypeDefinition();
             var converterToLambda = typeof(System.Converter<object, object>).GetGenericTypeDefinition();
             var converterToType = converterToLambda.MakeGenericType(new System.Type[] { typeof(System.IntPtr), toType });
             var isSomeProperty = optionDef.MakeGenericType(new System.Type[] { converterToType }).GetMethod("get_IsSome");
 
-            var isSomeExpr = Expression.Call(isSomeProperty, ee);
+            var isSomeExpr = Expression.Call(isSomeProperty, converterExpr);
 
             var lambda = Expression.Lambda<Func<bool>>(isSomeExpr);
             var res = lambda.Compile().Invoke();
