@@ -692,9 +692,9 @@ namespace IxteRia.ManagedXll
             var methodName = Expression.Constant(mInfo.Name);
             var prmArray = Expression.NewArrayInit(typeof(System.IntPtr), xlPrms.Take(prms.Length));
             Expression uid = Expression.Call(typeof(Util).GetMethod("GetCallHashCode"), typeName, methodName, prmArray);
-            Expression asds = Expression.Call(typeof(Util).GetMethod("CallAsync1").MakeGenericMethod(retType), exr, uid, progId);
+            Expression exr2 = Expression.Call(typeof(Util).GetMethod("CallAsync1").MakeGenericMethod(retType), exr, uid, progId);
 
-            Expression xlExpr = convertFrom(asds);
+            Expression xlExpr = convertFrom(exr2);
             var prmExc = Expression.Parameter(typeof(Exception), "PrmExc");
             Expression blockExpr = Expression.TryCatch(xlExpr, new CatchBlock[]{
                 Expression.Catch( prmExc, convertFrom(prmExc))});
