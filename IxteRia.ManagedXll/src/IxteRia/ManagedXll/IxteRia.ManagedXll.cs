@@ -132,21 +132,21 @@ namespace IxteRia.ManagedXll
             var x = *ptr;
             switch (x.XType)
             {
-                case XlType12.Num:
-                case XlType12.Bool:
-                case XlType12.Str:
-                case XlType12.Err:
-                case XlType12.Nil:
-                case XlType12.Missing:
-                case XlType12.Int:
+                case XlType12.XlTypeNum:
+                case XlType12.XlTypeBool:
+                case XlType12.XlTypeStr:
+                case XlType12.XlTypeErr:
+                case XlType12.XlTypeNil:
+                case XlType12.XlTypeMissing:
+                case XlType12.XlTypeInt:
                     return Tuple.Create(1, 1);
-                case XlType12.SRef:
+                case XlType12.XlTypeSRef:
                     // Rows and columns are inclusive ranges. For example, rows 2 to 4 give 3 rows.
                     return Tuple.Create(x.XSRef.Ref.RowLast - x.XSRef.Ref.RowFirst + 1,
                                         x.XSRef.Ref.ColLast - x.XSRef.Ref.ColFirst + 1);
-                case XlType12.Array:
+                case XlType12.XlTypeMulti:
                     return Tuple.Create(x.XArray.Rows, x.XArray.Cols);
-                case XlType12.MRef:
+                case XlType12.XlTypeRef12:
                     var mref = *(XlMRef12*)x.XMRef.LpMRef;
                     return Tuple.Create(mref.Refs.RowLast - mref.Refs.RowFirst + 1,
                                         mref.Refs.ColLast - mref.Refs.ColFirst + 1);
@@ -158,13 +158,13 @@ namespace IxteRia.ManagedXll
     }
 
     /// <summary>
-    /// Methods to initialize IxteRia and register UDFx
+    /// Methods to initialize IxteRia and register UDFs
     /// </summary>
     public static class Initializer
     {
         unsafe internal static void runRegistration(IntPtr* thunks, UdfAdapter.UdfPublisher client)
         {
-            IntPtr xlThunksPtr = new IntPtr((void*)thunks);
+            IntPtr xlThunksPtr = new IntPtr(thunks);
             client.SetThunks(xlThunksPtr);
 
             client.SetFakeFun("FA023BDAA");
@@ -281,9 +281,8 @@ namespace IxteRia.ManagedXll
             // COM registration happens only when the ProgID does not already resolve to a type.
             if (clsType == null)
             {
-                var a = ComRegistration.RegisterTypeForCOM(t, "");
+                ComRegistration.RegisterTypeForCOM(t, "");
             }
-            return;
         }
 
         internal static Tuple<int, FSharpOption<XlFunctionRegInfo>>[] wbkUdfs
@@ -338,7 +337,7 @@ namespace IxteRia.ManagedXll
         }
 
         /// <summary>
-        /// Initialize the XLL Deferreda until user has a workbook opened
+        /// Initialize the XLL, deferred until the user has a workbook opened
         /// in Excel so that we can possibly load UDFs from custom dotnet assemblies
         /// </summary>
         public static void xlInit()
@@ -356,7 +355,7 @@ namespace IxteRia.ManagedXll
                     using var key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,
                         (Environment.Is64BitProcess ? RegistryView.Registry64 : RegistryView.Registry32));
 
-                    var uuid = ComRegistration.RegisterTypeForCOM(t, "{ECA004BC-6C77-413D-9D4C-D5D069438A7D}");
+                    ComRegistration.RegisterTypeForCOM(t, "{ECA004BC-6C77-413D-9D4C-D5D069438A7D}");
                     using var subKey = key.CreateSubKey(@"Software\Microsoft\Office\Excel\Addins\" + progId);
                     subKey.SetValue("LoadBehavior", 0, RegistryValueKind.DWord);
 
@@ -370,7 +369,7 @@ namespace IxteRia.ManagedXll
 
                 AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
                 {
-                    return DummyRibbon.AsssemblyResolveEventHandler(sender, args);
+                    return DummyRibbon.AssemblyResolveEventHandler(sender, args);
                 };
             }
         }

@@ -154,7 +154,7 @@ namespace IxteRia.ManagedXll
       UdfInfo _arg1 = (UdfInfo)obj;
 
       if (this != null) {
-        if ((UdfInfo)obj != null) {
+        if (_arg1 != null) {
           int num1 = string.CompareOrdinal(this.TypeText, _arg1.TypeText);
           if (num1 >= 0) {
             if (num1 <= 0) {
@@ -184,7 +184,7 @@ namespace IxteRia.ManagedXll
         }
       }
       else {
-        if ((UdfInfo)obj != null) {
+        if (_arg1 != null) {
           return -1;
         }
         else {
@@ -463,7 +463,7 @@ namespace IxteRia.ManagedXll
           UdfInfo udfInfo1 = obj.UdfDetails;
           // UdfDetails is dereferenced without a null check, so every registration must carry a
           // UdfInfo.
-          num = udfInfo.CompareTo((object)udfInfo1, gcomparer)
+          num = udfInfo.CompareTo(udfInfo1, gcomparer)
             ;
           if (num >= 0) {
             if (num <= 0) {
@@ -519,11 +519,11 @@ namespace IxteRia.ManagedXll
       XlFunctionRegInfo _arg1 = (XlFunctionRegInfo)obj;
 
       if (this != null) {
-        if ((XlFunctionRegInfo)obj != null) {
+        if (_arg1 != null) {
           int num;
           UdfInfo udfInfo = this.UdfDetails;
           UdfInfo udfInfo1 = _arg1.UdfDetails;
-          num = udfInfo.CompareTo((object)udfInfo1, comp)
+          num = udfInfo.CompareTo(udfInfo1, comp)
             ;
           if (num >= 0) {
             if (num <= 0) {
@@ -560,7 +560,7 @@ namespace IxteRia.ManagedXll
         }
       }
       else {
-        if ((XlFunctionRegInfo)obj != null) {
+        if (_arg1 != null) {
           return -1;
         }
         else {
@@ -576,9 +576,7 @@ namespace IxteRia.ManagedXll
         // them in the reverse order, which does not change the result.
         num = -1640531527 + ((LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<IntPtr>(comp, this.FunctionAddress) +
           (num << 6)) + (num >> 2));
-        string str0 = NameText;
-        object obj0 = str0;
-        num = -1640531527 + (((obj0 != null ? str0.GetHashCode() : 0) +
+        num = -1640531527 + (((this.NameText != null ? this.NameText.GetHashCode() : 0) +
           (num << 6)) + (num >> 2));
         num = -1640531527 + ((this.UdfDetails.GetHashCode(comp) +
           (num << 6)) + (num >> 2));
@@ -600,7 +598,7 @@ namespace IxteRia.ManagedXll
         if (_args != null) {
           UdfInfo udfInfo = this.UdfDetails;
           UdfInfo udfInfo1 = _args.UdfDetails;
-          if (udfInfo.Equals((object)udfInfo1, comp)) {
+          if (udfInfo.Equals(udfInfo1, comp)) {
             if (string.Equals(this.NameText, _args.NameText)) {
               return this.FunctionAddress == _args.FunctionAddress;
             }
@@ -696,42 +694,42 @@ namespace IxteRia.ManagedXll
       int length;
       // Produces the indexes 0 through count - 1 in order; each index picks which argument
       // CreateTopicOper builds for that position.
-      int[] source = Microsoft.FSharp.Collections.SeqModule.ToArray<int>(Microsoft.FSharp.Core.Operators.CreateSequence<int>(Microsoft.FSharp.Core.Operators.OperatorIntrinsics.RangeInt32(0, 1, count - 1)));
-      length = source.Length;
-      IntPtr[] tmp__ = new IntPtr[length];
+      int[] indexes = Microsoft.FSharp.Collections.SeqModule.ToArray<int>(Microsoft.FSharp.Core.Operators.CreateSequence<int>(Microsoft.FSharp.Core.Operators.OperatorIntrinsics.RangeInt32(0, 1, count - 1)));
+      length = indexes.Length;
+      IntPtr[] topicOpers = new IntPtr[length];
       for (int h = 0, hMax = length - 1; h <= hMax; ++h) {
-        tmp__[h] = (IntPtr)Bootstrap.UdfSupport.CreateTopicOper(topics, progId, source[h]);
+        topicOpers[h] = (IntPtr)Bootstrap.UdfSupport.CreateTopicOper(topics, progId, indexes[h]);
       }
       // The pointer array is pinned so the native callback sees a stable address for the duration
       // of the call.
-      fixed (IntPtr* ptr = tmp__) {
+      fixed (IntPtr* ptr = topicOpers) {
 
         // The native callback is only usable once static setup has reached level 3; calling
         // earlier fails rather than invoking an unset delegate.
         if (Thread.VolatileRead(ref InitLevel) < 3) LanguagePrimitives.IntrinsicFunctions.FailStaticInit();
 
-        length = xl12Delegate((int)xlfRtd, count, ptr, pXlOper);
+        int errCode = xl12Delegate(xlfRtd, count, ptr, pXlOper);
         // A nonzero return is an Excel error code. Every oper built here is released before
         // throwing, so a failed call leaks nothing.
-        if (length != 0) {
-          int num = tmp__.Length;
+        if (errCode != 0) {
+          int num = topicOpers.Length;
           for (int h = 0, hMax = num - 1; h <= hMax; ++h) {
-            XlInterop.freeXlOper((XlInterop.XlOper12*)tmp__[h]);
+            XlInterop.freeXlOper((XlInterop.XlOper12*)topicOpers[h]);
           }
           XlInterop.XlOper12.Free<XlInterop.XlOper12>(pDLLFree);
-          throw new System.ArgumentException(string.Concat("Rtd: ", XlFunctions.errMessage(length)));
+          throw new System.ArgumentException(string.Concat("Rtd: ", XlFunctions.errMessage(errCode)));
         }
       }
       // On success the argument opers are no longer needed; only the result oper survives and is
       // handed back.
-      int num1 = tmp__.Length;
+      int num1 = topicOpers.Length;
       for (int i = 0, iMax = num1 - 1; i <= iMax; ++i) {
-        XlInterop.freeXlOper((XlInterop.XlOper12*)tmp__[i]);
+        XlInterop.freeXlOper((XlInterop.XlOper12*)topicOpers[i]);
       }
       // Marks the result so Excel calls back into the add-in to free it once it has read the
       // value.
-      XlInterop.XlOper12.SetDLLFree((XlInterop.XlOper12*)pDLLFree);
-      return (XlInterop.XlOper12*)pDLLFree;
+      XlInterop.XlOper12.SetDLLFree(pXlOper);
+      return pXlOper;
     }
 
     /// <summary>
@@ -739,9 +737,8 @@ namespace IxteRia.ManagedXll
     /// xlFree returns nothing; a nonzero code becomes an ArgumentException naming the error.
     /// </summary>
     internal unsafe static void XlFree(int n, IntPtr* xlOperPtrs) {
-      IntPtr pXlOper = IntPtr.Zero;
       if (Thread.VolatileRead(ref InitLevel) < 3) LanguagePrimitives.IntrinsicFunctions.FailStaticInit();
-      int errCode = xl12Delegate((int)xlFree, n, xlOperPtrs, (XlInterop.XlOper12*)pXlOper);
+      int errCode = xl12Delegate(xlFree, n, xlOperPtrs, null);
       if (errCode != 0) {
         throw new System.ArgumentException(string.Concat("XlFree: ", XlFunctions.errMessage(errCode)));
       }

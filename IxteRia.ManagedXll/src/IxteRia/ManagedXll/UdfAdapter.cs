@@ -48,14 +48,14 @@ namespace IxteRia.ManagedXll
         /// </summary>
         internal static bool converterFromExists(Type fromType)
         {
-            var ee = getConverterFromExpr(fromType);
+            var converterExpr = getConverterFromExpr(fromType);
             var optionDef = typeof(FSharpOption<object>).GetGenericTypeDefinition();
             var converterFromLambda = typeof(System.Converter<object, object>).GetGenericTypeDefinition();
             // The converter type is Converter<fromType, IntPtr>, so the option type checked here
             // is FSharpOption<Converter<fromType, IntPtr>>.
             var converterFromType = converterFromLambda.MakeGenericType(new System.Type[] { fromType, typeof(System.IntPtr) });
             var isSomeProperty = optionDef.MakeGenericType(new System.Type[] { converterFromType }).GetMethod("get_IsSome");
-            var isSomeExpr = Expression.Call(isSomeProperty, ee);
+            var isSomeExpr = Expression.Call(isSomeProperty, converterExpr);
 
             // Compiling a lambda per call is costly, and signatureIsOK calls this once per
             // parameter and return type of every member scanned.
@@ -69,13 +69,13 @@ namespace IxteRia.ManagedXll
         /// </summary>
         internal static bool converterToExists(Type toType)
         {
-            var ee = getConverterToExpr(toType);
+            var converterExpr = getConverterToExpr(toType);
             var optionDef = typeof(FSharpOption<object>).GetGenericTypeDefinition();
             var converterToLambda = typeof(System.Converter<object, object>).GetGenericTypeDefinition();
             var converterToType = converterToLambda.MakeGenericType(new System.Type[] { typeof(System.IntPtr), toType });
             var isSomeProperty = optionDef.MakeGenericType(new System.Type[] { converterToType }).GetMethod("get_IsSome");
 
-            var isSomeExpr = Expression.Call(isSomeProperty, ee);
+            var isSomeExpr = Expression.Call(isSomeProperty, converterExpr);
 
             var lambda = Expression.Lambda<Func<bool>>(isSomeExpr);
             var res = lambda.Compile().Invoke();
@@ -88,7 +88,6 @@ namespace IxteRia.ManagedXll
         /// </summary>
         internal static FSharpOption<MemberExpression> getConverterFromOption(Type fromType)
         {
-            var xlConstant = Expression.Constant(XlConverter.Instance, typeof(XlConverter));
             if (converterFromExists(fromType))
             {
                 var expr = getConverterFromExpr(fromType);
@@ -106,7 +105,6 @@ namespace IxteRia.ManagedXll
         /// </summary>
         internal static FSharpOption<MemberExpression> getConverterToOption(Type toType)
         {
-            var xlConstant = Expression.Constant(XlConverter.Instance, typeof(XlConverter));
             if (converterToExists(toType))
             {
                 var expr = getConverterToExpr(toType);
@@ -137,7 +135,7 @@ namespace IxteRia.ManagedXll
         }
 
         /// <summary>A parameter is usable when its type can be read from a cell.</summary>
-        internal static bool jw(ParameterInfo p)
+        internal static bool isParameterValid(ParameterInfo p)
         {
             return isTargetValid(p.ParameterType);
         }
@@ -150,21 +148,22 @@ namespace IxteRia.ManagedXll
         /// </summary>
         internal static bool signatureIsOK(FSharpList<Type> fromTypes, FSharpList<Type> toTypes, ParameterInfo[] prms, int maxParams)
         {
-            var isParamValid = new Func<Type, bool>(f => (f.IsByRef == false && ((f.IsValueType) || f.IsClass) && f.IsAbstract == false && f.ContainsGenericParameters == false && f.IsGenericTypeDefinition == false && converterFromExists(f)));
+            var isSourceValid = new Func<Type, bool>(f => (f.IsByRef == false && ((f.IsValueType) || f.IsClass) && f.IsAbstract == false && f.ContainsGenericParameters == false && f.IsGenericTypeDefinition == false && converterFromExists(f)));
 
             // fromTypes are checked for an existing "from" converter (value to IntPtr) and toTypes
             // for an "into" converter (IntPtr to value); by-ref, abstract, open generic and
             // interface types fail both checks.
-            var isReturnOK = fromTypes.Select(isParamValid).Aggregate(true, (e1, e2) => e1 && e2);
+            var isReturnOK = fromTypes.Select(isSourceValid).Aggregate(true, (e1, e2) => e1 && e2);
 
             var isParamOK = isReturnOK && toTypes.Select(isTargetValid).Aggregate(true, (e1, e2) => e1 && e2);
 
             if (!(isParamOK && prms.Length <= maxParams))
                 return false;
 
-            // Every parameter type must also satisfy jw, and a method with more parameters than
-            // maxParams is rejected before any jw call; an empty parameter list passes.
-            return prms.Select(p => jw(p)).Aggregate(true, (b, p) => b && p);
+            // Every parameter type must also satisfy isParameterValid, and a method with more
+            // parameters than maxParams is rejected before any isParameterValid call; an empty
+            // parameter list passes.
+            return prms.Select(p => isParameterValid(p)).Aggregate(true, (b, p) => b && p);
         }
 
         #endregion
@@ -636,7 +635,7 @@ namespace IxteRia.ManagedXll
             var count = (i <= 16) ? 16 : 32;
             ParameterExpression[] xlPrms = new ParameterExpression[count];
             for (var j = 0; j <= count - 1; ++j)
-                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", (object)j));
+                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", j));
 
             Expression[] pExprs = prms.Select((p, i2) => convertTo(xlPrms[i2], p.ParameterType)).ToArray();
 
@@ -681,7 +680,7 @@ namespace IxteRia.ManagedXll
             var count = (i <= 16) ? 16 : 32;
             ParameterExpression[] xlPrms = new ParameterExpression[count];
             for (var j = 0; j <= count - 1; ++j)
-                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", (object)j));
+                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", j));
 
             Expression[] pExprs = prms.Select((p, i2) => convertTo(xlPrms[i2], p.ParameterType)).ToArray();
 
@@ -693,9 +692,9 @@ namespace IxteRia.ManagedXll
             var methodName = Expression.Constant(mInfo.Name);
             var prmArray = Expression.NewArrayInit(typeof(System.IntPtr), xlPrms.Take(prms.Length));
             Expression uid = Expression.Call(typeof(Util).GetMethod("GetCallHashCode"), typeName, methodName, prmArray);
-            Expression asds = Expression.Call(typeof(Util).GetMethod("CallAsync1").MakeGenericMethod(retType), exr, uid, progId);
+            Expression exr2 = Expression.Call(typeof(Util).GetMethod("CallAsync1").MakeGenericMethod(retType), exr, uid, progId);
 
-            Expression xlExpr = convertFrom(asds);
+            Expression xlExpr = convertFrom(exr2);
             var prmExc = Expression.Parameter(typeof(Exception), "PrmExc");
             Expression blockExpr = Expression.TryCatch(xlExpr, new CatchBlock[]{
                 Expression.Catch( prmExc, convertFrom(prmExc))});
@@ -718,7 +717,7 @@ namespace IxteRia.ManagedXll
             var count = (i <= 16) ? 16 : 32;
             ParameterExpression[] xlPrms = new ParameterExpression[count];
             for (var j = 0; j <= count - 1; ++j)
-                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", (object)j));
+                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", j));
 
             Expression[] pExprs = prms.Select((p, i2) => convertTo(xlPrms[i2], p.ParameterType)).ToArray();
 
@@ -760,7 +759,7 @@ namespace IxteRia.ManagedXll
             var count = (i <= 16) ? 16 : 32;
             ParameterExpression[] xlPrms = new ParameterExpression[count];
             for (var j = 0; j <= count - 1; ++j)
-                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", (object)j));
+                xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", j));
 
             Expression[] pExprs = Enumerable.Range(1, prms.Length).Select(i2 => ConvertArgument(prms, xlPrms, i2)).ToArray();
 
@@ -794,7 +793,7 @@ namespace IxteRia.ManagedXll
                         var count = (i <= 16) ? 16 : 32;
                         ParameterExpression[] xlPrms = new ParameterExpression[count];
                         for (var j = 0; j <= count - 1; ++j)
-                            xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", (object)j));
+                            xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", j));
                         Expression[] pExprs = prms.Select((p, i2) => convertTo(xlPrms[i2], p.ParameterType)).ToArray();
                         Expression exr = Expression.New(cInfo, pExprs);
                         Expression xlExpr = convertFrom(exr);
@@ -815,7 +814,7 @@ namespace IxteRia.ManagedXll
                         var count = (i <= 16) ? 16 : 32;
                         ParameterExpression[] xlPrms = new ParameterExpression[count];
                         for (var j = 0; j <= count - 1; ++j)
-                            xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", (object)j));
+                            xlPrms[j] = Expression.Parameter(typeof(System.IntPtr), string.Format("Prm{0}", j));
                         Expression[] pExprs = prms.Select((p, i2) => convertTo(xlPrms[i2], p.ParameterType)).ToArray();
 
                         Expression exr = Expression.Call(mInfo, pExprs);
@@ -886,7 +885,7 @@ namespace IxteRia.ManagedXll
                         var volatileAttr = (cInfo.GetCustomAttributes(typeof(XlVolatileAttribute), false).LongLength > 0) ? "!" : "";
                         var asmName = cInfo.DeclaringType.Assembly.GetName().Name;
                         var prms = cInfo.GetParameters();
-                        var funName = string.Format("{0}", asmName);
+                        var category = string.Format("{0}", asmName);
                         // The constructed type is the result, so the count is parameters plus one,
                         // the same as for static methods.
                         var funTypeString = new string('Q', prms.Length + 1) + volatileAttr;
@@ -894,10 +893,10 @@ namespace IxteRia.ManagedXll
                         // assembly name, with no type name added.
                         var funNameString = string.Format("{0}.New", toXlValidName(cInfo.DeclaringType.Name));
                         var funPrmString = string.Join(", ", prms.Select(x => x.Name).ToArray());
-                        var funCat = @"1";
-                        var subName = "";
-                        var subPrms = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
-                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, funCat, funName, subName, subPrms));
+                        var macroType = @"1";
+                        var funHelp = "";
+                        var argsHelp = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
+                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, macroType, category, funHelp, argsHelp));
                     }
                 case 1: // XlSyncStatic
                     {
@@ -905,14 +904,14 @@ namespace IxteRia.ManagedXll
                         var volatileAttr = (mInfo.GetCustomAttributes(typeof(XlVolatileAttribute), false).LongLength > 0) ? "!" : "";
                         var asmName = mInfo.DeclaringType.Assembly.GetName().Name;
                         var prms = mInfo.GetParameters();
-                        var funName = string.Format("{0}.{1}", asmName, mInfo.DeclaringType.Name );
+                        var category = string.Format("{0}.{1}", asmName, mInfo.DeclaringType.Name );
                         var funTypeString = string.Format("{0}{1}", new string('Q', prms.Length + 1), volatileAttr);
                         var funNameString = toXlValidName(mInfo.Name);
                         var funPrmString = string.Join(", ", prms.Select(x =>x.Name).ToArray());
-                        var funCat = @"1";
-                        var subName = "";
-                        var subPrms = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
-                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, funCat, funName, subName, subPrms));
+                        var macroType = @"1";
+                        var funHelp = "";
+                        var argsHelp = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
+                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, macroType, category, funHelp, argsHelp));
                     }
                 case 3: // XlAsyncStatic
                     {
@@ -920,16 +919,16 @@ namespace IxteRia.ManagedXll
                         var volatileAttr = (aInfo.GetCustomAttributes(typeof(XlVolatileAttribute), false).LongLength > 0) ? "!" : "";
                         var asmName = aInfo.DeclaringType.Assembly.GetName().Name;
                         var prms = aInfo.GetParameters();
-                        var funName = string.Format("{0}.{1}", asmName, aInfo.DeclaringType.Name );
+                        var category = string.Format("{0}.{1}", asmName, aInfo.DeclaringType.Name );
                         var funTypeString = string.Format("{0}{1}", new string('Q', prms.Length + 1), volatileAttr);
                         // The case-insensitive check keeps from doubling the suffix; for example
                         // "Fetch" gives "FetchAsync" while "fetchASYNC" stays as it is.
                         var funNameString = (aInfo.Name.EndsWith("async", true, null)) ? toXlValidName(aInfo.Name) : string.Format("{0}{1}", toXlValidName(aInfo.Name), "Async");
                         var funPrmString = string.Join(", ", prms.Select(x =>x.Name).ToArray());
-                        var funCat = @"1";
-                        var subName = "";
-                        var subPrms = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
-                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, funCat, funName, subName, subPrms));
+                        var macroType = @"1";
+                        var funHelp = "";
+                        var argsHelp = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
+                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, macroType, category, funHelp, argsHelp));
                     }
                 case 2: // XlFSharpAsyncStatic
                     {
@@ -937,14 +936,14 @@ namespace IxteRia.ManagedXll
                         var volatileAttr = (aInfo.GetCustomAttributes(typeof(XlVolatileAttribute), false).LongLength > 0) ? "!" : "";
                         var asmName = aInfo.DeclaringType.Assembly.GetName().Name;
                         var prms = aInfo.GetParameters();
-                        var funName = string.Format("{0}.{1}", asmName, aInfo.DeclaringType.Name );
+                        var category = string.Format("{0}.{1}", asmName, aInfo.DeclaringType.Name );
                         var funTypeString = string.Format("{0}{1}", new string('Q', prms.Length + 1), volatileAttr);
                         var funNameString = toXlValidName(aInfo.Name);
                         var funPrmString = string.Join(", ", prms.Select(x =>x.Name).ToArray());
-                        var funCat = @"1";
-                        var subName = "";
-                        var subPrms = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
-                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, funCat, funName, subName, subPrms));
+                        var macroType = @"1";
+                        var funHelp = "";
+                        var argsHelp = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
+                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, macroType, category, funHelp, argsHelp));
                     }
                 case 6: // XlObservableStatic
                     {
@@ -952,14 +951,14 @@ namespace IxteRia.ManagedXll
                         var volatileAttr = (oInfo.GetCustomAttributes(typeof(XlVolatileAttribute), false).LongLength > 0) ? "!" : "";
                         var asmName = oInfo.DeclaringType.Assembly.GetName().Name;
                         var prms = oInfo.GetParameters();
-                        var funName = string.Format("{0}.{1}", asmName, oInfo.DeclaringType.Name );
+                        var category = string.Format("{0}.{1}", asmName, oInfo.DeclaringType.Name );
                         var funTypeString = string.Format("{0}{1}", new string('Q', prms.Length + 1), volatileAttr);
                         var funNameString = toXlValidName(oInfo.Name);
                         var funPrmString = string.Join(", ", prms.Select(x =>x.Name).ToArray());
-                        var funCat = @"1";
-                        var subName = "";
-                        var subPrms = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
-                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, funCat, funName, subName, subPrms));
+                        var macroType = @"1";
+                        var funHelp = "";
+                        var argsHelp = prms.Select(x =>x.ParameterType.Name + " ").ToArray();
+                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, macroType, category, funHelp, argsHelp));
                     }
                 case 4: // XlInstance
                     {
@@ -967,7 +966,7 @@ namespace IxteRia.ManagedXll
                         var volatileAttr = (iInfo.GetCustomAttributes(typeof(XlVolatileAttribute), false).LongLength > 0) ? "!" : "";
                         var asmName = iInfo.DeclaringType.Assembly.GetName().Name;
                         var prms = iInfo.GetParameters();
-                        var funName = string.Format("{0}", asmName);
+                        var category = string.Format("{0}", asmName);
                         // Plus two: one 'Q' for the result and one for the instance argument in
                         // slot 0.
                         var funTypeString = new string('Q', prms.Length + 2) + volatileAttr;
@@ -975,10 +974,10 @@ namespace IxteRia.ManagedXll
                         // The first argument name is "this", matching the instance slot in
                         // MakeInstanceDelegateInfo.
                         var funPrmString = string.Join(", ", Enumerable.Range(0, prms.Length + 1).Select(i => (i == 0) ? "this" : prms[i - 1].Name).ToArray());
-                        var funCat = @"1";
-                        var subName = "";
-                        var subPrms = Enumerable.Range(0, prms.Length + 1).Select(i => ParamLabelPrefix(iInfo, prms, i)).ToArray();
-                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, funCat, funName, subName, subPrms));
+                        var macroType = @"1";
+                        var funHelp = "";
+                        var argsHelp = Enumerable.Range(0, prms.Length + 1).Select(i => ParamLabelPrefix(iInfo, prms, i)).ToArray();
+                        return FSharpOption<UdfInfo>.Some(new UdfInfo(funTypeString, funNameString, funPrmString, macroType, category, funHelp, argsHelp));
                      }
                  default:
                    return null; // reverse converters are currently unsupported
@@ -1254,35 +1253,35 @@ namespace IxteRia.ManagedXll
         {
             while (true)
             {
-                var errors = new Dictionary<string, int>();
+                var labelCounts = new Dictionary<string, int>();
                 for (var i = 0; i <= infos.Length - 1; ++i)
                 {
                     var funcLabel = infos[i].UdfDetails.LabelText;
-                    if (errors.ContainsKey(funcLabel))
-                        errors[funcLabel] = errors[funcLabel] + 1;
+                    if (labelCounts.ContainsKey(funcLabel))
+                        labelCounts[funcLabel] = labelCounts[funcLabel] + 1;
                     else
-                        errors.Add(funcLabel, 1);
+                        labelCounts.Add(funcLabel, 1);
                 }
 
                 // The number of distinct labels equals the array length only when there are no
                 // duplicates; an empty array returns at once.
-                if (errors.Count == infos.Length)
+                if (labelCounts.Count == infos.Length)
                     return infos;
 
                 // Entries of infos are replaced while the dictionary is enumerated, which is
                 // allowed because the dictionary itself is not changed.
-                foreach (var error in errors)
+                foreach (var labelCount in labelCounts)
                 {
-                    if (error.Value > 1)
+                    if (labelCount.Value > 1)
                     {
                         var j = 0;
                         for (var i = 0; i <= infos.Length - 1; ++i)
-                            if (string.Equals(infos[i].UdfDetails.LabelText, error.Key))
+                            if (string.Equals(infos[i].UdfDetails.LabelText, labelCount.Key))
                             {
                                 var oldInfo = infos[i].UdfDetails;
                                 // Only the label changes; the type, arguments, category, help and
                                 // function address are copied as they are.
-                                var newInfo = new UdfInfo(oldInfo.TypeText, error.Key + j.ToString(), oldInfo.ArgumentText, oldInfo.MacroTypeText, oldInfo.CategoryText, oldInfo.FunHelpText, oldInfo.ArgsHelpList);
+                                var newInfo = new UdfInfo(oldInfo.TypeText, labelCount.Key + j.ToString(), oldInfo.ArgumentText, oldInfo.MacroTypeText, oldInfo.CategoryText, oldInfo.FunHelpText, oldInfo.ArgsHelpList);
                                 infos[i] = new XlFunctionRegInfo(newInfo, infos[i].NameText, infos[i].FunctionAddress);
                                 j = j + 1;
                             }
@@ -1362,7 +1361,7 @@ namespace IxteRia.ManagedXll
         {
             internal static XlFunctionRegInfo[] _regFuncs = new XlFunctionRegInfo[0];
             internal static bool _isInit = true;
-            internal static IntPtr _thunks = (IntPtr)0;
+            internal static IntPtr _thunks = IntPtr.Zero;
             internal static string _fakeFun = @"fakeFun";
             internal static string _fakeType = @"fakeType";
             internal static UdfPublisher _instance = new UdfPublisher();
