@@ -70,25 +70,25 @@ namespace IxteRia.UI
         FileSystemWatcher _licenseWatcher;
 
         /// <summary>
-        /// g, h, i and j all only refresh the ribbon. Their signatures match FileSystemWatcher
-        /// Changed, Created, Deleted and Renamed handlers.
+        /// The licence watcher's Changed, Created, Deleted and Renamed handlers all only refresh
+        /// the ribbon.
         /// </summary>
-        void g(object s, FileSystemEventArgs e)
+        void licenseWatcher_Changed(object s, FileSystemEventArgs e)
         {
             RefreshRibbon();
         }
 
-        void h(object s, FileSystemEventArgs e)
+        void licenseWatcher_Created(object s, FileSystemEventArgs e)
         {
             RefreshRibbon();
         }
 
-        void i(object s, FileSystemEventArgs e)
+        void licenseWatcher_Deleted(object s, FileSystemEventArgs e)
         {
             RefreshRibbon();
         }
 
-        void j(object s, RenamedEventArgs e)
+        void licenseWatcher_Renamed(object s, RenamedEventArgs e)
         {
             RefreshRibbon();
         }
@@ -528,10 +528,10 @@ namespace IxteRia.UI
             string licenseFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bravevex", "IxteRia", "Licenses");
             Directory.CreateDirectory(licenseFolder);
             _licenseWatcher = new FileSystemWatcher(licenseFolder);
-            _licenseWatcher.Changed += g;
-            _licenseWatcher.Created += h;
-            _licenseWatcher.Deleted += i;
-            _licenseWatcher.Renamed += j;
+            _licenseWatcher.Changed += licenseWatcher_Changed;
+            _licenseWatcher.Created += licenseWatcher_Created;
+            _licenseWatcher.Deleted += licenseWatcher_Deleted;
+            _licenseWatcher.Renamed += licenseWatcher_Renamed;
             _licenseWatcher.EnableRaisingEvents = true;
         }
 
