@@ -120,7 +120,7 @@ namespace IxteRia.UI
             }
         }
 
-        Garviro.IDE.UI.Model.Language getX(Language lang)
+        Garviro.IDE.UI.Model.Language getEditorLanguage(Language lang)
         {
             switch (lang)
             {
@@ -887,7 +887,7 @@ namespace IxteRia.UI
                                 saveLast(wb);
                                 lastLang = lang;
                                 loadLast(wb);
-                                codeEditor.Language = getX(lang);
+                                codeEditor.Language = getEditorLanguage(lang);
                             }
                         }
                         else
@@ -936,7 +936,7 @@ namespace IxteRia.UI
 
                                 host1.HostContainer.Children.Add(grid);
                                 lastLang = lang;
-                                codeEditor.Language = getX(lang);
+                                codeEditor.Language = getEditorLanguage(lang);
                                 codeEditor.SlowText = load(lang, wb);
                             }
                             catch (Exception ex)
@@ -994,7 +994,7 @@ namespace IxteRia.UI
                                 saveLast(wb);
                                 lastLang = lang;
                                 loadLast(wb);
-                                codeEditor.Language = getX(lang);
+                                codeEditor.Language = getEditorLanguage(lang);
                             }
                         }
                         else
@@ -1036,7 +1036,7 @@ namespace IxteRia.UI
 
                                 host1.HostContainer.Children.Add(grid);
                                 lastLang = lang;
-                                codeEditor.Language = getX(lang);
+                                codeEditor.Language = getEditorLanguage(lang);
                                 codeEditor.SlowText = load(lang, wb);
                                 // The editor is recorded only after every setup step has
                                 // succeeded. After a failure the next call starts over, although
