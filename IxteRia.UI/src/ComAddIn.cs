@@ -345,17 +345,17 @@ namespace IxteRia.UI
             {
                 if (_codeEditors.ContainsKey(wbk))
                 {
-                    var e1 = _codeEditors[wbk];
-                    if (e1 != null)
+                    var editor = _codeEditors[wbk];
+                    if (editor != null)
                     {
                         var files = ExcelApplication.GetActiveWorkbookVirtualRefAssemblies();
                         var refs = GetReferences();
                         foreach (var file in files)
                         {
-                            e1.AddFile(file.Item1, file.Item2);
+                            editor.AddFile(file.Item1, file.Item2);
                             Assembly.Load(file.Item2);
                         }
-                        e1.References = refs;
+                        editor.References = refs;
                     }
                 }
             }
@@ -822,10 +822,10 @@ namespace IxteRia.UI
             {
                 if (_codeEditors.ContainsKey(wb))
                 {
-                    var e1 = _codeEditors[wb];
-                    if (e1 != null)
+                    var editor = _codeEditors[wb];
+                    if (editor != null)
                     {
-                        save(lastLang, e1.Text, wb);
+                        save(lastLang, editor.Text, wb);
                     }
                 }
             }
@@ -844,10 +844,10 @@ namespace IxteRia.UI
             {
                 if (_codeEditors.ContainsKey(wb))
                 {
-                    var e1 = _codeEditors[wb];
-                    if (e1 != null)
+                    var editor = _codeEditors[wb];
+                    if (editor != null)
                     {
-                        e1.SlowText = load(lastLang, wb);
+                        editor.SlowText = load(lastLang, wb);
                     }
                 }
             }
@@ -892,8 +892,8 @@ namespace IxteRia.UI
                         }
                         else
                         {
-                            var host1 = new ElementHost();
-                            host1.Dock = System.Windows.Forms.DockStyle.Fill;
+                            var host = new ElementHost();
+                            host.Dock = System.Windows.Forms.DockStyle.Fill;
 
                             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                             try
@@ -911,7 +911,7 @@ namespace IxteRia.UI
                                 }
                                 codeEditor.References = refs;
                                 codeEditor.ResetFSI();
-                                control.Controls.Add(host1);
+                                control.Controls.Add(host);
 
                                 var grid = new System.Windows.Controls.Grid();
                                 // Row 0 is a fixed 22-pixel strip. The menu has no row set, so it
@@ -934,7 +934,7 @@ namespace IxteRia.UI
                                     }
                                 };
 
-                                host1.HostContainer.Children.Add(grid);
+                                host.HostContainer.Children.Add(grid);
                                 lastLang = lang;
                                 codeEditor.Language = getEditorLanguage(lang);
                                 codeEditor.SlowText = load(lang, wb);
@@ -999,13 +999,13 @@ namespace IxteRia.UI
                         }
                         else
                         {
-                            var host1 = new ElementHost();
-                            host1.Dock = System.Windows.Forms.DockStyle.Fill;
+                            var host = new ElementHost();
+                            host.Dock = System.Windows.Forms.DockStyle.Fill;
 
                             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                             try
                             {
-                                var ref3 = GetReferences();
+                                var refs = GetReferences();
                                 var codeEditor = new CodeEditor(new string[0], new string[0], true);
                                 var files = IxteRia.Ribbon.ExcelApplication.GetActiveWorkbookVirtualRefAssemblies();
                                 foreach (var file in files)
@@ -1013,9 +1013,9 @@ namespace IxteRia.UI
                                     codeEditor.AddFile(file.Item1, file.Item2);
                                     Assembly.Load(file.Item2);
                                 }
-                                codeEditor.References = ref3;
+                                codeEditor.References = refs;
                                 codeEditor.ResetFSI();
-                                control.Controls.Add(host1);
+                                control.Controls.Add(host);
 
                                 var grid = new System.Windows.Controls.Grid();
                                 grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(22) });
@@ -1034,7 +1034,7 @@ namespace IxteRia.UI
                                     }
                                 };
 
-                                host1.HostContainer.Children.Add(grid);
+                                host.HostContainer.Children.Add(grid);
                                 lastLang = lang;
                                 codeEditor.Language = getEditorLanguage(lang);
                                 codeEditor.SlowText = load(lang, wb);
