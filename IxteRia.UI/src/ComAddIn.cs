@@ -1198,8 +1198,7 @@ namespace IxteRia.UI
         /// </summary>
         public void EditWorkbookAssemblies(IRibbonControl control)
         {
-            var appli = applicationObject;
-            var wb = appli.ActiveWorkbook;
+            var wb = applicationObject.ActiveWorkbook;
             new WorkbookCustomization { ActiveWorkbook = wb }.ShowDialog();
             if (_isSDI)
             {
@@ -1354,8 +1353,7 @@ namespace IxteRia.UI
         /// </summary>
         public bool HasValidLicenseAndRuntimeEditor(IRibbonControl control)
         {
-            var appli = applicationObject;
-            var wb = appli.ActiveWorkbook;
+            var wb = applicationObject.ActiveWorkbook;
             bool cond = false;
             if (_isSDI)
             {
@@ -1382,8 +1380,7 @@ namespace IxteRia.UI
         /// </summary>
         private bool IsIxteRiaEnabled()
         {
-            var appli = applicationObject;
-            var wb = appli.ActiveWorkbook;
+            var wb = applicationObject.ActiveWorkbook;
             bool cond = false;
             if (wb != null)
             {
