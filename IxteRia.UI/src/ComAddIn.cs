@@ -164,15 +164,10 @@ namespace IxteRia.UI
         /// when the workbook is null or has no matching part. The part's inner text is base64 of
         /// the UTF-8 source. Matching is by substring on the whole XML, so the first part whose
         /// text contains the key wins. That can be the compiled-library part, whose element name
-        /// contains the source key; the library bytes would then be decoded as text. ext is
-        /// computed but not used.
+        /// contains the source key; the library bytes would then be decoded as text.
         /// </summary>
         string load(Language lang, Workbook wb)
         {
-
-            var ext = getExt(lang);
-
-
             var key = getGuid(lang);
             if (wb != null)
             {
@@ -199,8 +194,6 @@ namespace IxteRia.UI
         /// </summary>
         void saveDll(Language lang, byte[] data, Workbook wb)
         {
-            var ext = getExt(lang);
-
             var key = getGuidDll(lang);
             if (wb != null)
             {
@@ -234,8 +227,6 @@ namespace IxteRia.UI
         /// </summary>
         void save(Language lang, string text, Workbook wb)
         {
-            var ext = getExt(lang);
-
             var key = getGuid(lang);
             if (wb != null)
             {
