@@ -281,9 +281,9 @@ namespace IxteRia.UI
             {
                 if (_ctps.ContainsKey(Wb))
                 {
-                    var ctp1 = _ctps[Wb];
-                    if (ctp1 != null)
-                        ctp1.Delete();
+                    var pane = _ctps[Wb];
+                    if (pane != null)
+                        pane.Delete();
                     _ctps.Remove(Wb);
 
                 }
@@ -784,8 +784,8 @@ namespace IxteRia.UI
                 }
                 else
                 {
-                    var ctp1 = CTPFactoryInst.CreateCTP("IxteRia.UI.IxteRiaEditorControl", "Code Editor", Missing.Value);
-                    ctp1.Delete();
+                    var pane = CTPFactoryInst.CreateCTP("IxteRia.UI.IxteRiaEditorControl", "Code Editor", Missing.Value);
+                    pane.Delete();
                 }
 
             }
@@ -966,8 +966,8 @@ namespace IxteRia.UI
                 {
                     if (!_ctps.ContainsKey(wb))
                     {
-                        var ctp1 = _ctpFactory.CreateCTP("IxteRia.UI.IxteRiaEditorControl", "Code Editor", Missing.Value);
-                        _ctps.Add(wb, ctp1);
+                        var pane = _ctpFactory.CreateCTP("IxteRia.UI.IxteRiaEditorControl", "Code Editor", Missing.Value);
+                        _ctps.Add(wb, pane);
                     }
                     var ctp = _ctps[wb];
                     if (System.Windows.Application.Current == null)
@@ -1084,8 +1084,8 @@ namespace IxteRia.UI
                 var wb = applicationObject.ActiveWorkbook;
                 if (wb != null)
                 {
-                    var control2 = ctp.ContentControl as EditorControl;
-                    if (control2 != null)
+                    var editorControl = ctp.ContentControl as EditorControl;
+                    if (editorControl != null)
                     {
                         if (codeEditor != null)
                         {
@@ -1132,8 +1132,8 @@ namespace IxteRia.UI
                         return;
                     }
 
-                    var control2 = ctp.ContentControl as EditorControl;
-                    if (control2 != null)
+                    var editorControl = ctp.ContentControl as EditorControl;
+                    if (editorControl != null)
                     {
                         CodeEditor codeEditor = null;
                         if (_codeEditors.ContainsKey(wb))
