@@ -50,7 +50,7 @@ namespace IxteRia.UI
         /// COM add-ins this class connected for user ribbons, kept so UnloadRibbons can disconnect
         /// them before the next load.
         /// </summary>
-        List<COMAddIn> _comaddins = new List<COMAddIn>();
+        List<COMAddIn> _ribbonAddIns = new List<COMAddIn>();
 
         /// <summary>
         /// Per-workbook task panes, used only when _isSDI is true. Entries are removed when the
@@ -422,7 +422,7 @@ namespace IxteRia.UI
         {
             if (applicationObject != null)
             {
-                foreach (var com in _comaddins)
+                foreach (var com in _ribbonAddIns)
                 {
                     try
                     {
@@ -432,7 +432,7 @@ namespace IxteRia.UI
                     {
                     }
                 }
-                _comaddins.Clear();
+                _ribbonAddIns.Clear();
             }
         }
 
@@ -481,7 +481,7 @@ namespace IxteRia.UI
                         comAddins.Update();
                         var comAddin = comAddins.Item(prog);
                         comAddin.Connect = true;
-                        _comaddins.Add(comAddin);
+                        _ribbonAddIns.Add(comAddin);
                     }
                     catch (Exception ex)
                     {
