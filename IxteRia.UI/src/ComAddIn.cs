@@ -177,8 +177,7 @@ namespace IxteRia.UI
                     {
                         var d = new System.Xml.XmlDocument();
                         d.LoadXml(x.XML);
-                        var text = Encoding.UTF8.GetString(Convert.FromBase64String(d.InnerText));
-                        return text;
+                        return Encoding.UTF8.GetString(Convert.FromBase64String(d.InnerText));
                     }
                 }
             }
@@ -624,8 +623,7 @@ namespace IxteRia.UI
                   Path.Combine(_appFolder,"IxteRia.Packaging.dll"),
                   Path.Combine(_appFolder,"FSharp.Data.TypeProviders.dll")
                 };
-                var outRes = res.Concat(inAssembly);
-                return outRes.ToArray();
+                return res.Concat(inAssembly).ToArray();
             }
         }
 
@@ -1421,8 +1419,7 @@ namespace IxteRia.UI
         private static string GetAppFolder()
         {
             var assembly = Assembly.GetExecutingAssembly();
-            string res = assembly.Location;
-            return Path.GetDirectoryName(res);
+            return Path.GetDirectoryName(assembly.Location);
         }
 
         public void OnAddInsUpdate(ref Array custom)
