@@ -1170,14 +1170,14 @@ namespace IxteRia.UI
 
         public void EditExcelAssemblies(IRibbonControl control)
         {
-            var editor = new IxteRiaOptions();
-            editor.ShowDialog();
+            var dialog = new IxteRiaOptions();
+            dialog.ShowDialog();
         }
 
         public void NewWorkbookAssemblies(IRibbonControl control)
         {
-            var editor = new NewWorkbook();
-            editor.ShowDialog();
+            var dialog = new NewWorkbook();
+            dialog.ShowDialog();
         }
 
         /// <summary>
