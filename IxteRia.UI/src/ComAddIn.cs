@@ -674,8 +674,8 @@ namespace IxteRia.UI
                     }
                     else
                     {
-                        byte[] dllData = File.ReadAllBytes(tentativePath);
-                        assembly = Assembly.Load(dllData);
+                        byte[] exeData = File.ReadAllBytes(tentativePath);
+                        assembly = Assembly.Load(exeData);
                     }
                     if (assembly.FullName == assemblyName)
                         return assembly;
