@@ -50,7 +50,7 @@ namespace IxteRia.UI
         /// COM add-ins this class connected for user ribbons, kept so UnloadRibbons can disconnect
         /// them before the next load.
         /// </summary>
-        List<COMAddIn> _comaddins = new List<COMAddIn>();
+        List<COMAddIn> _ribbonAddIns = new List<COMAddIn>();
 
         /// <summary>
         /// Per-workbook task panes, used only when _isSDI is true. Entries are removed when the
@@ -70,25 +70,25 @@ namespace IxteRia.UI
         FileSystemWatcher _licenseWatcher;
 
         /// <summary>
-        /// g, h, i and j all only refresh the ribbon. Their signatures match FileSystemWatcher
-        /// Changed, Created, Deleted and Renamed handlers.
+        /// The licence watcher's Changed, Created, Deleted and Renamed handlers all only refresh
+        /// the ribbon.
         /// </summary>
-        void g(object s, FileSystemEventArgs e)
+        void licenseWatcher_Changed(object s, FileSystemEventArgs e)
         {
             RefreshRibbon();
         }
 
-        void h(object s, FileSystemEventArgs e)
+        void licenseWatcher_Created(object s, FileSystemEventArgs e)
         {
             RefreshRibbon();
         }
 
-        void i(object s, FileSystemEventArgs e)
+        void licenseWatcher_Deleted(object s, FileSystemEventArgs e)
         {
             RefreshRibbon();
         }
 
-        void j(object s, RenamedEventArgs e)
+        void licenseWatcher_Renamed(object s, RenamedEventArgs e)
         {
             RefreshRibbon();
         }
@@ -120,7 +120,7 @@ namespace IxteRia.UI
             }
         }
 
-        Garviro.IDE.UI.Model.Language getX(Language lang)
+        Garviro.IDE.UI.Model.Language getEditorLanguage(Language lang)
         {
             switch (lang)
             {
@@ -164,15 +164,10 @@ namespace IxteRia.UI
         /// when the workbook is null or has no matching part. The part's inner text is base64 of
         /// the UTF-8 source. Matching is by substring on the whole XML, so the first part whose
         /// text contains the key wins. That can be the compiled-library part, whose element name
-        /// contains the source key; the library bytes would then be decoded as text. ext is
-        /// computed but not used.
+        /// contains the source key; the library bytes would then be decoded as text.
         /// </summary>
         string load(Language lang, Workbook wb)
         {
-
-            var ext = getExt(lang);
-
-
             var key = getGuid(lang);
             if (wb != null)
             {
@@ -182,8 +177,7 @@ namespace IxteRia.UI
                     {
                         var d = new System.Xml.XmlDocument();
                         d.LoadXml(x.XML);
-                        var text = Encoding.UTF8.GetString(Convert.FromBase64String(d.InnerText));
-                        return text;
+                        return Encoding.UTF8.GetString(Convert.FromBase64String(d.InnerText));
                     }
                 }
             }
@@ -199,8 +193,6 @@ namespace IxteRia.UI
         /// </summary>
         void saveDll(Language lang, byte[] data, Workbook wb)
         {
-            var ext = getExt(lang);
-
             var key = getGuidDll(lang);
             if (wb != null)
             {
@@ -234,8 +226,6 @@ namespace IxteRia.UI
         /// </summary>
         void save(Language lang, string text, Workbook wb)
         {
-            var ext = getExt(lang);
-
             var key = getGuid(lang);
             if (wb != null)
             {
@@ -290,9 +280,9 @@ namespace IxteRia.UI
             {
                 if (_ctps.ContainsKey(Wb))
                 {
-                    var ctp1 = _ctps[Wb];
-                    if (ctp1 != null)
-                        ctp1.Delete();
+                    var pane = _ctps[Wb];
+                    if (pane != null)
+                        pane.Delete();
                     _ctps.Remove(Wb);
 
                 }
@@ -345,17 +335,17 @@ namespace IxteRia.UI
             {
                 if (_codeEditors.ContainsKey(wbk))
                 {
-                    var e1 = _codeEditors[wbk];
-                    if (e1 != null)
+                    var editor = _codeEditors[wbk];
+                    if (editor != null)
                     {
                         var files = ExcelApplication.GetActiveWorkbookVirtualRefAssemblies();
                         var refs = GetReferences();
                         foreach (var file in files)
                         {
-                            e1.AddFile(file.Item1, file.Item2);
+                            editor.AddFile(file.Item1, file.Item2);
                             Assembly.Load(file.Item2);
                         }
-                        e1.References = refs;
+                        editor.References = refs;
                     }
                 }
             }
@@ -431,7 +421,7 @@ namespace IxteRia.UI
         {
             if (applicationObject != null)
             {
-                foreach (var com in _comaddins)
+                foreach (var com in _ribbonAddIns)
                 {
                     try
                     {
@@ -441,7 +431,7 @@ namespace IxteRia.UI
                     {
                     }
                 }
-                _comaddins.Clear();
+                _ribbonAddIns.Clear();
             }
         }
 
@@ -490,7 +480,7 @@ namespace IxteRia.UI
                         comAddins.Update();
                         var comAddin = comAddins.Item(prog);
                         comAddin.Connect = true;
-                        _comaddins.Add(comAddin);
+                        _ribbonAddIns.Add(comAddin);
                     }
                     catch (Exception ex)
                     {
@@ -528,10 +518,10 @@ namespace IxteRia.UI
             string licenseFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bravevex", "IxteRia", "Licenses");
             Directory.CreateDirectory(licenseFolder);
             _licenseWatcher = new FileSystemWatcher(licenseFolder);
-            _licenseWatcher.Changed += g;
-            _licenseWatcher.Created += h;
-            _licenseWatcher.Deleted += i;
-            _licenseWatcher.Renamed += j;
+            _licenseWatcher.Changed += licenseWatcher_Changed;
+            _licenseWatcher.Created += licenseWatcher_Created;
+            _licenseWatcher.Deleted += licenseWatcher_Deleted;
+            _licenseWatcher.Renamed += licenseWatcher_Renamed;
             _licenseWatcher.EnableRaisingEvents = true;
         }
 
@@ -633,8 +623,7 @@ namespace IxteRia.UI
                   Path.Combine(_appFolder,"IxteRia.Packaging.dll"),
                   Path.Combine(_appFolder,"FSharp.Data.TypeProviders.dll")
                 };
-                var outRes = res.Concat(inAssembly);
-                return outRes.ToArray();
+                return res.Concat(inAssembly).ToArray();
             }
         }
 
@@ -685,8 +674,8 @@ namespace IxteRia.UI
                     }
                     else
                     {
-                        byte[] dllData = File.ReadAllBytes(tentativePath);
-                        assembly = Assembly.Load(dllData);
+                        byte[] exeData = File.ReadAllBytes(tentativePath);
+                        assembly = Assembly.Load(exeData);
                     }
                     if (assembly.FullName == assemblyName)
                         return assembly;
@@ -793,8 +782,8 @@ namespace IxteRia.UI
                 }
                 else
                 {
-                    var ctp1 = CTPFactoryInst.CreateCTP("IxteRia.UI.IxteRiaEditorControl", "Code Editor", Missing.Value);
-                    ctp1.Delete();
+                    var pane = CTPFactoryInst.CreateCTP("IxteRia.UI.IxteRiaEditorControl", "Code Editor", Missing.Value);
+                    pane.Delete();
                 }
 
             }
@@ -822,10 +811,10 @@ namespace IxteRia.UI
             {
                 if (_codeEditors.ContainsKey(wb))
                 {
-                    var e1 = _codeEditors[wb];
-                    if (e1 != null)
+                    var editor = _codeEditors[wb];
+                    if (editor != null)
                     {
-                        save(lastLang, e1.Text, wb);
+                        save(lastLang, editor.Text, wb);
                     }
                 }
             }
@@ -844,10 +833,10 @@ namespace IxteRia.UI
             {
                 if (_codeEditors.ContainsKey(wb))
                 {
-                    var e1 = _codeEditors[wb];
-                    if (e1 != null)
+                    var editor = _codeEditors[wb];
+                    if (editor != null)
                     {
-                        e1.SlowText = load(lastLang, wb);
+                        editor.SlowText = load(lastLang, wb);
                     }
                 }
             }
@@ -887,13 +876,13 @@ namespace IxteRia.UI
                                 saveLast(wb);
                                 lastLang = lang;
                                 loadLast(wb);
-                                codeEditor.Language = getX(lang);
+                                codeEditor.Language = getEditorLanguage(lang);
                             }
                         }
                         else
                         {
-                            var host1 = new ElementHost();
-                            host1.Dock = System.Windows.Forms.DockStyle.Fill;
+                            var host = new ElementHost();
+                            host.Dock = System.Windows.Forms.DockStyle.Fill;
 
                             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                             try
@@ -911,7 +900,7 @@ namespace IxteRia.UI
                                 }
                                 codeEditor.References = refs;
                                 codeEditor.ResetFSI();
-                                control.Controls.Add(host1);
+                                control.Controls.Add(host);
 
                                 var grid = new System.Windows.Controls.Grid();
                                 // Row 0 is a fixed 22-pixel strip. The menu has no row set, so it
@@ -934,9 +923,9 @@ namespace IxteRia.UI
                                     }
                                 };
 
-                                host1.HostContainer.Children.Add(grid);
+                                host.HostContainer.Children.Add(grid);
                                 lastLang = lang;
-                                codeEditor.Language = getX(lang);
+                                codeEditor.Language = getEditorLanguage(lang);
                                 codeEditor.SlowText = load(lang, wb);
                             }
                             catch (Exception ex)
@@ -975,8 +964,8 @@ namespace IxteRia.UI
                 {
                     if (!_ctps.ContainsKey(wb))
                     {
-                        var ctp1 = _ctpFactory.CreateCTP("IxteRia.UI.IxteRiaEditorControl", "Code Editor", Missing.Value);
-                        _ctps.Add(wb, ctp1);
+                        var pane = _ctpFactory.CreateCTP("IxteRia.UI.IxteRiaEditorControl", "Code Editor", Missing.Value);
+                        _ctps.Add(wb, pane);
                     }
                     var ctp = _ctps[wb];
                     if (System.Windows.Application.Current == null)
@@ -994,18 +983,18 @@ namespace IxteRia.UI
                                 saveLast(wb);
                                 lastLang = lang;
                                 loadLast(wb);
-                                codeEditor.Language = getX(lang);
+                                codeEditor.Language = getEditorLanguage(lang);
                             }
                         }
                         else
                         {
-                            var host1 = new ElementHost();
-                            host1.Dock = System.Windows.Forms.DockStyle.Fill;
+                            var host = new ElementHost();
+                            host.Dock = System.Windows.Forms.DockStyle.Fill;
 
                             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                             try
                             {
-                                var ref3 = GetReferences();
+                                var refs = GetReferences();
                                 var codeEditor = new CodeEditor(new string[0], new string[0], true);
                                 var files = IxteRia.Ribbon.ExcelApplication.GetActiveWorkbookVirtualRefAssemblies();
                                 foreach (var file in files)
@@ -1013,9 +1002,9 @@ namespace IxteRia.UI
                                     codeEditor.AddFile(file.Item1, file.Item2);
                                     Assembly.Load(file.Item2);
                                 }
-                                codeEditor.References = ref3;
+                                codeEditor.References = refs;
                                 codeEditor.ResetFSI();
-                                control.Controls.Add(host1);
+                                control.Controls.Add(host);
 
                                 var grid = new System.Windows.Controls.Grid();
                                 grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(22) });
@@ -1034,9 +1023,9 @@ namespace IxteRia.UI
                                     }
                                 };
 
-                                host1.HostContainer.Children.Add(grid);
+                                host.HostContainer.Children.Add(grid);
                                 lastLang = lang;
-                                codeEditor.Language = getX(lang);
+                                codeEditor.Language = getEditorLanguage(lang);
                                 codeEditor.SlowText = load(lang, wb);
                                 // The editor is recorded only after every setup step has
                                 // succeeded. After a failure the next call starts over, although
@@ -1093,8 +1082,8 @@ namespace IxteRia.UI
                 var wb = applicationObject.ActiveWorkbook;
                 if (wb != null)
                 {
-                    var control2 = ctp.ContentControl as EditorControl;
-                    if (control2 != null)
+                    var editorControl = ctp.ContentControl as EditorControl;
+                    if (editorControl != null)
                     {
                         if (codeEditor != null)
                         {
@@ -1141,8 +1130,8 @@ namespace IxteRia.UI
                         return;
                     }
 
-                    var control2 = ctp.ContentControl as EditorControl;
-                    if (control2 != null)
+                    var editorControl = ctp.ContentControl as EditorControl;
+                    if (editorControl != null)
                     {
                         CodeEditor codeEditor = null;
                         if (_codeEditors.ContainsKey(wb))
@@ -1181,14 +1170,14 @@ namespace IxteRia.UI
 
         public void EditExcelAssemblies(IRibbonControl control)
         {
-            var editor = new IxteRiaOptions();
-            editor.ShowDialog();
+            var dialog = new IxteRiaOptions();
+            dialog.ShowDialog();
         }
 
         public void NewWorkbookAssemblies(IRibbonControl control)
         {
-            var editor = new NewWorkbook();
-            editor.ShowDialog();
+            var dialog = new NewWorkbook();
+            dialog.ShowDialog();
         }
 
         /// <summary>
@@ -1198,8 +1187,7 @@ namespace IxteRia.UI
         /// </summary>
         public void EditWorkbookAssemblies(IRibbonControl control)
         {
-            var appli = applicationObject;
-            var wb = appli.ActiveWorkbook;
+            var wb = applicationObject.ActiveWorkbook;
             new WorkbookCustomization { ActiveWorkbook = wb }.ShowDialog();
             if (_isSDI)
             {
@@ -1354,8 +1342,7 @@ namespace IxteRia.UI
         /// </summary>
         public bool HasValidLicenseAndRuntimeEditor(IRibbonControl control)
         {
-            var appli = applicationObject;
-            var wb = appli.ActiveWorkbook;
+            var wb = applicationObject.ActiveWorkbook;
             bool cond = false;
             if (_isSDI)
             {
@@ -1382,8 +1369,7 @@ namespace IxteRia.UI
         /// </summary>
         private bool IsIxteRiaEnabled()
         {
-            var appli = applicationObject;
-            var wb = appli.ActiveWorkbook;
+            var wb = applicationObject.ActiveWorkbook;
             bool cond = false;
             if (wb != null)
             {
@@ -1433,8 +1419,7 @@ namespace IxteRia.UI
         private static string GetAppFolder()
         {
             var assembly = Assembly.GetExecutingAssembly();
-            string res = assembly.Location;
-            return Path.GetDirectoryName(res);
+            return Path.GetDirectoryName(assembly.Location);
         }
 
         public void OnAddInsUpdate(ref Array custom)
