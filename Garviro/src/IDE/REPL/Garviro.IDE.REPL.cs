@@ -54,54 +54,54 @@ namespace Garviro.IDE.REPL
             // The console row collapses for C# and VB (see Language); the splitter resizes it.
             panel = new Grid { AllowDrop = true };
             bottomRow = new RowDefinition { Height = Garviro.Utilities.GridLength.Stars(1) };
-            SeqModule.Iterate<RowDefinition>(new l.ad.REPL.AddRowDefinition { owner = this }, new[] { new RowDefinition { Height = Garviro.Utilities.GridLength.Stars(3) }, new RowDefinition { Height = GridLength.Auto }, bottomRow });
+            SeqModule.Iterate<RowDefinition>(new CodeEditorClosures.AddRowDefinition { owner = this }, new[] { new RowDefinition { Height = Garviro.Utilities.GridLength.Stars(3) }, new RowDefinition { Height = GridLength.Auto }, bottomRow });
             GridSplitter splitter = new GridSplitter { Height = 4, HorizontalAlignment = HorizontalAlignment.Stretch, ResizeBehavior = GridResizeBehavior.PreviousAndNext };
             Garviro.Utilities.XamlHelpers.addChildren<Grid, UIElement>(panel, new UIElement[] { fsharpEditorPane, Garviro.Utilities.Grid.setRow<UIElement>(1, splitter), Garviro.Utilities.Grid.setRow<UIElement>(2, console) });
-            panel.DragOver += new l.ad.REPL.DragOverHandler().Invoke;
-            panel.Drop += new l.ad.REPL.FileDropHandler(new l.ad.REPL.OpenFile { owner = this }).Invoke;
+            panel.DragOver += new CodeEditorClosures.DragOverHandler().Invoke;
+            panel.Drop += new CodeEditorClosures.FileDropHandler(new CodeEditorClosures.OpenFile { owner = this }).Invoke;
 
             // Each menu command asks again whether it can run when the language or the selection
             // changes.
             FastSyntaxEditor editor = fsharpEditorPane.editor;
             FSharpEvent<EventHandler, EventArgs> lineChanged = new FSharpEvent<EventHandler, EventArgs>(), textChanged = new FSharpEvent<EventHandler, EventArgs>(), selectionChanged = new FSharpEvent<EventHandler, EventArgs>(), scriptChanged = new FSharpEvent<EventHandler, EventArgs>(), referencesChanged = new FSharpEvent<EventHandler, EventArgs>();
-            FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorDocumentLanguageChangedEventArgs, Unit>[] languageTriggers = { new l.ad.REPL.LineCommandLanguageTrigger(lineChanged), new l.ad.REPL.TextCommandLanguageTrigger(textChanged), new l.ad.REPL.SelectionCommandLanguageTrigger(selectionChanged), new l.ad.REPL.ScriptCommandLanguageTrigger(scriptChanged) };
+            FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorDocumentLanguageChangedEventArgs, Unit>[] languageTriggers = { new CodeEditorClosures.LineCommandLanguageTrigger(lineChanged), new CodeEditorClosures.TextCommandLanguageTrigger(textChanged), new CodeEditorClosures.SelectionCommandLanguageTrigger(selectionChanged), new CodeEditorClosures.ScriptCommandLanguageTrigger(scriptChanged) };
             editor.DocumentLanguageChanged += (sender, e) => ArrayModule.Iterate(FSharpFunc<FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorDocumentLanguageChangedEventArgs, Unit>, Unit>.FromConverter(trigger => trigger.Invoke(e)), languageTriggers);
-            FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorViewSelectionEventArgs, Unit> selectionTrigger = new l.ad.REPL.SelectionChangedTrigger(selectionChanged);
+            FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorViewSelectionEventArgs, Unit> selectionTrigger = new CodeEditorClosures.SelectionChangedTrigger(selectionChanged);
             editor.ViewSelectionChanged += (sender, e) => selectionTrigger.Invoke(e);
 
             // Checked is compiled mode: a click flips IsChecked before the command reads it.
-            MenuItem script = new MenuItem { Header = "_Compiled", IsCheckable = true, IsChecked = true, Command = new l.ad.REPL.ToggleScriptCommand { owner = this, canExecuteChanged = scriptChanged } };
+            MenuItem script = new MenuItem { Header = "_Compiled", IsCheckable = true, IsChecked = true, Command = new CodeEditorClosures.ToggleScriptCommand { owner = this, canExecuteChanged = scriptChanged } };
             script.CommandParameter = script;
             MenuItem kill = new MenuItem { Header = "_Kill" };
-            kill.Click += (sender, e) => new l.ad.REPL.KillFsiClick { owner = this }.Invoke(e);
+            kill.Click += (sender, e) => new CodeEditorClosures.KillFsiClick { owner = this }.Invoke(e);
             MenuItem library = new MenuItem { Header = "_Library" };
-            library.Click += (sender, e) => new l.ad.REPL.CompileDllClick { owner = this }.Invoke(e);
+            library.Click += (sender, e) => new CodeEditorClosures.CompileDllClick { owner = this }.Invoke(e);
             menu = Garviro.Utilities.XamlHelpers.addItems<Menu, MenuItem>(new Menu(), new[] {
                 Garviro.Utilities.XamlHelpers.addItems<MenuItem, MenuItem>(new MenuItem { Header = "_Run" }, new[] {
-                    new MenuItem { Header = "_Selected", Command = new l.ad.REPL.ExecSelectionCommand { owner = this, editor = editor, canExecuteChanged = selectionChanged } },
-                    new MenuItem { Header = "_Line", Command = new l.ad.REPL.ExecLineCommand { owner = this, canExecuteChanged = lineChanged } },
-                    new MenuItem { Header = "_Document", Command = new l.ad.REPL.ExecTextCommand { owner = this, canExecuteChanged = textChanged } },
-                    new MenuItem { Header = "Load R_eferences", Command = new l.ad.REPL.LoadReferencesCommand { owner = this, canExecuteChanged = referencesChanged } },
+                    new MenuItem { Header = "_Selected", Command = new CodeEditorClosures.ExecSelectionCommand { owner = this, editor = editor, canExecuteChanged = selectionChanged } },
+                    new MenuItem { Header = "_Line", Command = new CodeEditorClosures.ExecLineCommand { owner = this, canExecuteChanged = lineChanged } },
+                    new MenuItem { Header = "_Document", Command = new CodeEditorClosures.ExecTextCommand { owner = this, canExecuteChanged = textChanged } },
+                    new MenuItem { Header = "Load R_eferences", Command = new CodeEditorClosures.LoadReferencesCommand { owner = this, canExecuteChanged = referencesChanged } },
                     script }),
                 Garviro.Utilities.XamlHelpers.addItems<MenuItem, MenuItem>(new MenuItem { Header = "_Interactive" }, new[] { new MenuItem { Command = IDECommands.InterruptBuiltInFSI, CommandTarget = panel }, new MenuItem { Command = IDECommands.ResetBuiltInFSI, CommandTarget = panel }, kill }),
                 Garviro.Utilities.XamlHelpers.addItems<MenuItem, MenuItem>(new MenuItem { Header = "_Compile" }, new[] { library }) });
-            Tuple<int, int, int, int, double>[] stops = ArrayModule.Map<Tuple<int, double>, Tuple<int, int, int, int, double>>(new l.ad.REPL.ToGreyArgb(), new[] { Tuple.Create(250, 0.0), Tuple.Create(215, 1.0) });
+            Tuple<int, int, int, int, double>[] stops = ArrayModule.Map<Tuple<int, double>, Tuple<int, int, int, int, double>>(new CodeEditorClosures.ToGreyArgb(), new[] { Tuple.Create(250, 0.0), Tuple.Create(215, 1.0) });
             menu.Background = new global::System.Windows.Media.LinearGradientBrush(Garviro.Utilities.WPF.toGradientStops(stops), new Point(Garviro.Utilities.LinearGradientBrush.startPoint.Item1, Garviro.Utilities.LinearGradientBrush.startPoint.Item2), new Point(Garviro.Utilities.LinearGradientBrush.endPoint.Item1, Garviro.Utilities.LinearGradientBrush.endPoint.Item2));
 
             // Bound on the panel, the commands work wherever it sits (a window or a task pane).
-            FSharpFunc<Unit, Unit> resetFsi = FSharpFunc<Unit, Unit>.FromConverter(unit => new l.ad.REPL.RunProcessClick { owner = this }.Invoke(null));
+            FSharpFunc<Unit, Unit> resetFsi = FSharpFunc<Unit, Unit>.FromConverter(unit => new CodeEditorClosures.RunProcessClick { owner = this }.Invoke(null));
             FSharpFunc<Unit, Unit> interruptFsi = FSharpFunc<Unit, Unit>.FromConverter(unit => { Garviro.IDE.Env.FSI.interupt(); return null; });
-            SeqModule.Iterate<Tuple<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>>(new l.ad.REPL.RegisterCommand { owner = this }, new[] {
-                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunSelected, new l.ad.REPL.ExecHighlightedAction(this)),
-                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunLine, new l.ad.REPL.ExecLineAction(this)),
-                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunDocument, new l.ad.REPL.ExecTextAction(this)),
+            SeqModule.Iterate<Tuple<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>>(new CodeEditorClosures.RegisterCommand { owner = this }, new[] {
+                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunSelected, new CodeEditorClosures.ExecHighlightedAction(this)),
+                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunLine, new CodeEditorClosures.ExecLineAction(this)),
+                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunDocument, new CodeEditorClosures.ExecTextAction(this)),
                 Tuple.Create(IDECommands.ResetBuiltInFSI, resetFsi),
                 Tuple.Create(IDECommands.InterruptBuiltInFSI, interruptFsi) });
-            Garviro.Utilities.WPF.AddCommand(panel, IDECommands.SwitchLanguage, new l.ad.REPL.AlwaysCanExecuteAlt(), new l.ad.REPL.SetLanguageFromParameter { owner = this });
-            Garviro.Utilities.WPF.registerGlobalCommand(IDECommands.SwitchLanguage, new l.ad.REPL.AlwaysCanExecuteAlt(), new l.ad.REPL.SetLanguageFromParameter { owner = this });
+            Garviro.Utilities.WPF.AddCommand(panel, IDECommands.SwitchLanguage, new CodeEditorClosures.AlwaysCanExecuteAlt(), new CodeEditorClosures.SetLanguageFromParameter { owner = this });
+            Garviro.Utilities.WPF.registerGlobalCommand(IDECommands.SwitchLanguage, new CodeEditorClosures.AlwaysCanExecuteAlt(), new CodeEditorClosures.SetLanguageFromParameter { owner = this });
 
-            Garviro.IDE.Env.IO.Out.Subscribe(new l.ad.REPL.ConsoleBytesWriter(this));
-            Garviro.IDE.Env.IO.Error.Subscribe(new l.ad.REPL.ConsoleBytesWriterAlt(this));
+            Garviro.IDE.Env.IO.Out.Subscribe(new CodeEditorClosures.ConsoleBytesWriter(this));
+            Garviro.IDE.Env.IO.Error.Subscribe(new CodeEditorClosures.ConsoleBytesWriterAlt(this));
             References = references;
             runProcess();
         }

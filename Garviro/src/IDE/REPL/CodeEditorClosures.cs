@@ -15,12 +15,11 @@ using Microsoft.FSharp.Compiler.SourceCodeServices;
 using Garviro.CC;
 using Garviro.IDE.UI;
 using Garviro.Utilities;
-using CodeEditor = Garviro.IDE.REPL.CodeEditor;
 using Language = Garviro.IDE.UI.Model.Language;
 
-namespace l.ad
+namespace Garviro.IDE.REPL
 {
-    internal static class REPL
+    internal static class CodeEditorClosures
     {
         internal class ConsoleBytesWriter : FSharpFunc<byte[], FSharpAsync<Unit>>
         {
