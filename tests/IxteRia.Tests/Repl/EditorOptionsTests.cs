@@ -9,7 +9,7 @@ namespace IxteRia.Tests.Repl
     public class EditorOptionsTests
     {
         static string[] Options(string[] references, string[] dirs, string[] defines) =>
-            new l.ad.UI.Editor.REPL.CompilerArguments(references, dirs, defines, null, null, null, null, null, null, null, 0, null).ToArray();
+            new global::Garviro.IDE.UI.EditorPaneClosures.CompilerArguments(references, dirs, defines, null, null, null, null, null, null, null, 0, null).ToArray();
 
         [Fact]
         public void CompiledModeDefinesCompiledAndKeepsOnlyUserReferencesScriptModeDefinesNothing()

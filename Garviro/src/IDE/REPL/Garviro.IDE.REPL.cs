@@ -39,7 +39,7 @@ namespace Garviro.IDE.REPL
         public CodeEditor(string[] references, string[] directories, bool inProcess)
         {
             // The UI module's initialiser creates the IDE commands and the console style.
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::l.ad.UI.Editor.REPL).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::Garviro.IDE.UI.EditorPaneClosures).TypeHandle);
             @this = new FSharpRef<CodeEditor>(this);
             inProcessFSI = inProcess;
             dirs = directories;

@@ -14,7 +14,7 @@ namespace Garviro.IDE.UI
     using Microsoft.FSharp.Core.CompilerServices;
     using Garviro.CC;
     using static Garviro.CC.SourceServices;
-    using static l.ad.UI.Editor.REPL;
+    using static Garviro.IDE.UI.EditorPaneClosures;
 
     [CompilationMapping(SourceConstructFlags.Module)]
     public static class Model

@@ -1,4 +1,4 @@
-namespace l.ad.UI.Editor {
+namespace Garviro.IDE.UI {
   using ActiproSoftware.Text;
   using ActiproSoftware.Windows.Controls.SyntaxEditor;
   using Microsoft.FSharp.Collections;
@@ -18,15 +18,14 @@ namespace l.ad.UI.Editor {
   using System.Windows.Media;
   using Garviro.CC;
   using static Garviro.CC.SourceServices;
-  using Garviro.IDE.UI;
   using Garviro.Utilities;
-  internal static partial class REPL {
+  internal static partial class EditorPaneClosures {
     [ DebuggerBrowsable ( DebuggerBrowsableState.Never ) ]
     internal static readonly LineTerminator newLineTerminator;
     /// <summary>
     /// Each command is created exactly once here.
     /// </summary>
-    static REPL () {
+    static EditorPaneClosures () {
       IDECommands . runSelected = new RoutedUICommand ( "Run Selected" , "RunSelected" , typeof ( IDECommands ) );
       IDECommands . runLine = new RoutedUICommand ( "Run Line" , "RunLine" , typeof ( IDECommands ) );
       IDECommands . runDocument = new RoutedUICommand ( "Run Document" , "RunDocument" , typeof ( IDECommands ) );
