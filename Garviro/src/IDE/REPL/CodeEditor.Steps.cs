@@ -38,7 +38,7 @@ namespace Garviro.IDE.REPL
 
         internal Unit appendOutput(string text) => new CodeEditorClosures.AppendTextToConsole { owner = this, text = text }.Invoke(null);
 
-        internal FSharpAsync<Unit> f2Body(byte[] bytes, FSharpAsyncBuilder builder) =>
+        internal FSharpAsync<Unit> appendOutputBytesBody(byte[] bytes, FSharpAsyncBuilder builder) =>
             new CodeEditorClosures.AppendBytesToConsoleAsync { owner = this, bytes = bytes, asyncBuilder = builder }.Invoke(null);
 
         internal Unit execValue<a>(a value) => new CodeEditorClosures.ExecTextOnEvent<a> { owner = this }.Invoke(value);

@@ -28,7 +28,7 @@ namespace Garviro.IDE.REPL
         internal string name;
         internal global::System.Windows.Controls.Grid panel;
         internal global::System.Windows.Controls.RowDefinition bottomRow;
-        internal FSharpOption<double> lastHight;
+        internal FSharpOption<double> lastHeight;
         internal bool scriptToggled;
         internal global::Microsoft.Win32.SaveFileDialog saveCompileDialog;
         internal global::System.Windows.Controls.Menu menu;
@@ -185,7 +185,7 @@ namespace Garviro.IDE.REPL
                 // Returning to language tag 0 restores the saved pixel height, truncated by the
                 // int cast (e.g. 123.7 becomes 123). If nothing was ever saved, the row takes one
                 // star.
-                FSharpOption<double> savedHeight = lastHight;
+                FSharpOption<double> savedHeight = lastHeight;
                 if (savedHeight != null)
                     height = Garviro.Utilities.GridLength.Pixels((int)savedHeight.Value);
                 else
@@ -195,7 +195,7 @@ namespace Garviro.IDE.REPL
                 // The height is saved only when leaving tag 0. Switching between two other
                 // languages would otherwise overwrite it with the collapsed height of 0.
                 if (prevLang.Tag == 0)
-                    lastHight = FSharpOption<double>.Some(bottomRow.ActualHeight);
+                    lastHeight = FSharpOption<double>.Some(bottomRow.ActualHeight);
 
                 height = Garviro.Utilities.GridLength.Pixels(0);
             }
@@ -262,11 +262,11 @@ namespace Garviro.IDE.REPL
         {
             runProcess();
         }
-        internal FSharpAsync<Unit> f2(byte[] ttext)
+        internal FSharpAsync<Unit> appendOutputBytes(byte[] bytes)
         {
             global::Microsoft.FSharp.Control.FSharpAsyncBuilder builder = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder;
-            // Delay defers f2Body until the async workflow is started.
-            return builder.Delay<Unit>(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(unit => f2Body(ttext, builder)));
+            // Delay defers appendOutputBytesBody until the async workflow is started.
+            return builder.Delay<Unit>(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(unit => appendOutputBytesBody(bytes, builder)));
         }
         internal void @out(string text)
         {
@@ -293,7 +293,7 @@ namespace Garviro.IDE.REPL
         {
             execText(fsharpEditorPane.GetLineAndShiftDown());
         }
-        internal void execText2()
+        internal void execDocument()
         {
             execText(fsharpEditorPane.Text);
         }

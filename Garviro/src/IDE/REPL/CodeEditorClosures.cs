@@ -32,7 +32,7 @@ namespace Garviro.IDE.REPL
 
             public override FSharpAsync<Unit> Invoke(byte[] bytes)
             {
-                return owner.f2(bytes);
+                return owner.appendOutputBytes(bytes);
             }
         }
 
@@ -47,7 +47,7 @@ namespace Garviro.IDE.REPL
 
             public override FSharpAsync<Unit> Invoke(byte[] bytes)
             {
-                return owner.f2(bytes);
+                return owner.appendOutputBytes(bytes);
             }
         }
 
@@ -95,7 +95,7 @@ namespace Garviro.IDE.REPL
 
             public override Unit Invoke(Unit unit)
             {
-                owner.execText2();
+                owner.execDocument();
                 return null;
             }
         }
@@ -408,7 +408,7 @@ namespace Garviro.IDE.REPL
 
             void ICommand.Execute(object parameter)
             {
-                owner.execText2();
+                owner.execDocument();
             }
 
             event EventHandler ICommand.CanExecuteChanged
@@ -636,7 +636,7 @@ namespace Garviro.IDE.REPL
 
             public override Unit Invoke(T value)
             {
-                owner.execText2();
+                owner.execDocument();
                 return null;
             }
         }
