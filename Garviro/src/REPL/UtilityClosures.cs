@@ -54,7 +54,7 @@ namespace Garviro.REPL
         // Only the success continuation is stored. The error and cancellation continuations are
         // dropped, so this wait can finish only through the stream's `callback`.
         this.stream.callback = FSharpOption<FSharpFunc<Unit, Unit>>.Some(f);
-        return (Unit) null;
+        return null;
       }
     }
 
@@ -65,7 +65,7 @@ namespace Garviro.REPL
 
       internal ReturnUnitAfterWait(FSharpAsyncBuilder a) => this.builder = a;
 
-      public override FSharpAsync<Unit> Invoke(Unit _arg1) => this.builder.Return<Unit>((Unit) null);
+      public override FSharpAsync<Unit> Invoke(Unit _arg1) => this.builder.Return<Unit>(null);
     }
 
     [Serializable]
@@ -101,7 +101,7 @@ namespace Garviro.REPL
         // byte.
         if (this.pc == 3)
         {
-          this.current = (byte) 0;
+          this.current = 0;
           return 0;
         }
         bool iterating = true;
@@ -138,14 +138,14 @@ namespace Garviro.REPL
         // exactly once on normal completion.
         this.pc = 3;
         LanguagePrimitives.IntrinsicFunctions.Dispose<IEnumerator<int>>(this.enumerator);
-        this.enumerator = (IEnumerator<int>) null;
-        this.current = (byte) 0;
+        this.enumerator = null;
+        this.current = 0;
         return 0;
       }
 
       public override void Close()
       {
-        Exception error = (Exception) null;
+        Exception error = null;
         // The loop repeats until the state is 3; any failure during disposal is kept and rethrown
         // only after the state is final.
         while (this.pc != 3)
@@ -159,7 +159,7 @@ namespace Garviro.REPL
               LanguagePrimitives.IntrinsicFunctions.Dispose<IEnumerator<int>>(this.enumerator);
             }
             this.pc = 3;
-            this.current = (byte) 0;
+            this.current = 0;
           }
           catch (Exception ex)
           {
@@ -184,7 +184,7 @@ namespace Garviro.REPL
       /// it yields depend on what earlier walks already dequeued.
       /// </summary>
       [DebuggerNonUserCode]
-      public override IEnumerator<byte> GetFreshEnumerator() => (IEnumerator<byte>) new UtilityClosures.DequeueInputSequence(this.stream, this.count, 0, (IEnumerator<int>) null, 0, (byte) 0);
+      public override IEnumerator<byte> GetFreshEnumerator() => new UtilityClosures.DequeueInputSequence(this.stream, this.count, 0, null, 0, 0);
     }
 
     [Serializable]
@@ -193,7 +193,7 @@ namespace Garviro.REPL
       public QueueInputStream stream;
       public int count;
 
-      public override byte[] Invoke(Unit _arg3) => SeqModule.ToArray<byte>((IEnumerable<byte>) new UtilityClosures.DequeueInputSequence(this.stream, this.count, 0, (IEnumerator<int>) null, 0, (byte) 0));
+      public override byte[] Invoke(Unit _arg3) => SeqModule.ToArray<byte>(new UtilityClosures.DequeueInputSequence(this.stream, this.count, 0, null, 0, 0));
     }
 
     [Serializable]
@@ -215,7 +215,7 @@ namespace Garviro.REPL
       /// callback. Only then does it read the bytes queued at that moment. If data is already
       /// present, it reads at once.
       /// </summary>
-      public override FSharpAsync<byte[]> Invoke(Unit unitVar) => this.builder.Combine<byte[]>(this.stream.dataQueue.Count == 0 ? this.builder.Bind<Unit, Unit>(FSharpAsync.FromContinuations<Unit>(new UtilityClosures.RegisterCallback(this.stream)), (FSharpFunc<Unit, FSharpAsync<Unit>>) new UtilityClosures.ReturnUnitAfterWait(this.builder)) : this.builder.Zero(), this.builder.Delay<byte[]>((FSharpFunc<Unit, FSharpAsync<byte[]>>) new UtilityClosures.ReadInputAfterWait(this.stream, this.count, this.builder)));
+      public override FSharpAsync<byte[]> Invoke(Unit unitVar) => this.builder.Combine<byte[]>(this.stream.dataQueue.Count == 0 ? this.builder.Bind<Unit, Unit>(FSharpAsync.FromContinuations<Unit>(new UtilityClosures.RegisterCallback(this.stream)), new UtilityClosures.ReturnUnitAfterWait(this.builder)) : this.builder.Zero(), this.builder.Delay<byte[]>(new UtilityClosures.ReadInputAfterWait(this.stream, this.count, this.builder)));
     }
 
     [Serializable]
@@ -231,7 +231,7 @@ namespace Garviro.REPL
         byte[] bytes = Encoding.UTF8.GetBytes(this.text);
         for (int index = 0; index < bytes.Length; ++index)
           this.stream.dataQueue.Enqueue(bytes[index]);
-        return (Unit) null;
+        return null;
       }
     }
 
@@ -250,7 +250,7 @@ namespace Garviro.REPL
         // nothing.
         for (int index = this.offset; index <= this.stop - 1; ++index)
           this.stream.dataQueue.Enqueue(this.buffer[index]);
-        return (Unit) null;
+        return null;
       }
     }
 
@@ -283,7 +283,7 @@ namespace Garviro.REPL
       {
         if (this.pc == 3)
         {
-          this.current = (byte) 0;
+          this.current = 0;
           return 0;
         }
         bool iterating = true;
@@ -311,14 +311,14 @@ namespace Garviro.REPL
         }
         this.pc = 3;
         LanguagePrimitives.IntrinsicFunctions.Dispose<IEnumerator<int>>(this.enumerator);
-        this.enumerator = (IEnumerator<int>) null;
-        this.current = (byte) 0;
+        this.enumerator = null;
+        this.current = 0;
         return 0;
       }
 
       public override void Close()
       {
-        Exception error = (Exception) null;
+        Exception error = null;
         while (this.pc != 3)
         {
           try
@@ -329,7 +329,7 @@ namespace Garviro.REPL
               LanguagePrimitives.IntrinsicFunctions.Dispose<IEnumerator<int>>(this.enumerator);
             }
             this.pc = 3;
-            this.current = (byte) 0;
+            this.current = 0;
           }
           catch (Exception ex)
           {
@@ -346,7 +346,7 @@ namespace Garviro.REPL
       public override byte LastGenerated => this.current;
 
       [DebuggerNonUserCode]
-      public override IEnumerator<byte> GetFreshEnumerator() => (IEnumerator<byte>) new UtilityClosures.DequeueOutputSequence(this.stream, 0, (IEnumerator<int>) null, 0, (byte) 0);
+      public override IEnumerator<byte> GetFreshEnumerator() => new UtilityClosures.DequeueOutputSequence(this.stream, 0, null, 0, 0);
     }
 
     [Serializable]
@@ -358,7 +358,7 @@ namespace Garviro.REPL
       /// An empty queue returns a new zero-length array without building the sequence. Callers
       /// treat zero length as "nothing this round".
       /// </summary>
-      public override byte[] Invoke(Unit unitVar0) => this.stream.dataQueue.Count > 0 ? SeqModule.ToArray<byte>((IEnumerable<byte>) new UtilityClosures.DequeueOutputSequence(this.stream, 0, (IEnumerator<int>) null, 0, (byte) 0)) : new byte[0];
+      public override byte[] Invoke(Unit unitVar0) => this.stream.dataQueue.Count > 0 ? SeqModule.ToArray<byte>(new UtilityClosures.DequeueOutputSequence(this.stream, 0, null, 0, 0)) : new byte[0];
     }
 
     [Serializable]
@@ -394,7 +394,7 @@ namespace Garviro.REPL
       {
         // After the event fires, a short sleep lets more output pile up, so one read collects a
         // larger batch.
-        return this.builder.Bind<Unit, byte[]>(FSharpAsync.Sleep(this.delayMilliseconds), (FSharpFunc<Unit, FSharpAsync<byte[]>>) new UtilityClosures.ReturnOutputBytes(this.stream, this.builder));
+        return this.builder.Bind<Unit, byte[]>(FSharpAsync.Sleep(this.delayMilliseconds), new UtilityClosures.ReturnOutputBytes(this.stream, this.builder));
       }
     }
 
@@ -415,7 +415,7 @@ namespace Garviro.REPL
       /// <summary>
       /// Waits on `hasDataEvent` with no timeout. The event's signalled state is not touched here.
       /// </summary>
-      public override FSharpAsync<byte[]> Invoke(Unit unitVar) => this.builder.Bind<bool, byte[]>(FSharpAsync.AwaitWaitHandle((WaitHandle) this.stream.hasDataEvent, (FSharpOption<int>) null), (FSharpFunc<bool, FSharpAsync<byte[]>>) new UtilityClosures.DelayThenReadOutput(this.stream, this.delayMilliseconds, this.builder));
+      public override FSharpAsync<byte[]> Invoke(Unit unitVar) => this.builder.Bind<bool, byte[]>(FSharpAsync.AwaitWaitHandle(this.stream.hasDataEvent, null), new UtilityClosures.DelayThenReadOutput(this.stream, this.delayMilliseconds, this.builder));
     }
 
     [Serializable]
@@ -435,7 +435,7 @@ namespace Garviro.REPL
 
       internal ReturnUnitAfterWrite(FSharpAsyncBuilder a) => this.builder = a;
 
-      public override FSharpAsync<Unit> Invoke(Unit _arg4) => this.builder.Return<Unit>((Unit) null);
+      public override FSharpAsync<Unit> Invoke(Unit _arg4) => this.builder.Return<Unit>(null);
     }
 
     [Serializable]
@@ -455,17 +455,16 @@ namespace Garviro.REPL
         this.builder = builder;
       }
 
-      public override FSharpAsync<Unit> Invoke(byte[] _arg3)
+      public override FSharpAsync<Unit> Invoke(byte[] inputBytes)
       {
-        byte[] inputBytes = _arg3;
         // A zero-length read calls `zeroLength` and skips `f`, so `f` only ever sees non-empty
         // batches.
         if (inputBytes.Length == 0)
         {
-          this.zeroLength.Invoke((Unit) null);
+          this.zeroLength.Invoke(null);
           return this.builder.Zero();
         }
-        return this.builder.Bind<Unit, Unit>(this.f.Invoke(inputBytes), (FSharpFunc<Unit, FSharpAsync<Unit>>) new UtilityClosures.ReturnUnitAfterWrite(this.builder));
+        return this.builder.Bind<Unit, Unit>(this.f.Invoke(inputBytes), new UtilityClosures.ReturnUnitAfterWrite(this.builder));
       }
     }
 
@@ -488,7 +487,7 @@ namespace Garviro.REPL
       /// <summary>
       /// Each pass waits for data, pauses 100 ms and then hands one batch on.
       /// </summary>
-      public override FSharpAsync<Unit> Invoke(Unit unitVar) => this.builder.Bind<byte[], Unit>(this.stream.ReadAsync(100), (FSharpFunc<byte[], FSharpAsync<Unit>>) new UtilityClosures.HandleOutputBytes(this.zeroLength, this.f, this.builder));
+      public override FSharpAsync<Unit> Invoke(Unit unitVar) => this.builder.Bind<byte[], Unit>(this.stream.ReadAsync(100), new UtilityClosures.HandleOutputBytes(this.zeroLength, this.f, this.builder));
     }
 
     [Serializable]
@@ -511,7 +510,7 @@ namespace Garviro.REPL
       /// The loop condition is always true, so the output pump never ends by itself. It stops only
       /// through cancellation or an exception from a read or from `f`.
       /// </summary>
-      public override FSharpAsync<Unit> Invoke(Unit unitVar) => this.builder.While((FSharpFunc<Unit, bool>) new UtilityClosures.AlwaysTrue(), this.builder.Delay<Unit>((FSharpFunc<Unit, FSharpAsync<Unit>>) new UtilityClosures.ReadOutputOnce(this.stream, this.zeroLength, this.f, this.builder)));
+      public override FSharpAsync<Unit> Invoke(Unit unitVar) => this.builder.While(new UtilityClosures.AlwaysTrue(), this.builder.Delay<Unit>(new UtilityClosures.ReadOutputOnce(this.stream, this.zeroLength, this.f, this.builder)));
     }
 
     [Serializable]
@@ -521,7 +520,7 @@ namespace Garviro.REPL
       {
       }
 
-      public override Unit Invoke(Unit _arg4) => (Unit) null;
+      public override Unit Invoke(Unit _arg4) => null;
     }
 
     [Serializable]
@@ -536,7 +535,7 @@ namespace Garviro.REPL
         this.builder = builder;
       }
 
-      public override FSharpAsync<T> Invoke(Unit _arg2) => this.builder.ReturnFrom<T>(((FSharpFunc<Unit, FSharpAsync<T>>) this.running.Specialize<T>()).Invoke((Unit) null));
+      public override FSharpAsync<T> Invoke(Unit _arg2) => this.builder.ReturnFrom<T>(((FSharpFunc<Unit, FSharpAsync<T>>) this.running.Specialize<T>()).Invoke(null));
     }
 
     [Serializable]
@@ -553,22 +552,21 @@ namespace Garviro.REPL
         this.builder = builder;
       }
 
-      public override FSharpAsync<T> Invoke(SerialAsyncExecutorInstruction _arg1)
+      public override FSharpAsync<T> Invoke(SerialAsyncExecutorInstruction instruction)
       {
-        SerialAsyncExecutorInstruction instruction = _arg1;
         // While running, Resume is acknowledged and changes nothing.
         if (instruction is SerialAsyncExecutorInstruction.Resume)
         {
           SerialAsyncExecutorInstruction.Resume resume = (SerialAsyncExecutorInstruction.Resume) instruction;
-          resume.item.Reply((Unit) null);
-          return this.builder.ReturnFrom<T>(((FSharpFunc<Unit, FSharpAsync<T>>) this.running.Specialize<T>()).Invoke((Unit) null));
+          resume.item.Reply(null);
+          return this.builder.ReturnFrom<T>(((FSharpFunc<Unit, FSharpAsync<T>>) this.running.Specialize<T>()).Invoke(null));
         }
         // Pause is acknowledged before switching states, so the caller is released as soon as the
         // executor starts holding jobs, with an empty hold list.
         if (instruction is SerialAsyncExecutorInstruction.Pause)
         {
           SerialAsyncExecutorInstruction.Pause pause = (SerialAsyncExecutorInstruction.Pause) instruction;
-          pause.item.Reply((Unit) null);
+          pause.item.Reply(null);
           FSharpFunc<FSharpList<FSharpAsync<Unit>>, FSharpAsync<T>> pausedState = (FSharpFunc<FSharpList<FSharpAsync<Unit>>, FSharpAsync<T>>) this.paused.Specialize<T>();
           FSharpList<FSharpAsync<Unit>> empty = FSharpList<FSharpAsync<Unit>>.Empty;
           return this.builder.ReturnFrom<T>(pausedState.Invoke(empty));
@@ -576,7 +574,7 @@ namespace Garviro.REPL
         // Any other instruction is treated as ExecuteAction. The job runs to completion before the
         // next message is received, which is what keeps jobs strictly one at a time.
         FSharpAsync<Unit> action = ((SerialAsyncExecutorInstruction.ExecuteAction) instruction).item;
-        return this.builder.Bind<Unit, T>(action, (FSharpFunc<Unit, FSharpAsync<T>>) new UtilityClosures.ContinueRunningAfterAction<T>(this.running, this.builder));
+        return this.builder.Bind<Unit, T>(action, new UtilityClosures.ContinueRunningAfterAction<T>(this.running, this.builder));
       }
     }
 
@@ -600,7 +598,7 @@ namespace Garviro.REPL
         this.builder = builder;
       }
 
-      public override FSharpAsync<T> Invoke(Unit unitVar) => this.builder.Bind<SerialAsyncExecutorInstruction, T>(this.inbox.Receive((FSharpOption<int>) null), (FSharpFunc<SerialAsyncExecutorInstruction, FSharpAsync<T>>) new UtilityClosures.HandleRunningInstruction<T>(this.running, this.paused, this.builder));
+      public override FSharpAsync<T> Invoke(Unit unitVar) => this.builder.Bind<SerialAsyncExecutorInstruction, T>(this.inbox.Receive(null), new UtilityClosures.HandleRunningInstruction<T>(this.running, this.paused, this.builder));
     }
 
     [Serializable]
@@ -615,7 +613,7 @@ namespace Garviro.REPL
         this.paused = paused;
       }
 
-      public override object Specialize<T>() => (object) new UtilityClosures.RunningStateBody<T>(this.inbox, this.paused, this);
+      public override object Specialize<T>() => new UtilityClosures.RunningStateBody<T>(this.inbox, this.paused, this);
     }
 
     [Serializable]
@@ -642,7 +640,7 @@ namespace Garviro.REPL
       {
         UtilityClosures.RunningState state = this.owner;
         FSharpAsyncBuilder defaultAsyncBuilder = ExtraTopLevelOperators.DefaultAsyncBuilder;
-        return defaultAsyncBuilder.Delay<T>((FSharpFunc<Unit, FSharpAsync<T>>) new UtilityClosures.ReceiveRunningInstruction<T>(state.inbox, (FSharpTypeFunc) state, state.paused, defaultAsyncBuilder));
+        return defaultAsyncBuilder.Delay<T>(new UtilityClosures.ReceiveRunningInstruction<T>(state.inbox, state, state.paused, defaultAsyncBuilder));
       }
     }
 
@@ -653,7 +651,7 @@ namespace Garviro.REPL
 
       internal ReturnUnitAfterQueued(FSharpAsyncBuilder a) => this.builder = a;
 
-      public override FSharpAsync<Unit> Invoke(Unit _arg5) => this.builder.Return<Unit>((Unit) null);
+      public override FSharpAsync<Unit> Invoke(Unit _arg5) => this.builder.Return<Unit>(null);
     }
 
     [Serializable]
@@ -663,10 +661,9 @@ namespace Garviro.REPL
 
       internal RunQueuedAction(FSharpAsyncBuilder a) => this.builder = a;
 
-      public override FSharpAsync<Unit> Invoke(FSharpAsync<Unit> _arg4)
+      public override FSharpAsync<Unit> Invoke(FSharpAsync<Unit> action)
       {
-        FSharpAsync<Unit> action = _arg4;
-        return this.builder.Bind<Unit, Unit>(action, (FSharpFunc<Unit, FSharpAsync<Unit>>) new UtilityClosures.ReturnUnitAfterQueued(this.builder));
+        return this.builder.Bind<Unit, Unit>(action, new UtilityClosures.ReturnUnitAfterQueued(this.builder));
       }
     }
 
@@ -682,7 +679,7 @@ namespace Garviro.REPL
         this.builder = builder;
       }
 
-      public override FSharpAsync<T> Invoke(Unit unitVar) => this.builder.ReturnFrom<T>(((FSharpFunc<Unit, FSharpAsync<T>>) this.running.Specialize<T>()).Invoke((Unit) null));
+      public override FSharpAsync<T> Invoke(Unit unitVar) => this.builder.ReturnFrom<T>(((FSharpFunc<Unit, FSharpAsync<T>>) this.running.Specialize<T>()).Invoke(null));
     }
 
     [Serializable]
@@ -706,25 +703,24 @@ namespace Garviro.REPL
       }
 
       public override FSharpAsync<T> Invoke(
-        SerialAsyncExecutorInstruction _arg3)
+        SerialAsyncExecutorInstruction instruction)
       {
-        SerialAsyncExecutorInstruction instruction = _arg3;
         // A repeated Pause is acknowledged and keeps the list already held.
         if (instruction is SerialAsyncExecutorInstruction.Pause)
         {
           SerialAsyncExecutorInstruction.Pause pause = (SerialAsyncExecutorInstruction.Pause) instruction;
-          pause.item.Reply((Unit) null);
+          pause.item.Reply(null);
           return this.builder.ReturnFrom<T>(((FSharpFunc<FSharpList<FSharpAsync<Unit>>, FSharpAsync<T>>) this.paused.Specialize<T>()).Invoke(this.queuedActions));
         }
         if (instruction is SerialAsyncExecutorInstruction.Resume)
         {
           SerialAsyncExecutorInstruction.Resume resume = (SerialAsyncExecutorInstruction.Resume) instruction;
           // Resume is acknowledged first; the held jobs run afterwards.
-          resume.item.Reply((Unit) null);
+          resume.item.Reply(null);
           // Held jobs are kept newest-first, so the list is reversed to run them in arrival order.
           // With A, B and C queued in that order, the list is C, B, A and they run A, B, C. Only
           // after all of them does the running state take new messages.
-          return this.builder.Combine<T>(this.builder.For<FSharpAsync<Unit>>((IEnumerable<FSharpAsync<Unit>>) ListModule.Reverse<FSharpAsync<Unit>>(this.queuedActions), (FSharpFunc<FSharpAsync<Unit>, FSharpAsync<Unit>>) new UtilityClosures.RunQueuedAction(this.builder)), this.builder.Delay<T>((FSharpFunc<Unit, FSharpAsync<T>>) new UtilityClosures.ContinueRunningAfterResume<T>(this.running, this.builder)));
+          return this.builder.Combine<T>(this.builder.For<FSharpAsync<Unit>>(ListModule.Reverse<FSharpAsync<Unit>>(this.queuedActions), new UtilityClosures.RunQueuedAction(this.builder)), this.builder.Delay<T>(new UtilityClosures.ContinueRunningAfterResume<T>(this.running, this.builder)));
         }
         FSharpAsync<Unit> action = ((SerialAsyncExecutorInstruction.ExecuteAction) instruction).item;
         // A job arriving while paused is prepended rather than run. Its caller waits for a reply
@@ -757,7 +753,7 @@ namespace Garviro.REPL
         this.builder = builder;
       }
 
-      public override FSharpAsync<T> Invoke(Unit unitVar) => this.builder.Bind<SerialAsyncExecutorInstruction, T>(this.inbox.Receive((FSharpOption<int>) null), (FSharpFunc<SerialAsyncExecutorInstruction, FSharpAsync<T>>) new UtilityClosures.HandlePausedInstruction<T>(this.running, this.paused, this.queuedActions, this.builder));
+      public override FSharpAsync<T> Invoke(Unit unitVar) => this.builder.Bind<SerialAsyncExecutorInstruction, T>(this.inbox.Receive(null), new UtilityClosures.HandlePausedInstruction<T>(this.running, this.paused, this.queuedActions, this.builder));
     }
 
     [Serializable]
@@ -772,7 +768,7 @@ namespace Garviro.REPL
         this.running = running;
       }
 
-      public override object Specialize<T>() => (object) new UtilityClosures.PausedStateBody<T>(this.inbox, this.running, this);
+      public override object Specialize<T>() => new UtilityClosures.PausedStateBody<T>(this.inbox, this.running, this);
     }
 
     [Serializable]
@@ -799,7 +795,7 @@ namespace Garviro.REPL
       {
         UtilityClosures.PausedState state = this.owner;
         FSharpAsyncBuilder defaultAsyncBuilder = ExtraTopLevelOperators.DefaultAsyncBuilder;
-        return defaultAsyncBuilder.Delay<T>((FSharpFunc<Unit, FSharpAsync<T>>) new UtilityClosures.ReceivePausedInstruction<T>(state.inbox, state.running, (FSharpTypeFunc) state, queuedActions, defaultAsyncBuilder));
+        return defaultAsyncBuilder.Delay<T>(new UtilityClosures.ReceivePausedInstruction<T>(state.inbox, state.running, state, queuedActions, defaultAsyncBuilder));
       }
     }
 
@@ -816,10 +812,10 @@ namespace Garviro.REPL
         // The running and paused states refer to each other. `running` is built with a null
         // `paused`, which is filled in before the first `Specialize`, so no state body ever sees
         // the null.
-        UtilityClosures.RunningState running = new UtilityClosures.RunningState(inbox, (FSharpTypeFunc) null);
-        FSharpTypeFunc paused = (FSharpTypeFunc) new UtilityClosures.PausedState(inbox, running);
+        UtilityClosures.RunningState running = new UtilityClosures.RunningState(inbox, null);
+        FSharpTypeFunc paused = new UtilityClosures.PausedState(inbox, running);
         running.paused = paused;
-        return ((FSharpFunc<Unit, FSharpAsync<Unit>>) running.Specialize<Unit>()).Invoke((Unit) null);
+        return ((FSharpFunc<Unit, FSharpAsync<Unit>>) running.Specialize<Unit>()).Invoke(null);
       }
     }
 
@@ -891,9 +887,8 @@ namespace Garviro.REPL
         this.builder = builder;
       }
 
-      public override FSharpAsync<Unit> Invoke(T _arg6)
+      public override FSharpAsync<Unit> Invoke(T message)
       {
-        T message = _arg6;
         this.channel.Reply(message);
         return this.builder.Zero();
       }
@@ -920,7 +915,7 @@ namespace Garviro.REPL
       {
         // The caller's reply is sent only after the job's result is available. If the job throws,
         // no reply is sent.
-        return this.builder.Bind<T, Unit>(this.asyncAction.Invoke((Unit) null), (FSharpFunc<T, FSharpAsync<Unit>>) new UtilityClosures.ReplyWithResult<T>(this.channel, this.builder));
+        return this.builder.Bind<T, Unit>(this.asyncAction.Invoke(null), new UtilityClosures.ReplyWithResult<T>(this.channel, this.builder));
       }
     }
 
@@ -937,7 +932,7 @@ namespace Garviro.REPL
         FSharpAsyncBuilder defaultAsyncBuilder = ExtraTopLevelOperators.DefaultAsyncBuilder;
         // The job is wrapped in `Delay`, so `asyncAction` is not started when the instruction is
         // built, only when the executor reaches it.
-        return SerialAsyncExecutorInstruction.NewExecuteAction(defaultAsyncBuilder.Delay<Unit>((FSharpFunc<Unit, FSharpAsync<Unit>>) new UtilityClosures.RunAndReply<T>(this.asyncAction, replyChannel, defaultAsyncBuilder)));
+        return SerialAsyncExecutorInstruction.NewExecuteAction(defaultAsyncBuilder.Delay<Unit>(new UtilityClosures.RunAndReply<T>(this.asyncAction, replyChannel, defaultAsyncBuilder)));
       }
     }
 
@@ -953,9 +948,8 @@ namespace Garviro.REPL
         this.builder = builder;
       }
 
-      public override FSharpAsync<Unit> Invoke(T _arg7)
+      public override FSharpAsync<Unit> Invoke(T message)
       {
-        T message = _arg7;
         this.channel.Reply(message);
         return this.builder.Zero();
       }
@@ -980,7 +974,7 @@ namespace Garviro.REPL
 
       public override FSharpAsync<Unit> Invoke(Unit unitVar)
       {
-        return this.builder.Bind<T, Unit>(this.asyncAction.Invoke((Unit) null), (FSharpFunc<T, FSharpAsync<Unit>>) new UtilityClosures.ReplyWithAsyncResult<T>(this.channel, this.builder));
+        return this.builder.Bind<T, Unit>(this.asyncAction.Invoke(null), new UtilityClosures.ReplyWithAsyncResult<T>(this.channel, this.builder));
       }
     }
 
@@ -995,7 +989,7 @@ namespace Garviro.REPL
         FSharpAsyncReplyChannel<T> replyChannel)
       {
         FSharpAsyncBuilder defaultAsyncBuilder = ExtraTopLevelOperators.DefaultAsyncBuilder;
-        return SerialAsyncExecutorInstruction.NewExecuteAction(defaultAsyncBuilder.Delay<Unit>((FSharpFunc<Unit, FSharpAsync<Unit>>) new UtilityClosures.RunAndReplyAsync<T>(this.asyncAction, replyChannel, defaultAsyncBuilder)));
+        return SerialAsyncExecutorInstruction.NewExecuteAction(defaultAsyncBuilder.Delay<Unit>(new UtilityClosures.RunAndReplyAsync<T>(this.asyncAction, replyChannel, defaultAsyncBuilder)));
       }
     }
 
@@ -1016,7 +1010,7 @@ namespace Garviro.REPL
       /// <summary>
       /// Takes the queued bytes under the queue's lock, at most `count` of them.
       /// </summary>
-      public override FSharpAsync<byte[]> Invoke(Unit unitVar) => this.builder.Return<byte[]>(Operators.Lock<Queue<byte>, byte[]>(this.stream.dataQueue, (FSharpFunc<Unit, byte[]>) new UtilityClosures.ReadInputBytes { stream = this.stream, count = this.count }));
+      public override FSharpAsync<byte[]> Invoke(Unit unitVar) => this.builder.Return<byte[]>(Operators.Lock<Queue<byte>, byte[]>(this.stream.dataQueue, new UtilityClosures.ReadInputBytes { stream = this.stream, count = this.count }));
     }
   }
 }
