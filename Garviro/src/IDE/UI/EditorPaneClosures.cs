@@ -42,11 +42,9 @@ namespace Garviro.IDE.UI {
       // are not created before they are needed.
       Resources . consoleStyle = LazyExtensions . Create < Style > ( new ConsoleStyleFactory ( ) );
       char [] newLineChars;
-      string value = Environment . NewLine;
-      string source = value;
       // The platform newline decides the terminator: "\r" alone gives CarriageReturn, "\r\n" gives
       // CarriageReturnNewline, and anything else, including "\n", gives Newline.
-      newLineChars = SeqModule . ToArray < char > ( source );
+      newLineChars = SeqModule . ToArray < char > ( Environment . NewLine );
       if ( newLineChars != null && newLineChars . Length == 1 && newLineChars [ 0 ] == '\r' ) {
         newLineTerminator = LineTerminator . CarriageReturn;
       }
@@ -82,14 +80,14 @@ namespace Garviro.IDE.UI {
         // and scroll bars shown only when needed. They are added in list order.
         Style style = new Style ( );
         FSharpList < Tuple < DependencyProperty , Object > > setters =
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . FontFamilyProperty , ( Object ) new FontFamily ( "Consolas" ) ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . FontSizeProperty , ( Object ) 12.0 ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . BackgroundProperty , ( Object ) Brushes . Black ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . ForegroundProperty , ( Object ) Brushes . White ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . IsReadOnlyProperty , ( Object ) true ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . IsReadOnlyCaretVisibleProperty , ( Object ) true ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . VerticalScrollBarVisibilityProperty , ( Object ) ScrollBarVisibility . Auto ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . HorizontalScrollBarVisibilityProperty , ( Object ) ScrollBarVisibility . Auto ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . FontFamilyProperty , new FontFamily ( "Consolas" ) ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . FontSizeProperty , 12.0 ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . BackgroundProperty , Brushes . Black ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . ForegroundProperty , Brushes . White ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . IsReadOnlyProperty , true ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . IsReadOnlyCaretVisibleProperty , true ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . VerticalScrollBarVisibilityProperty , ScrollBarVisibility . Auto ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . HorizontalScrollBarVisibilityProperty , ScrollBarVisibility . Auto ) ,
           FSharpList < Tuple < DependencyProperty , Object > > . Empty ) ) ) ) ) ) ) );
         // Adding setters mutates the style, so this has to happen before the style is sealed by
         // first use.
@@ -149,7 +147,7 @@ namespace Garviro.IDE.UI {
       public override bool Invoke ( TLeft x , TRight y ) {
         // Compares by reference identity only. Value types are boxed separately, so two equal
         // value-type arguments compare false.
-        return ReferenceEquals ( ( Object ) x , ( Object ) y );
+        return ReferenceEquals ( x , y );
       }
     }
     [ Serializable () ]
@@ -507,15 +505,14 @@ namespace Garviro.IDE.UI {
       public override FSharpOption < Tuple < TextSnapshotRange , IClassificationType , string >> Invoke ( TErrorInfo error ) {
         FSharpOption < Tuple < TextSnapshotRange , IClassificationType , string >> v;
         try {
-          TextPosition textPosition = new TextPosition ( error . startLine < 0 ? 0 : error . startLine , error . startColumn < 0 ? 0 : error . startColumn );
-          int offset = this . @this . editor . Document . CurrentSnapshot . PositionToOffset ( textPosition );
-          TextPosition textPosition2 = new TextPosition ( error . endLine < 0 ? 0 : error . endLine , error . endColumn < 0 ? 0 : error . endColumn );
-          int offset2 = this . @this . editor . Document . CurrentSnapshot . PositionToOffset ( textPosition2 );
-          TextRange textRange = new TextRange ( offset , offset2 );
+          TextPosition startPosition = new TextPosition ( error . startLine < 0 ? 0 : error . startLine , error . startColumn < 0 ? 0 : error . startColumn );
+          int startOffset = this . @this . editor . Document . CurrentSnapshot . PositionToOffset ( startPosition );
+          TextPosition endPosition = new TextPosition ( error . endLine < 0 ? 0 : error . endLine , error . endColumn < 0 ? 0 : error . endColumn );
+          int endOffset = this . @this . editor . Document . CurrentSnapshot . PositionToOffset ( endPosition );
+          TextRange textRange = new TextRange ( startOffset , endOffset );
           TextSnapshotRange range = new TextSnapshotRange ( this . @this . editor . Document . CurrentSnapshot , textRange );
           // Every severity other than TSeverity.Error is shown as a warning.
-          IClassificationType arg00 = error . severity == TSeverity . Error ? ClassificationTypes . CompilerError : ClassificationTypes . Warning;
-          IClassificationType classification = arg00;
+          IClassificationType classification = error . severity == TSeverity . Error ? ClassificationTypes . CompilerError : ClassificationTypes . Warning;
           v = FSharpOption < Tuple < TextSnapshotRange , IClassificationType , string >> . Some ( new Tuple < TextSnapshotRange , IClassificationType , string > ( range , classification , error . message ) );
         }
         catch ( Exception ) {
@@ -636,7 +633,7 @@ namespace Garviro.IDE.UI {
       internal BaseMenuItemsFactory ( ) {
       }
       public override IEnumerable < UIElement > Invoke ( Unit unitVar ) {
-        return ( IEnumerable < UIElement > ) ( Object ) Utilities2 . genBaseMenuItems ();
+        return Utilities2 . genBaseMenuItems ();
       }
     }
     [ Serializable ]
@@ -921,7 +918,7 @@ namespace Garviro.IDE.UI {
     internal class LanguageSetter : FSharpFunc < FSharpSyntaxLanguage , Unit > {
       public FSharpEditorPane @this;
       public override Unit Invoke ( FSharpSyntaxLanguage lang ) {
-        ( ( ICodeDocument ) this . @this . editor . Document ) . Language = ( ISyntaxLanguage ) lang;
+        ( ( ICodeDocument ) this . @this . editor . Document ) . Language = lang;
         return null;
       }
     }
