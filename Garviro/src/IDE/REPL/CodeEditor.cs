@@ -100,8 +100,8 @@ namespace Garviro.IDE.REPL
             Garviro.Utilities.WPF.AddCommand(panel, IDECommands.SwitchLanguage, new CodeEditorClosures.AlwaysCanExecuteAlt(), new CodeEditorClosures.SetLanguageFromParameter { owner = this });
             Garviro.Utilities.WPF.registerGlobalCommand(IDECommands.SwitchLanguage, new CodeEditorClosures.AlwaysCanExecuteAlt(), new CodeEditorClosures.SetLanguageFromParameter { owner = this });
 
-            Garviro.IDE.Env.IO.Out.Subscribe(new CodeEditorClosures.ConsoleBytesWriter(this));
-            Garviro.IDE.Env.IO.Error.Subscribe(new CodeEditorClosures.ConsoleBytesWriterAlt(this));
+            Garviro.IDE.Env.IO.Out.Subscribe(new CodeEditorClosures.OutBytesWriter(this));
+            Garviro.IDE.Env.IO.Error.Subscribe(new CodeEditorClosures.ErrorBytesWriter(this));
             References = references;
             runProcess();
         }
@@ -409,7 +409,7 @@ namespace Garviro.IDE.REPL
         }
     }
 
-    public static class Main2
+    public static class Program
     {
 
         /// <summary>

@@ -21,11 +21,11 @@ namespace Garviro.IDE.REPL
 {
     internal static class CodeEditorClosures
     {
-        internal class ConsoleBytesWriter : FSharpFunc<byte[], FSharpAsync<Unit>>
+        internal class OutBytesWriter : FSharpFunc<byte[], FSharpAsync<Unit>>
         {
             public CodeEditor owner;
 
-            internal ConsoleBytesWriter(CodeEditor owner)
+            internal OutBytesWriter(CodeEditor owner)
             {
                 this.owner = owner;
             }
@@ -36,11 +36,11 @@ namespace Garviro.IDE.REPL
             }
         }
 
-        internal class ConsoleBytesWriterAlt : FSharpFunc<byte[], FSharpAsync<Unit>>
+        internal class ErrorBytesWriter : FSharpFunc<byte[], FSharpAsync<Unit>>
         {
             public CodeEditor owner;
 
-            internal ConsoleBytesWriterAlt(CodeEditor owner)
+            internal ErrorBytesWriter(CodeEditor owner)
             {
                 this.owner = owner;
             }

@@ -42,7 +42,7 @@ namespace Garviro.IDE.UI
     }
 
     [CompilationMapping(SourceConstructFlags.Module)]
-    public static class Utilities2
+    public static class EditorMenus
     {
         /// <summary>
         /// The edit entries every editor's context menu starts with.

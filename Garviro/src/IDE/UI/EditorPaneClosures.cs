@@ -633,7 +633,7 @@ namespace Garviro.IDE.UI {
       internal BaseMenuItemsFactory ( ) {
       }
       public override IEnumerable < UIElement > Invoke ( Unit unitVar ) {
-        return Utilities2 . genBaseMenuItems ();
+        return EditorMenus . genBaseMenuItems ();
       }
     }
     [ Serializable ]
