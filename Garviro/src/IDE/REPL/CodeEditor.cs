@@ -110,9 +110,9 @@ namespace Garviro.IDE.REPL
         } }
         public global::Garviro.Utilities.Utilities.Either<string[], byte[]> compile(CompileTarget target)
         {
-            // Only the default target is built. Any other tag ends in FailWith, which throws
+            // Only the DLL target is built. Any other target ends in FailWith, which throws
             // before anything is written or compiled.
-            if (target.Tag == 0)
+            if (target.IsDLL)
             {
                 switch (fsharpEditorPane.GetLanguage().Tag)
                 {
@@ -141,7 +141,7 @@ namespace Garviro.IDE.REPL
                                     targetKind = "library";
                                     break;
                             }
-                            string extension = (target.Tag == 1 || target.Tag == 2) ? "exe" : "dll";
+                            string extension = (target.IsWinExe || target.IsExe) ? "exe" : "dll";
                             string outputPath = "C:\\CodeEditorFS." + extension;
                             string[] compilerArgs = Microsoft.FSharp.Collections.SeqModule.ToArray<string>(compilerArguments(targetKind, outputPath));
                             Tuple<TErrorInfo[], int> result = Garviro.CC.SourceServices.srcCodeServices.Compile(compilerArgs);
@@ -180,9 +180,9 @@ namespace Garviro.IDE.REPL
 
             RowDefinition row = bottomRow;
             global::System.Windows.GridLength height;
-            if (value.Tag == 0)
+            if (value.IsFSharp)
             {
-                // Returning to language tag 0 restores the saved pixel height, truncated by the
+                // Returning to F# restores the saved pixel height, truncated by the
                 // int cast (e.g. 123.7 becomes 123). If nothing was ever saved, the row takes one
                 // star.
                 FSharpOption<double> savedHeight = lastHeight;
@@ -192,9 +192,9 @@ namespace Garviro.IDE.REPL
                     height = Garviro.Utilities.GridLength.Stars(1);
             } else
             {
-                // The height is saved only when leaving tag 0. Switching between two other
+                // The height is saved only when leaving F#. Switching between two other
                 // languages would otherwise overwrite it with the collapsed height of 0.
-                if (prevLang.Tag == 0)
+                if (prevLang.IsFSharp)
                     lastHeight = FSharpOption<double>.Some(bottomRow.ActualHeight);
 
                 height = Garviro.Utilities.GridLength.Pixels(0);
@@ -276,9 +276,9 @@ namespace Garviro.IDE.REPL
         }
         internal void execText(string text)
         {
-            // Text is sent only for language tag 0 and only when a session sender exists in
+            // Text is sent only for F# and only when a session sender exists in
             // Model.f. Otherwise the call does nothing.
-            if (fsharpEditorPane.GetLanguage().Tag == 0)
+            if (fsharpEditorPane.GetLanguage().IsFSharp)
             {
                 Microsoft.FSharp.Core.OptionModule.Iterate<FSharpFunc<string, Unit>>(
                     FSharpFunc<FSharpFunc<string, Unit>, Unit>.FromConverter(send => send.Invoke(text)),

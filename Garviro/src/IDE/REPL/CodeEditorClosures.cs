@@ -362,9 +362,9 @@ namespace Garviro.IDE.REPL
 
             bool ICommand.CanExecute(object parameter)
             {
-                // Enabled only while the editor language is the union case with tag 0. Changing
+                // Enabled only while the editor language is F#. Changing
                 // the language raises CanExecuteChanged so WPF asks again.
-                return owner.fsharpEditorPane.GetLanguage().Tag == 0;
+                return owner.fsharpEditorPane.GetLanguage().IsFSharp;
             }
 
             void ICommand.Execute(object parameter)
@@ -402,8 +402,8 @@ namespace Garviro.IDE.REPL
 
             bool ICommand.CanExecute(object parameter)
             {
-                // Same tag 0 rule as the line command.
-                return owner.fsharpEditorPane.GetLanguage().Tag == 0;
+                // Same F# rule as the line command.
+                return owner.fsharpEditorPane.GetLanguage().IsFSharp;
             }
 
             void ICommand.Execute(object parameter)
@@ -520,8 +520,8 @@ namespace Garviro.IDE.REPL
 
             bool ICommand.CanExecute(object parameter)
             {
-                // Same tag 0 rule as the line and text commands.
-                return owner.fsharpEditorPane.GetLanguage().Tag == 0;
+                // Same F# rule as the line and text commands.
+                return owner.fsharpEditorPane.GetLanguage().IsFSharp;
             }
 
             void ICommand.Execute(object parameter)
