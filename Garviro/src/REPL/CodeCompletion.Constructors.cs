@@ -62,7 +62,7 @@ namespace Garviro.REPL {
     }
 
     partial class SquiggleTagSequence {
-      internal SquiggleTagSequence(FSharpSquiggleTagger @this, NormalizedTextSnapshotRangeCollection snapshotRanges, TextSnapshotRange snapshotRange, IClassificationType errorType, TextSnapshotRange errorRange, string _errorMessage, TextSnapshotRange translatedRange, SquiggleTag tag, Tuple<TextSnapshotRange, IClassificationType, string> matchValue, IEnumerator<TextSnapshotRange> @enum, IEnumerator<Tuple<TextSnapshotRange, IClassificationType, string>> enum0, int pc, TagSnapshotRange<ISquiggleTag> current) {
+      internal SquiggleTagSequence(FSharpSquiggleTagger @this, NormalizedTextSnapshotRangeCollection snapshotRanges, TextSnapshotRange snapshotRange, IClassificationType errorType, TextSnapshotRange errorRange, string _errorMessage, TextSnapshotRange translatedRange, SquiggleTag tag, Tuple<TextSnapshotRange, IClassificationType, string> matchValue, IEnumerator<TextSnapshotRange> @enum, IEnumerator<Tuple<TextSnapshotRange, IClassificationType, string>> errorEnumerator, int pc, TagSnapshotRange<ISquiggleTag> current) {
         this.@this = @this;
         this.snapshotRanges = snapshotRanges;
         this.snapshotRange = snapshotRange;
@@ -73,7 +73,7 @@ namespace Garviro.REPL {
         this.tag = tag;
         this.matchValue = matchValue;
         this.@enum = @enum;
-        this.enum0 = enum0;
+        this.errorEnumerator = errorEnumerator;
         this.pc = pc;
         this.current = current;
       }
@@ -112,7 +112,7 @@ namespace Garviro.REPL {
     }
 
     partial class TokenSequence {
-      internal TokenSequence(FSharpLexer @this, int min, int max, ITextSnapshot snapshot, int i, IEnumerator<int> @enum, Tuple<FSharpToken, MyLexicalScopeStateNode> v, IEnumerator<Tuple<FSharpToken, MyLexicalScopeStateNode>> enum0, int pc, Tuple<FSharpToken, MyLexicalScopeStateNode> current) {
+      internal TokenSequence(FSharpLexer @this, int min, int max, ITextSnapshot snapshot, int i, IEnumerator<int> @enum, Tuple<FSharpToken, MyLexicalScopeStateNode> v, IEnumerator<Tuple<FSharpToken, MyLexicalScopeStateNode>> lineTokenEnumerator, int pc, Tuple<FSharpToken, MyLexicalScopeStateNode> current) {
         this.@this = @this;
         this.min = min;
         this.max = max;
@@ -120,7 +120,7 @@ namespace Garviro.REPL {
         this.i = i;
         this.@enum = @enum;
         this.v = v;
-        this.enum0 = enum0;
+        this.lineTokenEnumerator = lineTokenEnumerator;
         this.pc = pc;
         this.current = current;
       }

@@ -192,7 +192,7 @@ namespace Garviro.REPL {
       public IEnumerator<TextSnapshotRange> @enum;
 
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public IEnumerator<Tuple<TextSnapshotRange, IClassificationType, string>> enum0;
+      public IEnumerator<Tuple<TextSnapshotRange, IClassificationType, string>> errorEnumerator;
 
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public int pc;
@@ -233,17 +233,17 @@ namespace Garviro.REPL {
             snapshotRange = @enum.Current;
             // currentErrors is enumerated again for every requested range. With R ranges and E
             // errors the cost is R×E translations, for example 3 ranges × 50 errors = 150.
-            enum0 = ((IEnumerable<Tuple<TextSnapshotRange, IClassificationType, string>>)@this.currentErrors).GetEnumerator();
+            errorEnumerator = ((IEnumerable<Tuple<TextSnapshotRange, IClassificationType, string>>)@this.currentErrors).GetEnumerator();
             pc = 2;
           }
-          if (!enum0.MoveNext()) {
+          if (!errorEnumerator.MoveNext()) {
             pc = 1;
-            LanguagePrimitives.IntrinsicFunctions.Dispose(enum0);
-            enum0 = null;
+            LanguagePrimitives.IntrinsicFunctions.Dispose(errorEnumerator);
+            errorEnumerator = null;
             snapshotRange = default(TextSnapshotRange);
             continue;
           }
-          matchValue = enum0.Current;
+          matchValue = errorEnumerator.Current;
           errorType = matchValue.Item2;
           errorRange = matchValue.Item1;
           _errorMessage = matchValue.Item3;
@@ -292,7 +292,7 @@ namespace Garviro.REPL {
                 break;
               default:
                 pc = 1;
-                LanguagePrimitives.IntrinsicFunctions.Dispose(enum0);
+                LanguagePrimitives.IntrinsicFunctions.Dispose(errorEnumerator);
                 pc = 4;
                 LanguagePrimitives.IntrinsicFunctions.Dispose(@enum);
                 break;
@@ -1646,7 +1646,7 @@ namespace Garviro.REPL {
       public Tuple<FSharpToken, MyLexicalScopeStateNode> v;
 
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public IEnumerator<Tuple<FSharpToken, MyLexicalScopeStateNode>> enum0;
+      public IEnumerator<Tuple<FSharpToken, MyLexicalScopeStateNode>> lineTokenEnumerator;
 
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public int pc;
@@ -1675,18 +1675,18 @@ namespace Garviro.REPL {
               break;
             }
             i = @enum.Current;
-            enum0 = @this.tokenizeLine(i, snapshot).GetEnumerator();
+            lineTokenEnumerator = @this.tokenizeLine(i, snapshot).GetEnumerator();
             pc = 2;
           }
-          if (enum0.MoveNext()) {
-            v = enum0.Current;
+          if (lineTokenEnumerator.MoveNext()) {
+            v = lineTokenEnumerator.Current;
             pc = 3;
             current = v;
             return 1;
           }
           pc = 1;
-          LanguagePrimitives.IntrinsicFunctions.Dispose(enum0);
-          enum0 = null;
+          LanguagePrimitives.IntrinsicFunctions.Dispose(lineTokenEnumerator);
+          lineTokenEnumerator = null;
           i = 0;
         }
         current = null;
@@ -1709,7 +1709,7 @@ namespace Garviro.REPL {
                 break;
               default:
                 pc = 1;
-                LanguagePrimitives.IntrinsicFunctions.Dispose(enum0);
+                LanguagePrimitives.IntrinsicFunctions.Dispose(lineTokenEnumerator);
                 pc = 4;
                 LanguagePrimitives.IntrinsicFunctions.Dispose(@enum);
                 break;
