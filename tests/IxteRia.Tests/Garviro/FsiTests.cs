@@ -35,7 +35,7 @@ namespace IxteRia.Tests.Garviro
                 var watch = Stopwatch.StartNew();
                 while (System.AppDomain.CurrentDomain.GetData("looping") == null && watch.ElapsedMilliseconds < 60000)
                     Thread.Sleep(100);
-                FSI.interupt();
+                FSI.interrupt();
                 Assert.Contains("- Interrupt", ReadUntil(IO.Error, "- Interrupt"));
 
                 FSI.execute("let x = 40 + 2");
@@ -51,7 +51,7 @@ namespace IxteRia.Tests.Garviro
             }
             finally
             {
-                FSI.interupt();
+                FSI.interrupt();
                 FSI.stop();
             }
         }

@@ -25,18 +25,16 @@ namespace Garviro.IDE.Env {
         /// </summary>
         public static void stop() {
             if (disposable != null) {
-                var x = disposable.Value;
-                x.Dispose();
+                disposable.Value.Dispose();
             }
         }
         /// <summary>
         /// Interrupts the code the session is evaluating. It does nothing until a session has been
         /// created.
         /// </summary>
-        public static void interupt() {
+        public static void interrupt() {
             if (fsi != null) {
-                var x = fsi.Value;
-                x.Interrupt();
+                fsi.Value.Interrupt();
             }
         }
         public static void start(string[] args) {

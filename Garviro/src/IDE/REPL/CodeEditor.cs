@@ -90,7 +90,7 @@ namespace Garviro.IDE.REPL
 
             // Bound on the panel, the commands work wherever it sits (a window or a task pane).
             FSharpFunc<Unit, Unit> resetFsi = FSharpFunc<Unit, Unit>.FromConverter(unit => new CodeEditorClosures.RunProcessClick { owner = this }.Invoke(null));
-            FSharpFunc<Unit, Unit> interruptFsi = FSharpFunc<Unit, Unit>.FromConverter(unit => { Garviro.IDE.Env.FSI.interupt(); return null; });
+            FSharpFunc<Unit, Unit> interruptFsi = FSharpFunc<Unit, Unit>.FromConverter(unit => { Garviro.IDE.Env.FSI.interrupt(); return null; });
             SeqModule.Iterate<Tuple<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>>(new CodeEditorClosures.RegisterCommand { owner = this }, new[] {
                 Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunSelected, new CodeEditorClosures.ExecHighlightedAction(this)),
                 Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunLine, new CodeEditorClosures.ExecLineAction(this)),

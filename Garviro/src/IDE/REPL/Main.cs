@@ -249,7 +249,7 @@ public static class Main
 
     public override Unit Invoke(Unit unitVar0)
     {
-      if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<bool?>(openDialog.ShowDialog(), new Nullable<bool>(true)))
+      if (openDialog.ShowDialog() == true)
       {
         return openFilePath.Invoke(openDialog.FileName);
       }
@@ -276,7 +276,7 @@ public static class Main
 
     public override Unit Invoke(Unit unitVar0)
     {
-      if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<bool?>(saveFileDialog.ShowDialog(), new Nullable<bool>(true)))
+      if (saveFileDialog.ShowDialog() == true)
       {
         string filename = saveFileDialog.FileName;
 
@@ -473,7 +473,7 @@ public static class Main
 
       // ShowDialog returns a nullable bool, and only an explicit true counts as confirmation. On
       // cancel (false or null), nothing is compiled and nothing is written.
-      if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<bool?>(saveFileDialog.ShowDialog(), new Nullable<bool>(true)))
+      if (saveFileDialog.ShowDialog() == true)
       {
         // Compilation starts only after the user has picked an output path. Right holds the
         // assembly bytes and Left holds the compiler's error messages.
@@ -727,7 +727,7 @@ public static class Main
     /// </summary>
     public override Unit Invoke(Unit unitVar0)
     {
-      if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<Application>(Application.Current, null))
+      if (Application.Current == null)
       {
         Application application = new Application();
 
