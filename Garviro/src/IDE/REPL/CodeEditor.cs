@@ -14,7 +14,7 @@ using System.CodeDom.Compiler;
 namespace Garviro.IDE.REPL
 {
     [global::System.SerializableAttribute]
-    public partial class CodeEditor : object
+    public partial class CodeEditor
     {
         internal bool inProcessFSI;
         internal string[] dirs;
@@ -419,7 +419,7 @@ namespace Garviro.IDE.REPL
         [global::Microsoft.FSharp.Core.EntryPointAttribute]
         public static int main(string[] @args)
         {
-            global::System.Windows.Window window = (global::Garviro.IDE.REPL.Main.createWindow());
+            global::System.Windows.Window window = global::Garviro.IDE.REPL.Main.createWindow();
             global::System.Windows.Application app = new global::System.Windows.Application();
             return app.Run(window);
         }
