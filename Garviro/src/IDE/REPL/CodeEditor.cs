@@ -14,7 +14,7 @@ using System.CodeDom.Compiler;
 namespace Garviro.IDE.REPL
 {
     [global::System.SerializableAttribute]
-    public partial class CodeEditor : object
+    public partial class CodeEditor
     {
         internal bool inProcessFSI;
         internal string[] dirs;
@@ -28,7 +28,7 @@ namespace Garviro.IDE.REPL
         internal string name;
         internal global::System.Windows.Controls.Grid panel;
         internal global::System.Windows.Controls.RowDefinition bottomRow;
-        internal FSharpOption<double> lastHight;
+        internal FSharpOption<double> lastHeight;
         internal bool scriptToggled;
         internal global::Microsoft.Win32.SaveFileDialog saveCompileDialog;
         internal global::System.Windows.Controls.Menu menu;
@@ -39,7 +39,7 @@ namespace Garviro.IDE.REPL
         public CodeEditor(string[] references, string[] directories, bool inProcess)
         {
             // The UI module's initialiser creates the IDE commands and the console style.
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::l.ad.UI.Editor.REPL).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::Garviro.IDE.UI.EditorPaneClosures).TypeHandle);
             @this = new FSharpRef<CodeEditor>(this);
             inProcessFSI = inProcess;
             dirs = directories;
@@ -54,54 +54,54 @@ namespace Garviro.IDE.REPL
             // The console row collapses for C# and VB (see Language); the splitter resizes it.
             panel = new Grid { AllowDrop = true };
             bottomRow = new RowDefinition { Height = Garviro.Utilities.GridLength.Stars(1) };
-            SeqModule.Iterate<RowDefinition>(new l.ad.REPL.AddRowDefinition { owner = this }, new[] { new RowDefinition { Height = Garviro.Utilities.GridLength.Stars(3) }, new RowDefinition { Height = GridLength.Auto }, bottomRow });
+            SeqModule.Iterate<RowDefinition>(new CodeEditorClosures.AddRowDefinition { owner = this }, new[] { new RowDefinition { Height = Garviro.Utilities.GridLength.Stars(3) }, new RowDefinition { Height = GridLength.Auto }, bottomRow });
             GridSplitter splitter = new GridSplitter { Height = 4, HorizontalAlignment = HorizontalAlignment.Stretch, ResizeBehavior = GridResizeBehavior.PreviousAndNext };
             Garviro.Utilities.XamlHelpers.addChildren<Grid, UIElement>(panel, new UIElement[] { fsharpEditorPane, Garviro.Utilities.Grid.setRow<UIElement>(1, splitter), Garviro.Utilities.Grid.setRow<UIElement>(2, console) });
-            panel.DragOver += new l.ad.REPL.DragOverHandler().Invoke;
-            panel.Drop += new l.ad.REPL.FileDropHandler(new l.ad.REPL.OpenFile { owner = this }).Invoke;
+            panel.DragOver += new CodeEditorClosures.DragOverHandler().Invoke;
+            panel.Drop += new CodeEditorClosures.FileDropHandler(new CodeEditorClosures.OpenFile { owner = this }).Invoke;
 
             // Each menu command asks again whether it can run when the language or the selection
             // changes.
             FastSyntaxEditor editor = fsharpEditorPane.editor;
             FSharpEvent<EventHandler, EventArgs> lineChanged = new FSharpEvent<EventHandler, EventArgs>(), textChanged = new FSharpEvent<EventHandler, EventArgs>(), selectionChanged = new FSharpEvent<EventHandler, EventArgs>(), scriptChanged = new FSharpEvent<EventHandler, EventArgs>(), referencesChanged = new FSharpEvent<EventHandler, EventArgs>();
-            FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorDocumentLanguageChangedEventArgs, Unit>[] languageTriggers = { new l.ad.REPL.LineCommandLanguageTrigger(lineChanged), new l.ad.REPL.TextCommandLanguageTrigger(textChanged), new l.ad.REPL.SelectionCommandLanguageTrigger(selectionChanged), new l.ad.REPL.ScriptCommandLanguageTrigger(scriptChanged) };
+            FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorDocumentLanguageChangedEventArgs, Unit>[] languageTriggers = { new CodeEditorClosures.LineCommandLanguageTrigger(lineChanged), new CodeEditorClosures.TextCommandLanguageTrigger(textChanged), new CodeEditorClosures.SelectionCommandLanguageTrigger(selectionChanged), new CodeEditorClosures.ScriptCommandLanguageTrigger(scriptChanged) };
             editor.DocumentLanguageChanged += (sender, e) => ArrayModule.Iterate(FSharpFunc<FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorDocumentLanguageChangedEventArgs, Unit>, Unit>.FromConverter(trigger => trigger.Invoke(e)), languageTriggers);
-            FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorViewSelectionEventArgs, Unit> selectionTrigger = new l.ad.REPL.SelectionChangedTrigger(selectionChanged);
+            FSharpFunc<ActiproSoftware.Windows.Controls.SyntaxEditor.EditorViewSelectionEventArgs, Unit> selectionTrigger = new CodeEditorClosures.SelectionChangedTrigger(selectionChanged);
             editor.ViewSelectionChanged += (sender, e) => selectionTrigger.Invoke(e);
 
             // Checked is compiled mode: a click flips IsChecked before the command reads it.
-            MenuItem script = new MenuItem { Header = "_Compiled", IsCheckable = true, IsChecked = true, Command = new l.ad.REPL.ToggleScriptCommand { owner = this, canExecuteChanged = scriptChanged } };
+            MenuItem script = new MenuItem { Header = "_Compiled", IsCheckable = true, IsChecked = true, Command = new CodeEditorClosures.ToggleScriptCommand { owner = this, canExecuteChanged = scriptChanged } };
             script.CommandParameter = script;
             MenuItem kill = new MenuItem { Header = "_Kill" };
-            kill.Click += (sender, e) => new l.ad.REPL.KillFsiClick { owner = this }.Invoke(e);
+            kill.Click += (sender, e) => new CodeEditorClosures.KillFsiClick { owner = this }.Invoke(e);
             MenuItem library = new MenuItem { Header = "_Library" };
-            library.Click += (sender, e) => new l.ad.REPL.CompileDllClick { owner = this }.Invoke(e);
+            library.Click += (sender, e) => new CodeEditorClosures.CompileDllClick { owner = this }.Invoke(e);
             menu = Garviro.Utilities.XamlHelpers.addItems<Menu, MenuItem>(new Menu(), new[] {
                 Garviro.Utilities.XamlHelpers.addItems<MenuItem, MenuItem>(new MenuItem { Header = "_Run" }, new[] {
-                    new MenuItem { Header = "_Selected", Command = new l.ad.REPL.ExecSelectionCommand { owner = this, editor = editor, canExecuteChanged = selectionChanged } },
-                    new MenuItem { Header = "_Line", Command = new l.ad.REPL.ExecLineCommand { owner = this, canExecuteChanged = lineChanged } },
-                    new MenuItem { Header = "_Document", Command = new l.ad.REPL.ExecTextCommand { owner = this, canExecuteChanged = textChanged } },
-                    new MenuItem { Header = "Load R_eferences", Command = new l.ad.REPL.LoadReferencesCommand { owner = this, canExecuteChanged = referencesChanged } },
+                    new MenuItem { Header = "_Selected", Command = new CodeEditorClosures.ExecSelectionCommand { owner = this, editor = editor, canExecuteChanged = selectionChanged } },
+                    new MenuItem { Header = "_Line", Command = new CodeEditorClosures.ExecLineCommand { owner = this, canExecuteChanged = lineChanged } },
+                    new MenuItem { Header = "_Document", Command = new CodeEditorClosures.ExecTextCommand { owner = this, canExecuteChanged = textChanged } },
+                    new MenuItem { Header = "Load R_eferences", Command = new CodeEditorClosures.LoadReferencesCommand { owner = this, canExecuteChanged = referencesChanged } },
                     script }),
                 Garviro.Utilities.XamlHelpers.addItems<MenuItem, MenuItem>(new MenuItem { Header = "_Interactive" }, new[] { new MenuItem { Command = IDECommands.InterruptBuiltInFSI, CommandTarget = panel }, new MenuItem { Command = IDECommands.ResetBuiltInFSI, CommandTarget = panel }, kill }),
                 Garviro.Utilities.XamlHelpers.addItems<MenuItem, MenuItem>(new MenuItem { Header = "_Compile" }, new[] { library }) });
-            Tuple<int, int, int, int, double>[] stops = ArrayModule.Map<Tuple<int, double>, Tuple<int, int, int, int, double>>(new l.ad.REPL.ToGreyArgb(), new[] { Tuple.Create(250, 0.0), Tuple.Create(215, 1.0) });
+            Tuple<int, int, int, int, double>[] stops = ArrayModule.Map<Tuple<int, double>, Tuple<int, int, int, int, double>>(new CodeEditorClosures.ToGreyArgb(), new[] { Tuple.Create(250, 0.0), Tuple.Create(215, 1.0) });
             menu.Background = new global::System.Windows.Media.LinearGradientBrush(Garviro.Utilities.WPF.toGradientStops(stops), new Point(Garviro.Utilities.LinearGradientBrush.startPoint.Item1, Garviro.Utilities.LinearGradientBrush.startPoint.Item2), new Point(Garviro.Utilities.LinearGradientBrush.endPoint.Item1, Garviro.Utilities.LinearGradientBrush.endPoint.Item2));
 
             // Bound on the panel, the commands work wherever it sits (a window or a task pane).
-            FSharpFunc<Unit, Unit> resetFsi = FSharpFunc<Unit, Unit>.FromConverter(unit => new l.ad.REPL.RunProcessClick { owner = this }.Invoke(null));
-            FSharpFunc<Unit, Unit> interruptFsi = FSharpFunc<Unit, Unit>.FromConverter(unit => { Garviro.IDE.Env.FSI.interupt(); return null; });
-            SeqModule.Iterate<Tuple<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>>(new l.ad.REPL.RegisterCommand { owner = this }, new[] {
-                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunSelected, new l.ad.REPL.ExecHighlightedAction(this)),
-                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunLine, new l.ad.REPL.ExecLineAction(this)),
-                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunDocument, new l.ad.REPL.ExecTextAction(this)),
+            FSharpFunc<Unit, Unit> resetFsi = FSharpFunc<Unit, Unit>.FromConverter(unit => new CodeEditorClosures.RunProcessClick { owner = this }.Invoke(null));
+            FSharpFunc<Unit, Unit> interruptFsi = FSharpFunc<Unit, Unit>.FromConverter(unit => { Garviro.IDE.Env.FSI.interrupt(); return null; });
+            SeqModule.Iterate<Tuple<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>>(new CodeEditorClosures.RegisterCommand { owner = this }, new[] {
+                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunSelected, new CodeEditorClosures.ExecHighlightedAction(this)),
+                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunLine, new CodeEditorClosures.ExecLineAction(this)),
+                Tuple.Create<System.Windows.Input.RoutedUICommand, FSharpFunc<Unit, Unit>>(IDECommands.RunDocument, new CodeEditorClosures.ExecTextAction(this)),
                 Tuple.Create(IDECommands.ResetBuiltInFSI, resetFsi),
                 Tuple.Create(IDECommands.InterruptBuiltInFSI, interruptFsi) });
-            Garviro.Utilities.WPF.AddCommand(panel, IDECommands.SwitchLanguage, new l.ad.REPL.AlwaysCanExecuteAlt(), new l.ad.REPL.SetLanguageFromParameter { owner = this });
-            Garviro.Utilities.WPF.registerGlobalCommand(IDECommands.SwitchLanguage, new l.ad.REPL.AlwaysCanExecuteAlt(), new l.ad.REPL.SetLanguageFromParameter { owner = this });
+            Garviro.Utilities.WPF.AddCommand(panel, IDECommands.SwitchLanguage, new CodeEditorClosures.AlwaysCanExecuteAlt(), new CodeEditorClosures.SetLanguageFromParameter { owner = this });
+            Garviro.Utilities.WPF.registerGlobalCommand(IDECommands.SwitchLanguage, new CodeEditorClosures.AlwaysCanExecuteAlt(), new CodeEditorClosures.SetLanguageFromParameter { owner = this });
 
-            Garviro.IDE.Env.IO.Out.Subscribe(new l.ad.REPL.ConsoleBytesWriter(this));
-            Garviro.IDE.Env.IO.Error.Subscribe(new l.ad.REPL.ConsoleBytesWriterAlt(this));
+            Garviro.IDE.Env.IO.Out.Subscribe(new CodeEditorClosures.OutBytesWriter(this));
+            Garviro.IDE.Env.IO.Error.Subscribe(new CodeEditorClosures.ErrorBytesWriter(this));
             References = references;
             runProcess();
         }
@@ -110,9 +110,9 @@ namespace Garviro.IDE.REPL
         } }
         public global::Garviro.Utilities.Utilities.Either<string[], byte[]> compile(CompileTarget target)
         {
-            // Only the default target is built. Any other tag ends in FailWith, which throws
+            // Only the DLL target is built. Any other target ends in FailWith, which throws
             // before anything is written or compiled.
-            if (target.Tag == 0)
+            if (target.IsDLL)
             {
                 switch (fsharpEditorPane.GetLanguage().Tag)
                 {
@@ -141,7 +141,7 @@ namespace Garviro.IDE.REPL
                                     targetKind = "library";
                                     break;
                             }
-                            string extension = (target.Tag == 1 || target.Tag == 2) ? "exe" : "dll";
+                            string extension = (target.IsWinExe || target.IsExe) ? "exe" : "dll";
                             string outputPath = "C:\\CodeEditorFS." + extension;
                             string[] compilerArgs = Microsoft.FSharp.Collections.SeqModule.ToArray<string>(compilerArguments(targetKind, outputPath));
                             Tuple<TErrorInfo[], int> result = Garviro.CC.SourceServices.srcCodeServices.Compile(compilerArgs);
@@ -180,22 +180,22 @@ namespace Garviro.IDE.REPL
 
             RowDefinition row = bottomRow;
             global::System.Windows.GridLength height;
-            if (value.Tag == 0)
+            if (value.IsFSharp)
             {
-                // Returning to language tag 0 restores the saved pixel height, truncated by the
+                // Returning to F# restores the saved pixel height, truncated by the
                 // int cast (e.g. 123.7 becomes 123). If nothing was ever saved, the row takes one
                 // star.
-                FSharpOption<double> savedHeight = lastHight;
+                FSharpOption<double> savedHeight = lastHeight;
                 if (savedHeight != null)
                     height = Garviro.Utilities.GridLength.Pixels((int)savedHeight.Value);
                 else
                     height = Garviro.Utilities.GridLength.Stars(1);
             } else
             {
-                // The height is saved only when leaving tag 0. Switching between two other
+                // The height is saved only when leaving F#. Switching between two other
                 // languages would otherwise overwrite it with the collapsed height of 0.
-                if (prevLang.Tag == 0)
-                    lastHight = FSharpOption<double>.Some(bottomRow.ActualHeight);
+                if (prevLang.IsFSharp)
+                    lastHeight = FSharpOption<double>.Some(bottomRow.ActualHeight);
 
                 height = Garviro.Utilities.GridLength.Pixels(0);
             }
@@ -262,11 +262,11 @@ namespace Garviro.IDE.REPL
         {
             runProcess();
         }
-        internal FSharpAsync<Unit> f2(byte[] ttext)
+        internal FSharpAsync<Unit> appendOutputBytes(byte[] bytes)
         {
             global::Microsoft.FSharp.Control.FSharpAsyncBuilder builder = global::Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder;
-            // Delay defers f2Body until the async workflow is started.
-            return builder.Delay<Unit>(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(unit => f2Body(ttext, builder)));
+            // Delay defers appendOutputBytesBody until the async workflow is started.
+            return builder.Delay<Unit>(FSharpFunc<Unit, FSharpAsync<Unit>>.FromConverter(unit => appendOutputBytesBody(bytes, builder)));
         }
         internal void @out(string text)
         {
@@ -276,9 +276,9 @@ namespace Garviro.IDE.REPL
         }
         internal void execText(string text)
         {
-            // Text is sent only for language tag 0 and only when a session sender exists in
+            // Text is sent only for F# and only when a session sender exists in
             // Model.f. Otherwise the call does nothing.
-            if (fsharpEditorPane.GetLanguage().Tag == 0)
+            if (fsharpEditorPane.GetLanguage().IsFSharp)
             {
                 Microsoft.FSharp.Core.OptionModule.Iterate<FSharpFunc<string, Unit>>(
                     FSharpFunc<FSharpFunc<string, Unit>, Unit>.FromConverter(send => send.Invoke(text)),
@@ -293,7 +293,7 @@ namespace Garviro.IDE.REPL
         {
             execText(fsharpEditorPane.GetLineAndShiftDown());
         }
-        internal void execText2()
+        internal void execDocument()
         {
             execText(fsharpEditorPane.Text);
         }
@@ -409,7 +409,7 @@ namespace Garviro.IDE.REPL
         }
     }
 
-    public static class Main2
+    public static class Program
     {
 
         /// <summary>
@@ -419,7 +419,7 @@ namespace Garviro.IDE.REPL
         [global::Microsoft.FSharp.Core.EntryPointAttribute]
         public static int main(string[] @args)
         {
-            global::System.Windows.Window window = (global::Garviro.IDE.REPL.Main.createWindow());
+            global::System.Windows.Window window = global::Garviro.IDE.REPL.Main.createWindow();
             global::System.Windows.Application app = new global::System.Windows.Application();
             return app.Run(window);
         }

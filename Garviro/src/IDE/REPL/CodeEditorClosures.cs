@@ -15,40 +15,39 @@ using Microsoft.FSharp.Compiler.SourceCodeServices;
 using Garviro.CC;
 using Garviro.IDE.UI;
 using Garviro.Utilities;
-using CodeEditor = Garviro.IDE.REPL.CodeEditor;
 using Language = Garviro.IDE.UI.Model.Language;
 
-namespace l.ad
+namespace Garviro.IDE.REPL
 {
-    internal static class REPL
+    internal static class CodeEditorClosures
     {
-        internal class ConsoleBytesWriter : FSharpFunc<byte[], FSharpAsync<Unit>>
+        internal class OutBytesWriter : FSharpFunc<byte[], FSharpAsync<Unit>>
         {
             public CodeEditor owner;
 
-            internal ConsoleBytesWriter(CodeEditor owner)
+            internal OutBytesWriter(CodeEditor owner)
             {
                 this.owner = owner;
             }
 
             public override FSharpAsync<Unit> Invoke(byte[] bytes)
             {
-                return owner.f2(bytes);
+                return owner.appendOutputBytes(bytes);
             }
         }
 
-        internal class ConsoleBytesWriterAlt : FSharpFunc<byte[], FSharpAsync<Unit>>
+        internal class ErrorBytesWriter : FSharpFunc<byte[], FSharpAsync<Unit>>
         {
             public CodeEditor owner;
 
-            internal ConsoleBytesWriterAlt(CodeEditor owner)
+            internal ErrorBytesWriter(CodeEditor owner)
             {
                 this.owner = owner;
             }
 
             public override FSharpAsync<Unit> Invoke(byte[] bytes)
             {
-                return owner.f2(bytes);
+                return owner.appendOutputBytes(bytes);
             }
         }
 
@@ -96,7 +95,7 @@ namespace l.ad
 
             public override Unit Invoke(Unit unit)
             {
-                owner.execText2();
+                owner.execDocument();
                 return null;
             }
         }
@@ -363,9 +362,9 @@ namespace l.ad
 
             bool ICommand.CanExecute(object parameter)
             {
-                // Enabled only while the editor language is the union case with tag 0. Changing
+                // Enabled only while the editor language is F#. Changing
                 // the language raises CanExecuteChanged so WPF asks again.
-                return owner.fsharpEditorPane.GetLanguage().Tag == 0;
+                return owner.fsharpEditorPane.GetLanguage().IsFSharp;
             }
 
             void ICommand.Execute(object parameter)
@@ -403,13 +402,13 @@ namespace l.ad
 
             bool ICommand.CanExecute(object parameter)
             {
-                // Same tag 0 rule as the line command.
-                return owner.fsharpEditorPane.GetLanguage().Tag == 0;
+                // Same F# rule as the line command.
+                return owner.fsharpEditorPane.GetLanguage().IsFSharp;
             }
 
             void ICommand.Execute(object parameter)
             {
-                owner.execText2();
+                owner.execDocument();
             }
 
             event EventHandler ICommand.CanExecuteChanged
@@ -521,8 +520,8 @@ namespace l.ad
 
             bool ICommand.CanExecute(object parameter)
             {
-                // Same tag 0 rule as the line and text commands.
-                return owner.fsharpEditorPane.GetLanguage().Tag == 0;
+                // Same F# rule as the line and text commands.
+                return owner.fsharpEditorPane.GetLanguage().IsFSharp;
             }
 
             void ICommand.Execute(object parameter)
@@ -637,7 +636,7 @@ namespace l.ad
 
             public override Unit Invoke(T value)
             {
-                owner.execText2();
+                owner.execDocument();
                 return null;
             }
         }

@@ -1,4 +1,4 @@
-namespace l.ad.UI.Editor {
+namespace Garviro.IDE.UI {
   using ActiproSoftware.Text;
   using ActiproSoftware.Windows.Controls.SyntaxEditor;
   using Microsoft.FSharp.Collections;
@@ -18,15 +18,14 @@ namespace l.ad.UI.Editor {
   using System.Windows.Media;
   using Garviro.CC;
   using static Garviro.CC.SourceServices;
-  using Garviro.IDE.UI;
   using Garviro.Utilities;
-  internal static partial class REPL {
+  internal static partial class EditorPaneClosures {
     [ DebuggerBrowsable ( DebuggerBrowsableState.Never ) ]
     internal static readonly LineTerminator newLineTerminator;
     /// <summary>
     /// Each command is created exactly once here.
     /// </summary>
-    static REPL () {
+    static EditorPaneClosures () {
       IDECommands . runSelected = new RoutedUICommand ( "Run Selected" , "RunSelected" , typeof ( IDECommands ) );
       IDECommands . runLine = new RoutedUICommand ( "Run Line" , "RunLine" , typeof ( IDECommands ) );
       IDECommands . runDocument = new RoutedUICommand ( "Run Document" , "RunDocument" , typeof ( IDECommands ) );
@@ -43,11 +42,9 @@ namespace l.ad.UI.Editor {
       // are not created before they are needed.
       Resources . consoleStyle = LazyExtensions . Create < Style > ( new ConsoleStyleFactory ( ) );
       char [] newLineChars;
-      string value = Environment . NewLine;
-      string source = value;
       // The platform newline decides the terminator: "\r" alone gives CarriageReturn, "\r\n" gives
       // CarriageReturnNewline, and anything else, including "\n", gives Newline.
-      newLineChars = SeqModule . ToArray < char > ( source );
+      newLineChars = SeqModule . ToArray < char > ( Environment . NewLine );
       if ( newLineChars != null && newLineChars . Length == 1 && newLineChars [ 0 ] == '\r' ) {
         newLineTerminator = LineTerminator . CarriageReturn;
       }
@@ -83,14 +80,14 @@ namespace l.ad.UI.Editor {
         // and scroll bars shown only when needed. They are added in list order.
         Style style = new Style ( );
         FSharpList < Tuple < DependencyProperty , Object > > setters =
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . FontFamilyProperty , ( Object ) new FontFamily ( "Consolas" ) ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . FontSizeProperty , ( Object ) 12.0 ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . BackgroundProperty , ( Object ) Brushes . Black ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . ForegroundProperty , ( Object ) Brushes . White ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . IsReadOnlyProperty , ( Object ) true ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . IsReadOnlyCaretVisibleProperty , ( Object ) true ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . VerticalScrollBarVisibilityProperty , ( Object ) ScrollBarVisibility . Auto ) ,
-          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . HorizontalScrollBarVisibilityProperty , ( Object ) ScrollBarVisibility . Auto ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . FontFamilyProperty , new FontFamily ( "Consolas" ) ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . FontSizeProperty , 12.0 ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . BackgroundProperty , Brushes . Black ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( Control . ForegroundProperty , Brushes . White ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . IsReadOnlyProperty , true ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . IsReadOnlyCaretVisibleProperty , true ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . VerticalScrollBarVisibilityProperty , ScrollBarVisibility . Auto ) ,
+          FSharpList < Tuple < DependencyProperty , Object > > . Cons ( Tuple . Create < DependencyProperty , Object > ( TextBoxBase . HorizontalScrollBarVisibilityProperty , ScrollBarVisibility . Auto ) ,
           FSharpList < Tuple < DependencyProperty , Object > > . Empty ) ) ) ) ) ) ) );
         // Adding setters mutates the style, so this has to happen before the style is sealed by
         // first use.
@@ -150,7 +147,7 @@ namespace l.ad.UI.Editor {
       public override bool Invoke ( TLeft x , TRight y ) {
         // Compares by reference identity only. Value types are boxed separately, so two equal
         // value-type arguments compare false.
-        return ReferenceEquals ( ( Object ) x , ( Object ) y );
+        return ReferenceEquals ( x , y );
       }
     }
     [ Serializable () ]
@@ -508,15 +505,14 @@ namespace l.ad.UI.Editor {
       public override FSharpOption < Tuple < TextSnapshotRange , IClassificationType , string >> Invoke ( TErrorInfo error ) {
         FSharpOption < Tuple < TextSnapshotRange , IClassificationType , string >> v;
         try {
-          TextPosition textPosition = new TextPosition ( error . startLine < 0 ? 0 : error . startLine , error . startColumn < 0 ? 0 : error . startColumn );
-          int offset = this . @this . editor . Document . CurrentSnapshot . PositionToOffset ( textPosition );
-          TextPosition textPosition2 = new TextPosition ( error . endLine < 0 ? 0 : error . endLine , error . endColumn < 0 ? 0 : error . endColumn );
-          int offset2 = this . @this . editor . Document . CurrentSnapshot . PositionToOffset ( textPosition2 );
-          TextRange textRange = new TextRange ( offset , offset2 );
+          TextPosition startPosition = new TextPosition ( error . startLine < 0 ? 0 : error . startLine , error . startColumn < 0 ? 0 : error . startColumn );
+          int startOffset = this . @this . editor . Document . CurrentSnapshot . PositionToOffset ( startPosition );
+          TextPosition endPosition = new TextPosition ( error . endLine < 0 ? 0 : error . endLine , error . endColumn < 0 ? 0 : error . endColumn );
+          int endOffset = this . @this . editor . Document . CurrentSnapshot . PositionToOffset ( endPosition );
+          TextRange textRange = new TextRange ( startOffset , endOffset );
           TextSnapshotRange range = new TextSnapshotRange ( this . @this . editor . Document . CurrentSnapshot , textRange );
           // Every severity other than TSeverity.Error is shown as a warning.
-          IClassificationType arg00 = error . severity == TSeverity . Error ? ClassificationTypes . CompilerError : ClassificationTypes . Warning;
-          IClassificationType classification = arg00;
+          IClassificationType classification = error . severity == TSeverity . Error ? ClassificationTypes . CompilerError : ClassificationTypes . Warning;
           v = FSharpOption < Tuple < TextSnapshotRange , IClassificationType , string >> . Some ( new Tuple < TextSnapshotRange , IClassificationType , string > ( range , classification , error . message ) );
         }
         catch ( Exception ) {
@@ -637,7 +633,7 @@ namespace l.ad.UI.Editor {
       internal BaseMenuItemsFactory ( ) {
       }
       public override IEnumerable < UIElement > Invoke ( Unit unitVar ) {
-        return ( IEnumerable < UIElement > ) ( Object ) Utilities2 . genBaseMenuItems ();
+        return EditorMenus . genBaseMenuItems ();
       }
     }
     [ Serializable ]
@@ -922,7 +918,7 @@ namespace l.ad.UI.Editor {
     internal class LanguageSetter : FSharpFunc < FSharpSyntaxLanguage , Unit > {
       public FSharpEditorPane @this;
       public override Unit Invoke ( FSharpSyntaxLanguage lang ) {
-        ( ( ICodeDocument ) this . @this . editor . Document ) . Language = ( ISyntaxLanguage ) lang;
+        ( ( ICodeDocument ) this . @this . editor . Document ) . Language = lang;
         return null;
       }
     }
