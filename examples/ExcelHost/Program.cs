@@ -1,4 +1,4 @@
-// Plays Excel's part for the IxteRia add-in (006) on the Office stand-in, and nothing more: starts
+// Plays Excel's part for the IxteRia add-in (IxteRia.UI) on the Office stand-in, and nothing more: starts
 // Excel with a workbook, connects the add-in through COMAddIns as Excel connects a registered COM
 // add-in, loads its ribbon, then opens, saves, activates and closes workbooks so that the add-in's
 // handlers run. Message boxes are answered with OK, as a user would.

@@ -1,4 +1,4 @@
-// Stand-in members for the add-in of 006: Excel's workbook events (activate, deactivate, save,
+// Stand-in members for the add-in of IxteRia.UI: Excel's workbook events (activate, deactivate, save,
 // close) raised as Excel raises them, Excel's version, and the ribbon Excel hands to onLoad.
 using System;
 using System.Collections.Generic;

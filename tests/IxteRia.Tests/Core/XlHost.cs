@@ -91,7 +91,7 @@ namespace UserUdfs
             return File.ReadAllBytes(results.PathToAssembly);
         }
 
-        /// <summary>A new active workbook holding the libraries in its custom XML parts, as 006 saves them.</summary>
+        /// <summary>A new active workbook holding the libraries in its custom XML parts, as IxteRia.UI saves them.</summary>
         public static Workbook Workbook(params byte[][] dlls)
         {
             var wb = App.Workbooks.Add();
