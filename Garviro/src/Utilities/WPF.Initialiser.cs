@@ -43,30 +43,19 @@ namespace Garviro.Utilities
             controlTemplateErrorValue = setErrorTemplateContent<ControlTemplate>("Control Template Error", new ControlTemplate());
             styleErrorValue = LazyExtensions.Create<Style>(new CreateErrorStyle());
             Converters.stringOConverter = LazyExtensions.Create(new CreateStringOConverter());
-            Converters.azr = 1;
             Converters.isZeroConverter = LazyExtensions.Create(new CreateIsZeroConverter());
-            Converters.azr = 2;
             Converters.notConverter = LazyExtensions.Create(new CreateNotConverter());
-            Converters.azr = 3;
             Converters.debugConverter = LazyExtensions.Create(new CreateDebugConverter());
-            Converters.azr = 4;
             Converters.stripReturnsConverter = LazyExtensions.Create(new CreateStripReturnsConverter());
-            Converters.azr = 5;
             Converters.boolToVisiblityConverter = LazyExtensions.Create(new CreateBoolToVisibilityConverter());
-            Converters.azr = 6;
             Converters.pathToFileNameConverter = LazyExtensions.Create(new CreatePathToFileNameConverter());
-            Converters.azr = 7;
             Converters.pathToDirectoryNameConverter = LazyExtensions.Create(new CreatePathToDirectoryNameConverter());
-            Converters.azr = 8;
             // Units in ascending order, starting at bytes. The converter receives the list in this
             // order.
             FSharpList<string> list = FSharpList<string>.Cons("B", FSharpList<string>.Cons("KB", FSharpList<string>.Cons("MB", FSharpList<string>.Cons("GB", FSharpList<string>.Cons("TB", FSharpList<string>.Cons("PB", FSharpList<string>.Cons("EB", FSharpList<string>.Cons("ZB", FSharpList<string>.Cons("YB", FSharpList<string>.Empty)))))))));
             Converters.fileSizeConverter = LazyExtensions.Create(new CreateFileSizeConverter(list));
-            Converters.azr = 10;
             Converters.enumDescriptionConverter = LazyExtensions.Create(new CreateEnumDescriptionConverter());
-            Converters.azr = 11;
             Converters.dateConverter = LazyExtensions.Create(new CreateDateConverter());
-            Converters.azr = 12;
             // Relative coordinates (0..1): horizontally centred on the top edge. bottomCenter
             // below is the same point on the bottom edge.
             topCenter = new Tuple<double, double>(0.5, 0.0);

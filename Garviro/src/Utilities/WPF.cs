@@ -115,7 +115,7 @@ namespace Garviro.Utilities
 		/// <summary>
 		/// Appends text to a console box and keeps its end in view.
 		/// </summary>
-		public static void azk(System.Windows.Controls.Primitives.TextBoxBase console, string text)
+		public static void appendToConsole(System.Windows.Controls.Primitives.TextBoxBase console, string text)
 		{
 			console.AppendText(text);
 			console.ScrollToEnd();
@@ -1248,7 +1248,6 @@ namespace Garviro.Utilities
 
 		public class Converters
 		{
-			internal static int azr;
 			internal static Lazy<WPF.OneWayConverter<FSharpOption<string>, string>> stringOConverter;
 			internal static Lazy<WPF.OneWayConverter<int, bool>> isZeroConverter;
 			internal static Lazy<WPF.BothWaysConverter<bool>> notConverter;

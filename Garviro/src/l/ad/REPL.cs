@@ -670,7 +670,7 @@ namespace l.ad
             public override Unit Invoke(Unit unit)
             {
                 // The bytes are decoded as UTF-8 before they are appended.
-                WPF.azk(owner.console, Encoding.UTF8.GetString(bytes));
+                WPF.appendToConsole(owner.console, Encoding.UTF8.GetString(bytes));
                 return null;
             }
         }
@@ -697,7 +697,7 @@ namespace l.ad
 
             public override Unit Invoke(Unit unit)
             {
-                WPF.azk(owner.console, text);
+                WPF.appendToConsole(owner.console, text);
                 return null;
             }
         }
