@@ -47,7 +47,7 @@ namespace Garviro.Utilities
             Converters.notConverter = LazyExtensions.Create(new CreateNotConverter());
             Converters.debugConverter = LazyExtensions.Create(new CreateDebugConverter());
             Converters.stripReturnsConverter = LazyExtensions.Create(new CreateStripReturnsConverter());
-            Converters.boolToVisiblityConverter = LazyExtensions.Create(new CreateBoolToVisibilityConverter());
+            Converters.boolToVisibilityConverter = LazyExtensions.Create(new CreateBoolToVisibilityConverter());
             Converters.pathToFileNameConverter = LazyExtensions.Create(new CreatePathToFileNameConverter());
             Converters.pathToDirectoryNameConverter = LazyExtensions.Create(new CreatePathToDirectoryNameConverter());
             // Units in ascending order, starting at bytes. The converter receives the list in this

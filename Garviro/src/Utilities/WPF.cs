@@ -31,9 +31,9 @@ namespace Garviro.Utilities
 		public static Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.PrintfFormat<a, Microsoft.FSharp.Core.Unit, string, Microsoft.FSharp.Core.Unit>, a>
 			promptf<a>(string title)
 		{
-			Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit> continutation =
+			Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit> continuation =
 				new WPF.PromptContinuation(title);
-			return new WPF.PromptFormat<a>(continutation);
+			return new WPF.PromptFormat<a>(continuation);
 		}
 
 		public static IEnumerable<DependencyObject> getChildren(DependencyObject ancestor)
@@ -364,16 +364,16 @@ namespace Garviro.Utilities
 
 		internal class PromptFormat<a> : FSharpFunc<PrintfFormat<a, Unit, string, Unit>, a>
 		{
-			public FSharpFunc<string, Unit> continutation;
+			public FSharpFunc<string, Unit> continuation;
 
-			internal PromptFormat(FSharpFunc<string, Unit> continutation)
+			internal PromptFormat(FSharpFunc<string, Unit> continuation)
 			{
-				this.continutation = continutation;
+				this.continuation = continuation;
 			}
 
 			public override a Invoke(PrintfFormat<a, Unit, string, Unit> format)
 			{
-				return PrintfModule.PrintFormatThen<Unit, a>(continutation, format);
+				return PrintfModule.PrintFormatThen<Unit, a>(continuation, format);
 			}
 		}
 
@@ -1253,7 +1253,7 @@ namespace Garviro.Utilities
 			internal static Lazy<WPF.BothWaysConverter<bool>> notConverter;
 			internal static Lazy<WPF.BothWaysConverter<object>> debugConverter;
 			internal static Lazy<WPF.OneWayConverter<string, string>> stripReturnsConverter;
-			internal static Lazy<WPF.OneWayConverter<bool, Visibility>> boolToVisiblityConverter;
+			internal static Lazy<WPF.OneWayConverter<bool, Visibility>> boolToVisibilityConverter;
 			internal static Lazy<WPF.OneWayConverter<string, string>> pathToFileNameConverter;
 			internal static Lazy<WPF.OneWayConverter<string, string>> pathToDirectoryNameConverter;
 			internal static Lazy<WPF.OneWayConverter<long, string>> fileSizeConverter;
@@ -1284,7 +1284,7 @@ namespace Garviro.Utilities
 
 			public static WPF.OneWayConverter<bool, Visibility> BoolToVisibilityConverter
 			{
-				get { return LazyExtensions.Force<WPF.OneWayConverter<bool, Visibility>>(boolToVisiblityConverter); }
+				get { return LazyExtensions.Force<WPF.OneWayConverter<bool, Visibility>>(boolToVisibilityConverter); }
 			}
 
 			public static WPF.BaseConverter<bool, Visibility> InverseBoolToVisibilityConverter
@@ -1294,7 +1294,7 @@ namespace Garviro.Utilities
 					WPF.BothWaysConverter<bool> inverse = LazyExtensions.Force<WPF.BothWaysConverter<bool>>(notConverter);
 					// Not is applied first and its result goes to the visibility mapping, so false
 					// becomes Visible and true becomes Collapsed.
-					return WPF.op_RightShift<bool, bool, Visibility>(inverse, LazyExtensions.Force<WPF.OneWayConverter<bool, Visibility>>(boolToVisiblityConverter));
+					return WPF.op_RightShift<bool, bool, Visibility>(inverse, LazyExtensions.Force<WPF.OneWayConverter<bool, Visibility>>(boolToVisibilityConverter));
 				}
 			}
 
