@@ -160,15 +160,15 @@ namespace Garviro.Utilities
                 return File.OpenRead(path);
             }
         }
-        public static FSharpAsync<FileStream> OpenSecondFileStreamAsync(string path)
+        public static FSharpAsync<FileStream> OpenWriteFileStreamAsync(string path)
         {
-            return UnblockViaNewThread(new OpenSecondFileStreamFunc(path));
+            return UnblockViaNewThread(new OpenWriteFileStreamFunc(path));
         }
         [Serializable]
-        internal partial class OpenSecondFileStreamFunc : FSharpFunc<Unit, FileStream>
+        internal partial class OpenWriteFileStreamFunc : FSharpFunc<Unit, FileStream>
         {
             public string path;
-            internal OpenSecondFileStreamFunc(string path)
+            internal OpenWriteFileStreamFunc(string path)
             {
                 this.path = path;
             }
