@@ -218,7 +218,7 @@ public static FSharpOption<int> indexOf<t>(t[] search, t[] collection) =>
 /// The unfold state is the position just past the last match, so matches never overlap. For search
 /// [1,2] and collection [1,2,3,1,2] it yields 0 and then 3.
 /// </summary>
-public static IEnumerable<int> indexsOf<t>(t[] search, t[] collection) =>
+public static IEnumerable<int> indexesOf<t>(t[] search, t[] collection) =>
       SeqModule.Unfold(FSharpFunc<int, FSharpOption<Tuple<int, int>>>.FromConverter(index =>
       {
         var found = Utilities.indexOf(search, ArrayModule.GetSubArray(collection, (int)index, (int)(collection.Length - index)));
@@ -240,7 +240,7 @@ public static IEnumerable<int> indexsOf<t>(t[] search, t[] collection) =>
 /// </summary>
 public static t[][] split<t>(t[] search, t[] collection)
 {
-  var indexes = Utilities.indexsOf(search, collection);
+  var indexes = Utilities.indexesOf(search, collection);
   return SeqModule.ToArray(SeqModule.Map(FSharpFunc<Tuple<int, int>, t[]>.FromConverter(tupledArg =>
     {
       var start = tupledArg.Item1;
