@@ -28,7 +28,7 @@ namespace Garviro.Utilities
 			var blockSize = 80;
 			// One buffer per call, overwritten by every read, so each block is copied out before
 			// it is emitted.
-			var buffer = ArrayModule.Create<char>(80, ' ');
+			var buffer = ArrayModule.Create<char>(blockSize, ' ');
 			var wait = 200;
 
 			return Observable.Create<string>(
