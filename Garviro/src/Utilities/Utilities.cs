@@ -23,10 +23,10 @@ public static FSharpOption<TValue> TryFind<TKey, TValue>(ConcurrentDictionary<TK
   // value as if it were found.
   var lookup = Tuple.Create(@this.TryGetValue(x, out var value), value);
 
-  if (lookup.Item1 == true)
+  if (lookup.Item1)
     return FSharpOption<TValue>.Some(lookup.Item2);
   else
-    return (FSharpOption<TValue>)null;
+    return null;
 }
 
 /// <summary>
@@ -84,8 +84,8 @@ public static string TrimSuffix(string @this, string end)
 {
   // An empty suffix always matches and returns the string unchanged. EndsWith with no comparison
   // argument uses the current culture.
-  if (@this.EndsWith(end) == true)
-    return @this.Substring((int)0, (int)(@this.Length - end.Length));
+  if (@this.EndsWith(end))
+    return @this.Substring(0, @this.Length - end.Length);
   else
     return @this;
 }
@@ -135,13 +135,13 @@ public static Tuple<string, Tuple<string, FSharpOption<string>>[]> extractQueryP
   {
     // The last '?' splits the URL, so any earlier '?' stays in the path part.
     int endOfUrl = url.LastIndexOf('?');
-    string _url = url.Substring((int)0, (int)endOfUrl);
-    string queryString = url.Substring((int)endOfUrl + 1, (int)(url.Length - (endOfUrl + 1)));
+    string _url = url.Substring(0, endOfUrl);
+    string queryString = url.Substring(endOfUrl + 1, url.Length - (endOfUrl + 1));
     Tuple<string, FSharpOption<string>>[] values = ArrayModule.Map(FSharpFunc<string, Tuple<string, FSharpOption<string>>>.FromConverter((x) =>
     {
       // A count of 2 keeps any further '=' inside the value, so "a=b=c" gives name "a" and value
       // "b=c".
-      var parts = x.Split(new char[] { '=' }, (int)2);
+      var parts = x.Split(new char[] { '=' }, 2);
 
       if (parts.Length == 2)
       {
@@ -156,7 +156,7 @@ public static Tuple<string, Tuple<string, FSharpOption<string>>[]> extractQueryP
         if (parts.Length == 1)
         {
           string name = parts[0];
-          return new Tuple<string, FSharpOption<string>>(name, (FSharpOption<string>)null);
+          return new Tuple<string, FSharpOption<string>>(name, null);
         }
         else
           return Operators.FailWith<Tuple<string, FSharpOption<string>>>("this cannot happen");
@@ -173,7 +173,7 @@ public static Dictionary<string, string> queryToDictFromUrl(string url)
 {
   var dict = new Dictionary<string, string>();
   // Unlike extractQueryParameters, this splits at the first '?'.
-  var queryPair = url.Split(new char[] { '?' }, (int)2);
+  var queryPair = url.Split(new char[] { '?' }, 2);
 
   if (queryPair != null && queryPair.Length == 2)
   { 
@@ -212,7 +212,7 @@ public static FSharpOption<int> indexOf<t>(t[] search, t[] collection) =>
             var x = tupledArg.Item1;
             var y = tupledArg.Item2;
             return !LanguagePrimitives.HashCompare.GenericEqualityIntrinsic(x, y);
-          }), ArrayModule.Zip(search, ArrayModule.GetSubArray(collection, (int)i, (int)search.Length)))), SeqModule.ToArray(Operators.CreateSequence(Operators.OperatorIntrinsics.RangeInt32((int)0, (int)1, (int)(collection.Length - search.Length)))));
+          }), ArrayModule.Zip(search, ArrayModule.GetSubArray(collection, i, search.Length)))), SeqModule.ToArray(Operators.CreateSequence(Operators.OperatorIntrinsics.RangeInt32(0, 1, collection.Length - search.Length))));
 
 /// <summary>
 /// The unfold state is the position just past the last match, so matches never overlap. For search
@@ -221,7 +221,7 @@ public static FSharpOption<int> indexOf<t>(t[] search, t[] collection) =>
 public static IEnumerable<int> indexesOf<t>(t[] search, t[] collection) =>
       SeqModule.Unfold(FSharpFunc<int, FSharpOption<Tuple<int, int>>>.FromConverter(index =>
       {
-        var found = Utilities.indexOf(search, ArrayModule.GetSubArray(collection, (int)index, (int)(collection.Length - index)));
+        var found = Utilities.indexOf(search, ArrayModule.GetSubArray(collection, index, collection.Length - index));
 
         if (found != null)
         {
@@ -230,8 +230,8 @@ public static IEnumerable<int> indexesOf<t>(t[] search, t[] collection) =>
           return FSharpOption<Tuple<int, int>>.Some(new Tuple<int, int>(index + offset, newIndex));
         }
         else
-          return (FSharpOption<Tuple<int, int>>)null;
-      }), (int)0);
+          return null;
+      }), 0);
 
 /// <summary>
 /// Each piece runs from the end of one separator to the start of the next, so separators are left
@@ -245,8 +245,8 @@ public static t[][] split<t>(t[] search, t[] collection)
     {
       var start = tupledArg.Item1;
       var end = tupledArg.Item2;
-      return ArrayModule.GetSubArray(collection, (int)start, (int)(end - start));
-    }), SeqModule.Zip(SeqModule.Append(FSharpList<int>.Cons((int)0, FSharpList<int>.Empty), SeqModule.Map(FSharpFunc<int, int>.FromConverter(x => x + search.Length), indexes)), SeqModule.Append(indexes, FSharpList<int>.Cons((int)collection.Length, FSharpList<int>.Empty)))));
+      return ArrayModule.GetSubArray(collection, start, end - start);
+    }), SeqModule.Zip(SeqModule.Append(FSharpList<int>.Cons(0, FSharpList<int>.Empty), SeqModule.Map(FSharpFunc<int, int>.FromConverter(x => x + search.Length), indexes)), SeqModule.Append(indexes, FSharpList<int>.Cons(collection.Length, FSharpList<int>.Empty)))));
 }
 
 public static Utilities.OptionBuilder maybe => Garviro.REPL.UtilityClosures.option;
@@ -259,7 +259,7 @@ public static FSharpOption<b> retry<b>(int limit, FSharpFunc<Exception, Unit> ha
 {
   try
   {
-      var result = f.Invoke((Unit)null);
+      var result = f.Invoke(null);
       return FSharpOption<b>.Some(result);
   }
   catch (Exception ex)
@@ -289,7 +289,7 @@ public static FSharpAsync<FSharpOption<T>> retryAsync<T>(int limit, FSharpFunc<E
         if (limit > 1)
           return ab.ReturnFrom<FSharpOption<T>>(retryAsync<T>(limit - 1, errorHandler, computation));
         else
-          return ab.Return<FSharpOption<T>>((FSharpOption<T>)null);
+          return ab.Return<FSharpOption<T>>(null);
       })); 
   }));
 }
@@ -305,7 +305,7 @@ public static FSharpFunc<a, b> memoize<a, b>(FSharpFunc<a, b> f)
   {
     var lookup = Tuple.Create(cache.TryGetValue(x, out var cached), cached);
 
-    if (lookup.Item1 == true)
+    if (lookup.Item1)
       return lookup.Item2;
     else
     {
@@ -330,7 +330,7 @@ public static FSharpAsync<b> ReceiveUntil<Msg, b>(FSharpMailboxProcessor<Msg> @t
     var ab = ExtraTopLevelOperators.DefaultAsyncBuilder;
     return ab.Delay<b>(FSharpFunc<Unit, FSharpAsync<b>>.FromConverter((unitVar) =>
     {
-      return ab.Bind<Msg, b>(@this.Receive((FSharpOption<int>)null), FSharpFunc<Msg, FSharpAsync<b>>.FromConverter((_arg1) =>
+      return ab.Bind<Msg, b>(@this.Receive(null), FSharpFunc<Msg, FSharpAsync<b>>.FromConverter((_arg1) =>
       {
         var msg = _arg1;
         var picked = pick.Invoke(msg);
@@ -341,11 +341,11 @@ public static FSharpAsync<b> ReceiveUntil<Msg, b>(FSharpMailboxProcessor<Msg> @t
           return ab.Return<b>(result);
         }
         else
-          return ab.ReturnFrom<b>(loop.Invoke((Unit)null));
+          return ab.ReturnFrom<b>(loop.Invoke(null));
       }));
     }));
   });
-  return loop.Invoke((Unit)null);
+  return loop.Invoke(null);
 }
 
 [Serializable]
@@ -365,8 +365,8 @@ public partial class OptionBuilder
 
   public FSharpOption<Unit> While<a>(FSharpFunc<Unit, bool> cond, FSharpFunc<Unit, FSharpOption<a>> f)
   {
-    if (cond.Invoke((Unit)null))
-      return Bind<a, Unit>(f.Invoke((Unit)null), FSharpFunc<a, FSharpOption<Unit>>.FromConverter(_arg1 => While<a>(cond, f)));
+    if (cond.Invoke(null))
+      return Bind<a, Unit>(f.Invoke(null), FSharpFunc<a, FSharpOption<Unit>>.FromConverter(_arg1 => While<a>(cond, f)));
     else
       return Zero();
   }
