@@ -184,61 +184,13 @@ namespace Garviro.Utilities
         /// </summary>
         public static FSharpAsync<FileStream> OpenFileAsync(string path, FileMode mode, [OptionalArgument] FSharpOption<FileAccess> access, [OptionalArgument] FSharpOption<FileShare> share, [OptionalArgument] FSharpOption<int> bufferSize, [OptionalArgument] FSharpOption<FileOptions> options)
         {
-            FileAccess r;
-            FSharpOption<FileAccess> accessOption = access;
-            if (accessOption != null)
-            {
-                FSharpOption<FileAccess> fSharpOption = accessOption;
-                FileAccess value = fSharpOption.Value;
-                r = value;
-            }
-            else
-            {
-                r = FileAccess.ReadWrite;
-            }
-            FileAccess access2 = r;
-            FileShare r2;
-            FSharpOption<FileShare> fSharpOption2 = share;
-            if (fSharpOption2 != null)
-            {
-                FSharpOption<FileShare> fSharpOption3 = fSharpOption2;
-                FileShare value2 = fSharpOption3.Value;
-                r2 = value2;
-            }
-            else
-            {
-                // With no share given, no other handle can open the file until this stream is
-                // closed.
-                r2 = FileShare.None;
-            }
-            FileShare share2 = r2;
-            FileOptions r3;
-            FSharpOption<FileOptions> fSharpOption4 = options;
-            if (fSharpOption4 != null)
-            {
-                FSharpOption<FileOptions> fSharpOption3 = fSharpOption4;
-                FileOptions value3 = fSharpOption3.Value;
-                r3 = value3;
-            }
-            else
-            {
-                r3 = FileOptions.None;
-            }
-            FileOptions options2 = r3;
-            int r4;
-            FSharpOption<int> fSharpOption5 = bufferSize;
-            if (fSharpOption5 != null)
-            {
-                FSharpOption<int> fSharpOption6 = fSharpOption5;
-                int value4 = fSharpOption6.Value;
-                r4 = value4;
-            }
-            else
-            {
-                r4 = 4096;
-            }
-            int num = r4;
-            return UnblockViaNewThread(new OpenFileWithOptionsFunc(path, mode, access2, share2, options2, num));
+            FileAccess access2 = access != null ? access.Value : FileAccess.ReadWrite;
+            // With no share given, no other handle can open the file until this stream is
+            // closed.
+            FileShare share2 = share != null ? share.Value : FileShare.None;
+            FileOptions options2 = options != null ? options.Value : FileOptions.None;
+            int bufferSize2 = bufferSize != null ? bufferSize.Value : 4096;
+            return UnblockViaNewThread(new OpenFileWithOptionsFunc(path, mode, access2, share2, options2, bufferSize2));
         }
         [Serializable]
         internal class OpenFileWithOptionsFunc : FSharpFunc<Unit, FileStream>
@@ -315,17 +267,16 @@ namespace Garviro.Utilities
             }
             public int CompareTo(object obj, IComparer comp)
             {
-                TmpPath obj2 = (TmpPath)obj;
-                TmpPath tmpPath = obj2;
+                TmpPath tmpPath = (TmpPath)obj;
                 if (this != null)
                 {
-                    if ((TmpPath)obj != null)
+                    if (tmpPath != null)
                     {
                         return string.CompareOrdinal(pathValue, tmpPath.pathValue);
                     }
                     return 1;
                 }
-                if ((TmpPath)obj != null)
+                if (tmpPath != null)
                 {
                     return -1;
                 }
@@ -354,8 +305,7 @@ namespace Garviro.Utilities
                     var tmpPath = obj as TmpPath;
                     if (tmpPath != null)
                     {
-                        TmpPath obj2 = tmpPath;
-                        return string.Equals(pathValue, obj2.pathValue);
+                        return string.Equals(pathValue, tmpPath.pathValue);
                     }
                     return false;
                 }
@@ -444,17 +394,16 @@ namespace Garviro.Utilities
             }
             public int CompareTo(object obj, IComparer comp)
             {
-                TmpDir obj2 = (TmpDir)obj;
-                TmpDir tmpDir = obj2;
+                TmpDir tmpDir = (TmpDir)obj;
                 if (this != null)
                 {
-                    if ((TmpDir)obj != null)
+                    if (tmpDir != null)
                     {
                         return string.CompareOrdinal(pathValue, tmpDir.pathValue);
                     }
                     return 1;
                 }
-                if ((TmpDir)obj != null)
+                if (tmpDir != null)
                 {
                     return -1;
                 }
@@ -483,8 +432,7 @@ namespace Garviro.Utilities
                     var tmpDir = obj as TmpDir;
                     if (tmpDir != null)
                     {
-                        TmpDir obj2 = tmpDir;
-                        return string.Equals(pathValue, obj2.pathValue);
+                        return string.Equals(pathValue, tmpDir.pathValue);
                     }
                     return false;
                 }
