@@ -27,11 +27,9 @@ namespace Garviro.Utilities
         }
         public static a[] cumulative<a>(a[] xs)
         {
-            var ys = xs;
             // An empty array is returned as is, because it has no first element to seed the scan.
-            if ((ys != null) && ys.Length == 0) return xs;
-            var ys1 = xs;
-            var range = Microsoft.FSharp.Collections.ArrayModule.GetSubArray<a>(ys1, 1, ys1.Length - 1);
+            if ((xs != null) && xs.Length == 0) return xs;
+            var range = Microsoft.FSharp.Collections.ArrayModule.GetSubArray<a>(xs, 1, xs.Length - 1);
             // The first element seeds the scan and the rest are added in turn, so the result keeps
             // the input length: [1,2,3] gives [1,3,6]. AdditionDynamic resolves + at run time, so
             // an element type without addition fails only when called.

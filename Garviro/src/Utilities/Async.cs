@@ -57,8 +57,7 @@ namespace Garviro.Utilities
         {
             get
             {
-                FSharpFunc<Task, FSharpAsync<Unit>> arg00 = awaitNonGenericTask;
-                return arg00;
+                return awaitNonGenericTask;
             }
         }
 
@@ -67,8 +66,7 @@ namespace Garviro.Utilities
         {
             get
             {
-                FSharpFunc<IEnumerable<FSharpAsync<Unit>>, Unit> arg00 = startInParallelFunc;
-                return arg00;
+                return startInParallelFunc;
             }
         }
     }

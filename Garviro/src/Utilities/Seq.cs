@@ -96,8 +96,7 @@ namespace Garviro.Utilities {
         /// again, so condition is called once per item per enumeration.
         /// </summary>
         public static Tuple<IEnumerable<a>, IEnumerable<a>> partition<a>(FSharpFunc<a, bool> condition, IEnumerable<a> values) {
-            IEnumerable<Tuple<FSharpOption<a>, FSharpOption<a>>> data;
-            data = GenData(condition, values);
+            IEnumerable<Tuple<FSharpOption<a>, FSharpOption<a>>> data = GenData(condition, values);
             return new Tuple<IEnumerable<a>, IEnumerable<a>>(
                 SeqModule.Choose<Tuple<FSharpOption<a>, FSharpOption<a>>, a>(new PartitionLeft<a>(), data),
                 SeqModule.Choose<Tuple<FSharpOption<a>, FSharpOption<a>>, a>(new PartitionRight<a>(), data)

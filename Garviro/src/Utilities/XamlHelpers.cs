@@ -61,13 +61,13 @@ namespace Garviro.Utilities {
         /// Binding is returned on every call.
         /// </summary>
         [global::Microsoft.FSharp.Core.CompilationArgumentCountsAttribute(new int[]{1, 1})]
-        public static global::System.Windows.Data.Binding bindContents<A>(global::Garviro.Utilities.Rx.RxRef<A> __,  global::System.Windows.Data.BindingMode mode) {
+        public static global::System.Windows.Data.Binding bindContents<A>(global::Garviro.Utilities.Rx.RxRef<A> rxRef,  global::System.Windows.Data.BindingMode mode) {
             // The binding path is the property name as a string, so renaming that property on
             // RxRef breaks this binding silently at run time instead of at compile time.
             global::System.Windows.Data.Binding binding = new global::System.Windows.Data.Binding("ContentsUnsafe");
             // The RxRef itself is the binding source, so no DataContext is involved and the
             // binding works wherever it is applied.
-            binding.Source = (object)__;
+            binding.Source = rxRef;
             binding.Mode = mode;
             return binding;
         }
