@@ -61,9 +61,7 @@ namespace Garviro.Utilities
         /// </summary>
         public static Lens<a, c> combineLens<a, b, c>(Lens<a, b> l1, Lens<b, c> l2)
         {
-            var _f = l1.Get;
-            var _f2 = l2.Get;
-            return new Lens<a, c>(new ComposeGetters<a, c, b>(_f, _f2), new ComposeSetters<a, c, b>(l1, l2));
+            return new Lens<a, c>(new ComposeGetters<a, c, b>(l1.Get, l2.Get), new ComposeSetters<a, c, b>(l1, l2));
         }
 
         [SpecialName]
@@ -463,10 +461,9 @@ namespace Garviro.Utilities
         {
             int IEqualityComparer<a>.GetHashCode(a obj)
             {
-                a objc = obj;
                 // The identity hash, as Equals compares references: a null obj gives 0, and a key
                 // whose own hash changes stays in its bucket.
-                return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(objc);
+                return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
             }
 
             bool IEqualityComparer<a>.Equals(a x, a y)
@@ -1476,10 +1473,7 @@ namespace Garviro.Utilities
 
             internal b Invoke(Action<a> arg)
             {
-                FSharpFunc<FSharpFunc<a, Unit>, b> objectArg = this.conv;
-                Action<a> arg2 = arg;
-                FSharpFunc<a, Unit> arg3 = new ActionAsFunc<a>(arg2);
-                return objectArg.Invoke(arg3);
+                return this.conv.Invoke(new ActionAsFunc<a>(arg));
             }
         }
 
@@ -1792,12 +1786,10 @@ namespace Garviro.Utilities
 
                 IDisposable IObservable<b>.Subscribe(IObserver<b> observer)
                 {
-                    IRxRef<a> r = this.r;
-                    FSharpFunc<a, b> objectArg = this.getProp;
                     // Values are mapped through getProp and then passed on only when the projected
                     // reference changes. Each subscription sets up its own pipeline on the parent
                     // ref.
-                    IObservable<b> observable = Rx.distinctUntilReferenceChanged<b>(Microsoft.FSharp.Control.ObservableModule.Map<a, b>(objectArg, r));
+                    IObservable<b> observable = Rx.distinctUntilReferenceChanged<b>(Microsoft.FSharp.Control.ObservableModule.Map<a, b>(this.getProp, this.r));
                     return observable.Subscribe(observer);
                 }
 
@@ -1851,11 +1843,9 @@ namespace Garviro.Utilities
 
                 IDisposable IObservable<b>.Subscribe(IObserver<b> observer)
                 {
-                    IRxRef<a> r = this.r;
-                    FSharpFunc<a, FSharpOption<b>> objectArg = this.getProp;
                     // Parent values for which getProp gives None are dropped, so subscribers only
                     // see values where the part exists.
-                    IObservable<b> observable = Rx.distinctUntilReferenceChanged<b>(Microsoft.FSharp.Control.ObservableModule.Choose<a, b>(objectArg, r));
+                    IObservable<b> observable = Rx.distinctUntilReferenceChanged<b>(Microsoft.FSharp.Control.ObservableModule.Choose<a, b>(this.getProp, this.r));
                     return observable.Subscribe(observer);
                 }
 

@@ -184,11 +184,10 @@ namespace Garviro.Utilities
 			Microsoft.FSharp.Core.FSharpFunc<CanExecuteRoutedEventArgs, Microsoft.FSharp.Core.Unit> canExecute,
 			Microsoft.FSharp.Core.FSharpFunc<ExecutedRoutedEventArgs, Microsoft.FSharp.Core.Unit> executed) where a:System.Windows.Input.ICommand
 		{
-			CommandBinding commandBinding, commandBinding2;
+			CommandBinding commandBinding;
 
-			commandBinding2 = new System.Windows.Input.CommandBinding();
-			commandBinding2.Command = command;
-			commandBinding = commandBinding2;
+			commandBinding = new System.Windows.Input.CommandBinding();
+			commandBinding.Command = command;
 
 			global::Microsoft.FSharp.Control.CommonExtensions.AddToObservable<CanExecuteRoutedEventArgs>(global::Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<CanExecuteRoutedEventHandler, CanExecuteRoutedEventArgs>(new WPF.AddCanExecuteHandler(commandBinding), new WPF.RemoveCanExecuteHandler(commandBinding), new WPF.CreateCanExecuteHandler()), canExecute);
 			
