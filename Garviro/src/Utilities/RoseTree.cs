@@ -93,11 +93,9 @@ namespace Garviro.Utilities
             {
                 return 1;
             }
-            RoseTree<a> fsob = this;
-            RoseTree<a> fsob2 = obj;
             // The node values decide the order. The children arrays are compared only when the
             // values compare equal.
-            var num = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<a>(LanguagePrimitives.GenericComparer, fsob.item1, fsob2.item1);
+            var num = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<a>(LanguagePrimitives.GenericComparer, this.item1, obj.item1);
             if (num < 0)
             {
                 return num;
@@ -108,7 +106,7 @@ namespace Garviro.Utilities
             }
             // The children arrays are compared structurally, which calls back into each child's
             // own comparison.
-            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<RoseTree<a>[]>(LanguagePrimitives.GenericComparer, fsob.item2, fsob2.item2);
+            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<RoseTree<a>[]>(LanguagePrimitives.GenericComparer, this.item2, obj.item2);
         }
 
         public int CompareTo(object obj)
@@ -137,9 +135,7 @@ namespace Garviro.Utilities
             {
                 return 1;
             }
-            RoseTree<a> node = this;
-            RoseTree<a> node2 = other;
-            var num = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<a>(comp, node.item1, node2.item1);
+            var num = LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<a>(comp, this.item1, other.item1);
             if (num < 0)
             {
                 return num;
@@ -148,7 +144,7 @@ namespace Garviro.Utilities
             {
                 return num;
             }
-            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<RoseTree<a>[]>(comp, node.item2, node2.item2);
+            return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<RoseTree<a>[]>(comp, this.item2, other.item2);
         }
 
         public int GetHashCode(IEqualityComparer comp)
@@ -156,16 +152,14 @@ namespace Garviro.Utilities
             if (this != null)
             {
                 int num = 0;
-                RoseTree<a> node = this;
-                num = 0;
                 // The children are hashed first and the value second, so swapping the two inputs
                 // gives a different hash.
-                int hashCode1 = LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<RoseTree<a>[]>(comp, node.item2);
+                int hashCode1 = LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<RoseTree<a>[]>(comp, this.item2);
                 // Because num starts at 0, this step gives -1640531527 + hashCode1. For example,
                 // hashCode1 = 1 gives -1640531526. The arithmetic is unchecked, so overflow wraps
                 // instead of throwing.
                 num = -1640531527 + (hashCode1 + (num << 6) + (num >> 2));
-                int hashCode2 = LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<a>(comp, node.item1);
+                int hashCode2 = LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<a>(comp, this.item1);
                 num = -1640531527 + (hashCode2 + (num << 6) + (num >> 2));
                 return num;
             }
@@ -191,11 +185,8 @@ namespace Garviro.Utilities
             {
                 return false;
             }
-            RoseTree<a> other = tree2;
-            RoseTree<a> fsob = this;
-            RoseTree<a> fsob2 = other;
-            return (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<a>(comp, fsob.item1, fsob2.item1)
-                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<RoseTree<a>[]>(comp, fsob.item2, fsob2.item2));
+            return (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<a>(comp, this.item1, tree2.item1)
+                && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<RoseTree<a>[]>(comp, this.item2, tree2.item2));
         }
 
         public bool Equals(RoseTree<a> obj)
@@ -208,12 +199,10 @@ namespace Garviro.Utilities
             {
                 return false;
             }
-            RoseTree<a> fsob = this;
-            RoseTree<a> fsob2 = obj;
             // Equivalence-relation equality treats NaN as equal to NaN, so Equals stays reflexive
             // for float values.
-            return (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<a>(fsob.item1, fsob2.item1)
-                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<RoseTree<a>[]>(fsob.item2, fsob2.item2));
+            return (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<a>(this.item1, obj.item1)
+                && LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<RoseTree<a>[]>(this.item2, obj.item2));
         }
 
         public sealed override bool Equals(object obj)
