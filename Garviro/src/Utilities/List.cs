@@ -21,14 +21,11 @@ namespace Garviro.Utilities
                 // null TailOrNull.
                 if (list.TailOrNull != null && list.TailOrNull.TailOrNull == null)
                 {
-                    var node = list as FSharpList<T>;
-                    return node.HeadOrDefault;
+                    return list.HeadOrDefault;
                 }
                 if (list.TailOrNull != null)
                 {
-                    var node = list as FSharpList<T>;
-                    var a = node.TailOrNull;
-                    xs = a;
+                    xs = list.TailOrNull;
                 }
                 else
                     break;
@@ -50,9 +47,8 @@ namespace Garviro.Utilities
                 var list = xs;
                 if (list.TailOrNull != null)  
                 {
-                    var node = list as FSharpList<T>;
-                    var tail = node.TailOrNull;
-                    var head = node.HeadOrDefault;
+                    var tail = list.TailOrNull;
+                    var head = list.HeadOrDefault;
 
                     var p = FSharpList<T>.Cons(head, prev);
                     // prev is reversed, so each rest list is out of the original order, and acc is
@@ -78,9 +74,8 @@ namespace Garviro.Utilities
             if (list.TailOrNull != null)
             {
                 var cons = new SubsequenceCons<T>();
-                var node = list as FSharpList<T>;
-                var tail = node.TailOrNull;
-                var head = node.HeadOrDefault;
+                var tail = list.TailOrNull;
+                var head = list.HeadOrDefault;
                 // The singleton [head] comes first, then every tail subsequence, each followed by
                 // head prepended to it.
                 return FSharpList<FSharpList<T>>.Cons(FSharpList<T>.Cons(head, FSharpList<T>.Empty), ListModule.FoldBack(cons.Invoke(head), nonEmptySubsequences(tail), FSharpList<FSharpList<T>>.Empty));
