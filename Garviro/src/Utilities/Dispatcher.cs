@@ -57,8 +57,7 @@ namespace Garviro.Utilities
         public static void invoke(FSharpFunc<Unit, Unit> f)
         {
             System.Windows.Application current = System.Windows.Application.Current;
-            System.Windows.Application obj = null;
-            if (!LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<System.Windows.Application>(current, obj))
+            if (current != null)
             {
                 System.Windows.Threading.Dispatcher dispatcher = System.Windows.Application.Current.Dispatcher;
                 if (dispatcher.CheckAccess())
@@ -67,7 +66,7 @@ namespace Garviro.Utilities
                 }
                 else
                 {
-                    System.Windows.Threading.DispatcherOperation o = dispatcher.BeginInvoke((Action)delegate { f.Invoke(null); });
+                    dispatcher.BeginInvoke((Action)delegate { f.Invoke(null); });
                 }
             }
             else
@@ -83,7 +82,7 @@ namespace Garviro.Utilities
         public static void invokeAsync(FSharpFunc<Unit, Unit> f)
         {
             System.Windows.Threading.Dispatcher dispatcher = System.Windows.Application.Current.Dispatcher;
-            System.Windows.Threading.DispatcherOperation o = dispatcher.BeginInvoke((Action)(delegate { f.Invoke(null); }));
+            dispatcher.BeginInvoke((Action)(delegate { f.Invoke(null); }));
         }
 
         /// <summary>
@@ -129,7 +128,7 @@ namespace Garviro.Utilities
             public override Unit Invoke(Tuple<FSharpFunc<Unit, Unit>, FSharpFunc<Exception, Unit>, FSharpFunc<OperationCanceledException, Unit>> tupledArg)
             {
                 FSharpFunc<Unit, Unit> scont = tupledArg.Item1;
-                System.Windows.Threading.DispatcherOperation o = System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)delegate { scont.Invoke(null); });
+                System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)delegate { scont.Invoke(null); });
                 return null;
             }
         }
