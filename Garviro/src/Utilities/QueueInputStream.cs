@@ -59,10 +59,10 @@ namespace Garviro.Utilities
             var computationExpression = ExtraTopLevelOperators.DefaultAsyncBuilder;
 
             // Delay means ReadBody's work starts only when the async is run below.
-            FSharpAsync<byte[]> asyncBuilder = computationExpression.Delay<byte[]>(ReadBody(count, computationExpression));
+            FSharpAsync<byte[]> read = computationExpression.Delay<byte[]>(ReadBody(count, computationExpression));
 
             // Blocks the calling thread until the async finishes.
-            byte[] barray = FSharpAsync.RunSynchronously<byte[]>(asyncBuilder, null, null);
+            byte[] barray = FSharpAsync.RunSynchronously<byte[]>(read, null, null);
 
             // The buffer needs room from offset for every byte returned, or Array.Copy throws.
             System.Array.Copy(barray, 0, buffer, offset, barray.Length);

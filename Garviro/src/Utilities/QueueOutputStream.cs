@@ -72,9 +72,7 @@ namespace Garviro.Utilities
         {
             var computationExpression = ExtraTopLevelOperators.DefaultAsyncBuilder;
             // The loop is started here, not when the caller acts on the returned handle.
-            var task = Async.StartDisposable(computationExpression.Delay<Unit>(SubscribeBody(zeroLength, f, computationExpression)));
-
-            return task;
+            return Async.StartDisposable(computationExpression.Delay<Unit>(SubscribeBody(zeroLength, f, computationExpression)));
         }
 
         public IDisposable Subscribe(FSharpFunc<byte[], FSharpAsync<Unit>> f)

@@ -191,8 +191,7 @@ namespace Garviro.Utilities
             FSharpOption<int> timeout = null;
             // The message is posted only when the returned async is run. A result that is never
             // started leaves the agent untouched.
-            FSharpAsync<Unit> async = agent.PostAndAsyncReply<Unit>(Func, timeout);
-            return async;
+            return agent.PostAndAsyncReply<Unit>(Func, timeout);
         }
 
         public void PauseBlocking()
@@ -210,8 +209,7 @@ namespace Garviro.Utilities
                         delegate(FSharpAsyncReplyChannel<Unit> r) { return SerialAsyncExecutorInstruction.NewResume(r); });
             FSharpOption<int> timeout = null;
             // As with PauseAsync, nothing is posted until the returned async runs.
-            FSharpAsync<Unit> async = agent.PostAndAsyncReply<Unit>(Func, timeout);
-            return async;
+            return agent.PostAndAsyncReply<Unit>(Func, timeout);
         }
 
         public void ResumeBlocking()
@@ -234,8 +232,7 @@ namespace Garviro.Utilities
             FSharpOption<int> timeout = null;
             // Awaiting this async yields the job's result once the agent replies. With no timeout,
             // it waits as long as the agent takes.
-            FSharpAsync<a> async = agent.PostAndAsyncReply<a>(Func, timeout);
-            return async;
+            return agent.PostAndAsyncReply<a>(Func, timeout);
         }
 
         /// <summary>
@@ -247,8 +244,7 @@ namespace Garviro.Utilities
             FSharpFunc<FSharpAsyncReplyChannel<a>, SerialAsyncExecutorInstruction> Func =
                 ExecuteBlockingMessage<a>(asyncAction);
             FSharpOption<int> timeout = null;
-            a reply = this.agent.PostAndReply<a>(Func, timeout);
-            return reply;
+            return this.agent.PostAndReply<a>(Func, timeout);
         }
     }
 }
