@@ -662,15 +662,14 @@ namespace Garviro.Utilities
                     return builder.Zero();
                 }
                 RxRefCommand<a>.Mutate mutate = (RxRefCommand<a>.Mutate)command;
-                FSharpFunc<a, a> item2 = mutate.item;
-                a value2 = Operators.op_Dereference<a>(value);
-                // value2 is read before the mutation so the old and new values can be compared.
+                a oldValue = Operators.op_Dereference<a>(value);
+                // oldValue is read before the mutation so the old and new values can be compared.
                 // Observers and the UI are told only when they differ by F# structural equality,
                 // so a mutation that gives back an equal value is silent.
-                Operators.op_ColonEquals<a>(value, item2.Invoke(Operators.op_Dereference<a>(value)));
+                Operators.op_ColonEquals<a>(value, mutate.item.Invoke(Operators.op_Dereference<a>(value)));
                 owner.snapshot = FSharpOption<a>.Some(Operators.op_Dereference<a>(value));
-                a value3 = Operators.op_Dereference<a>(value);
-                if (!LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<a>(value2, value3))
+                a newValue = Operators.op_Dereference<a>(value);
+                if (!LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<a>(oldValue, newValue))
                 {
                     // Observers are notified in order on the mailbox thread, and PropertyChanged
                     // is raised only after all of them return. A slow observer delays every later
@@ -1414,16 +1413,15 @@ namespace Garviro.Utilities
 
             public override Tuple<FSharpChoice<Unit, Unit>, FSharpOption<a>, FSharpOption<b>> Invoke(FSharpChoice<a, b> z)
             {
-                FSharpChoice<a, b> fSharpChoice = z;
-                if (!(fSharpChoice is FSharpChoice<a, b>.Choice2Of2))
+                if (!(z is FSharpChoice<a, b>.Choice2Of2))
                 {
-                    FSharpChoice<a, b>.Choice1Of2 choice1Of2 = (FSharpChoice<a, b>.Choice1Of2)fSharpChoice;
+                    FSharpChoice<a, b>.Choice1Of2 choice1Of2 = (FSharpChoice<a, b>.Choice1Of2)z;
                     a item = choice1Of2.Item;
                     // A new x replaces accX and keeps the last y. A new y does the reverse in the
                     // branch below.
                     return new Tuple<FSharpChoice<Unit, Unit>, FSharpOption<a>, FSharpOption<b>>(FSharpChoice<Unit, Unit>.NewChoice1Of2(null), FSharpOption<a>.Some(item), this.accY);
                 }
-                FSharpChoice<a, b>.Choice2Of2 choice2Of2 = (FSharpChoice<a, b>.Choice2Of2)fSharpChoice;
+                FSharpChoice<a, b>.Choice2Of2 choice2Of2 = (FSharpChoice<a, b>.Choice2Of2)z;
                 b item2 = choice2Of2.Item;
                 return new Tuple<FSharpChoice<Unit, Unit>, FSharpOption<a>, FSharpOption<b>>(FSharpChoice<Unit, Unit>.NewChoice2Of2(null), this.accX, FSharpOption<b>.Some(item2));
             }
