@@ -71,9 +71,8 @@ namespace Garviro.Utilities
         {
             // children is enumerated several times below, so a lazy sequence is re-run on each
             // pass and must yield the same rows and elements every time.
-            IEnumerable<IEnumerable<UIElement>> rowsOfElements = children;
             //Apply column numbers to the elements of each row
-            foreach (var row in rowsOfElements)
+            foreach (var row in children)
             {
                 int columnNo = 0;
                 // Column indices restart at 0 for every row, so a row with three elements gets

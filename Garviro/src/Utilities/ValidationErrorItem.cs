@@ -40,7 +40,7 @@ namespace Garviro.Utilities
 			// Unlike the typed overload, this one casts first, so any object that is not a
 			// ValidationErrorItem throws InvalidCastException.
 			if (this == null) { return obj == null ? 0 : -1; }
-			if ((ValidationErrorItem)obj == null) { return 1; }
+			if (newObj == null) { return 1; }
 			//SourceFieldDisplayName
 			var n = string.CompareOrdinal(this.SourceFieldDisplayName, newObj.SourceFieldDisplayName);
 			if (n < 0) { return n; }
@@ -65,9 +65,8 @@ namespace Garviro.Utilities
 		public bool Equals(object obj, IEqualityComparer comp)
 		{
 			if (this == null) { return !(obj != null); }
-			var item = (obj as ValidationErrorItem);
-			if (item == null) { return false; }
-			var newObj = item;
+			var newObj = (obj as ValidationErrorItem);
+			if (newObj == null) { return false; }
 			// Both strings are compared ordinally and case-sensitively, so this agrees with
 			// CompareTo returning 0.
 			if (string.Equals(this.SourceFieldDisplayName, newObj.SourceFieldDisplayName))

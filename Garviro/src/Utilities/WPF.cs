@@ -82,7 +82,7 @@ namespace Garviro.Utilities
 		{
 			// Handled is set only when f reports true, so a false result lets the routed command
 			// keep travelling.
-			if (f.Invoke((null)))
+			if (f.Invoke(null))
 			{
 				e.Handled = true;
 			}
@@ -402,7 +402,7 @@ namespace Garviro.Utilities
 
 			public override FSharpOption<a> Invoke(FrameworkElement element)
 			{
-				return builder.ReturnFrom<a>(Option.ofType<a>((object)element.DataContext));
+				return builder.ReturnFrom<a>(Option.ofType<a>(element.DataContext));
 			}
 		}
 

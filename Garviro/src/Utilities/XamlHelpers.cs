@@ -20,14 +20,12 @@ namespace Garviro.Utilities {
             global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit> dispose = new global::Garviro.Utilities.XamlHelpers.DisposeAll(subscription);
             global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit> unsubscribe = new global::Garviro.Utilities.XamlHelpers.Unsubscribe(subscription,dispose);
             global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.Unit, global::Microsoft.FSharp.Core.Unit> subscribe = new global::Garviro.Utilities.XamlHelpers.Subscribe(sideEffects,subscription,dispose);
-            A eventTarget = x;
             // Each Loaded event disposes any live subscriptions and then subscribes the side
             // effects again.
-            global::Microsoft.FSharp.Control.CommonExtensions.AddToObservable<global::System.Windows.RoutedEventArgs>(((global::System.IObservable<global::System.Windows.RoutedEventArgs>)global::Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<global::System.Windows.RoutedEventHandler, global::System.Windows.RoutedEventArgs>(new global::Garviro.Utilities.XamlHelpers.AddLoadedHandler<A>(eventTarget), new global::Garviro.Utilities.XamlHelpers.RemoveLoadedHandler<A>(eventTarget), new global::Garviro.Utilities.XamlHelpers.CreateLoadedHandler())), new global::Garviro.Utilities.XamlHelpers.OnLoaded(subscribe));
-            A eventTarget1 = x;
+            global::Microsoft.FSharp.Control.CommonExtensions.AddToObservable<global::System.Windows.RoutedEventArgs>(global::Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<global::System.Windows.RoutedEventHandler, global::System.Windows.RoutedEventArgs>(new global::Garviro.Utilities.XamlHelpers.AddLoadedHandler<A>(x), new global::Garviro.Utilities.XamlHelpers.RemoveLoadedHandler<A>(x), new global::Garviro.Utilities.XamlHelpers.CreateLoadedHandler()), new global::Garviro.Utilities.XamlHelpers.OnLoaded(subscribe));
             // Each Unloaded event disposes the live subscriptions. The handlers on the element are
             // never removed, so the closures live as long as the element does.
-            global::Microsoft.FSharp.Control.CommonExtensions.AddToObservable<global::System.Windows.RoutedEventArgs>(((global::System.IObservable<global::System.Windows.RoutedEventArgs>)global::Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<global::System.Windows.RoutedEventHandler, global::System.Windows.RoutedEventArgs>(new global::Garviro.Utilities.XamlHelpers.AddUnloadedHandler<A>(eventTarget1), new global::Garviro.Utilities.XamlHelpers.RemoveUnloadedHandler<A>(eventTarget1), new global::Garviro.Utilities.XamlHelpers.CreateUnloadedHandler())), new global::Garviro.Utilities.XamlHelpers.OnUnloaded(unsubscribe));
+            global::Microsoft.FSharp.Control.CommonExtensions.AddToObservable<global::System.Windows.RoutedEventArgs>(global::Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<global::System.Windows.RoutedEventHandler, global::System.Windows.RoutedEventArgs>(new global::Garviro.Utilities.XamlHelpers.AddUnloadedHandler<A>(x), new global::Garviro.Utilities.XamlHelpers.RemoveUnloadedHandler<A>(x), new global::Garviro.Utilities.XamlHelpers.CreateUnloadedHandler()), new global::Garviro.Utilities.XamlHelpers.OnUnloaded(unsubscribe));
             // The element may already be loaded when this runs, in which case no Loaded event
             // follows, so the effects are subscribed at once and stay subscribed.
             subscribe.Invoke(null);
@@ -267,7 +265,7 @@ namespace Garviro.Utilities {
                 this.eventTarget = eventTarget;
             }
             public override global::Microsoft.FSharp.Core.Unit Invoke(global::System.Windows.RoutedEventHandler eventDelegate) {
-                ((global::System.Windows.FrameworkElement)(object)eventTarget).Loaded += eventDelegate;
+                eventTarget.Loaded += eventDelegate;
                 return null;
             }
             
@@ -280,7 +278,7 @@ namespace Garviro.Utilities {
                 this.eventTarget = eventTarget;
             }
             public override global::Microsoft.FSharp.Core.Unit Invoke(global::System.Windows.RoutedEventHandler eventDelegate) {
-                ((global::System.Windows.FrameworkElement)(object)eventTarget).Loaded -= eventDelegate;
+                eventTarget.Loaded -= eventDelegate;
                 return null;
             }
             
@@ -334,7 +332,7 @@ namespace Garviro.Utilities {
                 this.eventTarget = eventTarget;
             }
             public override global::Microsoft.FSharp.Core.Unit Invoke(global::System.Windows.RoutedEventHandler eventDelegate) {
-                ((global::System.Windows.FrameworkElement)(object)eventTarget).Unloaded += eventDelegate;
+                eventTarget.Unloaded += eventDelegate;
                 return null;
             }
             
@@ -347,7 +345,7 @@ namespace Garviro.Utilities {
                 this.eventTarget = eventTarget;
             }
             public override global::Microsoft.FSharp.Core.Unit Invoke(global::System.Windows.RoutedEventHandler eventDelegate) {
-                ((global::System.Windows.FrameworkElement)(object)eventTarget).Unloaded -= eventDelegate;
+                eventTarget.Unloaded -= eventDelegate;
                 return null;
             }
             
@@ -410,7 +408,7 @@ namespace Garviro.Utilities {
                 this.objectArg = objectArg;
             }
             public override global::Microsoft.FSharp.Core.Unit Invoke(global::System.Windows.Setter setter) {
-                ((global::System.Collections.ObjectModel.Collection<global::System.Windows.SetterBase>)objectArg).Add((global::System.Windows.SetterBase)setter);
+                objectArg.Add(setter);
                 return null;
             }
             
@@ -423,7 +421,7 @@ namespace Garviro.Utilities {
                 this.objectArg = objectArg;
             }
             public override global::Microsoft.FSharp.Core.Unit Invoke(A trigger) {
-                ((global::System.Collections.ObjectModel.Collection<global::System.Windows.TriggerBase>)objectArg).Add((global::System.Windows.TriggerBase)(object)trigger);
+                objectArg.Add(trigger);
                 return null;
             }
             
@@ -436,7 +434,7 @@ namespace Garviro.Utilities {
                 this.objectArg = objectArg;
             }
             public override global::Microsoft.FSharp.Core.Unit Invoke(global::System.Windows.Setter setter) {
-                ((global::System.Collections.ObjectModel.Collection<global::System.Windows.SetterBase>)objectArg).Add((global::System.Windows.SetterBase)setter);
+                objectArg.Add(setter);
                 return null;
             }
             
