@@ -60,14 +60,13 @@ namespace Garviro.Utilities
 						var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
 						return builder.Delay(Fun<Microsoft.FSharp.Core.Unit, FSharpAsync<Microsoft.FSharp.Core.Unit>>(unitVar =>
 						{
-							return builder.Bind(tryLoop(), Fun<ReadResult, FSharpAsync<Microsoft.FSharp.Core.Unit>>(_arg2 =>
+							return builder.Bind(tryLoop(), Fun<ReadResult, FSharpAsync<Microsoft.FSharp.Core.Unit>>(result =>
 							{
-								ReadResult _arg2_ = _arg2;
 								// Null comes only from the exception handler and is the sole path
 								// to OnCompleted.
-								if (_arg2_ != null)
+								if (result != null)
 								{
-									switch (_arg2_.Value.Item1)
+									switch (result.Value.Item1)
 									{
 										case 0:
 										{
@@ -76,7 +75,7 @@ namespace Garviro.Utilities
 										}
 										default:
 										{
-											var res = _arg2_.Value.Item2;
+											var res = result.Value.Item2;
 											x.OnNext(res);
 											return builder.Bind(loop(), Fun<Microsoft.FSharp.Core.Unit, FSharpAsync<Microsoft.FSharp.Core.Unit>>(_arg5 => builder.Return<Microsoft.FSharp.Core.Unit>(null)));
 										}

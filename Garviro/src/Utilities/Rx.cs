@@ -1048,23 +1048,20 @@ namespace Garviro.Utilities
 
             public override FSharpAsync<Unit> Invoke(Unit unitVar)
             {
-                Tuple<bool, Notification<a>> tuple;
                 Notification<a> item = null;
                 // Items are dequeued one at a time and f is awaited before the next pull, so the
                 // body runs one element at a time even when the source pushes faster.
-                tuple = new Tuple<bool, Notification<a>>(this.actions.TryDequeue(out item), item);
-                if (tuple.Item1)
+                if (this.actions.TryDequeue(out item))
                 {
-                    Notification<a> item2 = tuple.Item2;
-                    switch (item2.Kind)
+                    switch (item.Kind)
                     {
                         case NotificationKind.OnNext:
-                            return this.builder.Bind<Unit, Unit>(this.f.Invoke(item2.Value), new PullAfterAction(this.pull, this.builder));
+                            return this.builder.Bind<Unit, Unit>(this.f.Invoke(item.Value), new PullAfterAction(this.pull, this.builder));
                         case NotificationKind.OnError:
                             // OnError raises the source's exception inside the async, so the for
                             // loop fails the same way the observable did. OnCompleted falls
                             // through to Zero and ends the loop.
-                            return this.builder.Return<Unit>(Operators.Raise<Unit>(item2.Exception));
+                            return this.builder.Return<Unit>(Operators.Raise<Unit>(item.Exception));
                         default:
                             return this.builder.Zero();
                     }
