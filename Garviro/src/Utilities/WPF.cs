@@ -245,23 +245,23 @@ namespace Garviro.Utilities
 
 		internal static T setErrorTemplateContent<T>(string message, T tmpl) where T:global::System.Windows.FrameworkTemplate
 		{
-			FrameworkElementFactory factory, factory2;
+			FrameworkElementFactory viewbox, textBlock;
 
-			factory2 = new System.Windows.FrameworkElementFactory(typeof(global::System.Windows.Controls.TextBlock));
+			textBlock = new System.Windows.FrameworkElementFactory(typeof(global::System.Windows.Controls.TextBlock));
 			
-			factory2.SetValue(global::System.Windows.Controls.TextBlock.BackgroundProperty, (object)Brushes.Red);
+			textBlock.SetValue(global::System.Windows.Controls.TextBlock.BackgroundProperty, Brushes.Red);
 			
-			factory2.SetValue(global::System.Windows.Controls.TextBlock.ForegroundProperty, (object)Brushes.Blue);
+			textBlock.SetValue(global::System.Windows.Controls.TextBlock.ForegroundProperty, Brushes.Blue);
 			
-			factory2.SetValue(global::System.Windows.Controls.TextBlock.TextProperty, message);
+			textBlock.SetValue(global::System.Windows.Controls.TextBlock.TextProperty, message);
 			
 			// The message text sits in a Viewbox, so it scales to fill whatever space the template
 			// is given.
-			factory = new System.Windows.FrameworkElementFactory(typeof(global::System.Windows.Controls.Viewbox));
+			viewbox = new System.Windows.FrameworkElementFactory(typeof(global::System.Windows.Controls.Viewbox));
 			
-			factory.AppendChild(factory2);
+			viewbox.AppendChild(textBlock);
 			
-			tmpl.VisualTree = factory;
+			tmpl.VisualTree = viewbox;
 			
 			return tmpl;
 		}
