@@ -295,7 +295,7 @@ namespace Garviro.Utilities
 
 		public static System.Windows.Media.Color hexToColor(string hex)
 		{
-			FSharpFunc<Tuple<char, char>, byte> num2hex = new WPF.HexPairToByte();
+			FSharpFunc<Tuple<char, char>, byte> hexPairToByte = new WPF.HexPairToByte();
 			
 			// Upper-casing first means the nibble conversion only ever sees upper-case letters.
 			char[] array = hex.ToUpper().ToCharArray();
@@ -305,19 +305,19 @@ namespace Garviro.Utilities
 			{
 				return System.Windows.Media.Color.FromArgb(
 					(byte)255,
-					num2hex.Invoke(new Tuple<char, char>(array[1], array[2])),
-					num2hex.Invoke(new Tuple<char, char>(array[3], array[4])),
-					num2hex.Invoke(new Tuple<char, char>(array[5], array[6])));
+					hexPairToByte.Invoke(new Tuple<char, char>(array[1], array[2])),
+					hexPairToByte.Invoke(new Tuple<char, char>(array[3], array[4])),
+					hexPairToByte.Invoke(new Tuple<char, char>(array[5], array[6])));
 			}
 			
 			// Nine characters is "#AARRGGBB", where the first pair is alpha.
 			if (array != null && array.Length == 9 && array[0] == '#')
 			{
 				return System.Windows.Media.Color.FromArgb(
-					num2hex.Invoke(new Tuple<char, char>(array[1], array[2])),
-					num2hex.Invoke(new Tuple<char, char>(array[3], array[4])),
-					num2hex.Invoke(new Tuple<char, char>(array[5], array[6])),
-					num2hex.Invoke(new Tuple<char, char>(array[7], array[8])));
+					hexPairToByte.Invoke(new Tuple<char, char>(array[1], array[2])),
+					hexPairToByte.Invoke(new Tuple<char, char>(array[3], array[4])),
+					hexPairToByte.Invoke(new Tuple<char, char>(array[5], array[6])),
+					hexPairToByte.Invoke(new Tuple<char, char>(array[7], array[8])));
 			}
 			
 			// Any other length, or a missing leading '#', returns Transparent rather than
