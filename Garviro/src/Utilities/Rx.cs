@@ -61,9 +61,7 @@ namespace Garviro.Utilities
         /// </summary>
         public static Lens<a, c> combineLens<a, b, c>(Lens<a, b> l1, Lens<b, c> l2)
         {
-            var _f = l1.Get;
-            var _f2 = l2.Get;
-            return new Lens<a, c>(new ComposeGetters<a, c, b>(_f, _f2), new ComposeSetters<a, c, b>(l1, l2));
+            return new Lens<a, c>(new ComposeGetters<a, c, b>(l1.Get, l2.Get), new ComposeSetters<a, c, b>(l1, l2));
         }
 
         [SpecialName]
@@ -463,10 +461,9 @@ namespace Garviro.Utilities
         {
             int IEqualityComparer<a>.GetHashCode(a obj)
             {
-                a objc = obj;
                 // The identity hash, as Equals compares references: a null obj gives 0, and a key
                 // whose own hash changes stays in its bucket.
-                return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(objc);
+                return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
             }
 
             bool IEqualityComparer<a>.Equals(a x, a y)
@@ -665,15 +662,14 @@ namespace Garviro.Utilities
                     return builder.Zero();
                 }
                 RxRefCommand<a>.Mutate mutate = (RxRefCommand<a>.Mutate)command;
-                FSharpFunc<a, a> item2 = mutate.item;
-                a value2 = Operators.op_Dereference<a>(value);
-                // value2 is read before the mutation so the old and new values can be compared.
+                a oldValue = Operators.op_Dereference<a>(value);
+                // oldValue is read before the mutation so the old and new values can be compared.
                 // Observers and the UI are told only when they differ by F# structural equality,
                 // so a mutation that gives back an equal value is silent.
-                Operators.op_ColonEquals<a>(value, item2.Invoke(Operators.op_Dereference<a>(value)));
+                Operators.op_ColonEquals<a>(value, mutate.item.Invoke(Operators.op_Dereference<a>(value)));
                 owner.snapshot = FSharpOption<a>.Some(Operators.op_Dereference<a>(value));
-                a value3 = Operators.op_Dereference<a>(value);
-                if (!LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<a>(value2, value3))
+                a newValue = Operators.op_Dereference<a>(value);
+                if (!LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<a>(oldValue, newValue))
                 {
                     // Observers are notified in order on the mailbox thread, and PropertyChanged
                     // is raised only after all of them return. A slow observer delays every later
@@ -1052,23 +1048,20 @@ namespace Garviro.Utilities
 
             public override FSharpAsync<Unit> Invoke(Unit unitVar)
             {
-                Tuple<bool, Notification<a>> tuple;
                 Notification<a> item = null;
                 // Items are dequeued one at a time and f is awaited before the next pull, so the
                 // body runs one element at a time even when the source pushes faster.
-                tuple = new Tuple<bool, Notification<a>>(this.actions.TryDequeue(out item), item);
-                if (tuple.Item1)
+                if (this.actions.TryDequeue(out item))
                 {
-                    Notification<a> item2 = tuple.Item2;
-                    switch (item2.Kind)
+                    switch (item.Kind)
                     {
                         case NotificationKind.OnNext:
-                            return this.builder.Bind<Unit, Unit>(this.f.Invoke(item2.Value), new PullAfterAction(this.pull, this.builder));
+                            return this.builder.Bind<Unit, Unit>(this.f.Invoke(item.Value), new PullAfterAction(this.pull, this.builder));
                         case NotificationKind.OnError:
                             // OnError raises the source's exception inside the async, so the for
                             // loop fails the same way the observable did. OnCompleted falls
                             // through to Zero and ends the loop.
-                            return this.builder.Return<Unit>(Operators.Raise<Unit>(item2.Exception));
+                            return this.builder.Return<Unit>(Operators.Raise<Unit>(item.Exception));
                         default:
                             return this.builder.Zero();
                     }
@@ -1417,16 +1410,15 @@ namespace Garviro.Utilities
 
             public override Tuple<FSharpChoice<Unit, Unit>, FSharpOption<a>, FSharpOption<b>> Invoke(FSharpChoice<a, b> z)
             {
-                FSharpChoice<a, b> fSharpChoice = z;
-                if (!(fSharpChoice is FSharpChoice<a, b>.Choice2Of2))
+                if (!(z is FSharpChoice<a, b>.Choice2Of2))
                 {
-                    FSharpChoice<a, b>.Choice1Of2 choice1Of2 = (FSharpChoice<a, b>.Choice1Of2)fSharpChoice;
+                    FSharpChoice<a, b>.Choice1Of2 choice1Of2 = (FSharpChoice<a, b>.Choice1Of2)z;
                     a item = choice1Of2.Item;
                     // A new x replaces accX and keeps the last y. A new y does the reverse in the
                     // branch below.
                     return new Tuple<FSharpChoice<Unit, Unit>, FSharpOption<a>, FSharpOption<b>>(FSharpChoice<Unit, Unit>.NewChoice1Of2(null), FSharpOption<a>.Some(item), this.accY);
                 }
-                FSharpChoice<a, b>.Choice2Of2 choice2Of2 = (FSharpChoice<a, b>.Choice2Of2)fSharpChoice;
+                FSharpChoice<a, b>.Choice2Of2 choice2Of2 = (FSharpChoice<a, b>.Choice2Of2)z;
                 b item2 = choice2Of2.Item;
                 return new Tuple<FSharpChoice<Unit, Unit>, FSharpOption<a>, FSharpOption<b>>(FSharpChoice<Unit, Unit>.NewChoice2Of2(null), this.accX, FSharpOption<b>.Some(item2));
             }
@@ -1476,10 +1468,7 @@ namespace Garviro.Utilities
 
             internal b Invoke(Action<a> arg)
             {
-                FSharpFunc<FSharpFunc<a, Unit>, b> objectArg = this.conv;
-                Action<a> arg2 = arg;
-                FSharpFunc<a, Unit> arg3 = new ActionAsFunc<a>(arg2);
-                return objectArg.Invoke(arg3);
+                return this.conv.Invoke(new ActionAsFunc<a>(arg));
             }
         }
 
@@ -1792,12 +1781,10 @@ namespace Garviro.Utilities
 
                 IDisposable IObservable<b>.Subscribe(IObserver<b> observer)
                 {
-                    IRxRef<a> r = this.r;
-                    FSharpFunc<a, b> objectArg = this.getProp;
                     // Values are mapped through getProp and then passed on only when the projected
                     // reference changes. Each subscription sets up its own pipeline on the parent
                     // ref.
-                    IObservable<b> observable = Rx.distinctUntilReferenceChanged<b>(Microsoft.FSharp.Control.ObservableModule.Map<a, b>(objectArg, r));
+                    IObservable<b> observable = Rx.distinctUntilReferenceChanged<b>(Microsoft.FSharp.Control.ObservableModule.Map<a, b>(this.getProp, this.r));
                     return observable.Subscribe(observer);
                 }
 
@@ -1851,11 +1838,9 @@ namespace Garviro.Utilities
 
                 IDisposable IObservable<b>.Subscribe(IObserver<b> observer)
                 {
-                    IRxRef<a> r = this.r;
-                    FSharpFunc<a, FSharpOption<b>> objectArg = this.getProp;
                     // Parent values for which getProp gives None are dropped, so subscribers only
                     // see values where the part exists.
-                    IObservable<b> observable = Rx.distinctUntilReferenceChanged<b>(Microsoft.FSharp.Control.ObservableModule.Choose<a, b>(objectArg, r));
+                    IObservable<b> observable = Rx.distinctUntilReferenceChanged<b>(Microsoft.FSharp.Control.ObservableModule.Choose<a, b>(this.getProp, this.r));
                     return observable.Subscribe(observer);
                 }
 

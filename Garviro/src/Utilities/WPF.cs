@@ -31,9 +31,9 @@ namespace Garviro.Utilities
 		public static Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.PrintfFormat<a, Microsoft.FSharp.Core.Unit, string, Microsoft.FSharp.Core.Unit>, a>
 			promptf<a>(string title)
 		{
-			Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit> continutation =
+			Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit> continuation =
 				new WPF.PromptContinuation(title);
-			return new WPF.PromptFormat<a>(continutation);
+			return new WPF.PromptFormat<a>(continuation);
 		}
 
 		public static IEnumerable<DependencyObject> getChildren(DependencyObject ancestor)
@@ -82,7 +82,7 @@ namespace Garviro.Utilities
 		{
 			// Handled is set only when f reports true, so a false result lets the routed command
 			// keep travelling.
-			if (f.Invoke((null)))
+			if (f.Invoke(null))
 			{
 				e.Handled = true;
 			}
@@ -115,7 +115,7 @@ namespace Garviro.Utilities
 		/// <summary>
 		/// Appends text to a console box and keeps its end in view.
 		/// </summary>
-		public static void azk(System.Windows.Controls.Primitives.TextBoxBase console, string text)
+		public static void appendToConsole(System.Windows.Controls.Primitives.TextBoxBase console, string text)
 		{
 			console.AppendText(text);
 			console.ScrollToEnd();
@@ -184,11 +184,10 @@ namespace Garviro.Utilities
 			Microsoft.FSharp.Core.FSharpFunc<CanExecuteRoutedEventArgs, Microsoft.FSharp.Core.Unit> canExecute,
 			Microsoft.FSharp.Core.FSharpFunc<ExecutedRoutedEventArgs, Microsoft.FSharp.Core.Unit> executed) where a:System.Windows.Input.ICommand
 		{
-			CommandBinding commandBinding, commandBinding2;
+			CommandBinding commandBinding;
 
-			commandBinding2 = new System.Windows.Input.CommandBinding();
-			commandBinding2.Command = command;
-			commandBinding = commandBinding2;
+			commandBinding = new System.Windows.Input.CommandBinding();
+			commandBinding.Command = command;
 
 			global::Microsoft.FSharp.Control.CommonExtensions.AddToObservable<CanExecuteRoutedEventArgs>(global::Microsoft.FSharp.Core.CompilerServices.RuntimeHelpers.CreateEvent<CanExecuteRoutedEventHandler, CanExecuteRoutedEventArgs>(new WPF.AddCanExecuteHandler(commandBinding), new WPF.RemoveCanExecuteHandler(commandBinding), new WPF.CreateCanExecuteHandler()), canExecute);
 			
@@ -246,23 +245,23 @@ namespace Garviro.Utilities
 
 		internal static T setErrorTemplateContent<T>(string message, T tmpl) where T:global::System.Windows.FrameworkTemplate
 		{
-			FrameworkElementFactory factory, factory2;
+			FrameworkElementFactory viewbox, textBlock;
 
-			factory2 = new System.Windows.FrameworkElementFactory(typeof(global::System.Windows.Controls.TextBlock));
+			textBlock = new System.Windows.FrameworkElementFactory(typeof(global::System.Windows.Controls.TextBlock));
 			
-			factory2.SetValue(global::System.Windows.Controls.TextBlock.BackgroundProperty, (object)Brushes.Red);
+			textBlock.SetValue(global::System.Windows.Controls.TextBlock.BackgroundProperty, Brushes.Red);
 			
-			factory2.SetValue(global::System.Windows.Controls.TextBlock.ForegroundProperty, (object)Brushes.Blue);
+			textBlock.SetValue(global::System.Windows.Controls.TextBlock.ForegroundProperty, Brushes.Blue);
 			
-			factory2.SetValue(global::System.Windows.Controls.TextBlock.TextProperty, message);
+			textBlock.SetValue(global::System.Windows.Controls.TextBlock.TextProperty, message);
 			
 			// The message text sits in a Viewbox, so it scales to fill whatever space the template
 			// is given.
-			factory = new System.Windows.FrameworkElementFactory(typeof(global::System.Windows.Controls.Viewbox));
+			viewbox = new System.Windows.FrameworkElementFactory(typeof(global::System.Windows.Controls.Viewbox));
 			
-			factory.AppendChild(factory2);
+			viewbox.AppendChild(textBlock);
 			
-			tmpl.VisualTree = factory;
+			tmpl.VisualTree = viewbox;
 			
 			return tmpl;
 		}
@@ -296,7 +295,7 @@ namespace Garviro.Utilities
 
 		public static System.Windows.Media.Color hexToColor(string hex)
 		{
-			FSharpFunc<Tuple<char, char>, byte> num2hex = new WPF.HexPairToByte();
+			FSharpFunc<Tuple<char, char>, byte> hexPairToByte = new WPF.HexPairToByte();
 			
 			// Upper-casing first means the nibble conversion only ever sees upper-case letters.
 			char[] array = hex.ToUpper().ToCharArray();
@@ -306,19 +305,19 @@ namespace Garviro.Utilities
 			{
 				return System.Windows.Media.Color.FromArgb(
 					(byte)255,
-					num2hex.Invoke(new Tuple<char, char>(array[1], array[2])),
-					num2hex.Invoke(new Tuple<char, char>(array[3], array[4])),
-					num2hex.Invoke(new Tuple<char, char>(array[5], array[6])));
+					hexPairToByte.Invoke(new Tuple<char, char>(array[1], array[2])),
+					hexPairToByte.Invoke(new Tuple<char, char>(array[3], array[4])),
+					hexPairToByte.Invoke(new Tuple<char, char>(array[5], array[6])));
 			}
 			
 			// Nine characters is "#AARRGGBB", where the first pair is alpha.
 			if (array != null && array.Length == 9 && array[0] == '#')
 			{
 				return System.Windows.Media.Color.FromArgb(
-					num2hex.Invoke(new Tuple<char, char>(array[1], array[2])),
-					num2hex.Invoke(new Tuple<char, char>(array[3], array[4])),
-					num2hex.Invoke(new Tuple<char, char>(array[5], array[6])),
-					num2hex.Invoke(new Tuple<char, char>(array[7], array[8])));
+					hexPairToByte.Invoke(new Tuple<char, char>(array[1], array[2])),
+					hexPairToByte.Invoke(new Tuple<char, char>(array[3], array[4])),
+					hexPairToByte.Invoke(new Tuple<char, char>(array[5], array[6])),
+					hexPairToByte.Invoke(new Tuple<char, char>(array[7], array[8])));
 			}
 			
 			// Any other length, or a missing leading '#', returns Transparent rather than
@@ -364,16 +363,16 @@ namespace Garviro.Utilities
 
 		internal class PromptFormat<a> : FSharpFunc<PrintfFormat<a, Unit, string, Unit>, a>
 		{
-			public FSharpFunc<string, Unit> continutation;
+			public FSharpFunc<string, Unit> continuation;
 
-			internal PromptFormat(FSharpFunc<string, Unit> continutation)
+			internal PromptFormat(FSharpFunc<string, Unit> continuation)
 			{
-				this.continutation = continutation;
+				this.continuation = continuation;
 			}
 
 			public override a Invoke(PrintfFormat<a, Unit, string, Unit> format)
 			{
-				return PrintfModule.PrintFormatThen<Unit, a>(continutation, format);
+				return PrintfModule.PrintFormatThen<Unit, a>(continuation, format);
 			}
 		}
 
@@ -403,7 +402,7 @@ namespace Garviro.Utilities
 
 			public override FSharpOption<a> Invoke(FrameworkElement element)
 			{
-				return builder.ReturnFrom<a>(Option.ofType<a>((object)element.DataContext));
+				return builder.ReturnFrom<a>(Option.ofType<a>(element.DataContext));
 			}
 		}
 
@@ -1248,13 +1247,12 @@ namespace Garviro.Utilities
 
 		public class Converters
 		{
-			internal static int azr;
 			internal static Lazy<WPF.OneWayConverter<FSharpOption<string>, string>> stringOConverter;
 			internal static Lazy<WPF.OneWayConverter<int, bool>> isZeroConverter;
 			internal static Lazy<WPF.BothWaysConverter<bool>> notConverter;
 			internal static Lazy<WPF.BothWaysConverter<object>> debugConverter;
 			internal static Lazy<WPF.OneWayConverter<string, string>> stripReturnsConverter;
-			internal static Lazy<WPF.OneWayConverter<bool, Visibility>> boolToVisiblityConverter;
+			internal static Lazy<WPF.OneWayConverter<bool, Visibility>> boolToVisibilityConverter;
 			internal static Lazy<WPF.OneWayConverter<string, string>> pathToFileNameConverter;
 			internal static Lazy<WPF.OneWayConverter<string, string>> pathToDirectoryNameConverter;
 			internal static Lazy<WPF.OneWayConverter<long, string>> fileSizeConverter;
@@ -1285,7 +1283,7 @@ namespace Garviro.Utilities
 
 			public static WPF.OneWayConverter<bool, Visibility> BoolToVisibilityConverter
 			{
-				get { return LazyExtensions.Force<WPF.OneWayConverter<bool, Visibility>>(boolToVisiblityConverter); }
+				get { return LazyExtensions.Force<WPF.OneWayConverter<bool, Visibility>>(boolToVisibilityConverter); }
 			}
 
 			public static WPF.BaseConverter<bool, Visibility> InverseBoolToVisibilityConverter
@@ -1295,7 +1293,7 @@ namespace Garviro.Utilities
 					WPF.BothWaysConverter<bool> inverse = LazyExtensions.Force<WPF.BothWaysConverter<bool>>(notConverter);
 					// Not is applied first and its result goes to the visibility mapping, so false
 					// becomes Visible and true becomes Collapsed.
-					return WPF.op_RightShift<bool, bool, Visibility>(inverse, LazyExtensions.Force<WPF.OneWayConverter<bool, Visibility>>(boolToVisiblityConverter));
+					return WPF.op_RightShift<bool, bool, Visibility>(inverse, LazyExtensions.Force<WPF.OneWayConverter<bool, Visibility>>(boolToVisibilityConverter));
 				}
 			}
 

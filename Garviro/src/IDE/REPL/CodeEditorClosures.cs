@@ -669,7 +669,7 @@ namespace Garviro.IDE.REPL
             public override Unit Invoke(Unit unit)
             {
                 // The bytes are decoded as UTF-8 before they are appended.
-                WPF.azk(owner.console, Encoding.UTF8.GetString(bytes));
+                WPF.appendToConsole(owner.console, Encoding.UTF8.GetString(bytes));
                 return null;
             }
         }
@@ -696,7 +696,7 @@ namespace Garviro.IDE.REPL
 
             public override Unit Invoke(Unit unit)
             {
-                WPF.azk(owner.console, text);
+                WPF.appendToConsole(owner.console, text);
                 return null;
             }
         }
