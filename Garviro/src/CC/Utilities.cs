@@ -81,7 +81,7 @@ public static class Utilities
     {
         get
         {
-            return Garviro.REPL.CodeCompletion.tokenFilter1;
+            return Garviro.REPL.CodeCompletion.identifierToken;
         }
     }
 
@@ -90,7 +90,7 @@ public static class Utilities
     {
         get
         {
-            return Garviro.REPL.CodeCompletion.tokenFilter2;
+            return Garviro.REPL.CodeCompletion.defaultToken;
         }
     }
 
@@ -99,7 +99,7 @@ public static class Utilities
     {
         get
         {
-            return Garviro.REPL.CodeCompletion.tokenFilter3;
+            return Garviro.REPL.CodeCompletion.operatorToken;
         }
     }
 

@@ -34,13 +34,13 @@ using static Garviro.CC.Outlining;
 namespace Garviro.REPL {
   internal static partial class CodeCompletion {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    internal static readonly FSharpFunc<IToken, FSharpOption<Unit>> tokenFilter1;
+    internal static readonly FSharpFunc<IToken, FSharpOption<Unit>> identifierToken;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    internal static readonly FSharpFunc<IToken, FSharpOption<Unit>> tokenFilter2;
+    internal static readonly FSharpFunc<IToken, FSharpOption<Unit>> defaultToken;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    internal static readonly FSharpFunc<IToken, FSharpOption<Unit>> tokenFilter3;
+    internal static readonly FSharpFunc<IToken, FSharpOption<Unit>> operatorToken;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     internal static readonly FSharpFunc<string, string> textFormatter;
@@ -87,9 +87,9 @@ namespace Garviro.REPL {
     /// read later, so each definition has to exist before any view asks for it.
     /// </summary>
     static CodeCompletion() {
-      tokenFilter1 = new Garviro.CC.Utilities.IdentifierTokenFilter(new Garviro.CC.Utilities.IdentifierId());
-      tokenFilter2 = new Garviro.CC.Utilities.DefaultTokenFilter(new Garviro.CC.Utilities.DefaultId());
-      tokenFilter3 = new Garviro.CC.Utilities.OperatorTokenFilter(new Garviro.CC.Utilities.OperatorId());
+      identifierToken = new Garviro.CC.Utilities.IdentifierTokenFilter(new Garviro.CC.Utilities.IdentifierId());
+      defaultToken = new Garviro.CC.Utilities.DefaultTokenFilter(new Garviro.CC.Utilities.DefaultId());
+      operatorToken = new Garviro.CC.Utilities.OperatorTokenFilter(new Garviro.CC.Utilities.OperatorId());
       textFormatter = new Garviro.CC.Utilities.EscapeHtml();
 
       // Warnings and compiler errors get foreground-only styles here. SquiggleTagSequence copies
