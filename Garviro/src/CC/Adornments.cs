@@ -19,7 +19,6 @@ namespace Garviro.CC.Adornments
     internal static IClassificationType noteAcceptedClassificationType;
     internal static IClassificationType notePendingClassificationType;
     internal static IClassificationType noteRejectedClassificationType;
-    internal static int ato;
 
     public double Baseline { get; set; }
     public Size Size { get; set; }
@@ -31,7 +30,6 @@ namespace Garviro.CC.Adornments
   public class IntraTextNoteAdornmentManager : IntraTextAdornmentManagerBase<IEditorView, IntraTextNoteTag>
   {
     internal static AdornmentLayerDefinition layerDefinition;
-    internal static int atq;
 
     public IntraTextNoteAdornmentManager(IEditorView view) : base(view, layerDefinition)
     {

@@ -81,7 +81,6 @@ namespace Garviro.CC
             /// Assigned by the static initialiser in REPL/CodeCompletion.cs.
             /// </summary>
             internal static AdornmentLayerDefinition layerDefinition;
-            internal static int asx;
 
             public ColorPreviewAdornmentManager(IEditorView view) : base(view, layerDefinition)
             {

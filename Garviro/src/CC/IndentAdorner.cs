@@ -49,7 +49,6 @@ namespace Garviro.CC
             }
 
             internal static AdornmentLayerDefinition layerDefinition;
-            internal static int asy;
 
             /// <summary>Gets the default adornment layer definition.</summary>
             public static AdornmentLayerDefinition LayerDefinition { get { return layerDefinition; } }

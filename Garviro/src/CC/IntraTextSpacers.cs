@@ -57,7 +57,6 @@ namespace Garviro.CC
     /// Elements in this layer are drawn below the text, not over it.
     /// </summary>
     internal static AdornmentLayerDefinition layerDefinition = new AdornmentLayerDefinition("IntraTextCustomAdornmentLayer", AdornmentLayerOrder.BelowText);
-    internal static int aqn;
 
     public IntraTextCustomAdornmentManager(IEditorView view) : base(view, layerDefinition)
     {

@@ -275,7 +275,6 @@ namespace Garviro.CC
             internal static OutliningNodeDefinition moduleNodeDefinition;
             internal static OutliningNodeDefinition typeNodeDefinition;
             internal int outliningVersion;
-            internal static int atm;
 
             /// <summary>
             /// Reads each line's indent and kind, then adds one collapsible range per module or

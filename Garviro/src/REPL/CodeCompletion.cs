@@ -101,18 +101,11 @@ namespace Garviro.REPL {
       // The intra-text custom layer is ordered after the text foreground, so its adornments draw
       // over the glyphs.
       IntraTextCustomAdornmentManager.layerDefinition = new AdornmentLayerDefinition("IntraTextCustom", new Ordering[] { new Ordering(AdornmentLayerDefinitions.TextForeground.Key, OrderPlacement.After) });
-      // Each manager's counter is written straight after its own definition. The value it ends on
-      // follows the number of statics assigned for that type up to this point.
-      IntraTextCustomAdornmentManager.aqn = 1;
 
-      // The note classification types have to be created before they are registered below. Each
-      // assignment is followed by a step of ato, which ends at 4 once all three exist.
+      // The note classification types have to be created before they are registered below.
       IntraTextNoteTag.noteAcceptedClassificationType = new ClassificationType("NoteAccepted", "Note (accepted)");
-      IntraTextNoteTag.ato = 2;
       IntraTextNoteTag.notePendingClassificationType = new ClassificationType("NotePending", "Note (pending)");
-      IntraTextNoteTag.ato = 3;
       IntraTextNoteTag.noteRejectedClassificationType = new ClassificationType("NoteRejected", "Note (rejected)");
-      IntraTextNoteTag.ato = 4;
 
       // Note styles set only a background, with a null foreground. The alpha of 64 out of 255 is
       // about 25% opacity, so the note text stays readable under the tint.
@@ -122,7 +115,6 @@ namespace Garviro.REPL {
 
       // The note layer also sits after the text foreground, in the same place as the custom layer.
       IntraTextNoteAdornmentManager.layerDefinition = new AdornmentLayerDefinition("IntraTextNote", new Ordering[] { new Ordering(AdornmentLayerDefinitions.TextForeground.Key, OrderPlacement.After) });
-      IntraTextNoteAdornmentManager.atq = 1;
 
       // Module and type nodes share the settings IsImplementation and "..." as collapsed content.
       // Only the key differs, and that key is what FSharpOutliningSource sees.
@@ -130,23 +122,19 @@ namespace Garviro.REPL {
       moduleDefinition.IsImplementation = true;
       moduleDefinition.DefaultCollapsedContent = "...";
       FSharpOutliningSource.moduleNodeDefinition = moduleDefinition;
-      FSharpOutliningSource.atm = 2;
 
       OutliningNodeDefinition typeDefinition = new OutliningNodeDefinition("Type");
       typeDefinition.IsImplementation = true;
       typeDefinition.DefaultCollapsedContent = "...";
       FSharpOutliningSource.typeNodeDefinition = typeDefinition;
-      FSharpOutliningSource.atm = 3;
 
       // Indent guides sit after the text background and under the foreground, so the text draws
       // over them.
       IndentAdornerManager.layerDefinition = new AdornmentLayerDefinition("Indents", new Ordering[] { new Ordering(AdornmentLayerDefinitions.TextBackground.Key, OrderPlacement.After) });
-      IndentAdornerManager.asy = 2;
 
       // Colour previews are placed before the text foreground, so glyphs paint on top of the
       // preview swatches.
       ColorPreviewAdornmentManager.layerDefinition = new AdornmentLayerDefinition("ColorPreview", new Ordering[] { new Ordering(AdornmentLayerDefinitions.TextForeground.Key, OrderPlacement.Before) });
-      ColorPreviewAdornmentManager.asx = 1;
 
       // registry and classificationTypes have to be assigned before the check calls below, which
       // read them while registering each F# classification.
