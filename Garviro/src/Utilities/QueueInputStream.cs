@@ -25,7 +25,7 @@ namespace Garviro.Utilities
         /// </summary>
         public void Add(string text)
         {
-            Operators.Lock<Queue<byte>, Unit>(dataQueue, new Garviro.REPL.UtilityClosures.EnqueueString { stream = this, text = text });
+            Operators.Lock<Queue<byte>, Unit>(dataQueue, new UtilityClosures.EnqueueString { stream = this, text = text });
             var waiting = callback;
             if (waiting != null)
             {
@@ -41,7 +41,7 @@ namespace Garviro.Utilities
 
         internal FSharpFunc<Unit, FSharpAsync<byte[]>> ReadBody(int count, FSharpAsyncBuilder builder)
         {
-            return new Garviro.REPL.UtilityClosures.ReadInputAsync(this, count, builder);
+            return new UtilityClosures.ReadInputAsync(this, count, builder);
         }
 
         public override bool CanRead => true;

@@ -26,27 +26,27 @@ namespace Garviro.Utilities
         /// </summary>
         public byte[] Read()
         {
-            return Operators.Lock<Queue<byte>, byte[]>(dataQueue, new Garviro.REPL.UtilityClosures.ReadOutputBytes { stream = this });
+            return Operators.Lock<Queue<byte>, byte[]>(dataQueue, new UtilityClosures.ReadOutputBytes { stream = this });
         }
 
         internal FSharpFunc<Unit, FSharpAsync<byte[]>> ReadBody(int delayMilliseconds, FSharpAsyncBuilder builder)
         {
-            return new Garviro.REPL.UtilityClosures.WaitForOutputData(this, delayMilliseconds, builder);
+            return new UtilityClosures.WaitForOutputData(this, delayMilliseconds, builder);
         }
 
         internal FSharpFunc<Unit, FSharpAsync<Unit>> SubscribeBody(FSharpFunc<Unit, Unit> zeroLength, FSharpFunc<byte[], FSharpAsync<Unit>> f, FSharpAsyncBuilder builder)
         {
-            return new Garviro.REPL.UtilityClosures.PumpOutputLoop(this, zeroLength, f, builder);
+            return new UtilityClosures.PumpOutputLoop(this, zeroLength, f, builder);
         }
 
         internal FSharpFunc<Unit, Unit> DefaultZeroLength()
         {
-            return new Garviro.REPL.UtilityClosures.IgnoreUnit();
+            return new UtilityClosures.IgnoreUnit();
         }
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            Operators.Lock<Queue<byte>, Unit>(dataQueue, new Garviro.REPL.UtilityClosures.EnqueueBufferRange { stream = this, offset = offset, buffer = buffer, stop = offset + count });
+            Operators.Lock<Queue<byte>, Unit>(dataQueue, new UtilityClosures.EnqueueBufferRange { stream = this, offset = offset, buffer = buffer, stop = offset + count });
             hasDataEvent.Set();
         }
 

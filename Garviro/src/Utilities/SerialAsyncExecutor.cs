@@ -167,19 +167,19 @@ namespace Garviro.Utilities
 
         public SerialAsyncExecutor()
         {
-            this.agent = FSharpMailboxProcessor<SerialAsyncExecutorInstruction>.Start(new Garviro.REPL.UtilityClosures.ExecutorLoop(), null);
+            this.agent = FSharpMailboxProcessor<SerialAsyncExecutorInstruction>.Start(new UtilityClosures.ExecutorLoop(), null);
         }
 
         public int Timeout { get; set; }
 
         internal FSharpFunc<FSharpAsyncReplyChannel<a>, SerialAsyncExecutorInstruction> ExecuteAsyncMessage<a>(FSharpFunc<Unit, FSharpAsync<a>> asyncAction)
         {
-            return new Garviro.REPL.UtilityClosures.ExecuteAsyncInstruction<a>(asyncAction);
+            return new UtilityClosures.ExecuteAsyncInstruction<a>(asyncAction);
         }
 
         internal FSharpFunc<FSharpAsyncReplyChannel<a>, SerialAsyncExecutorInstruction> ExecuteBlockingMessage<a>(FSharpFunc<Unit, FSharpAsync<a>> asyncAction)
         {
-            return new Garviro.REPL.UtilityClosures.ExecuteInstruction<a>(asyncAction);
+            return new UtilityClosures.ExecuteInstruction<a>(asyncAction);
         }
 
         public FSharpAsync<Unit> PauseAsync()

@@ -15,7 +15,7 @@ namespace Garviro.Utilities {
 [AutoOpen]
 public static partial class Utilities
 {
-public static Random rand => Garviro.REPL.UtilityClosures.random;
+public static Random rand => UtilityClosures.random;
 
 public static FSharpOption<TValue> TryFind<TKey, TValue>(ConcurrentDictionary<TKey, TValue> @this, TKey x)
 {
@@ -249,7 +249,7 @@ public static t[][] split<t>(t[] search, t[] collection)
     }), SeqModule.Zip(SeqModule.Append(FSharpList<int>.Cons(0, FSharpList<int>.Empty), SeqModule.Map(FSharpFunc<int, int>.FromConverter(x => x + search.Length), indexes)), SeqModule.Append(indexes, FSharpList<int>.Cons(collection.Length, FSharpList<int>.Empty)))));
 }
 
-public static Utilities.OptionBuilder maybe => Garviro.REPL.UtilityClosures.option;
+public static Utilities.OptionBuilder maybe => UtilityClosures.option;
 
 /// <summary>
 /// The limit counts total attempts, so a value of 1 or less still makes one attempt. The handler

@@ -10,9 +10,8 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Garviro.Utilities;
 
-namespace Garviro.REPL
+namespace Garviro.Utilities
 {
   internal static partial class UtilityClosures
   {
