@@ -109,17 +109,6 @@ namespace IxteRia.UI
         /// </summary>
         Language lastLang = Language.FS;
 
-        string getExt(Language lang)
-        {
-            switch (lang)
-            {
-                case Language.VB: return "vb";
-                case Language.CS: return "cs";
-                case Language.FS: return "fs";
-                default: throw new InvalidOperationException("Should not happen");
-            }
-        }
-
         Garviro.IDE.UI.Model.Language getEditorLanguage(Language lang)
         {
             switch (lang)
